@@ -1,0 +1,20 @@
+namespace Telmevio.Mitano.Configuration.Updates
+{
+    public class FwChange
+    {
+        public int Num { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+
+        public FwChange()
+        {
+        }
+
+        public FwChange(int num, string name, string desc)
+        {
+            this.Num = num;
+            this.Name = name;
+            this.Description = desc;
+        }
+    }
+}

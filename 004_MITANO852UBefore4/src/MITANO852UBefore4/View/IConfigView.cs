@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+
+using Telmevio.Mitano.Configuration.View;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.ViewModel;
+
+namespace Telmevio.Mitano852U4.Configuration.View
+{
+    public interface IConfig852URs485View
+    {
+        void Bind(MITANO852UBefore4Presenter presenter, DeviceMITANO852UBefore4ViewModel model);
+        void SetFilters(KeyValuePair<EventTable.Group, bool>[] groups);
+        void SetTimeFilter(bool isEnabled, DateTime? from, DateTime? to);
+        void Close();
+        Key ShowReadKeyFromReaderDialog(int keyIndex);
+        void ShowErrorForTab(string tabName, string error);
+        void ShowError(string message);
+        bool QueryCloseAndLooseChanges();
+        bool ShowProgressDialog(Action<ProgressDialog.WorkerInfo> workerMethod, string title);
+        bool QueryCanDeleteKey(int index);
+        byte[] EditKeyId(byte[] id);
+        string QueryFileToExport(string defaultExtention, string filter);
+    }
+}

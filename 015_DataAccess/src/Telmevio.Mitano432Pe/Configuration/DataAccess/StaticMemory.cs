@@ -1,0 +1,17 @@
+namespace Telmevio.Mitano432Pe.Configuration.DataAccess
+{
+    public static class StaticMemory
+    {
+        private static byte[] _mac;
+
+        public static void SetMacAddr(byte[] mac)
+        {
+            _mac = mac;
+        }
+
+        public static byte[] GetMacAddr()
+        {
+            return _mac;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Mitano.Enums
+{
+    [Serializable]
+    public enum UserAccountType
+    {
+        Admin,
+        Operator,
+        Service,
+        User
+    }
+}

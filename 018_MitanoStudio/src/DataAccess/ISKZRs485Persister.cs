@@ -1,0 +1,19 @@
+using Telmevio.Mitano.Configuration.Service;
+using Telmevio.SKZV110.Configuration.Domain;
+
+namespace Telmevio.SKZV110.Configuration.DataAccess
+{
+    public interface ISKZRs485Persister
+    {
+        IModbusChannel Channel { get; }
+        GeneralInfo ReadGeneralInfo(byte address, out CurrentState state);
+        CurrentState ReadCurrentState(byte address);
+        void WriteGeneralInfo(DeviceSKZ device);
+        void WriteControlRegister(DeviceSKZ device);
+        void WriteServiceModeRegisters(DeviceSKZ device);
+        void WriteElcounterStartKwh(DeviceSKZ device);
+        void WriteCurrentDateTime(DeviceSKZ device);
+        void SaveToFile(DeviceSKZ device, string fileName);
+        DeviceSKZ LoadFromFile(string fileName);
+    }
+}

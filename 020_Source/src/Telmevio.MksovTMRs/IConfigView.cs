@@ -1,0 +1,24 @@
+using System;
+using Telmevio.Mitano.Configuration.View;
+using Telmevio.MksovTMRs.Configuration.ViewModel;
+
+namespace Telmevio.MksovTMRs.Configuration.View
+{
+    public interface IConfigView
+    {
+        void Bind(Presenter presenter, DeviceViewModel model);
+
+        void Close();
+
+        void ShowErrorForTab(string tabName, string error);
+
+        void ShowError(string message);
+
+        bool QueryCloseAndLooseChanges();
+
+        bool ShowProgressDialog(Action<ProgressDialog.WorkerInfo> workerMethod,
+            string title);
+
+        string QueryFileToExport(string defaultExtention, string filter);
+    }
+}

@@ -1,0 +1,9 @@
+namespace RemoteConfiguration.RemoteMessages
+{
+    internal interface IRemoteMessage
+    {
+        RemoteMessageTypes RemoteMessageTypes { get; }
+
+        bool IsCiphered { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RemoteConfiguration.RemoteMessages
+{
+    internal enum RemoteAppPlatforms
+    {
+        Windows
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using Telmevio.Mitano.Configuration.View;
+using Telmevio.Mitano.Configuration.View.ProgressDialog;
+using Telmevio.SKZV2.Configuration.ViewModel;
+
+namespace Telmevio.SKZV2.Configuration.View
+{
+  public interface IConfigSKZRs485View
+  {
+    void Bind(
+      SKZPresenter presenter,
+      DeviceSKZViewModel model
+      );
+    void Close();
+    void ShowErrorForTab(string tabName, string error);
+    void ShowError(string message);
+    bool QueryCloseAndLooseChanges();
+    bool ShowProgressDialog(Action<WorkerInfo> workerMethod, string title);
+    string QueryFileToExport(string defaultExtention, string filter);
+  }
+}
