@@ -10,7 +10,7 @@ public class CipherEngine: ICipherEngine
     /// <summary>
     /// Create cipher engine by type
     /// </summary>
-    /// <param name="type">Cipher type: Kuznyechik or Magma</param>
+    /// <param name="type">Cipher type: Kuznyechik, Magma or Aes</param>
     /// <returns>Cipher engine</returns>
     public static ICipherEngine Create(CipherAlgorithmTypes type)
     {
@@ -20,6 +20,8 @@ public class CipherEngine: ICipherEngine
             return new CipherEngine(new Kuznyechik());
         case CipherAlgorithmTypes.Magma:
             return new CipherEngine(new Magma());
+        case CipherAlgorithmTypes.Aes:
+            return new CipherEngine(new AesAlgorithm());
         default:
             throw new ArgumentOutOfRangeException("type", type, null);
         }

@@ -16,7 +16,12 @@ public enum CipherAlgorithmTypes
     /// <summary>
     /// Magma cipher, block length 8 bytes, key length 32 bytes
     /// </summary>
-    Magma
+    Magma,
+
+    /// <summary>
+    /// AES cipher, block length 16 bytes, key length 32 bytes
+    /// </summary>
+    Aes
 }
 
 /// <summary>

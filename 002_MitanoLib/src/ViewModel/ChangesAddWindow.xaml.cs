@@ -4,7 +4,7 @@ using System.Net.Configuration;
 using System.ComponentModel;
 using Telmevio.Mitano.Configuration.Updates;
 
-namespace Telmevio.BolidS2000pp.Configuration.View
+namespace Telmevio.Mitano.Configuration.ViewModel
 {
     /// <summary>
     /// Логика взаимодействия для ChangesViewWindow.xaml

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 
-namespace Telmevio.SdzV3.Configuration.Updates
+namespace Telmevio.Mitano.Configuration.Updates
 {
     public class TasksViewModel : INotifyPropertyChanged
     {

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace Telmevio.SdzV3.Configuration.Updates
+namespace Telmevio.Mitano.Configuration.Updates
 {
     public class TaskObject : INotifyPropertyChanged
     {
