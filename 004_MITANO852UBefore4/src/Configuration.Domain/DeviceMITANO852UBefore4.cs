@@ -6,9 +6,6 @@ using System.Xml.Serialization;
 
 using Telmevio.Mitano.Configuration.Domain;
 using Mitano.Enums.Devices;
-using Mitano.Enums.Sensors;
-using Mitano.Ids;
-using Mitano.Enums.Common;
 using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano852U4.Configuration.Domain
@@ -19,7 +16,7 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
 
         protected DeviceMITANO852UBefore4()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MITANO852U4, new Version(), DeviceSubclass.Other);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MITANO852U, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

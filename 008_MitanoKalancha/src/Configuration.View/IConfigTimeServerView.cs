@@ -1,6 +1,7 @@
 using System;
 using Telmevio.MitanoKalancha.Configuration.DataAccess;
 using Telmevio.MitanoKalancha.Configuration.Domain;
+using EventTable = Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 
 namespace Telmevio.MitanoKalancha.Configuration.View
 {

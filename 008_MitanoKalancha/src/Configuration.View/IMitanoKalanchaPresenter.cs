@@ -4,6 +4,7 @@ using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.MitanoKalancha.Configuration.DataAccess;
 using Telmevio.MitanoKalancha.Configuration.Domain;
+using EventTable = Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 
 namespace Telmevio.MitanoKalancha.Configuration.View
 {

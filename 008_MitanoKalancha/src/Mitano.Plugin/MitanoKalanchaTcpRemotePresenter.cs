@@ -11,7 +11,7 @@ using Telmevio.Mitano.Configuration.Exceptions;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.MitanoKalancha.Configuration.DataAccess;
-using Telmevio.MitanoKalancha.Configuration.DataAccess.EventTable;
+using static Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 using Telmevio.MitanoKalancha.Configuration.Domain;
 using Telmevio.MitanoKalancha.Configuration.ViewModel;
 

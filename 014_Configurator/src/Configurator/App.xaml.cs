@@ -552,7 +552,7 @@ namespace Telmevio.Mitano.Configuration
                 if (checkPortExist) comPort.Open();
 
                 _log.Info($"Открыт порт {comPort.Device}.");
-                ChannelsRepository.Add(new ModBusMasterChannel(comPort, Options.ReadTimeoutMilliseconds, checkPortExist, ChannelType.Master));
+                ChannelsRepository.Add(new ModBusMasterChannel(new Rs485Port(comPort), Options.ReadTimeoutMilliseconds, checkPortExist, ChannelType.Master));
             }
             catch (Exception ex)
             {

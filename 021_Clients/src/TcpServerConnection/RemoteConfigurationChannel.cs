@@ -11,16 +11,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Common.Helpers;
 using Mitano.Cipher;
 using Mitano.Enums;
 using Mitano.Enums.Devices;
-using Mitano.Enums.Sections;
 using Modbus.Device;
 using Modbus.IO;
 using Newtonsoft.Json;
 using RemoteConfiguration.RemoteMessages;
-using RemoteConfiguration.RemoteMessages.RemoteMessages;
+using static RemoteConfiguration.RemoteMessages.RemoteMessages;
 using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Exceptions;
 using Telmevio.Mitano.Configuration.Service;
@@ -154,7 +152,7 @@ namespace TcpServerConnection
                         var t5 = x.DeviceType;
                         var t6 = x.Version;
                         var t7 = status;
-                        var t8 = x.Sections?.Select(z => new SectionInfo(z.ArmingState, z.AlarmState, z.SectionNum,  z.SectionName)).ToList();
+                        var t8 = x.Sections?.Select(z => new SectionInfo((SectionInfo.SectionArmingState)z.ArmingState, (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum,  z.SectionName)).ToList();
 
                         return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
                     })
@@ -576,7 +574,7 @@ namespace TcpServerConnection
                             var t5 = x.DeviceType;
                             var t6 = x.Version;
                             var t7 = status;
-                            var t8 = x.Sections?.Select(z => new SectionInfo(z.ArmingState, z.AlarmState, z.SectionNum, z.SectionName)).ToList();
+                            var t8 = x.Sections?.Select(z => new SectionInfo((SectionInfo.SectionArmingState)z.ArmingState, (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList();
 
                             return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
                         })
@@ -598,6 +596,20 @@ namespace TcpServerConnection
                 _forced = true;
                 return _master.ReadWriteInOtherProtocol(unitAddress, reqData, timeout);
             }
+        }
+
+        public ushort[] ReadForced(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            lock (_locker)
+            {
+                _forced = true;
+                return ReadTemplate<ushort>(unitAddress, startAddress, amount, _master.ReadHoldingRegisters);
+            }
+        }
+
+        public void WriteForced(byte unitAddress, ushort startAddress, params ushort[] data)
+        {
+            WriteMultipleRegistersForced(unitAddress, startAddress, data);
         }
 
         public void WriteMultipleRegistersForced(byte unitAddress, ushort address, ushort[] data)
@@ -1116,6 +1128,65 @@ namespace TcpServerConnection
             {
                 _forced = false;
                 return _master.ReadWriteInOtherProtocol(unitAddress, reqData, timeout);
+            }
+        }
+
+        public ushort[] Read(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                return ReadTemplate<ushort>(unitAddress, startAddress, amount, _master.ReadHoldingRegisters);
+            }
+        }
+
+        public ushort[] ReadInputRegisters(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                return ReadTemplate<ushort>(unitAddress, startAddress, amount, _master.ReadInputRegisters);
+            }
+        }
+
+        public bool[] ReadCoils(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                return ReadTemplate<bool>(unitAddress, startAddress, amount, _master.ReadCoils);
+            }
+        }
+
+        public bool[] ReadInputs(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                return ReadTemplate<bool>(unitAddress, startAddress, amount, _master.ReadInputs);
+            }
+        }
+
+        public void Write(byte unitAddress, ushort startAddress, params ushort[] data)
+        {
+            WriteMultipleRegisters(unitAddress, startAddress, data);
+        }
+
+        public void WriteMultipleRegisters(byte unitAddress, ushort address, ushort[] data)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                WriteMultipleRegistersTemplate(unitAddress, address, data);
+            }
+        }
+
+        public void WriteMultipleCoils(byte unitAddress, ushort startAddress, bool[] data)
+        {
+            lock (_locker)
+            {
+                _forced = false;
+                WriteTemplate<bool>(unitAddress, startAddress, data, _master.WriteMultipleCoils);
             }
         }
 

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Modbus.IO
 {
-    internal class TcpClientAdapter : IStreamResource
+    public class TcpClientAdapter : IStreamResource
     {
         private TcpClient _tcpClient;
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using Telmevio.Mitano.Configuration.Model.Validation;
 using Telmevio.Mitano.Configuration.ViewModel;
 
 namespace Telmevio.SdzV3.Configuration.Domain {

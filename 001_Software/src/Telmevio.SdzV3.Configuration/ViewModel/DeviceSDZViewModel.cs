@@ -17,7 +17,7 @@ using Telmevio.Mitano.Configuration.Exceptions;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.SdzV3.Configuration.Domain;
-using Telmevio.SdzV3.Configuration.Updates;
+using Telmevio.Mitano.Configuration.Updates;
 using Telmevio.SdzV3.Configuration.View;
 
 namespace Telmevio.SdzV3.Configuration.ViewModel
@@ -441,7 +441,7 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 							newUpdate.DeviceName = deviceName;
 							try
 							{
-								newUpdate.Version = doc.GetAttribute("version");
+								newUpdate.Version = System.Version.Parse(doc.GetAttribute("version"));
 								newUpdate.Path = doc.GetAttribute("path");
 								updatesList.Add(newUpdate);
 							}

@@ -107,7 +107,7 @@ namespace Telmevio.Mitano.Configuration.Domain
             set { _softwareVersion = value; OnPropertyChanged(); }
         }
 
-        public DeviceStatus DeviceStatus
+        public virtual DeviceStatus DeviceStatus
         {
             get => _deviceStatus;
             set { _deviceStatus = value; OnPropertyChanged(); }
@@ -167,6 +167,8 @@ namespace Telmevio.Mitano.Configuration.Domain
     /// </summary>
     public class Rs485DeviceInfo : DeviceInfo
     {
+        private DeviceStatus _statusBeforeConnect;
+
         public Rs485DeviceInfo(byte address, DevicesTypes type, Version softwareVersion, DeviceSubclass subclass = DeviceSubclass.Unknown)
             : base(0, address, type, softwareVersion, DeviceStatus.Online)
         {
@@ -174,6 +176,26 @@ namespace Telmevio.Mitano.Configuration.Domain
         }
 
         public DeviceSubclass Subclass { get; set; }
+
+        public override DeviceStatus DeviceStatus
+        {
+            get => base.DeviceStatus;
+            set
+            {
+                if (value == DeviceStatus.Connected && base.DeviceStatus != DeviceStatus.Connected)
+                    _statusBeforeConnect = base.DeviceStatus;
+                base.DeviceStatus = value;
+            }
+        }
+
+        /// <summary>
+        /// Вернуть состояние, которое было до подключения
+        /// </summary>
+        public void RevertDeviceStatus()
+        {
+            if (DeviceStatus == DeviceStatus.Connected)
+                DeviceStatus = _statusBeforeConnect;
+        }
     }
 
     /// <summary>

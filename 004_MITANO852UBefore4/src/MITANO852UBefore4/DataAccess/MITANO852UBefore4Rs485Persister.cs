@@ -240,7 +240,7 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
                     for (int i = 0; i < 8; i++) result[i].Value = sensors[i];
                     ForEachBit(reader.ReadByte(), (i, v) => result[i].IsMonitored = v);
                     ForEachBit(reader.ReadByte(), (i, v) => result[i].Monitor24Hours = v);
-                    ReadBytes(reader, 8, (i, v) => result[i].Type = v < (int)SensorType.NormallyOpen || 7 < v ? SensorType.AlwaysClose : (SensorType)v);
+                    ReadBytes(reader, 8, (i, v) => result[i].Type = v < (int)SensorType.First || 7 < v ? SensorType.Alarm : (SensorType)v);
                     ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputLamp1 = v);
                     ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputLamp2 = v);
                     ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputSiren = v);
@@ -259,7 +259,7 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
                 var encoding = Encoding.ASCII;
                 using (var reader = new BinaryReader(ms, encoding))
                 {
-                    ReadBytes(reader, 8, (i, v) => result[i].Razdel = v < 1 || 17 < v ? RazdelType.AnyHavePower : (RazdelType)v); //раздел1..8 
+                    ReadBytes(reader, 8, (i, v) => result[i].Razdel = v < 1 || 17 < v ? RazdelType.RazdelCommon : (RazdelType)v); //раздел1..8 
                 }
             }
             return result;
@@ -738,7 +738,7 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
             ushort[] data;
             if (device.NewAddress != device.DeviceInfo.Address)
             {
-                data = new[] { device.NewAddress };
+                data = new ushort[] { device.NewAddress };
                 _channel.WriteMultipleRegisters(device.DeviceInfo.Address, 3, data);
                 device.DeviceInfo.Address = device.NewAddress;
             }

@@ -2,16 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
-using PdfSharp.Pdf;
+using PdfSharpCore.Pdf;
 
 using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano852U4.Configuration.ViewModel;
 
-using Document = MigraDoc.DocumentObjectModel.Document;
+using Document = MigraDocCore.DocumentObjectModel.Document;
 
 namespace Telmevio.Mitano852U4.Configuration.DataAccess
 {
@@ -41,7 +41,7 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
         {
             Document document = CreateDocument(data);
 
-            PdfDocumentRenderer renderer = new PdfDocumentRenderer(true, PdfFontEmbedding.Default)
+            PdfDocumentRenderer renderer = new PdfDocumentRenderer(true)
             {
                 Document = document
             };

@@ -5,6 +5,7 @@ using Telmevio.Mitano.Configuration.View;
 using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano852U4.Configuration.Domain;
 using Telmevio.Mitano852U4.Configuration.ViewModel;
+using ProgressDialog = Telmevio.Mitano.Configuration.View.ProgressDialog;
 
 namespace Telmevio.Mitano852U4.Configuration.View
 {

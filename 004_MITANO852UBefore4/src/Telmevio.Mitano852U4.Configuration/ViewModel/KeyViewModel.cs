@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Telmevio.Mitano852U4.Configuration.Domain;
 using Telmevio.Mitano852U4.Configuration.View;
 using Telmevio.Mitano.Configuration.ViewModel;
+using Key = Telmevio.Mitano852U4.Configuration.Domain.Key;
 
 namespace Telmevio.Mitano852U4.Configuration.ViewModel
 {

@@ -623,8 +623,8 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
 
 		private static readonly KeyValuePair<PgmAction, string>[] ActionOptionsSet = new KeyValuePair<PgmAction, string>[]
 		{
-			new KeyValuePair<PgmAction, string>(PgmAction.Closing, "Замкнуть на время по событию"),
-			new KeyValuePair<PgmAction, string>(PgmAction.Opening, "Разомкнуть на время по событию"),
+			new KeyValuePair<PgmAction, string>(PgmAction.CloseForPeriod, "Замкнуть на время по событию"),
+			new KeyValuePair<PgmAction, string>(PgmAction.OpenForPeriod, "Разомкнуть на время по событию"),
 			new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
 			new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
 		};

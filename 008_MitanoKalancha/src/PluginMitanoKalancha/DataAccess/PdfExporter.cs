@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
 using Telmevio.MitanoKalancha.Configuration.ViewModel;
+using EventTable = Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
+using static Telmevio.Mitano852U4.Configuration.DataAccess.GroupExtensions;
 
 namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 {

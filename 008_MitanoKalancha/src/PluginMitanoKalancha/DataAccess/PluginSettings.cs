@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Telmevio.MitanoKalancha.Configuration.DataAccess;
+using EventTable = Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 
 namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Telmevio.MitanoKalancha.Configuration.Domain;
 using Telmevio.Mitano.Configuration;
+using EventTable = Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 
 
 namespace Telmevio.MitanoKalancha.Configuration.DataAccess

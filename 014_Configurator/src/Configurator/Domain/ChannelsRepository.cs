@@ -26,7 +26,7 @@ namespace Telmevio.Mitano.Configuration.Domain
         {
             if (item == null) throw new ArgumentNullException("item");
             if (Find(item.ChannelType) != null) throw new ArgumentException(Resources.ChannelsRepository_Add_ChanelInRepositoryAlready, "item");
-            Instance.Add(item);
+            ((Collection<IChannel>)Instance).Add(item);
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace Telmevio.Mitano.Configuration.Domain
         public static bool Remove(IChannel item)
         {
             if (item == null) throw new ArgumentNullException("item");
-            var result = Instance.Remove(item);
+            var result = ((Collection<IChannel>)Instance).Remove(item);
             item.Dispose();
             return result;
         }

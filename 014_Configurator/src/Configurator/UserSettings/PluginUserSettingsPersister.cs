@@ -1,5 +1,4 @@
 using System;
-using Telmevio.Mitano.API;
 using Telmevio.Mitano.Configuration.Properties;
 
 namespace Telmevio.Mitano.Configuration.DataAccess

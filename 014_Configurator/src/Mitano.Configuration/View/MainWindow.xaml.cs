@@ -84,7 +84,7 @@ namespace Telmevio.Mitano.Configuration.View
                     return;
 
                 _presenter.SendCommandOnDevice(channel.Channel, device,
-                    section.SectionNum != SectionInfo.AllSectionsNum ? GuardV2CommandsParams.GuardCommands.PartlyArm : GuardV2CommandsParams.GuardCommands.FullArm,
+                    section.SectionNum != SectionInfo.AllSectionsNum ? GuardV2CommandsParams.GuardCommands.ArmSection : GuardV2CommandsParams.GuardCommands.ArmFull,
                     (ushort)section.SectionNum);
             });
             this._sendCommandDisarm = new RelayCommand(param =>
@@ -98,7 +98,7 @@ namespace Telmevio.Mitano.Configuration.View
                     return;
 
                 _presenter.SendCommandOnDevice(channel.Channel, device,
-                    section.SectionNum != SectionInfo.AllSectionsNum ? GuardV2CommandsParams.GuardCommands.PartlyDisarm : GuardV2CommandsParams.GuardCommands.FullDisarm,
+                    section.SectionNum != SectionInfo.AllSectionsNum ? GuardV2CommandsParams.GuardCommands.DisarmSection : GuardV2CommandsParams.GuardCommands.DisarmFull,
                     (ushort)section.SectionNum);
             });
             this._miSendCommandArming = new MenuItem
@@ -279,7 +279,7 @@ namespace Telmevio.Mitano.Configuration.View
             var channel = device?.Parent.Parent as ChannelViewModel;
             if (channel == null)
                 return;
-            _presenter.SendCommandOnDevice(channel.Channel, device, GuardV2CommandsParams.GuardCommands.FullArm, 0);
+            _presenter.SendCommandOnDevice(channel.Channel, device, GuardV2CommandsParams.GuardCommands.ArmFull, 0);
         }
 
         private void MiSendCommandFullDisarmOnDeviceOnClick(object sender, RoutedEventArgs e)
@@ -288,7 +288,7 @@ namespace Telmevio.Mitano.Configuration.View
             var channel = device?.Parent.Parent as ChannelViewModel;
             if (channel == null)
                 return;
-            _presenter.SendCommandOnDevice(channel.Channel, device, GuardV2CommandsParams.GuardCommands.FullDisarm, 0);
+            _presenter.SendCommandOnDevice(channel.Channel, device, GuardV2CommandsParams.GuardCommands.DisarmFull, 0);
         }
 
         private void ToggleDevice(DeviceViewModel deviceTreeViewModel)
@@ -325,7 +325,7 @@ namespace Telmevio.Mitano.Configuration.View
         {
             var logDir = log4net.LogManager.GetRepository().GetAppenders().Where(a => a is log4net.Appender.FileAppender)
                 .Cast<log4net.Appender.FileAppender>()
-                .Select(fa => Path.GetDirectoryName(fa.File)).FirstOrDefault();
+                .Select(fa => System.IO.Path.GetDirectoryName(fa.File)).FirstOrDefault();
             if (logDir != null)
                 Process.Start(logDir);
         }

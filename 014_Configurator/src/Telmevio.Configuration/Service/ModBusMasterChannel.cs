@@ -178,6 +178,31 @@ namespace Telmevio.Mitano.Configuration.Service
         }
 
 
+        public ushort[] Read(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            return ReadTemplate(unitAddress, startAddress, amount, _master.ReadHoldingRegisters);
+        }
+
+        public ushort[] ReadInputRegisters(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            return ReadTemplate(unitAddress, startAddress, amount, _master.ReadInputRegisters);
+        }
+
+        public bool[] ReadCoils(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            return ReadTemplate(unitAddress, startAddress, amount, _master.ReadCoils);
+        }
+
+        public bool[] ReadInputs(byte unitAddress, ushort startAddress, ushort amount)
+        {
+            return ReadTemplate(unitAddress, startAddress, amount, _master.ReadInputs);
+        }
+
+        public void WriteMultipleCoils(byte unitAddress, ushort startAddress, bool[] data)
+        {
+            WriteTemplate(unitAddress, startAddress, data, _master.WriteMultipleCoils);
+        }
+
         public byte[] WriteReadOtherProtocol(byte unitAddress, byte[] reqData, int timeout)
         {
             return _master.ReadWriteInOtherProtocol(unitAddress, reqData, timeout);

@@ -16,7 +16,7 @@ namespace Telmevio.SKZV2.Configuration.Domain
 
         protected DeviceSKZ()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SKZV2, new Version(), DeviceSubclass.None);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SKZH120, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

@@ -18,7 +18,7 @@ namespace Telmevio.SdzV3.Configuration.Domain
 
         protected DeviceSDZ()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.DeviceSDZ, new Version(), DeviceSubclass.DefaultValue);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SDZ, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

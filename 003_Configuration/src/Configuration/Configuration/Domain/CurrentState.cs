@@ -1,6 +1,5 @@
 namespace Telmevio.Kip.Configuration.Domain
 {
-    using Telmevio.Common.Helpers;
     using System;
     using System.Collections.Generic;
 

@@ -5,7 +5,7 @@ namespace Telmevio.Kip.Configuration.Domain
     using System.Xml;
     using System.Xml.Schema;
     using System.Xml.Serialization;
-    using Mitano.Enums.Devices;
+    using global::Mitano.Enums.Devices;
     using Telmevio.Mitano.Configuration.Domain;
 
     /// <summary>
@@ -26,7 +26,7 @@ namespace Telmevio.Kip.Configuration.Domain
         /// </summary>
         protected DeviceKip()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SMP, new Version(), DeviceSubclass.Default);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.KipLora, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

@@ -13,13 +13,6 @@ namespace Telmevio.Kip.Configuration.DataAccess
 {
 	public class KipRs485Persister : IKipRs485Persister
 	{
-		private enum ModulesTypes : ushort
-		{
-			Mste = 202,
-			Mipp = 201,
-			Misk = 203
-		}
-
 		private readonly IModbusChannel _channel;
 
 		private readonly DeviceInfo _deviceInfo;
@@ -106,14 +99,14 @@ namespace Telmevio.Kip.Configuration.DataAccess
 					info.ServiceModeEnable = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
 					info.HighPotentialAlarmValue = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
 					info.LowPotentialAlarmValue = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
-					info.TubeName = BinaryReaderExtensions.ReadString(reader, 100, Encoding.UTF8);
+					info.TubeName = BinaryExtensions.ReadAsciiString(reader, 100, Encoding.UTF8);
 					info.TubeKilometer = reader.ReadSingle();
 					info.DeviceType = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
 					if (_deviceInfo.SoftwareVersion >= new Version(1, 19, 0, 0))
 					{
 						info.SendRetryCount = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
 						info.PolarizationMetalSize = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
-						info.DocumentSerialNumber = BinaryReaderExtensions.ReadString(reader, 16, Encoding.UTF8);
+						info.DocumentSerialNumber = BinaryExtensions.ReadAsciiString(reader, 16, Encoding.UTF8);
 						try
 						{
 							int day = reader.ReadByte();
@@ -521,7 +514,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 			{
 				using (BinaryWriter writer = new BinaryWriter(stream, Encoding.ASCII))
 				{
-					BinaryReaderExtensions.WriteString(writer, generalInfo.TubeName, 100, Encoding.UTF8);
+					BinaryExtensions.WriteAsciizString(writer, generalInfo.TubeName, 100, Encoding.UTF8);
 					writer.Write(generalInfo.TubeKilometer);
 				}
 				register = BitUtils.BytesToUShorts(stream.ToArray());
@@ -536,7 +529,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 					writer.Write(BitUtils.HostToNetworkOrder(generalInfo.PolarizationMetalSize));
 					if (_deviceInfo.SoftwareVersion >= new Version(1, 19, 0, 0))
 					{
-						BinaryReaderExtensions.WriteString(writer, generalInfo.DocumentSerialNumber, 16, Encoding.UTF8);
+						BinaryExtensions.WriteAsciizString(writer, generalInfo.DocumentSerialNumber, 16, Encoding.UTF8);
 						writer.Write((byte)generalInfo.DocumentBuildDate.Day);
 						writer.Write((byte)generalInfo.DocumentBuildDate.Month);
 						writer.Write(BitUtils.HostToNetworkOrder((ushort)generalInfo.DocumentBuildDate.Year));

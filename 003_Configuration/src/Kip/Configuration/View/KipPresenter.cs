@@ -14,7 +14,6 @@ using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.Kip.Configuration.DataAccess;
 using Telmevio.Kip.Configuration.Domain;
 using Telmevio.Kip.Configuration.ViewModel;
-using Address = Telmevio.Mitano.Configuration.Domain.Address;
 using DateTime = System.DateTime;
 
 namespace Telmevio.Kip.Configuration.View
@@ -446,9 +445,9 @@ namespace Telmevio.Kip.Configuration.View
 				{
 					var item = items[i];
 					writer.AddSample(
-							(uint)Math.Round((item.MeasureTime - startTime).TotalSeconds * 100000, MidpointRounding.AwayFromZero),
+							(long)Math.Round((item.MeasureTime - startTime).TotalSeconds * 1000000, MidpointRounding.AwayFromZero),
 							new double[] { item.Potential, item.Voltage, item.Amperage },
-                            new bool[] { item.IsDoorOpen, item.IsInPowerSaveMode });
+                            new bool[] { item.IsDoorOpen, item.IsV220Available, item.IsInPowerSaveMode });
 				}
 
 				if (!File.Exists(_exportArchivefileName))

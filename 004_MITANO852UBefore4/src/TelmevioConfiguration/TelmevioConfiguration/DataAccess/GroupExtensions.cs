@@ -1,7 +1,6 @@
 namespace Telmevio.Mitano852U4.Configuration.DataAccess
 {
     using System;
-    using Telmevio.Mitano852U4.Configuration.Enums;
 
     /// <summary>
     /// Методы-расширения для перечисления <see cref="EventTable.Group"/>.

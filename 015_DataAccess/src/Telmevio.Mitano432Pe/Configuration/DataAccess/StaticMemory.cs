@@ -1,4 +1,4 @@
-namespace Telmevio.Mitano432Pe.Configuration.DataAccess
+namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
 {
     public static class StaticMemory
     {

@@ -3,6 +3,7 @@ using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.MitanoKalancha.Configuration.DataAccess;
 using Telmevio.MitanoKalancha.Configuration.Domain;
+using GsmUtil = Telmevio.Mitano852U4.Configuration.DataAccess.GsmUtil;
 
 namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 {

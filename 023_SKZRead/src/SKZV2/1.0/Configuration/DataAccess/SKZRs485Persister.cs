@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Telmevio.Mitano.Configuration.Service;
-using Telmevio.Mitano.Configuration.Service.ModbusAppProtocol;
 using Telmevio.SKZV2.Configuration.Domain;
 using Telmevio.Mitano.Configuration;
 using System.Xml.Serialization;
@@ -259,7 +258,7 @@ namespace Telmevio.SKZV2.Configuration.DataAccess
 
       if (device.NewAddress != device.DeviceInfo.Address)
       {
-        values = new[] {device.NewAddress};
+        values = new ushort[] {device.NewAddress};
         _channel.Write(device.DeviceInfo.Address,
           3,
           values);

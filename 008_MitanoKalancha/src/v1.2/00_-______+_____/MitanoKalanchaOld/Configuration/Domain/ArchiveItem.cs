@@ -3,7 +3,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using static DataAccess.EventTable;
+    using static Telmevio.Mitano852U4.Configuration.DataAccess.EventTable;
 
     public class ArchiveItem
     {
@@ -79,7 +79,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
         private void SetGroups()
         {
             Item itemFound;
-            if (DataAccess.EventTable.FindItem(Code, Attribute, out itemFound) && itemFound.Groups.Any())
+            if (Telmevio.Mitano852U4.Configuration.DataAccess.EventTable.FindItem(Code, Attribute, out itemFound) && itemFound.Groups.Any())
                 Groups = itemFound.Groups;
             else
                 Groups = new List<Group> { Group.Other };

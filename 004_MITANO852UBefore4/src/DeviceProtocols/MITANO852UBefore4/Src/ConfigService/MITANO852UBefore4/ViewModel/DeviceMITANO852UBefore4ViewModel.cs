@@ -218,6 +218,12 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
             get { return ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).SoftwareVersion.ToString(2); }
         }
 
+        public Mitano.Configuration.Domain.Rs485DeviceInfo DeviceInfo { get { return _device.DeviceInfo; } }
+
+        public int LastRecordIndex { get { return _device.LastRecordIndex; } set { _device.LastRecordIndex = value; } }
+
+        public DateTime ArchiveReadTime { get { return _device.ArchiveReadTime; } set { _device.ArchiveReadTime = value; } }
+
 
         public byte[] TriesCountOptions { get { return _triesCountValues; } }
         public byte[] RazdelCountOptions { get { return RazdelCountValues; } }
@@ -243,7 +249,7 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
         }
         #endregion // Properties
 
-        public static explicit operator DeviceMITANO852UBefore4(DeviceMITANO852UBefore4ViewModel deviceMITANO852UBefore4ViewModel)
+        public static implicit operator DeviceMITANO852UBefore4(DeviceMITANO852UBefore4ViewModel deviceMITANO852UBefore4ViewModel)
         {
             if (deviceMITANO852UBefore4ViewModel == null)
             {
@@ -506,7 +512,7 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                     Keys.Add(new KeyViewModel(_device.Keys[number], number, this, _presenter, _eventCapabilities));
                 }
 
-                if (_device.Keys[number].Functions == KeyFunctions.Alarm)
+                if (_device.Keys[number].Functions == KeyFunctions.NotUsed)
                 {
                     Keys[number].RazdelsEnabled = false;
                     if (_device.Keys[number].Id.Max() == 0 || _device.Keys[number].Id.Min() == 0xFF)
@@ -583,10 +589,10 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
             _eventCapabilities.TamperOpenedEnabled = GeneralInfo.IsCaseOpeningControled;
             _eventCapabilities.Power220FailedEnabled = GeneralInfo.IsSupplyPresenceControled;
             _eventCapabilities.BatteryDischargedEnabled = GeneralInfo.IsSupplyVoltageControled;
-            _eventCapabilities.RrtArrivalEnabled = Keys.Any(k => k.Functions == KeyFunctions.RapidResponseTeamComing);
-            _eventCapabilities.ForcedDisarmEnabled = Keys.Any(k => k.Functions == KeyFunctions.HideDisarm);
-            _eventCapabilities.ArmedEnabled = Keys.Any(k => k.Functions == KeyFunctions.DefencedPerimetor || k.Functions == KeyFunctions.Entry);
-            _eventCapabilities.DisarmedEnabled = Keys.Any(k => k.Functions == KeyFunctions.Disarm || k.Functions == KeyFunctions.Entry);
+            _eventCapabilities.RrtArrivalEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.RapidResponseTeamComing);
+            _eventCapabilities.ForcedDisarmEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.DisarmUnderPressure);
+            _eventCapabilities.ArmedEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.Arm || k.Functions == (byte)KeyFunctions.ArmAndDisarm);
+            _eventCapabilities.DisarmedEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.Disarm || k.Functions == (byte)KeyFunctions.ArmAndDisarm);
             OnPropertyChanged(PgmOut1Page);
             OnPropertyChanged(PgmOut2Page);
         }

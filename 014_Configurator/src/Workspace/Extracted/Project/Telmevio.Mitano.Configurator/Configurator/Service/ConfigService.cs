@@ -256,7 +256,7 @@ namespace Telmevio.Mitano.Configuration.Service
                     }
 
                     var answer = new UInt16[] { };
-                    var type = DevicesTypes.None;
+                    var type = DevicesTypes.Unknown;
 
                     NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, channel);
 
@@ -564,7 +564,7 @@ namespace Telmevio.Mitano.Configuration.Service
                     }
 
                     var answer = new UInt16[] { };
-                    var type = DevicesTypes.None;
+                    var type = DevicesTypes.Unknown;
 
                     NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, tcpChannel);
 

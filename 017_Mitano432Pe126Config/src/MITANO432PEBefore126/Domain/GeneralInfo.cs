@@ -1,0 +1,137 @@
+using System;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using System.Globalization;
+using System.Windows;
+
+namespace Telmevio.Mitano432Pe126.Configuration.Domain
+{
+	public class GeneralInfo : IXmlSerializable
+	{
+		public const string IdPropertyName = "Id";
+		public const string PasswordPropertyName = "Password";
+		public const string NumberPropertyName = "Number";
+		public const string IsSupplyVoltageControledPropertyName = "IsSupplyVoltageControled";
+		public const string IsSupplyPresenceControledPropertyName = "IsSupplyPresenceControled";
+		public const string IsCaseOpeningControledPropertyName = "IsCaseOpeningControled";
+		public const string IsSoundAlertWhenArmDisarmPropertyName = "IsSoundAlertWhenArmDisarm";
+		public const string SupplyControlTimeSecondsPropertyName = "SupplyControlTimeSeconds";
+		public const string DischargeVoltagePropertyName = "DischargeVoltage";
+		public const string DischargeTimeSecondsPropertyName = "DischargeTimeSeconds";
+		public const string GprsPingTimerSecondsPropertyName = "GprsPingTimerSeconds";
+	    public const string IsJammDetectLampa1OnPropertyName = "IsJammDetectLampa1On";
+	    public const string IsJammDetectSirenaOnPropertyName = "IsJammDetectSirenaOn";
+	    public const string IsJammDetectSilentPropertyName = "IsJammDetectSilent";
+	    public const string IsJammDetectEnabledPropertyName = "IsJammDetectEnabled";
+	    public const string JammDetectSensivityPropertyName = "JammDetectSensivity";
+
+	    #region Properties
+
+		public uint Id { get; set; }
+
+		public uint Password { get; set; }
+
+		public ushort Number { get; set; }
+
+        public bool IsJammDetectEnabled { get; set; }
+
+        public bool IsJammDetectSilent { get; set; }
+
+        public bool IsJammDetectSirenaOn { get; set; }
+
+        public bool IsJammDetectLampa1On { get; set; }
+
+        public ushort JammDetectSensivity { get; set; }
+
+
+
+        public bool IsSupplyVoltageControled { get; set; }
+
+		public bool IsSupplyPresenceControled { get; set; }
+
+		public bool IsCaseOpeningControled { get; set; }
+
+		public bool IsSoundAlertWhenArmDisarm { get; set; }
+
+		public byte SupplyControlTimeSeconds { get; set; }
+
+		public float DischargeVoltage { get; set; }
+
+		public byte DischargeTimeSeconds { get; set; }
+
+		public ushort GprsPingTimerSeconds { get; set; }
+
+		#endregion
+
+		#region IXmlSerializable implementation
+
+		public XmlSchema GetSchema ()
+		{
+			return null;
+		}
+
+		public void ReadXml (XmlReader reader)
+		{
+			Id = UInt32.Parse(reader.ReadElementString(IdPropertyName));
+			Password = UInt32.Parse(reader.ReadElementString(PasswordPropertyName));
+			Number = UInt16.Parse(reader.ReadElementString(NumberPropertyName));
+			IsSupplyVoltageControled = Boolean.Parse(reader.ReadElementString(IsSupplyVoltageControledPropertyName));
+			IsSupplyPresenceControled = Boolean.Parse(reader.ReadElementString(IsSupplyPresenceControledPropertyName));
+			IsCaseOpeningControled = Boolean.Parse(reader.ReadElementString(IsCaseOpeningControledPropertyName));
+			IsSoundAlertWhenArmDisarm = Boolean.Parse(reader.ReadElementString(IsSoundAlertWhenArmDisarmPropertyName));
+			SupplyControlTimeSeconds = Byte.Parse(reader.ReadElementString(SupplyControlTimeSecondsPropertyName));
+			DischargeVoltage = Single.Parse(reader.ReadElementString(DischargeVoltagePropertyName), CultureInfo.InvariantCulture);
+			DischargeTimeSeconds = Byte.Parse(reader.ReadElementString(DischargeTimeSecondsPropertyName));
+			GprsPingTimerSeconds = UInt16.Parse(reader.ReadElementString(GprsPingTimerSecondsPropertyName));
+
+		    #region Определение радиопомехи GSM
+
+		    try
+		    {
+                JammDetectSensivity = UInt16.Parse(reader.ReadElementString(JammDetectSensivityPropertyName));
+                IsJammDetectEnabled = Boolean.Parse(reader.ReadElementString(IsJammDetectEnabledPropertyName));
+                IsJammDetectSilent = Boolean.Parse(reader.ReadElementString(IsJammDetectSilentPropertyName));
+                IsJammDetectSirenaOn = Boolean.Parse(reader.ReadElementString(IsJammDetectSirenaOnPropertyName));
+                IsJammDetectLampa1On = Boolean.Parse(reader.ReadElementString(IsJammDetectLampa1OnPropertyName));
+            }
+		    catch
+		    {
+                JammDetectSensivity = 0;
+                IsJammDetectEnabled = false;
+                IsJammDetectSilent = false;
+                IsJammDetectSirenaOn = false;
+                IsJammDetectLampa1On = false;
+                MessageBox.Show("Отсуствуют параметры в закладке 'Общие настройки: Определение радиопомехи GSM'", "Ошибка при чтении параметров конфигурации");
+            }
+            #endregion
+        }
+
+		public void WriteXml (XmlWriter writer)
+		{
+			writer.WriteElementString(IdPropertyName, Id.ToString());
+			writer.WriteElementString(PasswordPropertyName, Password.ToString());
+			writer.WriteElementString(NumberPropertyName, Number.ToString());
+			writer.WriteElementString(IsSupplyVoltageControledPropertyName, IsSupplyVoltageControled.ToString());
+			writer.WriteElementString(IsSupplyPresenceControledPropertyName, IsSupplyPresenceControled.ToString());
+			writer.WriteElementString(IsCaseOpeningControledPropertyName, IsCaseOpeningControled.ToString());
+			writer.WriteElementString(IsSoundAlertWhenArmDisarmPropertyName, IsSoundAlertWhenArmDisarm.ToString());
+			writer.WriteElementString(SupplyControlTimeSecondsPropertyName, SupplyControlTimeSeconds.ToString());
+			writer.WriteElementString(DischargeVoltagePropertyName, DischargeVoltage.ToString(CultureInfo.InvariantCulture));
+			writer.WriteElementString(DischargeTimeSecondsPropertyName, DischargeTimeSeconds.ToString());
+			writer.WriteElementString(GprsPingTimerSecondsPropertyName, GprsPingTimerSeconds.ToString());
+
+		    #region Определение радиопомехи GSM
+
+            writer.WriteElementString(JammDetectSensivityPropertyName, JammDetectSensivity.ToString());
+            writer.WriteElementString(IsJammDetectEnabledPropertyName, IsJammDetectEnabled.ToString());
+		    writer.WriteElementString(IsJammDetectSilentPropertyName, IsJammDetectSilent.ToString());
+		    writer.WriteElementString(IsJammDetectSirenaOnPropertyName, IsJammDetectSirenaOn.ToString());
+		    writer.WriteElementString(IsJammDetectLampa1OnPropertyName, IsJammDetectLampa1On.ToString());
+
+		    #endregion
+		}
+
+        #endregion
+    }
+}
