@@ -105,7 +105,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
         /// </summary>
         protected DeviceMITANO850Rs()
         {
-            this.DeviceInfo = new Rs485DeviceInfo(0, global::Mitano.Enums.Devices.DevicesTypes.MitanoRs485450, new System.Version(), global::Mitano.Enums.Devices.DeviceSubclass.Rs485);
+            this.DeviceInfo = new Rs485DeviceInfo(0, global::Mitano.Enums.Devices.DevicesTypes.MITANO850Rs, new System.Version(), global::Mitano.Enums.Devices.DeviceSubclass.Unknown);
             this.Initialize();
         }
 

@@ -35,7 +35,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             set
             {
                 _value = value;
-                if (_value > 32768)
+                if (_value >= 32768)
                 {
                     State = SectionState.OnGuard;
                     _value -= 32768;

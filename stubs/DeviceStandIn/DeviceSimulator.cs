@@ -1,6 +1,7 @@
 // Stand-in for the devices the configurator talks to: a Modbus TCP slave on 127.0.0.1 that plays one or more devices,
 // each with its own register memory (holding and input registers, coils, discrete inputs) that keeps what is written.
-// A unit address where no device plays answers with the gateway exception 0x0B, as a Modbus TCP to RS-485 gateway does.
+// A unit address where no device plays answers with the gateway exception 0x0B, as a Modbus TCP to RS-485 gateway does;
+// a device set Silent (restarting) does not answer at all.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -85,6 +86,8 @@ namespace DeviceStandIn
                         var pdu = new byte[length - 1];
                         ReadExactly(stream, pdu, pdu.Length);
                         var reply = Answer(header[6], pdu);
+                        if (reply == null)
+                            continue;
                         var frame = new byte[7 + reply.Length];
                         Array.Copy(header, frame, 4);
                         frame[4] = (byte)((reply.Length + 1) >> 8);
@@ -117,9 +120,9 @@ namespace DeviceStandIn
 
         private byte[] Answer(byte unit, byte[] pdu)
         {
-            if (!_devices.TryGetValue(unit, out var device) || device.Silent)
+            if (!_devices.TryGetValue(unit, out var device))
                 return new[] { (byte)(pdu[0] | 0x80), (byte)0x0B };
-            return device.Answer(pdu);
+            return device.Silent ? null : device.Answer(pdu);
         }
 
         public static void Main(string[] args)

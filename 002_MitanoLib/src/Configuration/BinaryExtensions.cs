@@ -36,6 +36,11 @@ namespace Telmevio.Mitano.Configuration
             return encoding.GetString(bytes, 0, end < 0 ? bytes.Length : end);
         }
 
+        public static void WriteAsciizString(this BinaryWriter writer, string value, int length)
+        {
+            WriteAsciizString(writer, value, length, Encoding.ASCII);
+        }
+
         public static void WriteAsciizString(this BinaryWriter writer, string value, int length, Encoding encoding)
         {
             var bytes = new byte[length];
@@ -47,6 +52,11 @@ namespace Telmevio.Mitano.Configuration
         public static void WriteUInt16(this BinaryWriter writer, ushort value)
         {
             writer.Write(BitUtils.HostToNetworkOrder(value));
+        }
+
+        public static void WriteUInt16(this BinaryWriter writer, int value)
+        {
+            WriteUInt16(writer, (ushort)value);
         }
 
         public static void WriteSingle(this BinaryWriter writer, float value)

@@ -36,7 +36,7 @@ namespace Telmevio.Mitano.Configuration.ViewModel
         }
         public static string ReadStr<T>(this XmlReader r, Expression<Func<T>> elem) where T : struct
         {
-            return ViewModelExtensions.GetPropertyName(elem);
+            return r.ReadElementString(ViewModelExtensions.GetPropertyName(elem));
         }
 
         public static void ReadObj<T>(this XmlReader r, Expression<Func<T>> elem) where T : IXmlSerializable

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Telmevio.MksovTMMeasure2.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
 
@@ -25,6 +26,12 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
         void SetOutputVoltage(Device device, int channel, float voltage);
 
         void ResetCounterValue(Device device, int channel, float value);
+
+        IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex);
+
+        uint ReadArchiveRecordsCount(byte address);
+
+        uint ReadArchiveLastWrited(byte address);
 
         void SaveToFile(Device device, string fileName);
 

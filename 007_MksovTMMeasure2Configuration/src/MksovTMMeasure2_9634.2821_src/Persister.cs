@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -44,13 +45,13 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
         public GeneralInfo ReadGeneralInfo(byte address, out CurrentState state)
         {
             //Read general settings, channel settings
-            var query = _channel.ReadMany(address, 3, 4)            //settings
-                                .ReadAfter(11000, 9);               //channel settings
+            var query = ((IModbusChannelExtended)_channel).ReadExtend(address, 3, 4)            //settings
+                                .ReadExtend(11000, 9);               //channel settings
             if (ContainsElcounter)
             {
-                query = query.ReadAfter(200, 4);                     //discrete settings
+                query = query.ReadExtend(200, 4);                     //discrete settings
             }
-            byte[] buffer1 = BitUtils.UShortsToBytes(query.Do().ToArray());
+            byte[] buffer1 = query.ToArray();
 
             GeneralInfo settings = new GeneralInfo();
 
@@ -230,6 +231,32 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
         public void ResetCounterValue(Device device, int channel, float value)
         {
             _channel.Write(device.DeviceInfo.Address, (ushort)(channel == 1 ? 204 : 206), BitUtils.BytesToUShorts(BitConverter.GetBytes(value)));
+        }
+
+        public IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex)
+        {
+            var result = new List<ArchiveItem>();
+            var request = new List<byte>(new byte[] { 0x28, 0x00, 0x08, 0x20 });
+            request.AddRange(BitConverter.GetBytes(startRecord.NetworkToHostOrder()));
+            request.Add((byte)recordsCount);
+            byte[] data = _channel.WriteReadOtherProtocol(address, request.ToArray(), 1000).Skip(4).ToArray();
+            for (int i = 0; i < recordsCount; i++)
+            {
+                ArchiveItem item = ArchiveReader.Read(data, i * ArchiveItem.ValuesCount, ArchiveItem.ValuesCount, recordIndex++, startRecord++);
+                if (item != null)
+                    result.Add(item);
+            }
+            return result;
+        }
+
+        public uint ReadArchiveRecordsCount(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 16, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+        }
+
+        public uint ReadArchiveLastWrited(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 18, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         #region --- Upload ---

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using Telmevio.Mitano.Configuration;
-using Telmevio.Mitano432Tm.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Telmevio.Mitano.Configuration;
 using Telmevio.MitanoDtr.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.MitanoDtr.Configuration.DataAccess
 {

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.SKZV110.Configuration.Domain;
+using ArchiveItem = Telmevio.SKZV2.Configuration.Domain.ArchiveItem;
 
 namespace Telmevio.SKZV110.Configuration.DataAccess
 {
@@ -8,6 +10,9 @@ namespace Telmevio.SKZV110.Configuration.DataAccess
         IModbusChannel Channel { get; }
         GeneralInfo ReadGeneralInfo(byte address, out CurrentState state);
         CurrentState ReadCurrentState(byte address);
+        IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex);
+        uint ReadArchiveRecordsCount(byte address);
+        uint ReadArchiveLastWrited(byte address);
         void WriteGeneralInfo(DeviceSKZ device);
         void WriteControlRegister(DeviceSKZ device);
         void WriteServiceModeRegisters(DeviceSKZ device);

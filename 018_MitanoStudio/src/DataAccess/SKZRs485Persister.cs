@@ -6,6 +6,8 @@ using System.Linq;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.SKZV110.Configuration.Domain;
+using ArchiveItem = Telmevio.SKZV2.Configuration.Domain.ArchiveItem;
+using ArchiveReader = Telmevio.SKZV2.Configuration.DataAccess.ArchiveReader;
 
 namespace Telmevio.SKZV110.Configuration.DataAccess
 {
@@ -136,6 +138,35 @@ namespace Telmevio.SKZV110.Configuration.DataAccess
             {
                 return ReadCurrentStateFromReader(reader);                
             }
+        }
+
+        /// <summary>
+        /// Записи архива: запрос 0x28 с номером первой записи и их числом, в ответе записи по 28 байт (как у СКЗ V2)
+        /// </summary>
+        public IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex)
+        {
+            var result = new List<ArchiveItem>();
+            var request = new List<byte>(new byte[] { 0x28, 0x00, 0x08, 0x20 });
+            request.AddRange(BitConverter.GetBytes(startRecord.NetworkToHostOrder()));
+            request.Add((byte)recordsCount);
+            var data = _channel.WriteReadOtherProtocol(address, request.ToArray(), 1000).Skip(4).ToArray();
+            for (var i = 0; i < recordsCount; i++)
+            {
+                var item = ArchiveReader.Read(data, i * ArchiveItem.ValuesCount, ArchiveItem.ValuesCount, recordIndex++, startRecord++);
+                if (item != null)
+                    result.Add(item);
+            }
+            return result;
+        }
+
+        public uint ReadArchiveRecordsCount(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 16, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+        }
+
+        public uint ReadArchiveLastWrited(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 18, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         public void WriteElcounterStartKwh(DeviceSKZ device)

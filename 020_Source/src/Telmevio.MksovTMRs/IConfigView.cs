@@ -1,5 +1,6 @@
 using System;
 using Telmevio.Mitano.Configuration.View;
+using ProgressDialog = Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.MksovTMRs.Configuration.ViewModel;
 
 namespace Telmevio.MksovTMRs.Configuration.View

@@ -18,6 +18,9 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
         CurrentState ReadCurrentState(byte address);
         void WriteGeneralInfo(Device device);
         void WriteCurrentDateTime(Device device);
+        IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex);
+        uint ReadArchiveRecordsCount(byte address);
+        uint ReadArchiveLastWrited(byte address);
         void SaveToFile(Device device, string fileName);
         Device LoadFromFile(string fileName);
     }
@@ -62,7 +65,7 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             }
             else
             {
-                registers = _channel.Read(address, 3, 96).ToList();
+                registers = _channel.Read(address, 3, 97).ToList();
                 registers.AddRange(_channel.Read(address, 166, 15));
                 registers.AddRange(_channel.Read(address, 187, 10));
                 registers.AddRange(_channel.Read(address, 300, 9));
@@ -190,7 +193,7 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
                 bytes = stream.ToArray();
             }
             var regs = BitUtils.BytesToUShorts(bytes);
-            _channel.Write(device.DeviceInfo.Address, 153, regs);
+            _channel.Write(device.DeviceInfo.Address, (ushort)(_swVersion < _changeRegsVersion ? 181 : 153), regs);
         }
 
         private void WriteSimSettings(BinaryWriter w, SimSettings settings)
@@ -245,8 +248,8 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             }
             else
             {
-                _channel.Write(device.DeviceInfo.Address, 3, regs.Take(96).ToArray());
-                regs = regs.Skip(96).ToArray();
+                _channel.Write(device.DeviceInfo.Address, 3, regs.Take(97).ToArray());
+                regs = regs.Skip(97).ToArray();
                 _channel.Write(device.DeviceInfo.Address, 166, regs.Take(15).ToArray());
                 regs = regs.Skip(15).ToArray();
                 _channel.Write(device.DeviceInfo.Address, 187, regs.Take(10).ToArray());
@@ -268,6 +271,33 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             info.Analog1.UseInterpolationOrigin = info.Analog1.UseInterpolation;
             info.Analog2.UseInterpolationOrigin = info.Analog2.UseInterpolation;
             info.Analog3.UseInterpolationOrigin = info.Analog3.UseInterpolation;
+        }
+
+        // Архив: запрос 28 00 08 20 <первая запись> <количество>, записи по 28 байт
+        public IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex)
+        {
+            var result = new List<ArchiveItem>();
+            var request = new List<byte>(new byte[] { 0x28, 0x00, 0x08, 0x20 });
+            request.AddRange(BitConverter.GetBytes(startRecord.NetworkToHostOrder()));
+            request.Add((byte)recordsCount);
+            var bytes = _channel.WriteReadOtherProtocol(address, request.ToArray(), 1000).Skip(4).ToArray();
+            for (int i = 0; i < recordsCount; i++)
+            {
+                var item = ArchiveReader.Read(bytes, i * 28, 28, recordIndex++, startRecord++);
+                if (item != null)
+                    result.Add(item);
+            }
+            return result;
+        }
+
+        public uint ReadArchiveRecordsCount(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 16, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+        }
+
+        public uint ReadArchiveLastWrited(byte address)
+        {
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 18, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         // Конфигурация в XML файле

@@ -152,7 +152,7 @@ namespace TcpServerConnection
                         var t5 = x.DeviceType;
                         var t6 = x.Version;
                         var t7 = status;
-                        var t8 = x.Sections?.Select(z => new SectionInfo((SectionInfo.SectionArmingState)z.ArmingState, (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum,  z.SectionName)).ToList();
+                        var t8 = x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum,  z.SectionName)).ToList();
 
                         return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
                     })
@@ -167,6 +167,16 @@ namespace TcpServerConnection
             {
             }
         }
+
+        // Состояние раздела под теми именами, по которым его показывает программа: Snyat - раздел отключён (не показывается),
+        // Napriklad1 - снят, Postanovka - на охране, Napriklad2 - на охране частично
+        private static SectionInfo.SectionArmingState ToArmingState(SectionInfoRemote.SectionArmingStateRemote state) => state switch
+        {
+            SectionInfoRemote.SectionArmingStateRemote.Disabled => SectionInfo.SectionArmingState.Snyat,
+            SectionInfoRemote.SectionArmingStateRemote.Disarmed => SectionInfo.SectionArmingState.Napriklad1,
+            SectionInfoRemote.SectionArmingStateRemote.Armed => SectionInfo.SectionArmingState.Postanovka,
+            _ => SectionInfo.SectionArmingState.Napriklad2
+        };
 
         public void DiscardInBuffer()
         {
@@ -574,7 +584,7 @@ namespace TcpServerConnection
                             var t5 = x.DeviceType;
                             var t6 = x.Version;
                             var t7 = status;
-                            var t8 = x.Sections?.Select(z => new SectionInfo((SectionInfo.SectionArmingState)z.ArmingState, (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList();
+                            var t8 = x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList();
 
                             return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
                         })

@@ -83,6 +83,12 @@ namespace Telmevio.Mitano.Configuration.Updates
         }
 
 
+        private static bool ConfirmDowngrade()
+        {
+            return MessageBox.Show("В данном устройстве версия ПО имеет более новую версию. Вы уверены что хотите обновить на более раннюю версию?",
+                "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
         public bool? FillFirmware(FirmwareUpdate firmware, IModbusChannel channel, TasksViewModel tasks,
             System.Action<String> showMessageFunction, System.Action<String> showErrorFunction, Boolean pageFromZero = false)
         {
@@ -121,9 +127,7 @@ namespace Telmevio.Mitano.Configuration.Updates
                 return false;//равны ли опции данного устройства
             
             //Если в приборе более новая версия, спрашиваем пользователя
-        if (!(devOptions.SWVersion > firmware.Options.SWVersion) ||
-            MessageBox.Show("В данном устройстве версия ПО имеет более новую версию. Вы уверены что хотите обновить на более раннюю версию?",
-                "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        if (!(devOptions.SWVersion > firmware.Options.SWVersion) || ConfirmDowngrade())
         {         
             //последняя успешно записанная страница
             int lastSuccDownloadedPage = 0;

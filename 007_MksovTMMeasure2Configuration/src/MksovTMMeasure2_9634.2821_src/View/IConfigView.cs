@@ -1,6 +1,6 @@
 using System;
 using Telmevio.MksovTMMeasure2.Configuration.ViewModel;
-using Telmevio.Mitano.Configuration.View;
+using ProgressDialog = Telmevio.Mitano.Configuration.View.ProgressDialog;
 
 namespace Telmevio.MksovTMMeasure2.Configuration.View
 {

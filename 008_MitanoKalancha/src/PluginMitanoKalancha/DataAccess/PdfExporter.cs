@@ -37,7 +37,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
         {
             Document document = CreateDocument(data);
 
-            var renderer = new PdfDocumentRenderer(true, PdfFontEmbedding.Default)
+            var renderer = new PdfDocumentRenderer(true)
             {
                 Document = document
             };

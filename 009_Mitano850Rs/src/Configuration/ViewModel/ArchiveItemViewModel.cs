@@ -6,6 +6,8 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
     using Telmevio.Mitano.Configuration.ViewModel;
     using Telmevio.Mitano850Rs.Configuration.DataAccess;
     using Telmevio.Mitano850Rs.Configuration.Domain;
+    using Telmevio.Mitano852U4.Configuration.DataAccess;
+using PluginSettings = Telmevio.Mitano850Rs.Configuration.DataAccess.PluginSettings;
 
     public class ArchiveItemViewModel : ViewModelBase
     {

@@ -70,13 +70,13 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             }
         }
 
-        public byte Functions
+        public KeyFunctions Functions
         {
-            get => (byte)_key.Functions;
+            get => _key.Functions;
             set
             {
-                if (value == (byte)_key.Functions) return;
-                _key.Functions = (KeyFunctions)value;
+                if (value == _key.Functions) return;
+                _key.Functions = value;
                 IsDirty = true;
                 _parent.UpdateEventCapsRazdels();
                 OnPropertyChanged(nameof(Functions));
@@ -92,7 +92,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
         public void Clear()
         {
             Id = new byte[8]; 
-            Functions = 0;
+            Functions = KeyFunctions.NotUsed;
         }
 
         public void NotifyAllChanged()

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano850Rs.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano850Rs.Configuration.DataAccess
 {

@@ -11,7 +11,7 @@ namespace Telmevio.BolidS2000pp.Configuration.Domain
     {
         protected DeviceBolidS2000pp()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.BolidS2000pp, new Version(), DeviceSubclass.None);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.BolidS2000PP, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using Telmevio.Mitano.Configuration.ViewModel;
-using Telmevio.Mitano852Pe.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.Domain;
 
 namespace Telmevio.Mitano852Pe.Configuration.ViewModel
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
-using Telmevio.Mitano852Pe.Configuration.DataAccess;
-using Telmevio.Mitano852Pe.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.Domain;
 
 namespace Telmevio.Mitano852Pe.Configuration.ViewModel
 {

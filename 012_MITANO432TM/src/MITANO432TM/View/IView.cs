@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano432Tm.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Tm.Configuration.Domain;
 using Telmevio.Mitano432Tm.Configuration.ViewModel;
 using Timer = System.Timers.Timer;

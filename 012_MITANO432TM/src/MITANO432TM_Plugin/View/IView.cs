@@ -1,6 +1,7 @@
 using System;
 using Telmevio.Mitano.Configuration.View;
 using Telmevio.Mitano432Tm.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Tm.Configuration.Domain;
 using Telmevio.Mitano432Tm.Configuration.ViewModel;
 

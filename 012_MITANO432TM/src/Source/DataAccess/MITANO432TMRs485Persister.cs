@@ -6,6 +6,7 @@ using System.Text;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano432Tm.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using System.Xml.Serialization;
 using System.Net;
 using Mitano.Enums.Devices;
@@ -522,9 +523,9 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 								dn = 0;
 							uint ns = reader.ReadUInt32();
 							bool b = (ab & 0b1000_0000) == 0;
-							if (t != DevicesTypes.LUTS18_1B
-									&& t != DevicesTypes.LUTS14_1B
-									&& t != DevicesTypes.TERIY_LU8_1B)
+							if (t != DevicesTypes.MITANO850Rs
+									&& t != DevicesTypes.BolidS2000PP
+									&& t != DevicesTypes.MITANODtr)
 								t = 0;
 							if (t == 0)
 							{

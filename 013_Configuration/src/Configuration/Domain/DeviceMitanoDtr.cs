@@ -26,7 +26,7 @@ namespace Telmevio.MitanoDtr.Configuration.Domain
         private Telmevio.Mitano.Configuration.Domain.DeviceInfo _deviceInfo;
         protected DeviceMitanoDtr()
         {
-            DeviceInfo = new Telmevio.Mitano.Configuration.Domain.Rs485DeviceInfo((byte)0, DevicesTypes.DtrR, new Version(), DeviceSubclass.MitanoDtr); 
+            DeviceInfo = new Telmevio.Mitano.Configuration.Domain.Rs485DeviceInfo((byte)0, DevicesTypes.MITANODtr, new Version(), DeviceSubclass.Unknown); 
             Initialize();
         }
         

@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 
 using Telmevio.Mitano.Configuration;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
 {

@@ -9,6 +9,7 @@ using MigraDocCore.Rendering;
 using PdfSharpCore.Pdf;
 
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Pe126.Configuration.ViewModel;
 
 using Document = MigraDocCore.DocumentObjectModel.Document;

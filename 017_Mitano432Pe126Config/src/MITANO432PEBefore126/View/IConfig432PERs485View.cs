@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Telmevio.Mitano.Configuration.View;
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano432Pe126.Configuration.ViewModel;
 using ProgressDialog = Telmevio.Mitano.Configuration.View.ProgressDialog;

@@ -9,6 +9,9 @@ using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
+using PdfReportData = Telmevio.Mitano432Pe126.Configuration.DataAccess.PdfReportData;
+using PdfExporter = Telmevio.Mitano432Pe126.Configuration.DataAccess.PdfExporter;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano432Pe126.Configuration.View;
 
@@ -20,6 +23,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
         private readonly IISTOK432PEBefore126Rs485Persister _persister;
         private readonly Telmevio.Mitano432Pe126.Configuration.ViewModel.DeviceMITANO432PEBefore126ViewModel _deviceViewModel;
         private readonly IMyLog _log;
+        private readonly DeviceMITANO432PEBefore126 _device;
 
         public readonly MITANO432PEBefore126 DeviceHost;
 
@@ -46,15 +50,15 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             DeviceHost = (MITANO432PEBefore126)devHost;
             _persister = persister;
             _log = host.GetLogger(typeof(MITANO432PEBefore126Presenter));
-            var mitaNoKomandir = new DeviceMITANO432PEBefore126(deviceInfo);
-            _deviceViewModel = new Telmevio.Mitano432Pe126.Configuration.ViewModel.DeviceMITANO432PEBefore126ViewModel(mitaNoKomandir,this);
+            _device = new DeviceMITANO432PEBefore126(deviceInfo);
+            _deviceViewModel = new Telmevio.Mitano432Pe126.Configuration.ViewModel.DeviceMITANO432PEBefore126ViewModel(_device, this);
             _deviceViewModel.Clean();
             _dispatcher = Dispatcher.CurrentDispatcher;
             _sensorValuesReader = new RecurrentTask(TimeSpan.FromMilliseconds(200), () =>
             {
                 try
                 {
-                    byte address = _deviceViewModel.DeviceInfo.Address;
+                    byte address = _device.DeviceInfo.Address;
                     var sensorValues = _persister.ReadSensors(address);
                     _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => _deviceViewModel.SetSensorValues(sensorValues)));
                 }
@@ -132,18 +136,10 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             });
             result.Add((totalSteps) =>
             {
-                _log.Debug("Reading PGM out 1...");
-                ReadPgmOut(true);
-                _log.Debug("PGM out 1 read successfully.");
-                int step = 600 / totalSteps;
-                workerInfo.Progress(string.Format("Выход PGM 1, {0}%", step), step);
-            });
-            result.Add((totalSteps) =>
-            {
-                _log.Debug("Reading PGM out 2...");
-                ReadPgmOut(false);
-                _log.Debug("PGM out 2 read successfully.");
-                workerInfo.Progress(string.Format("Выход PGM 2, {0}%", 100), 100);
+                _log.Debug("Reading PGM out...");
+                ReadPgmOut();
+                _log.Debug("PGM out read successfully.");
+                workerInfo.Progress(string.Format("Выход PGM, {0}%", 100), 100);
             });
 
             return result.ToArray();
@@ -151,14 +147,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         public void ReadGeneralInfo()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
+            byte address = _device.DeviceInfo.Address;
             _deviceViewModel.SetGeneralInfo(_persister.ReadGeneralInfo(address, out var state));
             _deviceViewModel.SetCurrentState(state);
         }
 
         public void ReadConnectionProperties()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
+            byte address = _device.DeviceInfo.Address;
             _deviceViewModel.SetConnectionProperties(_persister.ReadConnectionProperties(address));
             _isConnectionPropertiesCached = true;
         }
@@ -168,38 +164,38 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             if (!_isConnectionPropertiesCached)
                 ReadConnectionProperties();
 
-            byte address = _deviceViewModel.DeviceInfo.Address;
+            byte address = _device.DeviceInfo.Address;
             _deviceViewModel.SetConnectionConfiguration(_persister.ReadConnectionConfigurations(address));
         }
 
         public void ReadSensorConfigurations()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
-            _deviceViewModel.SetSensorConfigurations(_persister.ReadSensorConfigurations(address));
+            byte address = _device.DeviceInfo.Address;
+            _deviceViewModel.SetSensorConfigurations(_persister.ReadSensorConfigurations(_device));
         }
 
         public void ReadKeys()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
-            Key[] keys = ((DeviceMITANO432PEBefore126)_deviceViewModel).Keys;
+            byte address = _device.DeviceInfo.Address;
+            Key[] keys = _device.Keys;
             _persister.ReadKeys(address, keys);
-            _deviceViewModel.NotifyKeysChanged();
+            _deviceViewModel.SetKeysOut();
         }
 
-        public void ReadPgmOut(bool first)
+        public void ReadPgmOut()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
-            _deviceViewModel.SetPgmOut(_persister.ReadPgm(address, first), first);
+            byte address = _device.DeviceInfo.Address;
+            _deviceViewModel.SetPgmOut(_persister.ReadPgm(address));
         }
 
-        public void TestPgm(bool first)
+        public void TestPgm()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             byte address = device.DeviceInfo.Address;
-            var pgm = first ? device.PgmOut1 : device.PgmOut2;
+            var pgm = device.PgmOut1;
             bool newState = !pgm.Value;
-            _persister.WritePgmValue(address, first, newState, pgm.Enabled, pgm.Action);
-            _deviceViewModel.SetPgmOutValue(newState, first);
+            _persister.WritePgmValue(address, newState, pgm.Enabled, pgm.Action);
+            _deviceViewModel.SetPgmOutValue(newState);
         }
 
         public void ReadArchive()
@@ -216,7 +212,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             {
                 _log.Debug("Reading archive...");
                 int recordIndex = 0;
-                List<ArchiveItem> archive = ((DeviceMITANO432PEBefore126)_deviceViewModel).Archive;
+                List<ArchiveItem> archive = _device.Archive;
                 archive.Clear();
 
                 while (recordIndex < 1000)
@@ -235,8 +231,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
                     recordIndex += 8;
                 }
-                _deviceViewModel.LastRecordIndex = ReadLastRecordIndex();
-                _deviceViewModel.ArchiveReadTime = DateTime.Now;
+                _device.LastRecordIndex = ReadLastRecordIndex();
+                _device.ArchiveReadTime = DateTime.Now;
                 _log.Debug("Archive read successfully...");
             }
             catch (Exception ex)
@@ -249,13 +245,13 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         public IEnumerable<ArchiveItem> ReadArchive(int recordIndex, int recordsCount)
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
+            byte address = _device.DeviceInfo.Address;
             return _persister.ReadArchive(address, recordIndex, recordsCount);
         }
 
         private int ReadLastRecordIndex()
         {
-            byte address = _deviceViewModel.DeviceInfo.Address;
+            byte address = _device.DeviceInfo.Address;
             return _persister.ReadLastRecordIndex(address);
         }
 
@@ -271,7 +267,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
             try
             {
-                _persister.WriteDateTime(_deviceViewModel.DeviceInfo.Address, DateTime.Now);
+                _persister.WriteDateTime(_device.DeviceInfo.Address, DateTime.Now);
             }
             catch (TimeoutException ex)
             {
@@ -289,7 +285,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             StopReadingGeneralInfoCurrentState();
             _sensorValuesReader.Stop();
 
-            var device = _deviceViewModel;
+            var device = _device;
             if (exception != null)
                 _log.ErrorFormat("Device disconnected ({0}): {1}.", device.DeviceInfo.Name, exception);
 
@@ -320,7 +316,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         public void SaveToFile(string fileName)
         {
-            _persister.SaveToFile(_deviceViewModel, fileName);
+            _persister.SaveToFile(_device, fileName);
         }
 
         public void LoadFromFile(string fileName)
@@ -337,19 +333,15 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             foreach (var item in _deviceViewModel.ConnectionConfigurations)
                 item.IsDirty = true;
 
-            _deviceViewModel.SetSensorConfigurations(settings.SensorConfigurations);
-            foreach (var item in _deviceViewModel.SensorConfigurations)
-                item.IsDirty = true;
+            _deviceViewModel.SetSensorConfigurations(settings.Sensors);
+            _deviceViewModel.Sensors.IsDirty = true;
 
             _deviceViewModel.SetKeys(settings.Keys);
             foreach (var item in _deviceViewModel.Keys)
                 item.IsDirty = true;
 
-            _deviceViewModel.SetPgmOut(settings.PgmOut1, true);
+            _deviceViewModel.SetPgmOut(settings.PgmOut1);
             _deviceViewModel.PgmOut1.IsDirty = true;
-
-            _deviceViewModel.SetPgmOut(settings.PgmOut2, false);
-            _deviceViewModel.PgmOut2.IsDirty = true;
         }
 
         public bool SaveToDevice()
@@ -393,18 +385,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             _deviceViewModel.Keys[index].Razdel2 = false;
             _deviceViewModel.Keys[index].Razdel3 = false;
             _deviceViewModel.Keys[index].Razdel4 = false;
-            _deviceViewModel.Keys[index].Razdel5 = false;
-            _deviceViewModel.Keys[index].Razdel6 = false;
-            _deviceViewModel.Keys[index].Razdel7 = false;
-            _deviceViewModel.Keys[index].Razdel8 = false;
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             _persister.WriteKey(device.DeviceInfo.Address, index, device.Keys[index]);
             _deviceViewModel.Keys[index].IsDirty = false;
         }
 
         public bool SavePgmOutToDevice(bool first)
         {
-            return SaveToDeviceTemplate(() => WritePgmOut(first));
+            return SaveToDeviceTemplate(WritePgmOut);
         }
 
         private void StartReadingGeneralInfoCurrentState()
@@ -440,7 +428,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                             return;
                     }
 
-                    byte address = _deviceViewModel.DeviceInfo.Address;
+                    byte address = _device.DeviceInfo.Address;
                     try
                     {
                         var state = _persister.ReadCurrentState(address);
@@ -496,13 +484,13 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             if (key == null)
                 return;
             _deviceViewModel.Keys[keyIndex].Id = key.Id;
-            _deviceViewModel.Keys[keyIndex].Functions = (byte)key.Functions;
+            _deviceViewModel.Keys[keyIndex].Functions = key.Functions;
         }
 
         public void ReadKeyWorkerMethod(WorkerInfo workerInfo)
         {
             int keyIndex = (int)workerInfo.UserData;
-            var device = _deviceViewModel;
+            var device = _device;
             _persister.StartScanKey(device.DeviceInfo.Address, keyIndex);
             workerInfo.Progress("Считывание ключа №" + (keyIndex + 1) + ".", 50);
 
@@ -522,7 +510,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             } while (!_persister.IsKeyScanned(device.DeviceInfo.Address));
 
             var key = _persister.ReadKey(device.DeviceInfo.Address, keyIndex);
-            key.Functions = KeyFunctions.ArmAndDisarm;
+            key.Functions = KeyFunctions.SetRemove;
             workerInfo.Result = key;
         }
 
@@ -538,7 +526,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             else
                 _sensorValuesReader.Stop();
 
-            if (pageName == "PgmOut1" || pageName == "PgmOut2")
+            if (pageName == "PgmOut1")
                 _deviceViewModel.UpdateEventCapsDependencies();
 
             if (pageName == "Keys")
@@ -558,13 +546,13 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             if (ShowPageIfHasErrors("ConnectionConfigurations"))
                 return;
 
+            if (ShowPageIfHasErrors("Sensors"))
+                return;
+
             if (ShowPageIfHasErrors("Keys"))
                 return;
 
             if (ShowPageIfHasErrors("PgmOut1"))
-                return;
-
-            if (ShowPageIfHasErrors("PgmOut2"))
                 return;
 
             throw new InvalidOperationException("Не найдена страница с ошибкой.");
@@ -572,38 +560,38 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         private void WriteGeneralInfo()
         {
-            var device = _deviceViewModel;
+            var device = _device;
             _persister.WriteGeneralInfo(device);
         }
 
         private void WriteConnectionProperties()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             _persister.WriteConnectionProperties(device.DeviceInfo.Address, device.ConnectionProperties);
         }
 
         private void WriteConnectionConfiguration()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             _persister.WriteConnectionConfigurations(device.DeviceInfo.Address, device.ConnectionConfigurations);
         }
 
         private void WriteSensors()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
-            _persister.WriteSensorConfigurations(device.DeviceInfo.Address, device.SensorConfigurations);
+            DeviceMITANO432PEBefore126 device = _device;
+            _persister.WriteSensorConfigurations(device, device.Sensors);
         }
 
         private void WriteKeys()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             _persister.WriteKeys(device.DeviceInfo.Address, device.Keys);
         }
 
-        private void WritePgmOut(bool first)
+        private void WritePgmOut()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
-            _persister.WritePgmOut(device.DeviceInfo.Address, first, first ? device.PgmOut1 : device.PgmOut2);
+            DeviceMITANO432PEBefore126 device = _device;
+            _persister.WritePgmOut(device.DeviceInfo.Address, device.PgmOut1);
         }
 
         private void SaveAllToDeviceMethod(WorkerInfo info)
@@ -613,30 +601,27 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
             if(info.IsCancelled)
                 return;
 
-            info.Progress("Параметры связи", 100 / 7);
+            info.Progress("Параметры связи", 100 / 6);
             WriteConnectionProperties();
             if(info.IsCancelled)
                 return;
 
-            info.Progress("Каналы связи", 200 / 7);
+            info.Progress("Каналы связи", 200 / 6);
             WriteConnectionConfiguration();
             if(info.IsCancelled)
                 return;
 
-            info.Progress("Шлейфы", 300 / 7);
+            info.Progress("Шлейфы", 300 / 6);
             WriteSensors();
             if (info.IsCancelled)
                 return;
 
 
-            info.Progress("Ключи TM", 400 / 7);
+            info.Progress("Ключи TM", 400 / 6);
             WriteKeys();
             info.Progress("Завершено", 100);
-            info.Progress("Выход PGM 1", 500 / 7);
-            WritePgmOut(true);
-            info.Progress("Завершено", 100);
-            info.Progress("Выход PGM 2", 600 / 7);
-            WritePgmOut(false);
+            info.Progress("Выход PGM", 500 / 6);
+            WritePgmOut();
             info.Progress("Завершено", 100);
         }
 
@@ -705,14 +690,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                 return;
 
             _deviceViewModel.Keys[index].Id = id;
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             _persister.WriteKey(device.DeviceInfo.Address, index, device.Keys[index]);
             _deviceViewModel.Keys[index].IsDirty = false;
         }
 
         public void ExportArchiveToPdf()
         {
-            if (((DeviceMITANO432PEBefore126)_deviceViewModel).Archive.Count == 0)
+            if (_device.Archive.Count == 0)
             {
                 _view.ShowError("Чтобы экспортировать архив в PDF сначала необходимо считать архив с устройства.");
                 return;
@@ -782,8 +767,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
                 DateTime? from = PluginSettings.Instance.IsTimeFilterEnabled ? _filterFrom : null;
                 DateTime? to = PluginSettings.Instance.IsTimeFilterEnabled ? _filterTo : null;
-                var pdfData = new PdfReportData(_deviceViewModel.DeviceInfo.Address, 
-                    _deviceViewModel.ArchiveReadTime, items, from, to, groups);
+                var pdfData = new PdfReportData(_device.DeviceInfo.Address, 
+                    _device.ArchiveReadTime, items, from, to, groups);
                 PdfExporter.Export(_exportArchivefileName, pdfData);
 
                 _log.DebugFormat("Exported {0} records.", pdfData.Items.Length);
@@ -834,7 +819,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         private void UpdateArchiveItemsView()
         {
-            DeviceMITANO432PEBefore126 device = _deviceViewModel;
+            DeviceMITANO432PEBefore126 device = _device;
             var items = GetFilteredArchiveItems(device.Archive);
             _deviceViewModel.SetArchiveAndNotify(items);
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
@@ -185,10 +186,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 
         /// <summary>Обработчик события изменения конфигурации контроля наличия питания контроллера.</summary>
         /// <param name="isSupplyPresenceControled">Новое значение, указывающее контролируется ли наличия основного питания контроллера.</param>
-        public void IsSupplyPresenceControlledChanged(bool isSupplyPresenceControled)
+        public void IsSupplyPresenceControlledChanged()
         {
-            _generalInfo.IsSupplyPresenceControled = isSupplyPresenceControled;
-
             OnPropertyChanged("IsSupplyPresentBrush");
             OnPropertyChanged("IsSupplyPresentDescription");
         }
@@ -202,10 +201,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 
         /// <summary>Обработчик события изменения минимального напряжения резервного аккумулятора.</summary>
         /// <param name="dischargeVoltage">Новое значение минимального напряжения резервного аккумулятора.</param>
-        public void DischargeVoltageChanged(float dischargeVoltage)
+        public void DischargeVoltageChanged()
         {
-            _generalInfo.DischargeVoltage = dischargeVoltage;
-
             OnPropertyChanged("SupplyVoltageBrush");
         }
     }

@@ -206,25 +206,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         }
         public const string IsJammDetectLampa1OnPropertyName = "IsJammDetectLampa1On";
 
-        public bool IsJammDetectLampa2On
-        {
-            get
-            {
-                return _generalInfo.IsJammDetectLampa2On;
-            }
-            set
-            {
-                if (_generalInfo.IsJammDetectLampa2On == value)
-                {
-                    return;
-                }
-
-                _generalInfo.IsJammDetectLampa2On = value;
-                IsDirty = true;
-                OnPropertyChanged(IsJammDetectLampa2OnPropertyName);
-            }
-        }
-        public const string IsJammDetectLampa2OnPropertyName = "IsJammDetectLampa2On";
 
         public KeyValuePair<ushort, string>[] JammDetectSensivityOptions
         {
@@ -338,44 +319,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 
         public const string IsSoundAlertWhenLowBatteryPropertyName = "IsSoundAlertWhenLowBattery";
         public const string IsSoundAlertAlarm220VPropertyName = "IsSoundAlertAlarm220V";
-        public const string IsSoundAlertTamperPropertyName = "IsSoundAlertTamper";
-        public bool IsSoundAlertTamper
-        {
-            get
-            {
-                return _generalInfo.IsSoundAlertTamper;
-            }
-            set
-            {
-                if (_generalInfo.IsSoundAlertTamper == value)
-                {
-                    return;
-                }
-
-                _generalInfo.IsSoundAlertTamper = value;
-                IsDirty = true;
-                OnPropertyChanged(IsSoundAlertTamperPropertyName);
-            }
-        }
-        public const string IsSoundAlertWhenNotConnectionPropertyName = "IsSoundAlertWhenNoConnection";
-        public bool IsSoundAlertWhenNotConnection
-        {
-            get
-            {
-                return _generalInfo.IsSoundAlertWhenNoConnection;
-            }
-            set
-            {
-                if (value == _generalInfo.IsSoundAlertWhenNoConnection)
-                {
-                    return;
-                }
-
-                _generalInfo.IsSoundAlertWhenNoConnection = value;
-                IsDirty = true;
-                OnPropertyChanged(IsSoundAlertWhenNotConnectionPropertyName);
-            }
-        }
 
         public const string IsSoundAlertWhenArmDisarmPropertyName = "IsSoundAlertWhenArmDisarm";
         public bool IsSoundAlertWhenArmDisarm
@@ -546,97 +489,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         }
 
 
-        public ushort CsdPingTimerMinutes
-        {
-            get
-            {
-                return _generalInfo.CsdPingTimerMinutes;
-            }
-            set
-            {
-                if (value == _generalInfo.CsdPingTimerMinutes)
-                {
-                    return;
-                }
-
-                _generalInfo.CsdPingTimerMinutes = value;
-                IsDirty = true;
-                OnPropertyChanged(CsdPingTimerMinutesPropertyName);
-            }
-        }
-        public const string CsdPingTimerMinutesPropertyName = "CsdPingTimerMinutes";
-
-        public KeyValuePair<ushort, string>[] CsdPingTimerMinutesOptions
-        {
-            get
-            {
-                return new[]
-                {
-                    new KeyValuePair<ushort, string>(2, "2 мин"),
-                    new KeyValuePair<ushort, string>(5, "5 мин"),
-                    new KeyValuePair<ushort, string>(10, "10 мин"),
-                    new KeyValuePair<ushort, string>(20, "20 мин"),
-                    new KeyValuePair<ushort, string>(30, "30 мин"),
-                    new KeyValuePair<ushort, string>(60, "1 час"),
-                    new KeyValuePair<ushort, string>(24 * 60, "1 сутки")
-                };
-            }
-        }
-
-        public ushort SensorConfigurationAlarmCount
-        {
-            get
-            {
-                return _generalInfo.SensorConfigurationAlarmCount;
-            }
-            set
-            {
-                if (value == _generalInfo.SensorConfigurationAlarmCount)
-                {
-                    return;
-                }
-
-                _generalInfo.SensorConfigurationAlarmCount = value;
-                IsDirty = true;
-                OnPropertyChanged("SensorConfigurationAlarmCount");
-            }
-        }
-        public ushort SensorConfigurationBlockTime
-        {
-            get
-            {
-                return _generalInfo.SensorConfigurationBlockTime;
-            }
-            set
-            {
-                if (value == _generalInfo.SensorConfigurationBlockTime)
-                {
-                    return;
-                }
-
-                _generalInfo.SensorConfigurationBlockTime = value;
-                IsDirty = true;
-                OnPropertyChanged("SensorConfigurationBlockTime");
-            }
-        }
-        public ushort SensorConfigurationUnblockTime
-        {
-            get
-            {
-                return _generalInfo.SensorConfigurationUnblockTime;
-            }
-            set
-            {
-                if (value == _generalInfo.SensorConfigurationUnblockTime)
-                {
-                    return;
-                }
-
-                _generalInfo.SensorConfigurationUnblockTime = value;
-                IsDirty = true;
-                OnPropertyChanged("SensorConfigurationUnblockTime");
-            }
-        }
 
         #endregion
 

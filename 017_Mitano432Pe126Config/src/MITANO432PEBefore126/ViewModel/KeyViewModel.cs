@@ -91,15 +91,15 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			}
 		}
 
-		public byte Functions
+		public KeyFunctions Functions
 		{
-			get { return (byte)_key.Functions; }
+			get { return _key.Functions; }
 			set
 			{
-				if (value == (byte)_key.Functions)
+				if (value == _key.Functions)
 					return;
 
-				_key.Functions = (KeyFunctions)value;
+				_key.Functions = value;
 				IsDirty = true;
 				_parent.UpdateEventCapsRazdels();
 				OnPropertyChanged("Functions");
@@ -133,28 +133,16 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			OnPropertyChanged("Razdel2");
 			OnPropertyChanged("Razdel3");
 			OnPropertyChanged("Razdel4");
-			OnPropertyChanged("Razdel5");
-			OnPropertyChanged("Razdel6");
-			OnPropertyChanged("Razdel7");
-			OnPropertyChanged("Razdel8");
 
 			OnPropertyChanged("Razdel1Enabled"); 
 			OnPropertyChanged("Razdel2Enabled");
 			OnPropertyChanged("Razdel3Enabled");
 			OnPropertyChanged("Razdel4Enabled");
-			OnPropertyChanged("Razdel5Enabled");
-			OnPropertyChanged("Razdel6Enabled");
-			OnPropertyChanged("Razdel7Enabled");
-			OnPropertyChanged("Razdel8Enabled");
 
 			OnPropertyChanged("Razdel1Visible");
 			OnPropertyChanged("Razdel2Visible");
 			OnPropertyChanged("Razdel3Visible");
 			OnPropertyChanged("Razdel4Visible");
-			OnPropertyChanged("Razdel5Visible");
-			OnPropertyChanged("Razdel6Visible");
-			OnPropertyChanged("Razdel7Visible");
-			OnPropertyChanged("Razdel8Visible");
 		}
 
 		private byte[] ParseIdText(string value)
@@ -257,66 +245,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			}
 		}
 
-		public bool Razdel5
-		{
-			get { return _key.Razdel5; }
-			set
-			{
-				if (_key.Razdel5 == value)
-					return;
-
-				_key.Razdel5 = value;
-				IsDirty = true;
-				OnPropertyChanged("Keys");
-				OnPropertyChanged("Razdel5");
-			}
-		}
-
-		public bool Razdel6
-		{
-			get { return _key.Razdel6; }
-			set
-			{
-				if (_key.Razdel6 == value)
-					return;
-
-				_key.Razdel6 = value;
-				IsDirty = true;
-				OnPropertyChanged("Keys");
-				OnPropertyChanged("Razdel6");
-			}
-		}
-
-		public bool Razdel7
-		{
-			get { return _key.Razdel7; }
-			set
-			{
-				if (_key.Razdel7 == value)
-					return;
-
-				_key.Razdel7 = value;
-				IsDirty = true;
-				OnPropertyChanged("Keys");
-				OnPropertyChanged("Razdel7");
-			}
-		}
-
-		public bool Razdel8
-		{
-			get {return _key.Razdel8; }
-			set
-			{
-				if (_key.Razdel8 == value)
-					return;
-
-				_key.Razdel8 = value;
-				IsDirty = true;
-				OnPropertyChanged("Keys");
-				OnPropertyChanged("Razdel8");
-			}
-		}
-
 		#endregion //Порты доступа данных
 
 
@@ -355,26 +283,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			get { return _eventCaps.Razdel4Enabled && _key.RazdelsEnabled; }
 		}
 
-		public bool Razdel5Enabled
-		{
-			get { return _eventCaps.Razdel5Enabled && _key.RazdelsEnabled; }
-		}
-
-		public bool Razdel6Enabled
-		{
-			get { return _eventCaps.Razdel6Enabled && _key.RazdelsEnabled; }
-		}
-
-		public bool Razdel7Enabled
-		{
-			get { return _eventCaps.Razdel7Enabled && _key.RazdelsEnabled; }
-		}
-
-		public bool Razdel8Enabled
-		{
-			get { return _eventCaps.Razdel8Enabled && _key.RazdelsEnabled; }
-		}
-
 
 		public string Razdel1Visible
 		{
@@ -391,22 +299,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 		public string Razdel4Visible
 		{
 			get { return _eventCaps.Razdel4Enabled ? "Visible" : "Hidden"; }
-		}
-		public string Razdel5Visible
-		{
-			get { return _eventCaps.Razdel5Enabled ? "Visible" : "Hidden"; }
-		}
-		public string Razdel6Visible
-		{
-			get { return _eventCaps.Razdel6Enabled ? "Visible" : "Hidden"; }
-		}
-		public string Razdel7Visible
-		{
-			get { return _eventCaps.Razdel7Enabled ? "Visible" : "Hidden"; }
-		}
-		public string Razdel8Visible
-		{
-			get { return _eventCaps.Razdel8Enabled ? "Visible" : "Hidden"; }
 		}
 
 		#endregion //Порты доступа возможности по событиям

@@ -129,30 +129,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			set { SetZoneAlert(value, 3); }
 		}
 
-		public bool ZoneAlert5
-		{
-			get { return _pgmOut.ZoneAlert[4]; }
-			set { SetZoneAlert(value, 4); }
-		}
-
-		public bool ZoneAlert6
-		{
-			get { return _pgmOut.ZoneAlert[5]; }
-			set { SetZoneAlert(value, 5); }
-		}
-
-		public bool ZoneAlert7
-		{
-			get { return _pgmOut.ZoneAlert[6]; }
-			set { SetZoneAlert(value, 6); }
-		}
-
-		public bool ZoneAlert8
-		{
-			get { return _pgmOut.ZoneAlert[7]; }
-			set { SetZoneAlert(value, 7); }
-		}
-
 		#endregion //ПГМ конфигурируется по событиям		
 
 
@@ -176,26 +152,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 		public bool Zone4Enabled
 		{
 			get { return _eventCaps.Zone4Enabled && AdvancedEnabled; }
-		}
-
-		public bool Zone5Enabled
-		{
-			get { return _eventCaps.Zone5Enabled && AdvancedEnabled; }
-		}
-
-		public bool Zone6Enabled
-		{
-			get { return _eventCaps.Zone6Enabled && AdvancedEnabled; }
-		}
-
-		public bool Zone7Enabled
-		{
-			get { return _eventCaps.Zone7Enabled && AdvancedEnabled; }
-		}
-
-		public bool Zone8Enabled
-		{
-			get { return _eventCaps.Zone8Enabled && AdvancedEnabled; }
 		}
 
 		public bool TamperOpenedEnabled
@@ -564,10 +520,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			OnPropertyChanged("Zone2Enabled");
 			OnPropertyChanged("Zone3Enabled");
 			OnPropertyChanged("Zone4Enabled");
-			OnPropertyChanged("Zone5Enabled");
-			OnPropertyChanged("Zone6Enabled");
-			OnPropertyChanged("Zone7Enabled");
-			OnPropertyChanged("Zone8Enabled");
 			OnPropertyChanged("Phone1Accessible");
 			OnPropertyChanged("Phone2Accessible");
 			OnPropertyChanged("Phone3Accessible");

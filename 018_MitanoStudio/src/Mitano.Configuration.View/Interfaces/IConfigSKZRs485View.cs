@@ -1,5 +1,6 @@
 using System;
 using Telmevio.Mitano.Configuration.View;
+using ProgressDialog = Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.SKZV110.Configuration.ViewModel;
 
 namespace Telmevio.SKZV110.Configuration.View

@@ -17,7 +17,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.Domain
 
         protected DeviceSkzLoraBridge()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SkzLoraBridge, new Version(), DeviceSubclass.None);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SkzLoraBridge, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 
@@ -82,7 +82,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.Domain
 
         private void Initialize()
         {
-            GeneralInfo = new GeneralInfo();
+            GeneralInfo = new GeneralInfo { Rs485Config2 = new Domain.Rs485.Rs485DisabledConfig(), Rs485Config3 = new Domain.Rs485.Rs485DisabledConfig() };
             CurrentState = new CurrentState();
             Archive = new List<ArchiveItem>();
         }

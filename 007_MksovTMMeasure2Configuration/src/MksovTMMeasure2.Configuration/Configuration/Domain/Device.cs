@@ -14,7 +14,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.Domain
 
         protected Device()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.DeviceTMMSKZMksov, new Version(), DeviceSubclass.Default);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MksovTMRs, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
 

@@ -19,7 +19,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using Key = Telmevio.MitanoKalancha.Configuration.Domain.Key;
-using ChannelType = Telmevio.Mitano.Configuration.Domain.ChannelType;
+using ChannelType = Telmevio.Mitano.Configuration.Service.ChannelType;
 
 namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 {
@@ -88,11 +88,11 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
         private static readonly DeviceTypeOption[] _deviceTypesValues = new[]
         {
                new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.Unknown, "Не выбрано", true, null), //0
-               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.BPP, "Болид С2000-ПП", true, null), //36
-               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.SMA8Ethernet, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.SMA8Ethernet),true,"Объектовый оконечный прибор (8 зон)"), //8
-               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.SMA30Lan, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.SMA30Lan),true,"Дублирующий передатчик по каналу GPRS"), //14
-               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.DualGsmExpander, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.DualGsmExpander), false, null), //16
-               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.DualGsm, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.DualGsm), false, null), //4
+               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.BolidS2000PP, "Болид С2000-ПП", true, null), //36
+               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.MITANO850Rs, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.MITANO850Rs),true,"Объектовый оконечный прибор (8 зон)"), //8
+               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.MITANODtr, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.MITANODtr),true,"Дублирующий передатчик по каналу GPRS"), //14
+               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.MitanoKalancha, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.MitanoKalancha), false, null), //16
+               new DeviceTypeOption(global::Mitano.Enums.Devices.DevicesTypes.MITANO432, global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(global::Mitano.Enums.Devices.DevicesTypes.MITANO432), false, null), //4
            };
 
         private readonly DeviceMitanoKalancha _device;
@@ -505,7 +505,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             {
                 if (Keys.Count < Key.Count) Keys.Add(new KeyViewModel(_device.Keys[i], i, this, _presenter, _eventCapabilities));
 
-                if (_device.Keys[i].Functions == KeyFunctions.Unknown)
+                if (_device.Keys[i].Functions == KeyFunctions.NotUsed)
                 {
                     Keys[i].RazdelsEnabled = false;
                     if (_device.Keys[i].Id.Max() == 0
@@ -599,10 +599,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             _eventCapabilities.Power220FailedEnabled = GeneralInfo.IsSupplyPresenceControlled;
             _eventCapabilities.BatteryDischargedEnabled = GeneralInfo.IsSupplyVoltageControlled1 ||
                                                           GeneralInfo.IsSupplyVoltageControlled2;
-            _eventCapabilities.RrtArrivalEnabled = Keys.Any(k => k.Functions == KeyFunctions.RapidResponseTeamComing);
-            _eventCapabilities.ForcedDisarmEnabled = Keys.Any(k => k.Functions == KeyFunctions.Mixed);
-            _eventCapabilities.ArmedEnabled = Keys.Any(k => k.Functions == KeyFunctions.Arming || k.Functions == KeyFunctions.ArmingDisarming);
-            _eventCapabilities.DisarmedEnabled = Keys.Any(k => k.Functions == KeyFunctions.Disarming || k.Functions == KeyFunctions.ArmingDisarming);
+            _eventCapabilities.RrtArrivalEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.RapidResponseTeamComing);
+            _eventCapabilities.ForcedDisarmEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.DisarmUnderPressure);
+            _eventCapabilities.ArmedEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.Arm || k.Functions == (byte)KeyFunctions.ArmAndDisarm);
+            _eventCapabilities.DisarmedEnabled = Keys.Any(k => k.Functions == (byte)KeyFunctions.Disarm || k.Functions == (byte)KeyFunctions.ArmAndDisarm);
 
             PgmOut1.UpdateValue();
             PgmOut2.UpdateValue();

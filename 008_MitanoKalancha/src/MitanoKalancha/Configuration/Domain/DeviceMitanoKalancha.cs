@@ -33,7 +33,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
         /// </summary>
         protected DeviceMitanoKalancha()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.Kalancha, new Version(), DeviceSubclass.undefined);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MitanoKalancha, new Version(), DeviceSubclass.Unknown);
             Initialize();
         }
         /// <summary>

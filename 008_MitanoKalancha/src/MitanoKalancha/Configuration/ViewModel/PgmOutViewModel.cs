@@ -4,9 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using System.Windows.Media;
-using Common;
-using Mitano.Enums.Event;
-using Telmevio.Mitano.Configuration.Infrastructure;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.MitanoKalancha.Configuration.Domain;
 
@@ -51,8 +48,8 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             new KeyValuePair<PgmAction, string>(PgmAction.OpenForPeriod, "Разомкнуть на время по событию"),
             new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
             new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
-            new KeyValuePair<PgmAction, string>(PgmAction.CloseWhenClosedOpenWhenOpened, "Замкнуть по событию, разомкнуть по восстановлению"),
-            new KeyValuePair<PgmAction, string>(PgmAction.OpenWhenClosedCloseWhenOpened, "Разомкнуть по событию, замкнуть по восстановлению")
+            new KeyValuePair<PgmAction, string>(PgmAction.CloseForEvent, "Замкнуть по событию, разомкнуть по восстановлению"),
+            new KeyValuePair<PgmAction, string>(PgmAction.CloseForRestore, "Разомкнуть по событию, замкнуть по восстановлению")
         };
 
         public KeyValuePair<PgmAction, string>[] ActionOptions => ActionOptionsSet;

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Common;
 using Mitano.Enums.Devices;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.MitanoKalancha.Configuration.Domain;
@@ -49,7 +48,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             set
             {
                 if (_configuration.IsUsing == value) return;
-                if (value && Type == DevicesTypes.Empty)
+                if (value && Type == DevicesTypes.Unknown)
                 {
                     SetError(nameof(Type), "Не выбран тип прибора");
                     OnPropertyChanged(nameof(Type));
@@ -73,7 +72,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             set
             {
                 if (_configuration.Type == value) return;
-                if (_configuration.IsUsing && value == DevicesTypes.Empty)
+                if (_configuration.IsUsing && value == DevicesTypes.Unknown)
                 {
                     SetError(nameof(Type), "Не выбран тип прибора");
                 }

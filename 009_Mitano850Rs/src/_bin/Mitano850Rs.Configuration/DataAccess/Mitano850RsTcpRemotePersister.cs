@@ -6,6 +6,7 @@ using System.Text;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano850Rs.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano850Rs.Configuration.DataAccess
 {
@@ -375,8 +376,8 @@ namespace Telmevio.Mitano850Rs.Configuration.DataAccess
 
         public void WriteDateTime(byte address, DateTime dateTime)
         {
-            ushort[] values = BitUtils.BytesToUShorts(BcdConverter.Encode(
-                (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), (byte)dateTime.Hour, (byte)dateTime.Minute, (byte)dateTime.Second));
+            ushort[] values = BitUtils.BytesToUShorts(BcdConverter.Encode(new[] {
+                (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), (byte)dateTime.Hour, (byte)dateTime.Minute, (byte)dateTime.Second }));
             _channel.WriteForced(address, (ushort)11, values);
         }
 

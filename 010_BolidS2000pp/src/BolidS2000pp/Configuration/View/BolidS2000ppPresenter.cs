@@ -255,6 +255,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
 
             _lastReadedEvent = 0;
             _deviceViewModel.Archive.Clear();
+            ((DeviceBolidS2000pp)_deviceViewModel).Archive.Clear();
 
             _persister.ClearArchive(((DeviceBolidS2000pp)_deviceViewModel).DeviceInfo.Address);
 
@@ -304,7 +305,16 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         {
             var d = (DeviceBolidS2000pp)_deviceViewModel;
 
-            _deviceViewModel.SetArchiveAndNotify(d.Archive);
+            _deviceViewModel.Archive.Clear();
+            _deviceViewModel.SetArchiveAndNotify(GetFilteredArchiveItems(d.Archive));
+        }
+
+        private IEnumerable<ArchiveItem> GetFilteredArchiveItems(IEnumerable<ArchiveItem> items)
+        {
+            if (!PluginSettings.Instance.IsTimeFilterEnabled)
+                return items;
+            return items.Where(i => i.Attributes.Where(a => a.Key == ArchiveItem.ArchiveAttributes.Date).All(a =>
+                (!_filterFrom.HasValue || (DateTime)a.Value >= _filterFrom.Value) && (!_filterTo.HasValue || (DateTime)a.Value <= _filterTo.Value)));
         }
 
         private void ReadArchiveMethod(WorkerInfo workerInfo)
@@ -760,7 +770,9 @@ namespace Telmevio.BolidS2000pp.Configuration.View
 
         void ReportEvents(object state)
         {
-            _deviceViewModel.SetArchiveAndNotify((IEnumerable<ArchiveItem>)state);
+            var items = (IEnumerable<ArchiveItem>)state;
+            ((DeviceBolidS2000pp)_deviceViewModel).Archive.AddRange(items);
+            _deviceViewModel.SetArchiveAndNotify(GetFilteredArchiveItems(items));
         }
 
         #region Conncetion error reporting.

@@ -1,11 +1,12 @@
 using System;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
 using Telmevio.Mitano432Tm.Configuration.ViewModel;
-using Colors = MigraDoc.DocumentObjectModel.Colors;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
+using Colors = MigraDocCore.DocumentObjectModel.Colors;
 
 namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 {
@@ -14,7 +15,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
         public static void Export(string fileName, PdfReportData data)
         {
             Document pdfDocument = CreateDocument(data);
-            var pdfRenderer = new PdfDocumentRenderer(true, PdfFontEmbedding.Default)
+            var pdfRenderer = new PdfDocumentRenderer(true)
             {
                 Document = pdfDocument
             };

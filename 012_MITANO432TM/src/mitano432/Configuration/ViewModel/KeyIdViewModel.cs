@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Telmevio.Mitano.Configuration.Common;
 using Telmevio.Mitano.Configuration.ViewModel;
 
 namespace Telmevio.Mitano432Tm.Configuration.ViewModel

@@ -125,7 +125,7 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                 if (!_sensorConfiguration.IsMonitored)
                     return "-";
 
-                return _sensorConfiguration.State == SensorState.Снят ? "Снят" : "Взят";
+                return _sensorConfiguration.State == Domain.SectionState.NoGuard ? "Снят" : "Взят";
             }
         }
 
@@ -139,7 +139,7 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                 if (!_sensorConfiguration.IsMonitored)
                     return Brushes.Gray;
 
-                return _sensorConfiguration.State == SensorState.Снят ? Brushes.Green : Brushes.Blue;
+                return _sensorConfiguration.State == Domain.SectionState.NoGuard ? Brushes.Green : Brushes.Blue;
             }
         }
 

@@ -9,6 +9,7 @@ using Mitano.Enums.Devices;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano432Tm.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
     public class MITANO432TMTcpRemotePersister : IISTOK432TMTcpRemotePersister {
@@ -83,6 +84,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 result.IsSoundAlertAlarm220V = options.HasFlag(ControlOptions.SoundAlertAlarm220V);
                 result.IsSoundAlertTamper = options.HasFlag(ControlOptions.SoundAlertTamper);
                 result.IsSoundAlertWhenNoConnection = options.HasFlag(ControlOptions.SoundAlertWhenNoConnection);
+                result.NotArmedIfAlarm220V = options.HasFlag(ControlOptions.NotArmedIfAlarm220V);
 
                 result.SupplyControlTimeSeconds = (byte)BitUtils.NetworkToHostOrder(r.ReadUInt16());
                 result.DischargeVoltage = BitUtils.NetworkToHostOrder(r.ReadUInt16())/10f;
@@ -244,7 +246,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 }
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].IsMonitored = v, 4);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].Monitor24Hours = v, 4);
-                ReadBytes(r, 4, (i, b) => result.SensorConfigurations[i].Type = 1 <= b && b <= 8 ? (SensorType)b : SensorType.Normal);
+                ReadBytes(r, 4, (i, b) => result.SensorConfigurations[i].Type = 1 <= b && b <= 8 ? (SensorType)b : SensorType.First);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].ControlOutputLamp1 = v, 4);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].ControlOutputLamp2 = v, 4);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].ControlOutputSiren = v, 4);
@@ -256,7 +258,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].MonitorLoopRecovery = v, 4);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].IsBlockEnable = v, 4);
                 ForEachBit(r.ReadByte(), (i, v) => result.SensorConfigurations[i].IsIndicationEnable = v, 4);
-                ReadBytes(r, 4, (i, v) => result.SensorConfigurations[i].Razdel = 1 <= v && v <= 4 ? (RazdelType)v : RazdelType.All);
+                ReadBytes(r, 4, (i, v) => result.SensorConfigurations[i].Razdel = 1 <= v && v <= 4 ? (RazdelType)v : RazdelType.RazdelCommon);
                 ReadBytes(r, 4, (i, v) => result.SensorConfigurations[i].DelayRecoveryControl = v);
                 for(var i = 0; i < 4; ++i) {
                     result.SensorConfigurations[i].AdcDown = BitUtils.NetworkToHostOrder(r.ReadUInt16());
@@ -376,7 +378,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                     }
                     if(valByte==0xFF) {
                         r.ReadBytes(7);
-                        result.Add(new Rs485DeviceConfiguration(addrByte,false,DevicesTypes.None,0,false));
+                        result.Add(new Rs485DeviceConfiguration(addrByte,false,DevicesTypes.Unknown,0,false));
                         continue;
                     }
                     var rs485Type = (DevicesTypes)r.ReadByte();//тип
@@ -386,10 +388,10 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                     }
                     r.ReadUInt32();
                     var isUsing = (valByte & 0x80) == 0;
-                    if(rs485Type !=DevicesTypes.mitaNo17 && rs485Type !=DevicesTypes.mitaNo8 && rs485Type!=DevicesTypes.mitaNo14) {
-                        rs485Type = DevicesTypes.None;
+                    if(rs485Type != DevicesTypes.MITANO850Rs && rs485Type != DevicesTypes.BolidS2000PP && rs485Type != DevicesTypes.MITANODtr) {
+                        rs485Type = DevicesTypes.Unknown;
                     }
-                    if(rs485Type==DevicesTypes.None) {
+                    if(rs485Type==DevicesTypes.Unknown) {
                         isUsing = false;
                         devNumber = 0; 
                     }
@@ -567,7 +569,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 for(var i = 0; i < config.Length && i<16; ++i) {
                     w.Write((byte)(((!config[i].IsUsing) ? 1 : 0) << 7 |
                                    config[i].AddressRs485));
-                    w.Write((byte)(config[i].Type != DevicesTypes.None ? (byte)(config[i].Type) : 0xff));
+                    w.Write((byte)(config[i].Type != DevicesTypes.Unknown ? (byte)(config[i].Type) : 0xff));
                     w.Write(BitUtils.HostToNetworkOrder(config[i].DeviceNumber));
                     w.Write(new byte[]{ 0xff, 0xff, 0xff, 0xff });
                 }
@@ -580,7 +582,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 for(var i = (len / 8); i < config.Length && i < 32; ++i) {
                     w.Write((byte)(((!config[i].IsUsing) ? 1 : 0) << 7 |
                                    config[i].AddressRs485));
-                    w.Write((byte)(config[i].Type != DevicesTypes.None ? (byte)(config[i].Type) : 0xff));
+                    w.Write((byte)(config[i].Type != DevicesTypes.Unknown ? (byte)(config[i].Type) : 0xff));
                     w.Write(BitUtils.HostToNetworkOrder(config[i].DeviceNumber));
                     w.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
                 }
@@ -783,7 +785,8 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                                    (device.GeneralInfo.IsSoundAlertWhenLowBattery ? (ushort)ControlOptions.SoundAlertLowBatteryLvl : 0) |
                                    (device.GeneralInfo.IsSoundAlertAlarm220V ? (ushort)ControlOptions.SoundAlertAlarm220V : 0) |
                                    (device.GeneralInfo.IsSoundAlertTamper ? (ushort)ControlOptions.SoundAlertTamper : 0) |
-                                   (device.GeneralInfo.IsSoundAlertWhenNoConnection ? (ushort)ControlOptions.SoundAlertWhenNoConnection : 0));
+                                   (device.GeneralInfo.IsSoundAlertWhenNoConnection ? (ushort)ControlOptions.SoundAlertWhenNoConnection : 0) |
+                                   (device.GeneralInfo.NotArmedIfAlarm220V ? (ushort)ControlOptions.NotArmedIfAlarm220V : 0));
             var pwr = new[]{
                               options, 
                               device.GeneralInfo.SupplyControlTimeSeconds, 

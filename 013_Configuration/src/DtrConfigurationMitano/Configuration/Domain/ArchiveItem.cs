@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telmevio.MitanoDtr.Configuration.DataAccess;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.MitanoDtr.Configuration.Domain
 {

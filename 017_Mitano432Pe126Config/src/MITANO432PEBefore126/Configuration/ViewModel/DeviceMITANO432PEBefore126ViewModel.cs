@@ -12,6 +12,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
     using Telmevio.Mitano.Configuration.Domain;
     using Telmevio.Mitano.Configuration.ViewModel;
     using Telmevio.Mitano432Pe126.Configuration.View;
+    using Key = Telmevio.Mitano432Pe126.Configuration.Domain.Key;
 
 
     public class DeviceMITANO432PEBefore126ViewModel : ViewModelBase
@@ -273,7 +274,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         public void SetGeneralInfo(GeneralInfo generalInfo)
         {
             if (generalInfo == null) { throw new ArgumentNullException("generalInfo"); }
-            if (generalInfo == GeneralInfo) { return; }
+            if (generalInfo == (GeneralInfo)GeneralInfo) { return; }
 
             this._device.GeneralInfo = generalInfo;
             this.GeneralInfo = new GeneralInfoViewModel(_device.GeneralInfo, this);
@@ -283,7 +284,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         public void SetCurrentState(CurrentState currentState)
         {
             if (currentState == null) { throw new ArgumentNullException("currentState"); }
-            if (currentState == CurrentState) { return; }
+            if (currentState == (CurrentState)CurrentState) { return; }
 
             this._device.CurrentState = currentState;
             CurrentState = new CurrentStateViewModel(_device.CurrentState, _device.GeneralInfo);
@@ -293,7 +294,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         public void SetConnectionProperties(ConnectionProperties connectionProperties)
         {
             if (connectionProperties == null) { throw new ArgumentNullException("connectionProperties"); }
-            if (connectionProperties == ConnectionProperties) { return; }
+            if (connectionProperties == (ConnectionProperties)ConnectionProperties) { return; }
 
             this._device.ConnectionProperties = connectionProperties;
 
@@ -451,7 +452,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         public void SetPgmOut(PgmOut pgmOut)
         {
             if (pgmOut == null) { throw new ArgumentNullException("pgmOut"); }
-            if (pgmOut == PgmOut1) { return; }
+            if (pgmOut == (PgmOut)PgmOut1) { return; }
 
             this._device.PgmOut1 = pgmOut;
             PgmOut1 = new PgmOutViewModel(pgmOut, _eventCapabilities);

@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 using DeviceInfo = Telmevio.Mitano.Configuration.Domain.DeviceInfo;
 
 namespace Telmevio.Mitano432Pe126.Configuration.DataAccess

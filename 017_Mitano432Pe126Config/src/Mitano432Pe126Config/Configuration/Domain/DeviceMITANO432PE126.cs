@@ -5,14 +5,9 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Telmevio.Mitano.Configuration.Domain;
-using Telmevio.Mitano.Devices.Bytes.ArchiveWrapper;
-using Telmevio.Mitano.Infrastructure.Domain;
-using Telmevio.Mitano.Infrastructure.Helpers;
 using Telmevio.Mitano432Pe126.Configuration.DataAccess;
-using Telmevio.Mitano432Pe126.Configuration.Processors;
 using Telmevio.Mitano432Pe126;
 using Mitano.Enums.Devices;
-using Telmevio.Mitano432Pe126.Configuration.DataAccess.XmlConfigurationProcessors;
 
 namespace Telmevio.Mitano432Pe126.Configuration.Domain
 {
@@ -43,7 +38,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
         protected DeviceMITANO432PEBefore126()
         {
             // set device info and  default param
-            this.DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.Mitano382PCB, new Version(), DeviceSubclass.None);  // For XmlProcessor and DevicesControlTest
+            this.DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MITANO432, new Version(), DeviceSubclass.Unknown);  // For XmlProcessor and DevicesControlTest
 
             // Set Some default Params
             Initialize();

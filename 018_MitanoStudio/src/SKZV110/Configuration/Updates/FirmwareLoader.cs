@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Telmevio.Mitano.Configuration.Service;
+using Telmevio.Mitano.Configuration.Updates;
 using System.Windows;
 
 namespace Telmevio.SKZV110.Configuration.Updates

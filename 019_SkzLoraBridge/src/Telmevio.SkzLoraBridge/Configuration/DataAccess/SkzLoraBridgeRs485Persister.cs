@@ -325,7 +325,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
-                    writer.Write((uint)d.AddYears(-29).Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+                    writer.Write(DateTimeGetSecs(d).HostToNetworkOrder());
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
@@ -448,8 +448,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
                             v |= (ushort)((ushort)p.Size << 14);
 
                             writer.Write(v.HostToNetworkOrder());
-                            writer.Write(p.OffsetBytesCnt);
-                            writer.Write(p.LoraMessageType);
+                            writer.Write(p.OffsetBytesCnt.HostToNetworkOrder());
+                            writer.Write(p.LoraMessageType.HostToNetworkOrder());
                         }
                         else
                         {

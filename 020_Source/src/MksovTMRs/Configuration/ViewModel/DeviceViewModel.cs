@@ -13,7 +13,6 @@ using System.Xml;
 using Mitano.Enums.Devices;
 using Microsoft.Win32;
 using Telmevio.Mitano.Configuration.Domain;
-using Telmevio.Mitano.Configuration.Domain.StateComponents;
 using Telmevio.Mitano.Configuration.Exceptions;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano.Configuration.Updates;
@@ -206,7 +205,7 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
             if (generalInfo == null)
                 throw new ArgumentNullException(nameof(generalInfo));
 
-            if (generalInfo == GeneralInfo)
+            if (generalInfo == (GeneralInfo)GeneralInfo)
                 return;
 
             _device.GeneralInfo = generalInfo;
@@ -219,7 +218,7 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
             if (currentState == null)
                 throw new ArgumentNullException(nameof(currentState));
 
-            if (currentState == CurrentState)
+            if (currentState == (CurrentState)CurrentState)
                 return;
 
             _device.CurrentState = currentState;

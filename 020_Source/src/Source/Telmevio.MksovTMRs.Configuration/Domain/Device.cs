@@ -28,7 +28,7 @@ namespace Telmevio.MksovTMRs.Configuration.Domain
         /// </summary>
         protected Device()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.TmRs485, new Version(), DeviceSubclass.MKSOV_TM_RS);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.MksovTMRs, new Version(), DeviceSubclass.MksovTMRs1321);
             Initialize();
         }
 

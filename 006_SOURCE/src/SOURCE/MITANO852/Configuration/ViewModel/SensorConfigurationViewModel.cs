@@ -101,7 +101,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool SectionStateIsVisible => Type < SensorType.Fire;
+        public bool SectionStateIsVisible => (byte)Type < 8;
 
         public Brush SectionStateBrush
         {
@@ -198,7 +198,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool IsIndicationEnableEnabled => IsMonitored && Type < SensorType.Fire;
+        public bool IsIndicationEnableEnabled => IsMonitored && (byte)Type < 8;
 
         public bool IsBlockEnable
         {
@@ -214,13 +214,13 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool IsBlockEnableEnabled => IsMonitored && Type < SensorType.Fire;
+        public bool IsBlockEnableEnabled => IsMonitored && (byte)Type < 8;
 
         public bool IsSirenDelayEnabled =>
-            _sensorConfiguration.Type.IsGuard() && _sensorConfiguration.IsMonitored && Type < SensorType.Fire;
+            _sensorConfiguration.Type.IsGuard() && _sensorConfiguration.IsMonitored && (byte)Type < 8;
 
         public bool IsArmDisarmDelaysEnabled =>
-            _sensorConfiguration.Type.IsGuard() && _sensorConfiguration.IsMonitored && !_sensorConfiguration.Monitor24Hours && Type < SensorType.Fire;
+            _sensorConfiguration.Type.IsGuard() && _sensorConfiguration.IsMonitored && !_sensorConfiguration.Monitor24Hours && (byte)Type < 8;
 
         public bool Monitor24Hours
         {
@@ -243,7 +243,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool Monitor24HoursEnabled => IsMonitored && Type != SensorType.Fire && Type != SensorType.FirePcn && Type < SensorType.Fire;
+        public bool Monitor24HoursEnabled => IsMonitored && Type != SensorType.Fire && Type != SensorType.FirePcn && (byte)Type < 8;
 
         public bool BuzzerDisabled
         {
@@ -258,7 +258,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool BuzzerDisabledEnable => IsMonitored && Type < SensorType.Fire;
+        public bool BuzzerDisabledEnable => IsMonitored && (byte)Type < 8;
 
         public bool ControlOutputLamp1
         {
@@ -274,7 +274,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool ControlOutputLamp1Enabled => IsMonitored && Type < SensorType.Fire;
+        public bool ControlOutputLamp1Enabled => IsMonitored && (byte)Type < 8;
 
         public bool ControlOutputLamp2
         {
@@ -290,7 +290,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool ControlOutputLamp2Enabled => IsMonitored && Type < SensorType.Fire;
+        public bool ControlOutputLamp2Enabled => IsMonitored && (byte)Type < 8;
 
         public bool ControlOutputSiren
         {
@@ -306,7 +306,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool ControlOutputSirenEnabled => IsMonitored && Type < SensorType.Fire;
+        public bool ControlOutputSirenEnabled => IsMonitored && (byte)Type < 8;
 
         public bool FastArming
         {
@@ -325,7 +325,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool FastArmingEnabled => IsMonitored && Type != SensorType.Fire && Type != SensorType.FirePcn && Type < SensorType.Fire;
+        public bool FastArmingEnabled => IsMonitored && Type != SensorType.Fire && Type != SensorType.FirePcn && (byte)Type < 8;
 
         public string DelaySiren
         {
@@ -384,7 +384,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool DelayRecoveryControlEnabled => _sensorConfiguration.IsMonitored && MonitorLoopRecoveryEnabled && _sensorConfiguration.MonitorLoopRecovery && Type < SensorType.Fire;
+        public bool DelayRecoveryControlEnabled => _sensorConfiguration.IsMonitored && MonitorLoopRecoveryEnabled && _sensorConfiguration.MonitorLoopRecovery && (byte)Type < 8;
 
         public string DelayRecoveryControl
         {
@@ -405,7 +405,7 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
             }
         }
 
-        public bool MonitorLoopRecoveryEnabled => IsMonitored && Type < SensorType.Fire;
+        public bool MonitorLoopRecoveryEnabled => IsMonitored && (byte)Type < 8;
 
         public bool MonitorLoopRecovery
         {

@@ -365,7 +365,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                         if (devNum == 0xffff) devNum = 0;
                         reader.ReadUInt32();
                         var ignoreError = (v & 128) == 0;
-                        if (t != DevicesTypes.SOVA_200_v_1_3 && t != DevicesTypes.NEW_AT_02 && t != DevicesTypes.AT_03) t = 0;
+                        if (t != DevicesTypes.MITANO850Rs && t != DevicesTypes.MITANODtr && t != DevicesTypes.BolidS2000PP) t = 0;
                         if (t == 0)
                         {
                             ignoreError = false;
@@ -476,7 +476,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 
         public void WriteDateTime(byte address, DateTime dateTime)
         {
-            var byteArray = BcdConverter.Encode((byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), (byte)dateTime.Hour, (byte)dateTime.Minute, (byte)dateTime.Second);
+            var byteArray = BcdConverter.Encode(new[] { (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), (byte)dateTime.Hour, (byte)dateTime.Minute, (byte)dateTime.Second });
             var buffer = byteArray.BytesToUShorts();
             _channel.Write(address, 11, buffer);
         }

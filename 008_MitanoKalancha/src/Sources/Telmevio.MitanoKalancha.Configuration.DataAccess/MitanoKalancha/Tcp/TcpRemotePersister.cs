@@ -456,7 +456,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                     if (devNumber == 0xFFFF) devNumber = 0;
                     reader.ReadUInt32();
                     var isUsing = (b1 & 0x80) == 0;
-                    if (type != DevicesTypes.Mitano852TUObsolete && type != DevicesTypes.Mitano852TResist && type != DevicesTypes.Mitano852TDiskret)
+                    if (type != DevicesTypes.MITANO850Rs && type != DevicesTypes.MITANODtr && type != DevicesTypes.BolidS2000PP)
                         type = 0;
                     if (type == 0)
                     {

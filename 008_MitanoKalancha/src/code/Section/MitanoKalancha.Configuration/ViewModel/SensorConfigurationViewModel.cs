@@ -28,12 +28,12 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
         private string _delayDisarmingText;
         private readonly List<KeyValuePair<SensorType, string>> _typeValues = new List<KeyValuePair<SensorType, string>>()
         {
-            new KeyValuePair<SensorType, string>(SensorType.Cross, "ТС (шлейф тревожной сигнализации)"),
+            new KeyValuePair<SensorType, string>(SensorType.Alarm, "ТС (шлейф тревожной сигнализации)"),
             new KeyValuePair<SensorType, string>(SensorType.Fire, "ПС (шлейф пожарный-комбинированный)"),
-            new KeyValuePair<SensorType, string>(SensorType.Guard1, "Зона охраны (шлейф охранной сигнализации)"),
-            new KeyValuePair<SensorType, string>(SensorType.Guard2, "Периметр (шлейф охранной сигнализации)"),
-            new KeyValuePair<SensorType, string>(SensorType.Guard3, "Обьем (шлейф охранной сигнализации)"),
-            new KeyValuePair<SensorType, string>(SensorType.Guard4, "Входная зона (шлейф охранной сигнализации)"),
+            new KeyValuePair<SensorType, string>(SensorType.GuardZone, "Зона охраны (шлейф охранной сигнализации)"),
+            new KeyValuePair<SensorType, string>(SensorType.GuardPerimeter, "Периметр (шлейф охранной сигнализации)"),
+            new KeyValuePair<SensorType, string>(SensorType.GuardVolume, "Обьем (шлейф охранной сигнализации)"),
+            new KeyValuePair<SensorType, string>(SensorType.GuardEntranceArea, "Входная зона (шлейф охранной сигнализации)"),
             new KeyValuePair<SensorType, string>(SensorType.FirePcn, "ПС (шлейф пожанрый-ПЦН)"),
         };
 

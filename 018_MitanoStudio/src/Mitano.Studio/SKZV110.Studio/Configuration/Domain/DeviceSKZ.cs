@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using Mitano.Enums.Devices;
 using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.ViewModel;
+using ArchiveItem = Telmevio.SKZV2.Configuration.Domain.ArchiveItem;
 
 namespace Telmevio.SKZV110.Configuration.Domain
 {
@@ -15,7 +16,7 @@ namespace Telmevio.SKZV110.Configuration.Domain
 
         protected DeviceSKZ()
         {
-            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SKZV110, new Version(), 0);
+            DeviceInfo = new Rs485DeviceInfo(0, DevicesTypes.SKZH110, new Version(), 0);
             Initialize();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using Telmevio.Mitano.Configuration.Updates;
 
 namespace Telmevio.SKZV110.Configuration.Updates
 {

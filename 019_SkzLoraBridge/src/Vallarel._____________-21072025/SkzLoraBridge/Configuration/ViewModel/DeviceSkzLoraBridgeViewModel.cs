@@ -38,6 +38,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
         {
             _device = device ?? throw new System.ArgumentNullException("device");
             _presenter = presenter ?? throw new System.ArgumentNullException("presenter");
+            SetCurrentState(_device.CurrentState);
+            SetGeneralInfo(_device.GeneralInfo);
             SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, _ => IsDirty);
             SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, _ => IsCurrPageDirty);
             SetDebugMode = new RelayCommand(_ => IsDebugMode = !IsDebugMode);
@@ -120,6 +122,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
 
         public void SetServiceMode()
         {
+            _device.GeneralInfo.ServiceModeEnable = (ushort)(CurrentState.ServiceModeEnable ? 0 : 1);
+            _presenter.WriteServiceModeRegister();
         }
 
         public void SynchronizeDateTime()

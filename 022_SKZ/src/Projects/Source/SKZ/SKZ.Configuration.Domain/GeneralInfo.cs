@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Diagnostics.CodeAnalysis;
-using Wisp.Common;
 
 namespace Telmevio.SKZ.Configuration.Domain
 {

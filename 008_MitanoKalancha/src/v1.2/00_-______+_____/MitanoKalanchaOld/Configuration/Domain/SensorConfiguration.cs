@@ -31,7 +31,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
                 _value = value;
                 
                 // Для ПК88
-                if (_value > 32768)
+                if (_value >= 32768)
                 {
                     State = SectionState.OnGuard;
                     _value -= 32768;

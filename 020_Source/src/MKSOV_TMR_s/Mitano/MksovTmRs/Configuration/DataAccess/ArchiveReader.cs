@@ -99,7 +99,7 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             if (archiveItem.Id == 0xFFFFFFFF)
                 emptyCount++;
 
-            if (archiveItem.DeviceStatus == Status.None)
+            if (archiveItem.DeviceStatus == (Status)0xFFFF)
                 emptyCount++;
 
             if (archiveItem.IsSended)

@@ -7,6 +7,7 @@ using System.Net;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.SKZ.Configuration.DataAccess;
 using Telmevio.SKZ.Configuration.Domain;
+using AdcConverters = Telmevio.SKZV2.Configuration.DataAccess.AdcConverters;
 
 namespace Telmevio.SKZ.Configuration.ViewModel
 {
@@ -458,16 +459,16 @@ namespace Telmevio.SKZ.Configuration.ViewModel
     {
       get
       {
-        return AdcConverters.AdcToVoltage(_generalInfo.TimeCounterPotentialMin, AdcConverters.ScaleTypes.UPotential);
+        return AdcConverters.AdcToVoltage((UInt16)_generalInfo.TimeCounterPotentialMin, AdcConverters.ScaleTypes.UPotential);
       }
 
       set
       {
-        if (value == AdcConverters.AdcToVoltage(_generalInfo.TimeCounterPotentialMin, AdcConverters.ScaleTypes.UPotential))
+        if (value == AdcConverters.AdcToVoltage((UInt16)_generalInfo.TimeCounterPotentialMin, AdcConverters.ScaleTypes.UPotential))
           return;
 
         _generalInfo.TimeCounterPotentialMin =
-        AdcConverters.VoltageToAdc(value, AdcConverters.ScaleTypes.UPotential);
+        (Int16)AdcConverters.VoltageToAdc(value, AdcConverters.ScaleTypes.UPotential);
         IsDirty = true;
         OnPropertyChanged(ViewModelExtensions.GetPropertyName(() => TimeCounterPotentialMin));
       }

@@ -90,7 +90,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             {
                 if (!_sensorConfiguration.IsMonitored)
                     return "-";
-                if (_sensorConfiguration.State != Mitano2.Enums.ZoneMode.Guarded)
+                if (_sensorConfiguration.State != Domain.SectionState.OnGuard)
                     return "Снят";
                 return "Взят";
             }
@@ -102,7 +102,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             {
                 if (!_sensorConfiguration.IsMonitored)
                     return Brushes.Gray;
-                if (_sensorConfiguration.State != Mitano2.Enums.ZoneMode.Guarded)
+                if (_sensorConfiguration.State != Domain.SectionState.OnGuard)
                     return Brushes.Green;
                 return Brushes.Blue;
             }

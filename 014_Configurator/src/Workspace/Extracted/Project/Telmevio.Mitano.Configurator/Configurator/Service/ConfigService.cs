@@ -125,6 +125,8 @@ namespace Telmevio.Mitano.Configuration.Service
                     switch (channel.ChannelType)
                     {
                         case ChannelType.COM:
+                        case ChannelType.WiFi:
+                        case ChannelType.TcpDirect:
                             {
                                 FindDeviceOnRs485(channel as IModbusChannel, device, onDeviceFound);
                                 break;
@@ -185,7 +187,7 @@ namespace Telmevio.Mitano.Configuration.Service
                         answer = channel.Read(device.Address, 0, 2);
                         break;
                     }
-                    catch (TimeoutException)
+                    catch (Exception e) when (e is TimeoutException || e is IOException || e is SlaveException)
                     {
                         continue;
                     }
@@ -552,7 +554,7 @@ namespace Telmevio.Mitano.Configuration.Service
 
             try
             {
-                var adrIter = new[] { 254 }.Concat(Enumerable.Range(from, to - from)).ToArray();
+                var adrIter = new[] { 254, to }.Concat(Enumerable.Range(from, to - from)).ToArray();
 
                 foreach (var i in adrIter)
                 {

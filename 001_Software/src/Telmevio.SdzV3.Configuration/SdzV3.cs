@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Linq;
+using System.Windows;
+using Mitano.Enums.Devices;
+using Telmevio.Mitano.Configuration;
+using Telmevio.Mitano.Configuration.Domain;
+using Telmevio.Mitano.Configuration.Service;
+using Telmevio.Mitano.Configuration.View.ProgressDialog;
+using Telmevio.SdzV3.Configuration.DataAccess;
+using Telmevio.SdzV3.Configuration.View;
+
+namespace Telmevio.SdzV3.Configuration
+{
+    /// <summary>
+    /// Расширение конфигуратора для СДЗ (ПО 2.x и 3.x)
+    /// </summary>
+    [Export(typeof(IConfigExtension))]
+    public class SdzV3 : IConfigExtension
+    {
+        private readonly List<KeyValuePair<DeviceInfo, SDZPresenter>> _presenters = new List<KeyValuePair<DeviceInfo, SDZPresenter>>();
+
+        public void Init(IHost host)
+        {
+            Host = host ?? throw new ArgumentNullException(nameof(host));
+        }
+
+        public IHost Host { get; private set; }
+
+        public IEnumerable<DevicesTypes> SupportedDevices
+        {
+            get { return new[] { DevicesTypes.SDZ }; }
+        }
+
+        public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
+        {
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.SDZ, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+        }
+
+        public Version SupportedVersionBegin
+        {
+            get { return new Version(2, 0); }
+        }
+
+        public Version SupportedVersionEnd
+        {
+            get { return new Version(3, 255); }
+        }
+
+        public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
+        {
+            var persister = new SDZRs485Persister((IModbusChannel)channel);
+            var presenter = new SDZPresenter((Rs485DeviceInfo)deviceInfo, persister, Host, this);
+            var view = new SdzView(owner);
+            presenter.Bind(view);
+            var read = ProgressDialogWindow.Execute(owner, "Чтение конфигурации", info =>
+            {
+                var steps = presenter.GetReadingSteps(info);
+                foreach (var step in steps)
+                {
+                    if (info.IsCancelled)
+                        return;
+                    step(steps.Length);
+                }
+            });
+            if (!read)
+            {
+                presenter.Close();
+                return null;
+            }
+            presenter.OnConnectionError += exception => Disconnect(deviceInfo, channel, exception);
+            _presenters.Add(new KeyValuePair<DeviceInfo, SDZPresenter>(deviceInfo, presenter));
+            return view;
+        }
+
+        public void Disconnect(DeviceInfo deviceInfo, IChannel channel, Exception exception)
+        {
+            var connection = _presenters.FirstOrDefault(p => ReferenceEquals(p.Key, deviceInfo));
+            if (connection.Value == null)
+                return;
+            if (connection.Value.Disconnect(exception))
+                _presenters.Remove(connection);
+        }
+    }
+}

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using Telmevio.Mitano.Configuration.View.ProgressDialog;
+using Telmevio.Mitano850Rs.Configuration.DataAccess;
+using Telmevio.Mitano850Rs.Configuration.Domain;
+using Telmevio.Mitano850Rs.Configuration.ViewModel;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
+using PluginSettings = Telmevio.Mitano850Rs.Configuration.DataAccess.PluginSettings;
+
+namespace Telmevio.Mitano850Rs.Configuration.View
+{
+    /// <summary>
+    /// Окно настроек ИСТОК 850RS
+    /// </summary>
+    public partial class Config850RsView : UserControl, IConfig850RsView
+    {
+        public static readonly KeyValuePair<KeyFunctions, string>[] KeyFunctionOptions =
+        {
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.NotUsed, "Не используется"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.OnOnly, "Постановка"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.OffOnly, "Снятие"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.OnOff, "Постановка и снятие"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.ForcedDisarm, "Снятие под принуждением"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.RapidResponseTeamComing, "Прибытие ГБР")
+        };
+
+        private readonly Window _owner;
+        private IISTOK850RsPresenter _presenter;
+
+        public Config850RsView(Window owner)
+        {
+            InitializeComponent();
+            _owner = owner;
+        }
+
+        public void Bind(IISTOK850RsPresenter presenter, DeviceMITANO850RsViewModel model)
+        {
+            _presenter = presenter;
+            DataContext = model;
+        }
+
+        public void SetFilters(KeyValuePair<EventTable.Group, bool>[] groups)
+        {
+            wpGroups.Children.Clear();
+            foreach (var pair in groups)
+            {
+                var group = pair.Key;
+                var checkBox = new CheckBox { Content = group.GetName(), IsChecked = pair.Value, Margin = new Thickness(2) };
+                checkBox.Click += (s, e) => _presenter.ChangeFilter(group, checkBox.IsChecked == true);
+                wpGroups.Children.Add(checkBox);
+            }
+        }
+
+        public void SetTimeFilter(bool isEnabled, DateTime? from, DateTime? to)
+        {
+            cbTimeFilter.IsChecked = isEnabled;
+            tbFilterFrom.Text = from?.ToString() ?? "";
+            tbFilterTo.Text = to?.ToString() ?? "";
+        }
+
+        public void Close()
+        {
+            _presenter?.Close();
+        }
+
+        public Key ShowReadKeyFromReaderDialog(int keyIndex)
+        {
+            object result;
+            return ProgressDialogWindow.Execute(_owner, "Считывание ключа", _presenter.ReadKeyWorkerMethod, keyIndex, out result) ? result as Key : null;
+        }
+
+        public void ShowErrorForTab(string tabName, string error)
+        {
+            var tab = FindName(tabName) as TabItem;
+            if (tab != null)
+                tab.IsSelected = true;
+            ShowError(error);
+        }
+
+        public void ShowError(string message)
+        {
+            MessageBox.Show(_owner, message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+
+        public bool QueryCloseAndLooseChanges()
+        {
+            return MessageBox.Show(_owner, "Изменения не записаны в прибор и будут потеряны. Закрыть?", "Закрытие", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
+        public bool ShowProgressDialog(Action<WorkerInfo> workerMethod, string title)
+        {
+            return ProgressDialogWindow.Execute(_owner, title, workerMethod);
+        }
+
+        public bool QueryCanDeleteKey(int index)
+        {
+            return MessageBox.Show(_owner, "Удалить ключ №" + (index + 1) + "?", "Удаление ключа", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
+        public byte[] EditKeyId(byte[] id)
+        {
+            return KeyIdWindow.Edit(_owner, id);
+        }
+
+        public string QueryFileToExport(string defaultExtention, string filter)
+        {
+            var dialog = new SaveFileDialog { DefaultExt = defaultExtention, Filter = filter, InitialDirectory = PluginSettings.Instance.InitialDirectory };
+            return dialog.ShowDialog(_owner) == true ? dialog.FileName : null;
+        }
+
+        public void SaveAllToFile()
+        {
+            var fileName = QueryFileToExport(".xml", "Файлы конфигурации (*.xml)|*.xml");
+            if (fileName != null)
+                _presenter.SaveToFile(fileName);
+        }
+
+        public bool QuerySaveAllToFile()
+        {
+            return MessageBox.Show(_owner, "Сохранить несохранённые изменения в файл?", "Сохранение", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
+        private void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == tabs && _presenter != null && tabs.SelectedItem is TabItem tab)
+                _presenter.SetCurrentPage(tab.Name);
+        }
+
+        private void SaveToFile_Click(object sender, RoutedEventArgs e)
+        {
+            SaveAllToFile();
+        }
+
+        private void LoadFromFile_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "Файлы конфигурации (*.xml)|*.xml", InitialDirectory = PluginSettings.Instance.InitialDirectory };
+            if (dialog.ShowDialog(_owner) == true)
+                _presenter.LoadFromFile(dialog.FileName);
+        }
+
+        private void ReadArchive_Click(object sender, RoutedEventArgs e)
+        {
+            _presenter.ReadArchive();
+        }
+
+        private void ExportArchive_Click(object sender, RoutedEventArgs e)
+        {
+            _presenter.ExportArchiveToPdf();
+        }
+
+        private void TimeFilter_Changed(object sender, RoutedEventArgs e)
+        {
+            if (_presenter == null)
+                return;
+            _presenter.EnableTimeFilter(cbTimeFilter.IsChecked == true);
+            _presenter.ChangeFilter(tbFilterFrom.Text, tbFilterTo.Text);
+        }
+    }
+}

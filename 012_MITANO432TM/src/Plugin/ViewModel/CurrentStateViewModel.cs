@@ -1,0 +1,178 @@
+using System;
+using System.Windows.Media;
+using Telmevio.Mitano.Configuration.ViewModel;
+using Telmevio.Mitano432Tm.Configuration.DataAccess;
+using Telmevio.Mitano432Tm.Configuration.Domain;
+using GsmUtil = Telmevio.Mitano852U4.Configuration.DataAccess.GsmUtil;
+
+namespace Telmevio.Mitano432Tm.Configuration.ViewModel
+{
+    public class CurrentStateViewModel : ViewModelBase
+    {
+        private readonly CurrentState _currentState;
+        private readonly GeneralInfo _generalInfo;
+
+        public CurrentStateViewModel(CurrentState currentState, GeneralInfo generalInfo)
+        {
+            if (currentState == null)
+            {
+                throw new ArgumentNullException(nameof(currentState));
+            }
+            _currentState = currentState;
+            _generalInfo = generalInfo;
+        }
+
+        public string DateTime => _currentState.DateTime.ToString();
+
+        public byte SignalStrength
+        {
+            get
+            {
+                if (!_currentState.SignalStrength.HasValue)
+                {
+                    return 0;
+                }
+                return (byte)(_currentState.SignalStrength.Value * 100 / 31);
+            }
+        }
+
+        public string SignalStrengthText
+        {
+            get
+            {
+                if (!_currentState.SignalStrength.HasValue)
+                {
+                    return "?";
+                }
+                try
+                {
+                    return GsmUtil.ToSignalStrength(_currentState.SignalStrength.Value) + " дБм";
+                }
+                catch (ArgumentException ex)
+                {
+                    return ex.Message;
+                }
+            }
+        }
+
+        public byte SignalQuality
+        {
+            get
+            {
+                if (!_currentState.BitErrorRate.HasValue)
+                {
+                    return 0;
+                }
+                return (byte)GsmUtil.ErrorRateToSignalQuality(_currentState.BitErrorRate.Value);
+            }
+        }
+
+        public string SignalQualityText
+        {
+            get
+            {
+                if (!_currentState.BitErrorRate.HasValue)
+                {
+                    return "?";
+                }
+                return GsmUtil.ErrorRateToSignalQuality(_currentState.BitErrorRate.Value).ToString() + " %";
+            }
+        }
+
+        public float SupplyVoltage => _currentState.SupplyVoltage;
+
+        public string SupplyVoltageText => _currentState.SupplyVoltage.ToString("F1");
+
+        public Brush SupplyVoltageBrush
+        {
+            get
+            {
+                return _generalInfo.DischargeVoltage < _currentState.SupplyVoltage ? Brushes.Lime : Brushes.Red;
+            }
+        }
+
+        public Brush CaseOpenBrush
+        {
+            get
+            {
+                if (_generalInfo.IsCaseOpeningControled)
+                {
+                    return (Brush)(_currentState.IsCaseOpen ? Brushes.Red : Brushes.Lime);
+                }
+
+                return (Brush)Brushes.Gray;
+            }
+        }
+
+        public string CaseOpenDescription
+        {
+            get
+            {
+                if (_generalInfo.IsCaseOpeningControled)
+                {
+                    return _currentState.IsCaseOpen ? "Открыт" : "Закрыт";
+                }
+
+                return "Не контролируется";
+            }
+        }
+
+        public Brush IsSupplyPresentBrush
+        {
+            get
+            {
+                if (!_generalInfo.IsSupplyPresenceControled)
+                {
+                    return Brushes.Gray;
+                }
+
+                return _currentState.IsSupplyPresent
+                    ? (Brush)Brushes.Lime
+                    : Brushes.Red;
+            }
+        }
+
+        public string IsSupplyPresentDescription
+        {
+            get
+            {
+                if (!_generalInfo.IsSupplyPresenceControled)
+                {
+                    return "Не контролируется";
+                }
+
+                return _currentState.IsSupplyPresent ? "Присутствует" : "Отсутствует";
+            }
+        }
+
+        public static explicit operator CurrentState(CurrentStateViewModel currentStateViewModel)
+        {
+            if (currentStateViewModel == null)
+            {
+                return null;
+            }
+
+            return currentStateViewModel._currentState;
+        }
+
+        public void IsSupplyPresenceControlledChanged(bool isSupplyPresenceControled)
+        {
+            _generalInfo.IsSupplyPresenceControled = isSupplyPresenceControled;
+
+            OnPropertyChanged(nameof(IsSupplyPresentBrush));
+            OnPropertyChanged(nameof(IsSupplyPresentDescription));
+        }
+
+        public void CaseOpeningControledChanged()
+        {
+            OnPropertyChanged(nameof(CaseOpenBrush));
+            OnPropertyChanged(nameof(CaseOpenDescription));
+        }
+
+        public void DischargeVoltageChanged(float dischargeVoltage)
+        {
+            _generalInfo.DischargeVoltage = dischargeVoltage;
+            OnPropertyChanged(nameof(SupplyVoltageBrush));
+        }
+    }
+}

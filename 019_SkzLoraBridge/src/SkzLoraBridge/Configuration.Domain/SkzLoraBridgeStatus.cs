@@ -1,0 +1,13 @@
+using System;
+
+namespace Telmevio.SkzLoraBridge.Configuration.Domain
+{
+    [Flags]
+    public enum SkzLoraBridgeStatus : ushort
+    {
+        Clear = 0x00,
+        IsDoorOpen = 0x01,
+        V220IsAvailable = 0x02,
+        IsInPowerSaveMode = 0x04
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DeviceStandIn;
+using Mitano.Enums.Devices;
+using Telmevio.Mitano.Configuration.Domain;
+using Telmevio.Mitano.Configuration.Service;
+using Telmevio.MksovTMMeasure2.Configuration.DataAccess;
+using Telmevio.MksovTMMeasure2.Configuration.Domain;
+using Xunit;
+
+namespace Configurator.Tests.MksovTMMeasure2
+{
+    public class MksovTMMeasure2PersisterTests
+    {
+        private const byte Address = 9;
+        // версия - как её читает поиск: major.minor.0.0
+        private static readonly Version Version = new Version(2, 4, 0, 0);
+
+        /// <summary>
+        /// Модуль отвечает на расширенное чтение 0x29 (диапазоны регистров хранения) и запоминает прочие кадры 0x29
+        /// </summary>
+        private static SimulatedDevice AddModule(DeviceSimulator sim, List<byte[]> otherFrames)
+        {
+            var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
+            dev.OtherProtocol = pdu =>
+            {
+                var reply = new List<byte> { 0x29, 0, 0, pdu[3] };
+                if (pdu[3] == 24)
+                {
+                    for (int i = 4; i + 3 < pdu.Length; i += 4)
+                    {
+                        int start = (pdu[i] << 8) | pdu[i + 1], count = (pdu[i + 2] << 8) | pdu[i + 3];
+                        reply.AddRange(pdu.Skip(i).Take(4));
+                        for (int r = start; r < start + count; r++)
+                            reply.AddRange(new[] { (byte)(dev.Holding[r] >> 8), (byte)dev.Holding[r] });
+                    }
+                }
+                else
+                    otherFrames.Add(pdu);
+                reply[1] = (byte)((reply.Count - 1) >> 8);
+                reply[2] = (byte)(reply.Count - 1);
+                return reply.ToArray();
+            };
+            return dev;
+        }
+
+        [Fact]
+        public void WritesConfigurationAndReadsItBackThroughExtendedRead()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = AddModule(sim, new List<byte[]>());
+                dev.Holding[155] = 30; dev.Holding[156] = 12; dev.Holding[157] = 3; dev.Holding[158] = 24;
+                var info = new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, Version);
+                var persister = new Persister(channel, Version);
+                var device = new Device(info);
+                var g = device.GeneralInfo;
+                g.Rs485Address = Address; g.Rs485BaudRate = 9600; g.Rs485Parity = 2; g.Rs485StopBits = 1;
+                g.AnalogIn2.UseInterpolation = true; g.AnalogIn2.InterpolationMax = 2000;
+                g.Discrete2.ChannelType = DiscreteInChannelType.Counter; g.Discrete2.ImpulsesOnKwh = 3200;
+
+                persister.WriteGeneralInfo(device);
+                var read = persister.ReadGeneralInfo(Address, out var state);
+
+                Assert.Equal(9600, read.Rs485BaudRate);
+                Assert.Equal(2, read.Rs485Parity);
+                Assert.True(read.AnalogIn2.UseInterpolation);
+                Assert.Equal(2000, read.AnalogIn2.InterpolationMax);
+                Assert.Equal(DiscreteInChannelType.Counter, read.Discrete2.ChannelType);
+                Assert.Equal(3200, read.Discrete2.ImpulsesOnKwh);
+                Assert.Equal(new DateTime(2024, 3, 12, 0, 0, 30), state.CurrentDateTime);
+            }
+        }
+
+        [Fact]
+        public void SendsCommandsToModule()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var frames = new List<byte[]>();
+                var dev = AddModule(sim, frames);
+                var persister = new Persister(channel, Version);
+                var device = new Device(new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, Version));
+
+                persister.CalibrateChannel(device, 2, 4.5f);
+                persister.ChangeDiscreteOut(device, 2, true);
+                persister.SetOutputVoltage(device, 4, 7.25f);
+                persister.ResetCounterValue(device, 2, 12.5f);
+                persister.WriteCurrentDateTime(device);
+
+                Assert.Equal(new byte[] { 0x29, 2, 0x10, 0x27, 0x10, 0, 4, 8, 0, 4, 0, 1, 0x40, 0x90, 0, 0, 0, 0 }, frames.Single());
+                Assert.True(dev.Coils[2]);
+                Assert.Equal(725, dev.Holding[0x9c40]);
+                Assert.True(Math.Abs((persister.ReadCurrentState(Address).CurrentDateTime - DateTime.Now).TotalSeconds) < 5);
+                Assert.Equal(12.5f, BitConverter.ToSingle(new[] { (byte)(dev.Holding[206] >> 8), (byte)dev.Holding[206], (byte)(dev.Holding[207] >> 8), (byte)dev.Holding[207] }, 0));
+            }
+        }
+
+        [Fact]
+        public void SavesConfigurationToFileAndLoadsIt()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                using (var sim = new DeviceSimulator())
+                using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+                {
+                var persister = new Persister(channel, Version);
+                var device = new Device(new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, Version));
+                device.GeneralInfo.Rs485BaudRate = 19200;
+                device.GeneralInfo.AnalogIn3.InterpolationMin = 400;
+                device.GeneralInfo.Discrete1.ChannelType = DiscreteInChannelType.Counter;
+                device.GeneralInfo.Discrete2.ImpulsesOnKwh = 1600;
+
+                persister.SaveToFile(device, file);
+                var loaded = persister.LoadFromFile(file);
+
+                Assert.Equal(19200, loaded.GeneralInfo.Rs485BaudRate);
+                Assert.Equal(400, loaded.GeneralInfo.AnalogIn3.InterpolationMin);
+                Assert.Equal(DiscreteInChannelType.Counter, loaded.GeneralInfo.Discrete1.ChannelType);
+                Assert.Equal(1600, loaded.GeneralInfo.Discrete2.ImpulsesOnKwh);
+                Assert.Equal(Address, loaded.DeviceInfo.Address);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+    }
+}

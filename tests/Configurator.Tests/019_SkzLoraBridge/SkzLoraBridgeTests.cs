@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using DeviceStandIn;
+using Mitano.Enums.Devices;
+using Telmevio.Mitano.Configuration.Domain;
+using Telmevio.Mitano.Configuration.Service;
+using Telmevio.SkzLoraBridge.Configuration.DataAccess;
+using Telmevio.SkzLoraBridge.Configuration.Domain;
+using Telmevio.SkzLoraBridge.Configuration.Domain.Rs485;
+using Xunit;
+
+namespace Configurator.Tests.SkzLoraBridge
+{
+    public class SkzLoraBridgeTests
+    {
+        private const byte Address = 5;
+        private static readonly Version Version = new Version(1, 2, 0, 0);
+
+        private static Rs485DeviceInfo Info()
+        {
+            return new Rs485DeviceInfo(Address, DevicesTypes.SkzLoraBridge, Version);
+        }
+
+        private static DeviceSkzLoraBridge NewDevice()
+        {
+            return new DeviceSkzLoraBridge(Info());
+        }
+
+        /// <summary>Запись архива: 28 байт (id, батарея, GSM, статус, потенциал, напряжение, ток, время замера, время отправки, отправлена)</summary>
+        private static byte[] Record(uint id, byte status, ushort potential, DateTime time)
+        {
+            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, status };
+            r.AddRange(BitConverter.GetBytes(potential));
+            r.AddRange(BitConverter.GetBytes((ushort)2100));
+            r.AddRange(BitConverter.GetBytes((ushort)2200));
+            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
+            r.AddRange(Enumerable.Repeat((byte)0, 7));
+            r.Add(0);
+            return r.ToArray();
+        }
+
+        [Fact]
+        public void WritesConfigurationWithRs485TablesAndReadsItBack()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+                var device = NewDevice();
+                var g = device.GeneralInfo;
+                g.GeneralIpAddress = IPAddress.Parse("10.1.2.3"); g.GeneralTcpPort = 5020;
+                g.ReserveIpAddress = IPAddress.Parse("10.1.2.4"); g.ReserveTcpPort = 5021;
+                g.GsmApn = "internet.example"; g.GsmLogin = "user"; g.GsmPassword = "pass";
+                g.GpsLatHi = 55; g.GpsLatLow = 751234; g.GpsLongHi = -37; g.GpsLongLow = 617300;
+                g.BroadcastScanTimeSeconds = 30; g.SendBroadcastIntervalSeconds = 600;
+                g.TransmitPower = 14; g.SpreadingFactor = 9; g.CodingRate = 1; g.Bandwidth = 7; g.Id = 100200;
+                g.Rs485Config2 = new Rs485MasterConfig(new List<Rs485RequestDevice>
+                {
+                    new Rs485RequestDevice(17, 4000, 60, 5, new List<RegistersRange> { new RegistersRange(100, 10, 4) })
+                });
+                g.Rs485Config3 = new Rs485SlaveConfig(33,
+                    new List<Rs485LoraDevice> { new Rs485LoraDevice(2, 900001), new Rs485LoraDevice(3, 900002) },
+                    new List<Rs485LoraMessageParam>
+                    {
+                        new Rs485LoraMessageParam(12, Rs485LoraMessageParam.LoraMessageParamSize.TwoBytes,
+                            Rs485LoraMessageParam.LoraMessageParamBytesOrder.Direct, 1, 4)
+                    });
+
+                persister.WriteGeneralInfo(device);
+                var read = persister.ReadGeneralInfo(Address, out var state);
+
+                Assert.Equal(IPAddress.Parse("10.1.2.3"), read.GeneralIpAddress);
+                Assert.Equal(5020, read.GeneralTcpPort);
+                Assert.Equal(IPAddress.Parse("10.1.2.4"), read.ReserveIpAddress);
+                Assert.Equal(5021, read.ReserveTcpPort);
+                Assert.Equal("internet.example", read.GsmApn);
+                Assert.Equal("user", read.GsmLogin);
+                Assert.Equal("pass", read.GsmPassword);
+                Assert.Equal(55, read.GpsLatHi);
+                Assert.Equal(751234u, read.GpsLatLow);
+                Assert.Equal(-37, read.GpsLongHi);
+                Assert.Equal(617300u, read.GpsLongLow);
+                Assert.Equal(new ushort[] { 30, 600, 14, 9, 1, 7 },
+                    new[] { read.BroadcastScanTimeSeconds, read.SendBroadcastIntervalSeconds, read.TransmitPower, read.SpreadingFactor, read.CodingRate, read.Bandwidth });
+                Assert.Equal(100200u, read.Id);
+                Assert.Equal(23205, dev.Holding[300]);
+
+                var master = Assert.IsType<Rs485MasterConfig>(read.Rs485Config2);
+                var requested = master.RequestDevices[0];
+                Assert.Equal(17, requested.RsAddress);
+                Assert.Equal(4000u, requested.DeviceId);
+                Assert.Equal(60, requested.RequestIntervalSeconds);
+                Assert.Equal(5, requested.RequestAnswerTimeoutSeconds);
+                Assert.Equal(100, requested.RequestRegisters[0].StartRegister);
+                Assert.Equal(10, requested.RequestRegisters[0].Count);
+                Assert.Equal(4, requested.RequestRegisters[0].Command);
+
+                var slave = Assert.IsType<Rs485SlaveConfig>(read.Rs485Config3);
+                Assert.Equal(33, slave.RsAddress);
+                Assert.Equal(new uint[] { 900001, 900002 }, slave.LoraDevices.Select(d => d.DeviceId));
+                Assert.Equal(new ushort[] { 2, 3 }, slave.LoraDevices.Select(d => d.RsAddress));
+                var param = Assert.Single(slave.MessagesParams);
+                Assert.Equal(12, param.RegisterAddress);
+                Assert.Equal(Rs485LoraMessageParam.LoraMessageParamSize.TwoBytes, param.Size);
+                Assert.Equal(Rs485LoraMessageParam.LoraMessageParamBytesOrder.Direct, param.Order);
+                Assert.Equal(1, param.OffsetBytesCnt);
+                Assert.Equal(4, param.LoraMessageType);
+                Assert.NotNull(state);
+            }
+        }
+
+        [Fact]
+        public void DisabledInterfacesAreWrittenAsZeroAndReadBackDisabled()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                dev.Holding[147] = 0x100;
+                dev.Holding[148] = 0x200;
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+                var device = NewDevice();
+                device.GeneralInfo.GeneralIpAddress = IPAddress.Loopback;
+                device.GeneralInfo.ReserveIpAddress = IPAddress.Loopback;
+
+                persister.WriteGeneralInfo(device);
+                var read = persister.ReadGeneralInfo(Address, out _);
+
+                Assert.Equal(0, dev.Holding[147]);
+                Assert.Equal(0, dev.Holding[148]);
+                Assert.Equal(Rs485Modes.Disabled, read.Rs485Config2.Mode);
+                Assert.Equal(Rs485Modes.Disabled, read.Rs485Config3.Mode);
+            }
+        }
+
+        [Fact]
+        public void ReadsLiveStateWithLoraNodes()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                dev.Holding[42] = 0x0100; dev.Holding[43] = 77;
+                dev.Holding[60] = 1;
+                dev.Holding[62] = 0x0001; dev.Holding[63] = 0x0002; dev.Holding[64] = 12; dev.Holding[65] = unchecked((ushort)-90); dev.Holding[66] = 7;
+                dev.Holding[106] = 3; dev.Holding[107] = 2; dev.Holding[108] = 5; dev.Holding[109] = 4;
+
+                var state = new SkzLoraBridgeRs485Persister(channel, Info()).ReadCurrentState(Address);
+
+                Assert.True(state.IsPowerEnable);
+                Assert.False(state.IsBatteryCharging);
+                Assert.Equal(77, state.BatteryLvl);
+                var node = Assert.Single(state.VisibleNodes);
+                Assert.Equal(0x00010002u, node.Id);
+                Assert.Equal(-90, node.Rssi);
+                Assert.Equal(new ushort[] { 3, 2, 5, 4 },
+                    new[] { state.CurrentLoraStatus, state.PrevLoraStatus, state.FindedInBroadcastDevices, state.WorkingLoraChannelNum });
+            }
+        }
+
+        [Fact]
+        public void ClockSyncSetsTheTimeTheStateReadsBack()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+
+                persister.WriteCurrentDateTime(NewDevice());
+                var state = persister.ReadCurrentState(Address);
+
+                Assert.InRange((state.CurrentDateTime - DateTime.Now).TotalSeconds, -5, 5);
+                Assert.Equal(23205, dev.Holding[300]);
+            }
+        }
+
+        [Fact]
+        public void SerialNumberUpdateWritesStampAndReadsNumber()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                for (var i = 0; i < 7; i++) dev.Input[29 + i] = (ushort)(i + 1);
+                var general = new GeneralInfo();
+
+                new SkzLoraBridgeRs485Persister(channel, Info()).UpdateSerialNumber(Address, general);
+
+                Assert.Equal(new ushort[] { 2, 7, 0, 1, 6, 0, 8 }, dev.Holding.Skip(1000).Take(7));
+                Assert.Equal(DateTime.Now.Year - 2000, dev.Holding[1009]);
+                Assert.Equal(new ushort[] { 1, 2, 3, 4, 5, 6, 7 }, general.SerialNumber);
+            }
+        }
+
+        [Fact]
+        public void ServiceModeFlagIsWrittenToItsRegister()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                var device = NewDevice();
+                device.GeneralInfo.ServiceModeEnable = 1;
+
+                new SkzLoraBridgeRs485Persister(channel, Info()).WriteServiceModeRegisters(device);
+
+                // регистр 50, значение в порядке байт, в котором его шлют и соседние расширения (КИП, СКЗ)
+                Assert.Equal(0x0100, dev.Holding[50]);
+            }
+        }
+
+        [Fact]
+        public void ReadsArchiveRecords()
+        {
+            var t0 = new DateTime(2024, 3, 1, 10, 0, 0);
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                dev.Input[17] = 3;
+                dev.Input[19] = 3;
+                dev.OtherProtocol = pdu =>
+                {
+                    var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
+                    var reply = new List<byte> { 0x28, 0, 8, 32 };
+                    for (var i = 0; i < pdu[8]; i++)
+                        reply.AddRange(Record((uint)(start + i), (byte)(i % 2 == 0 ? 1 : 4), (ushort)(2047 + 190 * (start + i)), t0.AddMinutes(start + i)));
+                    reply[1] = (byte)((reply.Count - 1) >> 8);
+                    reply[2] = (byte)(reply.Count - 1);
+                    return reply.ToArray();
+                };
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+
+                Assert.Equal(3u, persister.ReadArchiveRecordsCount(Address));
+                Assert.Equal(3u, persister.ReadArchiveLastWrited(Address));
+                var items = persister.ReadArchive(Address, 1, 3, 0).ToArray();
+
+                Assert.Equal(new uint[] { 1, 2, 3 }, items.Select(i => i.RecordNum));
+                Assert.Equal(t0.AddMinutes(3), items[2].MeasureTime);
+                Assert.Equal(SkzLoraBridgeStatus.IsDoorOpen, items[0].DeviceStatus);
+                Assert.Equal(SkzLoraBridgeStatus.IsInPowerSaveMode, items[1].DeviceStatus);
+                Assert.False(items[0].HasErrors);
+                Assert.Equal(1.0, AdcConverters.AdcToVoltage(items[0].Potential, AdcConverters.ScaleTypes.UPotential));
+            }
+        }
+
+        [Fact]
+        public void SavesConfigurationToFileAndLoadsIt()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                var device = NewDevice();
+                device.GeneralInfo.Id = 4321; device.GeneralInfo.DoorControlEnable = true; device.GeneralInfo.DoorControllerType = 1;
+                device.GeneralInfo.AlarmsEnableMask = 0x21;
+                DeviceSkzLoraBridge loaded;
+                using (var sim = new DeviceSimulator())
+                using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+                {
+                    var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+                    persister.SaveToFile(device, file);
+                    loaded = persister.LoadFromFile(file);
+                }
+
+                Assert.Equal(4321u, loaded.GeneralInfo.Id);
+                Assert.True(loaded.GeneralInfo.DoorControlEnable);
+                Assert.Equal(1, loaded.GeneralInfo.DoorControllerTypeNew);
+                Assert.Equal(0x21, loaded.GeneralInfo.AlarmsEnableMask);
+                Assert.Equal(Rs485Modes.Disabled, loaded.GeneralInfo.Rs485Config2.Mode);
+                Assert.Equal(Address, loaded.DeviceInfo.Address);
+                Assert.Equal(DevicesTypes.SkzLoraBridge, loaded.DeviceInfo.Type);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+    }
+}
