@@ -479,6 +479,7 @@ namespace Telmevio.Mitano.Configuration
             var serverChannel = await InitTcpServerChannel();
             InitRs485Channel();
             InitDirectConnection();
+            InitWifiConnection();
             var channels = ChannelsRepository.GetChannels();
 
             ChannelTreeViewModel = new ChannelTreeViewModel(channels);
@@ -504,6 +505,21 @@ namespace Telmevio.Mitano.Configuration
             catch (Exception ex)
             {
                 _log.Error($"Ошибка при подключении к {Options.DirectConnectHost}:{Options.DirectConnectPort}.\r\n{ex}");
+            }
+        }
+
+        private void InitWifiConnection()
+        {
+            var rc = ChannelsRepository.Find(ChannelType.WiFi);
+            if (rc != null) ChannelsRepository.Remove(rc);
+            if (!Options.WifiEnable) return;
+            try
+            {
+                ChannelsRepository.Add(new ModBusMasterChannel(new TcpClientAdapter(new TcpClient(Options.WifiIpAddress, Options.WifiPort)), Options.WifiReadTimeoutMilliseconds, true, ChannelType.WiFi));
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"Ошибка при подключении к {Options.WifiIpAddress}:{Options.WifiPort}.\r\n{ex}");
             }
         }
 
