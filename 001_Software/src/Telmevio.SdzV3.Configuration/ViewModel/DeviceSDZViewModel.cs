@@ -404,7 +404,7 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 			{
 				LogMessage("Проверка наличия обновлений...");
 				string deviceType = ((int)_device.DeviceInfo.Type).ToString();
-				string url = "http://updates.vendor.example/index.php?device_type=" + deviceType;
+				string url = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.vendor.example/index.php?device_type=") + deviceType;
 				var web = new WebClient();
 				byte[] docBytes;
 				try

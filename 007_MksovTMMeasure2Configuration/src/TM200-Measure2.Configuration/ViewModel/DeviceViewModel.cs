@@ -392,7 +392,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.ViewModel
             {
                 LogMessage("Проверка наличия обновлений...");
                 string deviceType = ((int)_device.DeviceInfo.Type).ToString();
-                string addr = "http://updates.firmware-host.example/index.php?device_type=" + deviceType;
+                string addr = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.firmware-host.example/index.php?device_type=") + deviceType;
                 System.Net.WebClient webClient = new System.Net.WebClient();
                 var data = new byte[0];
                 try

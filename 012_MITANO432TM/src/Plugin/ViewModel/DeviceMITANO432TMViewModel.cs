@@ -1184,7 +1184,7 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                     LogMessage("Проверка наличия обновлений...");
                     string devType = ((int)_device.DeviceInfo.Type).ToString();
 
-                    string updateServerUrl = string.Format(@"http://updates.firmware.example/index.php?device_type=" + devType);
+                    string updateServerUrl = string.Format(Telmevio.Mitano.Configuration.Updates.UpdateServer.Address(@"http://updates.firmware.example/index.php?device_type=") + devType);
 
                     WebClient wc = new WebClient();
                     byte[] wcControlFile;

@@ -750,7 +750,7 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
             {
                 LogMessage("Проверка наличия обновлений...");
                 string type = ((int)_device.DeviceInfo.Type).ToString();
-                string url = "http://updates.device-vendor.example/index.php?device_type=" + type;
+                string url = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.device-vendor.example/index.php?device_type=") + type;
 
                 var client = new WebClient();
                 byte[] data;

@@ -931,7 +931,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 var deviceType = ((int)_device.DeviceInfo.Type).ToString();
 
                 //Получение новой прошивки
-                var uri = "http://updates.example/index.php?device_type=" + deviceType;
+                var uri = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.example/index.php?device_type=") + deviceType;
 
                 var wc = new WebClient();
 

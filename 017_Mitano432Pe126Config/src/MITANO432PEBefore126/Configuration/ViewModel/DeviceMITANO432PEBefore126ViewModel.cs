@@ -1032,7 +1032,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
             {
                 LogMessage("Проверка наличия обновлений...");
                 string type = ((int)_device.DeviceInfo.Type).ToString();
-                string filename = "http://updates.vendor.example/index.php?device_type=" + type;
+                string filename = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.vendor.example/index.php?device_type=") + type;
                 var w = new System.Net.WebClient();
                 byte[] data;
                 try

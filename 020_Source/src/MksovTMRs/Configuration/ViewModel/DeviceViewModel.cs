@@ -500,7 +500,7 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
             {
                     LogMessage("Проверка наличия обновлений...");
                     var typeNum = ((int) _device.DeviceInfo.Type).ToString();
-                    var url = "http://updates.example/index.php?device_type=" + typeNum;
+                    var url = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.example/index.php?device_type=") + typeNum;
                     var client = new WebClient();
 
                     byte[] xmlFileStream;

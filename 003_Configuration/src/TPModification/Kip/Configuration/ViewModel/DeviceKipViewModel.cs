@@ -543,7 +543,7 @@ namespace Telmevio.Kip.Configuration.ViewModel
             {
                 LogMessage("Проверка наличия обновлений...");
                 string type = ((int)_device.DeviceInfo.Type).ToString();
-                string url = string.Format("http://updates.telmevio.example/index.php?device_type={0}", type);
+                string url = string.Format(Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.telmevio.example/index.php?device_type={0}"), type);
                 WebClient cl = new WebClient();
                 byte[] data;
 

@@ -440,7 +440,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
             {
                 LogMessage("Проверка наличия обновлений...");
                 var devType = ((int)_device.DeviceInfo.Type).ToString();
-                string path = "http://updates.telmevio.ru/index.php?device_type=" + devType;
+                string path = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.telmevio.ru/index.php?device_type=") + devType;
                 var client = new WebClient();
                 byte[] buffer;
                 try

@@ -1202,7 +1202,7 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                 LogMessage("Проверка наличия обновлений...");
 
                 string devType = ((int)((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).Type).ToString();
-                var urlString = "http://updates.example/index.php?device_type=" + devType;
+                var urlString = Telmevio.Mitano.Configuration.Updates.UpdateServer.Address("http://updates.example/index.php?device_type=") + devType;
 
                 var wc = new WebClient { Proxy = null };
                 WebRequest.DefaultWebProxy = null;
