@@ -1,10 +1,10 @@
 using System;
 
-namespace Telmevio.SdzV3.Configuration.Updates
+namespace Telmevio.Mitano.Configuration.Updates
 {
     public class ReceiveMessageArgs
     {
-        public readonly FwUpdateMessages Type;
+        public readonly byte Type;
         public readonly byte[] Data;
         public readonly byte[] AllMessage;
 
@@ -27,7 +27,7 @@ namespace Telmevio.SdzV3.Configuration.Updates
                 return;
             }
 
-            Type = (FwUpdateMessages)data[3];
+            Type = data[3];
             Data = new byte[data.Length - 4];
             Array.Copy(data, 4, Data, 0, Data.Length);
             AllMessage = new byte[data.Length];

@@ -1,12 +1,12 @@
 using System;
 
-namespace Telmevio.SdzV3.Configuration.Updates
+namespace Telmevio.Mitano.Configuration.Updates
 {
     public static class FwLoaderErrorHandler
     {
         public static bool ErrorMessageHandler(ReceiveMessageArgs msg, Action<String> raiseEvent)
         {
-            if(msg.Type != FwUpdateMessages.Error)
+            if(msg.Type != (byte)AnswerType.ERROR)
             {
                 return false;
             }

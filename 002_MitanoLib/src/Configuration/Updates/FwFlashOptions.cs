@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Telmevio.SdzV3.Configuration.Updates
+namespace Telmevio.Mitano.Configuration.Updates
 {
     public class FwFlashOptions : IEquatable<FwFlashOptions>
     {
@@ -28,8 +28,8 @@ namespace Telmevio.SdzV3.Configuration.Updates
                 _deviceType = value;
             }
         }
-        public string HWVersion { get; set; }
-        public string SWVersion { get; set; }
+        public Version HWVersion { get; set; }
+        public Version SWVersion { get; set; }
         public string CDate { get; set; }
         #endregion
 
@@ -88,8 +88,8 @@ namespace Telmevio.SdzV3.Configuration.Updates
 
             if (MCU != null) options["MCU"] = MCU;
             if (DeviceType != null) options["DeviceType"] = DeviceTypeFull;
-            if (HWVersion != null) options["HWVersion"] = HWVersion;
-            if (SWVersion != null) options["SWVersion"] = SWVersion;
+            if (HWVersion != null) options["HWVersion"] = HWVersion.ToString();
+            if (SWVersion != null) options["SWVersion"] = SWVersion.ToString();
             if (CDate != null) options["CDate"] = CDate;
 
             return options;
@@ -109,8 +109,8 @@ namespace Telmevio.SdzV3.Configuration.Updates
             result &= this.FileCrc == option.FileCrc;
             result &= this.MCU == option.MCU;
             result &= this.DeviceTypeFull == option.DeviceTypeFull;
-            result &= this.HWVersion == option.HWVersion;
-            result &= this.SWVersion == option.SWVersion;
+            result &= Equals(this.HWVersion, option.HWVersion);
+            result &= Equals(this.SWVersion, option.SWVersion);
             result &= this.CDate == option.CDate;
 
             return result;
