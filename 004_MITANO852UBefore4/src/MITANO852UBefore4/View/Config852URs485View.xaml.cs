@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using Microsoft.Win32;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.Mitano852U4.Configuration.DataAccess;
@@ -157,23 +154,6 @@ namespace Telmevio.Mitano852U4.Configuration.View
         {
             _presenter.ChangeFilter(tbFilterFrom.Text, tbFilterTo.Text);
             _presenter.EnableTimeFilter(cbTimeFilter.IsChecked == true);
-        }
-    }
-
-    /// <summary>
-    /// IP-адрес в текст и обратно; неверный текст даёт null, и модель представления показывает ошибку
-    /// </summary>
-    public class IpAddressConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null ? string.Empty : value.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            IPAddress address;
-            return IPAddress.TryParse((string)value, out address) ? address : null;
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -237,23 +235,6 @@ namespace Telmevio.MitanoKalancha.Configuration.View
         private void TimeFilter_Changed(object sender, RoutedEventArgs e)
         {
             _presenter.ChangeFilter(tbFilterFrom.Text, tbFilterTo.Text);
-        }
-    }
-
-    /// <summary>
-    /// Преобразует IP-адрес в текст и обратно (null для неверного текста)
-    /// </summary>
-    public class IpAddressConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null ? "" : value.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            IPAddress address;
-            return IPAddress.TryParse((string)value, out address) ? address : null;
         }
     }
 }

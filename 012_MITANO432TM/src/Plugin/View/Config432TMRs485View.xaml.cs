@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using Microsoft.Win32;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.Mitano432Tm.Configuration.DataAccess;
@@ -179,23 +176,6 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                 return;
             _presenter.EnableTimeFilter(cbTimeFilter.IsChecked == true);
             _presenter.ChangeFilter(tbFilterFrom.Text, tbFilterTo.Text);
-        }
-    }
-
-    /// <summary>
-    /// IP-адрес в текст и обратно; неверный текст даёт null, и модель представления показывает ошибку
-    /// </summary>
-    public class IpAddressConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null ? string.Empty : value.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            IPAddress address;
-            return IPAddress.TryParse((string)value, out address) ? address : null;
         }
     }
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using Microsoft.Win32;
 using Telmevio.Mitano.Configuration.View.ProgressDialog;
 using Telmevio.MitanoDtr.Configuration.Domain;
@@ -121,23 +118,6 @@ namespace Telmevio.MitanoDtr.Configuration.View
         private void TimeFilterText_LostFocus(object sender, RoutedEventArgs e)
         {
             _presenter.ChangeFilter(FilterFrom.Text, FilterTo.Text);
-        }
-    }
-
-    /// <summary>
-    /// Преобразует IP-адрес в строку и обратно.
-    /// </summary>
-    public class IpAddressConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null ? "" : value.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            IPAddress address;
-            return IPAddress.TryParse((string)value, out address) ? address : DependencyProperty.UnsetValue;
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -104,8 +102,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                 panel.Children.Add(box);
             }
             var window = new Window { Title = "Код ключа", Owner = _owner, SizeToContent = SizeToContent.WidthAndHeight, DataContext = model };
-            var ok = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(2) };
-            ok.Click += (s, e) => window.DialogResult = model.Error == null;
+            model.SaveCommand = new Telmevio.Mitano.Configuration.ViewModel.RelayCommand(x => window.DialogResult = true, x => model.Error == null);
+            var ok = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(2), Command = model.SaveCommand };
             panel.Children.Add(ok);
             window.Content = panel;
             return window.ShowDialog() == true ? id : null;
@@ -164,23 +162,6 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
         private void TimeFilterText_LostFocus(object sender, RoutedEventArgs e)
         {
             _presenter.ChangeFilter(FilterFrom.Text, FilterTo.Text);
-        }
-    }
-
-    /// <summary>
-    /// Преобразует IP-адрес в строку и обратно.
-    /// </summary>
-    public class IpAddressConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null ? "" : value.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            IPAddress address;
-            return IPAddress.TryParse((string)value, out address) ? address : DependencyProperty.UnsetValue;
         }
     }
 }

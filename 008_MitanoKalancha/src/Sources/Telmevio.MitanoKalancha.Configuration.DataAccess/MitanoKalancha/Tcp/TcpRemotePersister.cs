@@ -504,7 +504,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 
         public PgmOut ReadPgm(byte unitAddress, bool first)
         {
-            var startAddress = (ushort)(first ? 0x0154 : 0x017A);
+            var startAddress = (ushort)(first ? 0x0154 : 0x0186);
             var b = _channel.Read(unitAddress, startAddress, 37).ToArray().UShortsToBytes();
             var result = new PgmOut();
             using (var stream = new MemoryStream(b))
@@ -807,7 +807,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 
         public void WritePgmOut(byte unitAddress, bool first, PgmOut pgmOut)
         {
-            var startAddress = (ushort)(first ? 0x0154 : 0x017A);
+            var startAddress = (ushort)(first ? 0x0154 : 0x0186);
             ushort[] data;
             using (var stream = new MemoryStream())
             using (var writer = new BinaryWriter(stream, System.Text.Encoding.ASCII))
@@ -927,6 +927,8 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 // Записывает новый адрес прибора.
                 data = new ushort[] { device.NewAddress };
                 _channel.Write(device.DeviceInfo.Address, startAddress: 0x0003, data: data);
+                device.DeviceInfo.Address = device.NewAddress;
+                WriteConfigDateTime(device.Address);
             }
             // Записывает ID.
             data = new[] { (ushort)(device.GeneralInfo.Id >> 16), (ushort)(device.GeneralInfo.Id & 0x0000FFFF) };
