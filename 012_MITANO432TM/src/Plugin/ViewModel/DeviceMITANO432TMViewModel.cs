@@ -138,16 +138,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
             UpdateDevice = new RelayCommand(_ => UpdateDeviceFunc());
             SaveDownloadedUpdate = new RelayCommand(_ => SaveDownloadedUpdateFunc());
             EnterTempPassword = new RelayCommand(x => EnterTempPasswordFunc());
-            AddNewConfig = new RelayCommand(_ => RsIntegrationConfig.AddNewConfig(new Rs485DeviceConfiguration(
-                (byte)Enumerable.Range(1, Rs485DeviceConfiguration.MaxCount).FirstOrDefault(a => RsIntegrationConfig.RsDevicesConfigurations.All(c => c.AddressRs485 != a)), false, global::Mitano.Enums.Devices.DevicesTypes.Unknown, 0)),
-                _ => RsIntegrationConfig.RsDevicesConfigurations.Count < Rs485DeviceConfiguration.MaxCount);
-            DeleteSelectedConfig = new RelayCommand(_ =>
-            {
-                foreach (var config in RsIntegrationConfig.SelectedConfig.Where(c => !c.IsThisDevice))
-                {
-                    RsIntegrationConfig.DeleteConfig(config);
-                }
-            }, _ => RsIntegrationConfig.SelectedConfig != null);
         }
 
         #region Properties
@@ -171,8 +161,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
         public ICommand SavePageToDeviceCommand { get; private set; }
         public ICommand SynchronizeCommand { get; private set; }
         public ICommand TestPgmCommand { get; private set; }
-        public ICommand AddNewConfig { get; }
-        public ICommand DeleteSelectedConfig { get; }
         public ICommand EnterTempPassword { get; }
 
         private readonly EventCapabilities _eventCapabilities = new EventCapabilities();
