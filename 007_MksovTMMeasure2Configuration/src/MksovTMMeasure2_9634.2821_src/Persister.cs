@@ -217,7 +217,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
         public void SetOutputVoltage(Device device, int channel, float voltage)
         {
             _channel.WriteSingleRegister(device.DeviceInfo.Address, (ushort)0x9c40,
-                                         (ushort)(Math.Round(voltage, 2) * 100));
+                                         (ushort)Math.Round(voltage * 100));
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
         void WriteAnalogSettings(BinaryWriter w, AnalogChannelSettings settings)
         {
             w.WriteUInt16((ushort)(settings.UseInterpolation ? 1 : 0)); //08
-            w.WriteUInt16(0);                           //09
+            w.WriteUInt16(settings.InterpolationMin);                           //09
             w.WriteUInt16(settings.InterpolationMax);                           //10
         }
 

@@ -59,7 +59,7 @@ namespace Configurator.Tests.MksovTMMeasure2
                 var device = new Device(info);
                 var g = device.GeneralInfo;
                 g.Rs485Address = Address; g.Rs485BaudRate = 9600; g.Rs485Parity = 2; g.Rs485StopBits = 1;
-                g.AnalogIn2.UseInterpolation = true; g.AnalogIn2.InterpolationMax = 2000;
+                g.AnalogIn2.UseInterpolation = true; g.AnalogIn2.InterpolationMin = 400; g.AnalogIn2.InterpolationMax = 2000;
                 g.Discrete2.ChannelType = DiscreteInChannelType.Counter; g.Discrete2.ImpulsesOnKwh = 3200;
 
                 persister.WriteGeneralInfo(device);
@@ -68,6 +68,7 @@ namespace Configurator.Tests.MksovTMMeasure2
                 Assert.Equal(9600, read.Rs485BaudRate);
                 Assert.Equal(2, read.Rs485Parity);
                 Assert.True(read.AnalogIn2.UseInterpolation);
+                Assert.Equal(400, read.AnalogIn2.InterpolationMin);
                 Assert.Equal(2000, read.AnalogIn2.InterpolationMax);
                 Assert.Equal(DiscreteInChannelType.Counter, read.Discrete2.ChannelType);
                 Assert.Equal(3200, read.Discrete2.ImpulsesOnKwh);
@@ -88,13 +89,13 @@ namespace Configurator.Tests.MksovTMMeasure2
 
                 persister.CalibrateChannel(device, 2, 4.5f);
                 persister.ChangeDiscreteOut(device, 2, true);
-                persister.SetOutputVoltage(device, 4, 7.25f);
+                persister.SetOutputVoltage(device, 4, 0.29f);
                 persister.ResetCounterValue(device, 2, 12.5f);
                 persister.WriteCurrentDateTime(device);
 
                 Assert.Equal(new byte[] { 0x29, 2, 0x10, 0x27, 0x10, 0, 4, 8, 0, 4, 0, 1, 0x40, 0x90, 0, 0, 0, 0 }, frames.Single());
                 Assert.True(dev.Coils[2]);
-                Assert.Equal(725, dev.Holding[0x9c40]);
+                Assert.Equal(29, dev.Holding[0x9c40]);
                 Assert.True(Math.Abs((persister.ReadCurrentState(Address).CurrentDateTime - DateTime.Now).TotalSeconds) < 5);
                 Assert.Equal(12.5f, BitConverter.ToSingle(new[] { (byte)(dev.Holding[206] >> 8), (byte)dev.Holding[206], (byte)(dev.Holding[207] >> 8), (byte)dev.Holding[207] }, 0));
             }
@@ -129,6 +130,97 @@ namespace Configurator.Tests.MksovTMMeasure2
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ReadsLiveState()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = AddModule(sim, new List<byte[]>());
+                dev.Input[1] = 1234; dev.Input[2] = 2047; dev.Input[3] = 1; dev.Input[4] = unchecked((ushort)-250);
+                dev.Input[13] = 725; dev.Input[14] = 718;
+                dev.Input[15] = 1; dev.Input[16] = 1236;
+                var kwh = BitConverter.GetBytes(42.5f);
+                dev.Input[19] = (ushort)((kwh[0] << 8) | kwh[1]); dev.Input[20] = (ushort)((kwh[2] << 8) | kwh[3]);
+                dev.Inputs[2] = true; dev.Coils[1] = true;
+                dev.Holding[153] = 14; dev.Holding[154] = 31; dev.Holding[155] = 2; dev.Holding[156] = 9; dev.Holding[157] = 11; dev.Holding[158] = 25;
+                var persister = new Persister(channel, Version);
+
+                var state = persister.ReadCurrentState(Address);
+
+                Assert.Equal(12.34f, state.AnalogIn1.Voltage);
+                Assert.Equal(2047, state.AnalogIn1.DacValue);
+                Assert.True(state.AnalogIn1.IsCalibrationOn);
+                Assert.Equal(-2.5f, state.AnalogIn1.InterpolatedValue);
+                Assert.Equal(7.25f, state.AnalogOut1.Voltage);
+                Assert.Equal(7.18f, state.AnalogOut1.MeasuredVoltage);
+                Assert.Equal(InputPowerType.External, state.InputPowerType);
+                Assert.Equal(12.4f, state.InputPowerVoltage);
+                Assert.Equal(0f, state.DiscreteIn1CounterKwh);
+                Assert.Equal(42.5f, state.DiscreteIn2CounterKwh);
+                Assert.False(state.DiscreteIn1State);
+                Assert.True(state.DiscreteIn2State);
+                Assert.True(state.DiscreteOut1State);
+                Assert.False(state.DiscreteOut2State);
+                Assert.Equal(new DateTime(2025, 11, 9, 14, 31, 2), state.CurrentDateTime);
+            }
+        }
+
+        /// <summary>
+        /// Запись архива, 28 байт: номер, батарея, GSM, статус, потенциал, напряжение, ток, время измерения и отправки, признак отправки
+        /// </summary>
+        private static byte[] Record(uint id, DateTime time)
+        {
+            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, 2 };
+            r.AddRange(BitConverter.GetBytes((ushort)2047));
+            r.AddRange(BitConverter.GetBytes((ushort)2100));
+            r.AddRange(BitConverter.GetBytes((ushort)2200));
+            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
+            r.AddRange(Enumerable.Repeat((byte)0, 7));
+            r.Add(1);
+            return r.ToArray();
+        }
+
+        [Fact]
+        public void ReadsArchive()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
+                var t0 = new DateTime(2025, 11, 9, 10, 0, 0);
+                dev.Input[17] = 3;
+                dev.Input[19] = 3;
+                var requests = new List<byte[]>();
+                dev.OtherProtocol = pdu =>
+                {
+                    requests.Add(pdu);
+                    var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
+                    var reply = new List<byte> { 0x28, 0, 0, 32 };
+                    for (var i = 0; i < pdu[8]; i++)
+                        reply.AddRange(Record((uint)(start + i), t0.AddMinutes(start + i)));
+                    reply[1] = (byte)((reply.Count - 1) >> 8);
+                    reply[2] = (byte)(reply.Count - 1);
+                    return reply.ToArray();
+                };
+                var persister = new Persister(channel, Version);
+
+                var count = persister.ReadArchiveRecordsCount(Address);
+                var last = persister.ReadArchiveLastWrited(Address);
+                var items = persister.ReadArchive(Address, 2, 2, 0).ToArray();
+
+                Assert.Equal(3u, count);
+                Assert.Equal(3u, last);
+                Assert.Equal(new byte[] { 0x28, 0, 8, 0x20, 0, 0, 0, 2, 2 }, requests.Single());
+                Assert.Equal(new uint[] { 2, 3 }, items.Select(i => i.RecordNum));
+                Assert.Equal(new uint[] { 0, 1 }, items.Select(i => i.Index));
+                Assert.Equal(t0.AddMinutes(3), items[1].MeasureTime);
+                Assert.Equal(SKZStatus.V220IsAvailable, items[0].DeviceStatus);
+                Assert.True(items[0].IsSended);
+                Assert.False(items[0].HasErrors);
             }
         }
     }

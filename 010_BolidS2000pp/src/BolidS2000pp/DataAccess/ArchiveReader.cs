@@ -82,6 +82,7 @@ namespace Telmevio.BolidS2000pp.Configuration.DataAccess
                                 break;
                             default:
                                 r.ReadBytes(attrVal);
+                                i += attrVal;
                                 break;
                         }
                     }

@@ -187,7 +187,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 			}
 			currentState.BatteryLvl = BitUtils.NetworkToHostOrder(r.ReadUInt16());
 			currentState.BatteryVoltage = BitUtils.NetworkToHostOrder(r.ReadUInt16());
-			currentState.Temperature = r.ReadSByte() + r.ReadSByte();
+			currentState.Temperature = BitUtils.NetworkToHostOrder(r.ReadInt16());
 			ushort fraction = BitUtils.NetworkToHostOrder(r.ReadUInt16());
 			currentState.Temperature += fraction / ((fraction <= 10) ? 10.0 : ((fraction <= 100) ? 100.0 : 1000.0));
 			r.ReadUInt16();
@@ -399,7 +399,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 
 		public void WriteServiceModeRegisters(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, 50, new ushort[1] { BitUtils.HostToNetworkOrder(device.GeneralInfo.ServiceModeEnable) });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, 50, new ushort[1] { device.GeneralInfo.ServiceModeEnable });
 		}
 
 		public void WriteMsteSendCalibrateGndCommand(DeviceKip device)
