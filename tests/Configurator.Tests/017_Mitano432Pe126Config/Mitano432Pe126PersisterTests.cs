@@ -10,6 +10,7 @@ using Telmevio.Mitano.Configuration.Service;
 using pe432::Telmevio.Mitano432Pe126.Configuration.DataAccess;
 using pe432::Telmevio.Mitano432Pe126.Configuration.Domain;
 using Xunit;
+using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
 
 namespace Configurator.Tests.Mitano432Pe126
 {

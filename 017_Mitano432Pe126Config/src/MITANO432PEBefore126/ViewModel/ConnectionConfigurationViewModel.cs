@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
+using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 {

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
 
 namespace Telmevio.SkzLoraBridge.Configuration.Domain
 {

@@ -13,6 +13,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
     using Telmevio.Mitano.Configuration.ViewModel;
     using Telmevio.Mitano432Pe126.Configuration.View;
     using Key = Telmevio.Mitano432Pe126.Configuration.Domain.Key;
+    using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
 
 
     public class DeviceMITANO432PEBefore126ViewModel : ViewModelBase

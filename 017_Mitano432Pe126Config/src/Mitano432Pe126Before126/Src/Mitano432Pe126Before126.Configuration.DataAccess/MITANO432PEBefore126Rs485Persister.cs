@@ -10,6 +10,7 @@ using Telmevio.Mitano.Configuration.Service;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano852U4.Configuration.DataAccess;
 using DeviceInfo = Telmevio.Mitano.Configuration.Domain.DeviceInfo;
+using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
 
 namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
 {
