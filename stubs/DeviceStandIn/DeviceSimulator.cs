@@ -35,7 +35,7 @@ namespace DeviceStandIn
         /// </summary>
         public SimulatedDevice Add(byte unitAddress, DevicesTypes type, Version version, ushort subclass = 0)
         {
-            var device = new SimulatedDevice(unitAddress);
+            var device = new SimulatedDevice(unitAddress, type);
             device.Holding[0] = (ushort)((version.Major << 8) | (version.Minor & 0xFF));
             device.Holding[1] = (byte)type;
             device.Input[0] = subclass;

@@ -2,18 +2,23 @@
 // Frames of the device's own protocol (0x28 firmware update, 0x29 extended read/write) go to OtherProtocol;
 // without a handler, 0x28 frames are answered by the bootloader stand-in.
 using System;
+using Mitano.Enums.Devices;
 
 namespace DeviceStandIn
 {
     public sealed class SimulatedDevice
     {
-        public SimulatedDevice(byte address)
+        public SimulatedDevice(byte address, DevicesTypes type)
         {
             Address = address;
+            Type = type;
             Bootloader = new Bootloader(this);
         }
 
         public byte Address { get; }
+
+        /// <summary>Тип прибора, который играет устройство</summary>
+        public DevicesTypes Type { get; }
 
         public ushort[] Holding { get; } = new ushort[65536];
 
