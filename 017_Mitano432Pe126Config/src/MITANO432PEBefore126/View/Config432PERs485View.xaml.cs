@@ -17,6 +17,16 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
     /// </summary>
     public partial class Config432PERs485View : UserControl, IConfig432PERs485View
     {
+        public static readonly KeyValuePair<KeyFunctions, string>[] KeyFunctionOptions =
+        {
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.NotUsed, "Не используется"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.Set, "Постановка"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.Remove, "Снятие"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.SetRemove, "Постановка и снятие"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.ForcedRemove, "Снятие под принуждением"),
+            new KeyValuePair<KeyFunctions, string>(KeyFunctions.RapidResponseTeamComing, "Прибытие ГБР")
+        };
+
         private readonly Window _owner;
         private MITANO432PEBefore126Presenter _presenter;
 
