@@ -18,14 +18,14 @@ namespace Telmevio.Mitano432Tm.Configuration.View
     /// </summary>
     public partial class Config432TMRs485View : UserControl, IConfig432TMRs485View
     {
-        public static readonly KeyValuePair<KeyFunctions, string>[] KeyFunctionOptions =
+        public static readonly KeyValuePair<byte, string>[] KeyFunctionOptions =
         {
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.NotUsed, "Не используется"),
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.Arm, "Постановка"),
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.Disarm, "Снятие"),
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.ArmAndDisarm, "Постановка и снятие"),
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.DisarmUnderPressure, "Снятие под принуждением"),
-            new KeyValuePair<KeyFunctions, string>(KeyFunctions.RapidResponseTeamComing, "Прибытие ГБР")
+            new KeyValuePair<byte, string>((byte)KeyFunctions.NotUsed, "Не используется"),
+            new KeyValuePair<byte, string>((byte)KeyFunctions.Arm, "Постановка"),
+            new KeyValuePair<byte, string>((byte)KeyFunctions.Disarm, "Снятие"),
+            new KeyValuePair<byte, string>((byte)KeyFunctions.ArmAndDisarm, "Постановка и снятие"),
+            new KeyValuePair<byte, string>((byte)KeyFunctions.DisarmUnderPressure, "Снятие под принуждением"),
+            new KeyValuePair<byte, string>((byte)KeyFunctions.RapidResponseTeamComing, "Прибытие ГБР")
         };
 
         private readonly Window _owner;
