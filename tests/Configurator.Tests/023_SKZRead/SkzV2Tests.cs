@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using DeviceStandIn;
 using Mitano.Enums.Devices;
@@ -9,6 +10,8 @@ using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.SKZV2.Configuration.DataAccess;
 using Telmevio.SKZV2.Configuration.Domain;
+using Telmevio.SKZV2.Configuration.View;
+using Telmevio.SKZV2.Configuration.ViewModel;
 using Xunit;
 
 namespace Configurator.Tests.SKZRead
@@ -98,7 +101,7 @@ namespace Configurator.Tests.SKZRead
         }
 
         [Fact]
-        public void NewAddressIsWrittenToRegister3AndUsedAfterwards()
+        public void NewAddressSetInTheViewIsWrittenToRegister3AndUsedAfterwards()
         {
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
@@ -107,9 +110,12 @@ namespace Configurator.Tests.SKZRead
                 var moved = sim.Add(12, DevicesTypes.SKZH120, Version);
                 var device = NewDevice();
                 device.GeneralInfo.SimApn = "apn";
-                device.NewAddress = 12;
+                // the address path of the view model needs no presenter: one made without its constructor (which needs the WPF host)
+                var model = new DeviceSKZViewModel(device, (SKZPresenter)FormatterServices.GetUninitializedObject(typeof(SKZPresenter)));
+                model.NewAddress = "12";
+                Assert.True(model.IsDirty);
 
-                new SKZRs485Persister(channel).WriteGeneralInfo(device);
+                new SKZRs485Persister(channel).WriteGeneralInfo((DeviceSKZ)model);
 
                 Assert.Equal(12, dev.Holding[3]);
                 Assert.Equal(12, device.DeviceInfo.Address);

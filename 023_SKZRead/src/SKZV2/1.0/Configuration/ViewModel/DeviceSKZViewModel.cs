@@ -60,6 +60,19 @@ namespace Telmevio.SKZV2.Configuration.ViewModel
 
         public string SoftwareRevision => _device.DeviceInfo.SoftwareVersion.ToString(2);
 
+        public string NewAddress
+        {
+            get => _device.NewAddress.ToString();
+            set
+            {
+                if (value == _device.NewAddress.ToString())
+                    return;
+                _device.NewAddress = byte.Parse(value);
+                IsDirty = true;
+                OnPropertyChanged();
+            }
+        }
+
         public override bool HasErrors => GeneralInfo.HasErrors;
 
         public static explicit operator DeviceSKZ(DeviceSKZViewModel deviceSkzViewModel)
