@@ -534,6 +534,9 @@ namespace Telmevio.Mitano.Configuration.View
 
         private void TvDevices_OnMouseDoubleClickOnItem(object sender, MouseButtonEventArgs e)
         {
+            // событие приходит и от каждого родительского узла: действует только узел под мышью
+            if (ItemsControl.ContainerFromElement(null, (DependencyObject)e.OriginalSource) != sender)
+                return;
             ChannelViewModel channelViewModel = tvDevices.SelectedItem as ChannelViewModel;
             if (channelViewModel != null)
             {
@@ -568,9 +571,12 @@ namespace Telmevio.Mitano.Configuration.View
 
         private void TvDevices_OnMouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (sender is ContentControl element)
+            if (sender is TreeViewItem element)
             {
                 element.ContextMenu = null;
+                // событие всплывает через родительские узлы: меню получает только узел под мышью
+                if (ItemsControl.ContainerFromElement(null, (DependencyObject)e.OriginalSource) != element)
+                    return;
                 this._miToggleDevice.DataContext = null;
                 this._miReloadConfigFromDevice.DataContext = null;
                 this._miSearch.DataContext = null;
