@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Threading;
+using System.Threading.Tasks;
 using DeviceStandIn;
 using Mitano.Enums.Devices;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.DataAccess;
 using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
+using Telmevio.Mitano.Configuration.ViewModel;
 using Xunit;
 
 namespace Configurator.Tests.Host
@@ -117,6 +119,21 @@ namespace Configurator.Tests.Host
 
             var error = Assert.Throws<ArgumentException>(() => OptionsPersister.Save(options));
             Assert.StartsWith("Неизвестное значение.", error.Message);
+        }
+
+        [Fact]
+        public void OptionsDialogIsNotDirtyAfterSave()
+        {
+            Options saved = null;
+            var viewModel = new OptionsViewModel(new Options { ReadTimeoutMilliseconds = 500, WifiReadTimeoutMilliseconds = 500, DirectConnectMsgTimeout = 500 },
+                o => { saved = o; return Task.CompletedTask; });
+            viewModel.ServerPort = 7001;
+            Assert.True(viewModel.IsDirty);
+
+            Assert.True(viewModel.Save());
+
+            Assert.Equal(7001, saved.ServerPort);
+            Assert.False(viewModel.IsDirty);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Telmevio.Mitano.Configuration.ViewModel
     public class OptionsViewModel : ViewModelBase
     {
         private readonly Options _options;
-        private readonly Options _original;
+        private Options _original;
         private readonly Func<Options, Task> _onSave;
 
         public OptionsViewModel(Options options, Func<Options, Task> onSave)
@@ -61,6 +61,7 @@ namespace Telmevio.Mitano.Configuration.ViewModel
             if (ReadTimeoutMilliseconds < 1 || WifiReadTimeoutMilliseconds < 1 || DirectConnectMsgTimeout < 1)
                 return false;
             _onSave?.Invoke(_options);
+            _original = _options.ShallowClone();
             return true;
         }
     }
