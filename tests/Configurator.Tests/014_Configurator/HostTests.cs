@@ -9,6 +9,7 @@ using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.DataAccess;
 using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
+using Telmevio.Mitano.Configuration.Service.ComPortWorker;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Xunit;
 
@@ -134,6 +135,18 @@ namespace Configurator.Tests.Host
 
             Assert.Equal(7001, saved.ServerPort);
             Assert.False(viewModel.IsDirty);
+        }
+    }
+
+    public class Rs485ChannelTests
+    {
+        [Fact]
+        public void MissingComPortGivesAnUnavailableChannel()
+        {
+            // как App, когда порта нет в системе: порт не открывается, канал добавляется недоступным
+            var port = new ComPort("COM0", 9600, Parity.None, 8, StopBits.One);
+            using (var channel = new ModBusMasterChannel(new Rs485Port(port), 500, false, ChannelType.Master))
+                Assert.False(channel.IsAvailable);
         }
     }
 }

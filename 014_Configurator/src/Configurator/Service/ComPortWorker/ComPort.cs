@@ -73,7 +73,8 @@ namespace Telmevio.Mitano.Configuration.Service.ComPortWorker
             get => _dtrEnable;
             set
             {
-                Check(EscapeCommFunction(_handle, value ? SetDtr : ClrDtr));
+                if (_handle != null) // у неоткрытого порта значение только запоминается
+                    Check(EscapeCommFunction(_handle, value ? SetDtr : ClrDtr));
                 _dtrEnable = value;
             }
         }
@@ -83,7 +84,8 @@ namespace Telmevio.Mitano.Configuration.Service.ComPortWorker
             get => _rtsEnable;
             set
             {
-                Check(EscapeCommFunction(_handle, value ? SetRts : ClrRts));
+                if (_handle != null) // у неоткрытого порта значение только запоминается
+                    Check(EscapeCommFunction(_handle, value ? SetRts : ClrRts));
                 _rtsEnable = value;
             }
         }
