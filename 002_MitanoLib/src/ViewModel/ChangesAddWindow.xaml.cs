@@ -43,8 +43,8 @@ namespace Telmevio.Mitano.Configuration.ViewModel
         public ChangesAddWindow()
         {
             InitializeComponent();
-            DataContext = this;
             Changes = new ObservableCollection<FwChange>();
+            DataContext = this;
         }
 
 
