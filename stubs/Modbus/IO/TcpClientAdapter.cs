@@ -1,6 +1,7 @@
 // Stand-in for NModbus4's Modbus.IO.TcpClientAdapter: the IStreamResource over a connected TcpClient that
 // ModbusIpMaster.CreateIp(TcpClient) works through.
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -42,9 +43,18 @@ namespace Modbus.IO
                 _tcpClient.GetStream().Read(buffer, 0, Math.Min(buffer.Length, _tcpClient.Available));
         }
 
+        /// <summary>A reply that does not come within ReadTimeout is a TimeoutException, as on a serial port</summary>
         public int Read(byte[] buffer, int offset, int count)
         {
-            return _tcpClient.GetStream().Read(buffer, offset, count);
+            try
+            {
+                return _tcpClient.GetStream().Read(buffer, offset, count);
+            }
+            catch (IOException e) when (e.InnerException is SocketException s
+                && (s.SocketErrorCode == SocketError.TimedOut || s.SocketErrorCode == SocketError.WouldBlock))
+            {
+                throw new TimeoutException(e.Message, e);
+            }
         }
 
         public void Write(byte[] buffer, int offset, int count)

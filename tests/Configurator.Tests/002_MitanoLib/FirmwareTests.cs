@@ -102,6 +102,8 @@ namespace Configurator.Tests.Updates
                     var tasks = MakeTasks();
                     var loader = new FirmwareLoader(1);
                     loader.ShowTaskProgress += p => { };
+                    // перезагрузка дольше запроса со всеми его повторами: ожидание переживает истекшие запросы
+                    device.Bootloader.RestartMilliseconds = 4000;
 
                     var result = loader.FillFirmware(OpenUpdateFile(path), channel, tasks, m => { }, errors.Add);
 
