@@ -34,7 +34,7 @@ namespace Telmevio.Mitano852U.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
         {
-            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MITANO852U, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MITANO852U, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } } }; }
         }
 
         public Version SupportedVersionBegin
@@ -44,7 +44,7 @@ namespace Telmevio.Mitano852U.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(255, 255); }
+            get { return new Version(255, 255, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

@@ -38,7 +38,7 @@ namespace Telmevio.MitanoKalancha.Configuration
             {
                 return new Dictionary<DevicesTypes, ChannelType[]>
                 {
-                    { DevicesTypes.MitanoKalancha, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.TCP } }
+                    { DevicesTypes.MitanoKalancha, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi, ChannelType.TCP } }
                 };
             }
         }
@@ -50,7 +50,7 @@ namespace Telmevio.MitanoKalancha.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(255, 255); }
+            get { return new Version(255, 255, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

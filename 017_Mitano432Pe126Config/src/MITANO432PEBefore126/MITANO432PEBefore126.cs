@@ -35,7 +35,7 @@ namespace Telmevio.Mitano432Pe126.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
         {
-            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MITANO432, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MITANO432, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } } }; }
         }
 
         public Version SupportedVersionBegin
@@ -45,7 +45,7 @@ namespace Telmevio.Mitano432Pe126.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(1, 25); }
+            get { return new Version(1, 25, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

@@ -37,7 +37,7 @@ namespace Telmevio.MksovTMRs.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
         {
-            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MksovTMRs, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.MksovTMRs, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } } }; }
         }
 
         public Version SupportedVersionBegin
@@ -47,7 +47,7 @@ namespace Telmevio.MksovTMRs.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(1, 255); }
+            get { return new Version(1, 255, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

@@ -35,7 +35,7 @@ namespace Telmevio.BolidS2000pp.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
         {
-            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.BolidS2000PP, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.BolidS2000PP, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } } }; }
         }
 
         public Version SupportedVersionBegin
@@ -45,7 +45,7 @@ namespace Telmevio.BolidS2000pp.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(255, 255); }
+            get { return new Version(255, 255, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

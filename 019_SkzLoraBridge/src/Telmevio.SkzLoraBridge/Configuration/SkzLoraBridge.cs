@@ -36,7 +36,7 @@ namespace Telmevio.SkzLoraBridge.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels
         {
-            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.SkzLoraBridge, new[] { ChannelType.COM, ChannelType.TcpDirect } } }; }
+            get { return new Dictionary<DevicesTypes, ChannelType[]> { { DevicesTypes.SkzLoraBridge, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } } }; }
         }
 
         public Version SupportedVersionBegin
@@ -46,7 +46,7 @@ namespace Telmevio.SkzLoraBridge.Configuration
 
         public Version SupportedVersionEnd
         {
-            get { return new Version(255, 255); }
+            get { return new Version(255, 255, 0, 0); }
         }
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)

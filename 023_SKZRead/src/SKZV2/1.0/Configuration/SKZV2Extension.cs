@@ -32,12 +32,12 @@ namespace Telmevio.SKZV2.Configuration
 
         public IDictionary<DevicesTypes, ChannelType[]> SupportedChannels => new Dictionary<DevicesTypes, ChannelType[]>
         {
-            { DevicesTypes.SKZH120, new[] { ChannelType.COM, ChannelType.TcpDirect } }
+            { DevicesTypes.SKZH120, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } }
         };
 
         public Version SupportedVersionBegin => new Version(0, 0);
 
-        public Version SupportedVersionEnd => new Version(255, 255);
+        public Version SupportedVersionEnd => new Version(255, 255, 0, 0);
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
         {

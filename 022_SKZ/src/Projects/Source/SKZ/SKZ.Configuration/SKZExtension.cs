@@ -40,7 +40,7 @@ namespace Telmevio.SKZ.Configuration
       {
         return new Dictionary<DevicesTypes, ChannelType[]>
         {
-          { DevicesTypes.SKZ, new[] { ChannelType.COM, ChannelType.TcpDirect } }
+          { DevicesTypes.SKZ, new[] { ChannelType.COM, ChannelType.TcpDirect, ChannelType.WiFi } }
         };
       }
     }
@@ -52,7 +52,7 @@ namespace Telmevio.SKZ.Configuration
 
     public Version SupportedVersionEnd
     {
-      get { return new Version(255, 255); }
+      get { return new Version(255, 255, 0, 0); }
     }
 
     public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
