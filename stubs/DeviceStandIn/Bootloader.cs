@@ -1,7 +1,8 @@
 // Stand-in for a device's bootloader: answers the firmware update frames (0x28) of FirmwareLoader.
 // Request: [0x28][length, 2 bytes][command][data]; reply: [0x28][length, 2 bytes][answer type][data].
 // The firmware info is kept as the loader sent it (MCU 15, name 20, HW 7, SW 7, date 8, pages 2, CRC 2 bytes),
-// the pages as they arrived; after the copy command the device restarts: silent for a moment, then with the new version.
+// the pages as they arrived; after the copy command the device restarts: silent for a moment, then with the new version
+// and date. The device type it reports is the one its update files carry: "MT " and the DevicesTypes name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,12 +20,16 @@ namespace DeviceStandIn
         public Bootloader(SimulatedDevice device)
         {
             _device = device;
+            DeviceTypeFull = "MT " + device.Type;
         }
 
         /// <summary>Что устройство сообщает о себе (READ_DEVICE_INFO); версия ПО берется из регистра 0</summary>
         public string Mcu { get; set; } = "STM32F103";
 
-        public string DeviceTypeFull { get; set; } = "MT MITANO";
+        public string DeviceTypeFull { get; set; }
+
+        /// <summary>Дата сборки прошивки, как в файлах обновления (дд.ММ.гг)</summary>
+        public string Date { get; set; } = "01.01.24";
 
         public Version HWVersion { get; set; } = new Version(1, 0);
 
@@ -45,7 +50,7 @@ namespace DeviceStandIn
                 case 3: // READ_DEVICE_INFO: версия загрузчика, MCU, тип, HW, SW, дата
                     var version = new Version(_device.Holding[0] >> 8, _device.Holding[0] & 0xFF);
                     return Reply(67, new[] { (byte)'1', (byte)'0' }.Concat(Text(Mcu, 15)).Concat(Text(DeviceTypeFull, 20))
-                        .Concat(Text(HWVersion.ToString(2), 7)).Concat(Text(version.ToString(2), 7)).Concat(Text("", 8)).ToArray());
+                        .Concat(Text(HWVersion.ToString(2), 7)).Concat(Text(version.ToString(2), 7)).Concat(Text(Date, 8)).ToArray());
                 case 5: // SET_FIRMWARE_INFO: новая прошивка, страницы заново
                     _firmwareInfo = pdu.Skip(4).Take(61).ToArray();
                     Pages.Clear();
@@ -84,6 +89,7 @@ namespace DeviceStandIn
             {
                 var version = Version.Parse(Encoding.ASCII.GetString(_firmwareInfo, 42, 7).TrimEnd('\0'));
                 _device.Holding[0] = (ushort)((version.Major << 8) | (version.Minor & 0xFF));
+                Date = Encoding.ASCII.GetString(_firmwareInfo, 49, 8).TrimEnd('\0');
                 _device.Silent = false;
             }
         }

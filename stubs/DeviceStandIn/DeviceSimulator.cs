@@ -43,6 +43,14 @@ namespace DeviceStandIn
             return device;
         }
 
+        /// <summary>Добавить устройство по аргументу командной строки: адрес:тип:версия[:подкласс]</summary>
+        public SimulatedDevice Add(string argument)
+        {
+            var parts = argument.Split(':');
+            var type = (DevicesTypes)Enum.Parse(typeof(DevicesTypes), parts[1]);
+            return Add(byte.Parse(parts[0]), type, Version.Parse(parts[2]), parts.Length > 3 ? ushort.Parse(parts[3]) : (ushort)0);
+        }
+
         public void Dispose()
         {
             _stopped = true;
@@ -122,7 +130,13 @@ namespace DeviceStandIn
         {
             if (!_devices.TryGetValue(unit, out var device))
                 return new[] { (byte)(pdu[0] | 0x80), (byte)0x0B };
-            return device.Silent ? null : device.Answer(pdu);
+            if (device.Silent)
+                return null;
+            var reply = device.Answer(pdu);
+            // записан новый адрес: дальше устройство отвечает по нему
+            if (device.Address != unit && _devices.TryRemove(unit, out _))
+                _devices[device.Address] = device;
+            return reply;
         }
 
         public static void Main(string[] args)
@@ -137,10 +151,8 @@ namespace DeviceStandIn
             {
                 for (var i = 1; i < args.Length; i++)
                 {
-                    var parts = args[i].Split(':');
-                    var type = (DevicesTypes)Enum.Parse(typeof(DevicesTypes), parts[1]);
-                    simulator.Add(byte.Parse(parts[0]), type, Version.Parse(parts[2]), parts.Length > 3 ? ushort.Parse(parts[3]) : (ushort)0);
-                    Console.WriteLine($"Device {parts[1]} v{parts[2]} at address {parts[0]}");
+                    var device = simulator.Add(args[i]);
+                    Console.WriteLine($"Device {device.Type} v{args[i].Split(':')[2]} at address {device.Address}");
                 }
                 Console.WriteLine($"Listening on 127.0.0.1:{simulator.Port}. Press Enter to stop.");
                 Console.ReadLine();

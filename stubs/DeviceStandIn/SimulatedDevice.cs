@@ -1,7 +1,12 @@
 // Stand-in for one device: its Modbus memory and the answers to the Modbus functions the configurator uses.
 // Frames of the device's own protocol (0x28 firmware update, 0x29 extended read/write) go to OtherProtocol;
-// without a handler, 0x28 frames are answered by the bootloader stand-in.
+// without a handler, 0x28 frames are answered by the bootloader stand-in and 0x29 extended reads from the registers.
+// What the device type plays by itself: the ИСТОК family's BCD clock (holding 11-13, the time at start), the own address
+// register (3, КИП 4: writing another address moves the device), the СКЗ LoRa bridge's tables selected by an index register
+// (one bank per index value) and С2000-ПП's counts of relays, zones, sections and alarms.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Mitano.Enums.Devices;
 
 namespace DeviceStandIn
@@ -13,9 +18,11 @@ namespace DeviceStandIn
             Address = address;
             Type = type;
             Bootloader = new Bootloader(this);
+            Seed();
         }
 
-        public byte Address { get; }
+        /// <summary>Адрес на линии; запись другого адреса в регистр адреса переносит устройство</summary>
+        public byte Address { get; private set; }
 
         /// <summary>Тип прибора, который играет устройство</summary>
         public DevicesTypes Type { get; }
@@ -47,7 +54,7 @@ namespace DeviceStandIn
                         return OtherProtocol(pdu);
                     if (function == 0x28)
                         return Bootloader.Answer(pdu);
-                    return Error(function, 1);
+                    return ExtendedRead(pdu);
                 }
 
                 var start = Word(pdu, 1);
@@ -64,7 +71,7 @@ namespace DeviceStandIn
                         Coils[start] = count == 0xFF00;
                         return (byte[])pdu.Clone();
                     case 6:
-                        Holding[start] = count;
+                        WriteHolding(start, count);
                         return (byte[])pdu.Clone();
                     case 15:
                         for (var i = 0; i < count; i++)
@@ -72,12 +79,75 @@ namespace DeviceStandIn
                         return Echo(pdu);
                     case 16:
                         for (var i = 0; i < count; i++)
-                            Holding[start + i] = Word(pdu, 6 + 2 * i);
+                            WriteHolding((ushort)(start + i), Word(pdu, 6 + 2 * i));
                         return Echo(pdu);
                     default:
                         return Error(function, 1);
                 }
             }
+        }
+
+        /// <summary>ИСТОК 852U/852PE/432PE/850RS/DTR, Каланча, 432TM: часы BCD в регистрах 11-13, адрес в регистре 3</summary>
+        private static readonly DevicesTypes[] MitanoFamily =
+        {
+            DevicesTypes.MITANO852U, DevicesTypes.MITANO852Pe, DevicesTypes.MITANO432, DevicesTypes.MITANO850Rs,
+            DevicesTypes.MITANODtr, DevicesTypes.MitanoKalancha, DevicesTypes.MITANO432TM
+        };
+
+        /// <summary>Окна СКЗ LoRa моста, выбираемые индексным регистром: индекс, начало, длина (таблица опроса RS-485, узлы LoRa)</summary>
+        private static readonly ushort[][] IndexedWindows = { new ushort[] { 149, 150, 21 }, new ushort[] { 61, 62, 7 } };
+
+        private readonly Dictionary<int, ushort[]> _banks = new Dictionary<int, ushort[]>();
+
+        private ushort AddressRegister => Type == DevicesTypes.KipLora ? (ushort)4
+            : MitanoFamily.Contains(Type) || Type == DevicesTypes.SDZ || Type == DevicesTypes.SKZH120 ? (ushort)3 : (ushort)0;
+
+        private void Seed()
+        {
+            if (MitanoFamily.Contains(Type))
+            {
+                var now = DateTime.Now;
+                Holding[11] = (ushort)(Bcd(now.Day) << 8 | Bcd(now.Month));
+                Holding[12] = (ushort)(Bcd(now.Year % 100) << 8 | Bcd(now.Hour));
+                Holding[13] = (ushort)(Bcd(now.Minute) << 8 | Bcd(now.Second));
+            }
+            if (Type == DevicesTypes.BolidS2000PP)
+                new ushort[] { 4, 8, 2, 16 }.CopyTo(Holding, 46144);   // реле, зоны, разделы, тревоги
+        }
+
+        private static int Bcd(int value)
+        {
+            return value / 10 << 4 | value % 10;
+        }
+
+        private void WriteHolding(ushort register, ushort value)
+        {
+            if (Type == DevicesTypes.SkzLoraBridge)
+                foreach (var w in IndexedWindows.Where(w => w[0] == register && Holding[register] != value))
+                {
+                    _banks[register << 16 | Holding[register]] = Holding.Skip(w[1]).Take(w[2]).ToArray();
+                    Array.Copy(_banks.TryGetValue(register << 16 | value, out var bank) ? bank : new ushort[w[2]], 0, Holding, w[1], w[2]);
+                }
+            Holding[register] = value;
+            if (register == AddressRegister && register != 0 && value >= 1 && value <= 247)
+                Address = (byte)value;
+        }
+
+        /// <summary>Расширенное чтение 0x29 (команда 24): диапазоны регистров хранения [начало][количество] -> [начало][количество][данные]</summary>
+        private byte[] ExtendedRead(byte[] pdu)
+        {
+            if (pdu.Length < 4 || pdu[3] != 24)
+                return Error(pdu[0], 1);
+            var reply = new List<byte> { 0x29, 0, 0, 24 };
+            for (var i = 4; i + 3 < pdu.Length; i += 4)
+            {
+                reply.AddRange(pdu.Skip(i).Take(4));
+                for (int r = Word(pdu, i), end = r + Word(pdu, i + 2); r < end && r < Holding.Length; r++)
+                    reply.AddRange(new[] { (byte)(Holding[r] >> 8), (byte)Holding[r] });
+            }
+            reply[1] = (byte)((reply.Count - 1) >> 8);
+            reply[2] = (byte)(reply.Count - 1);
+            return reply.ToArray();
         }
 
         private static byte[] ReadBits(byte function, bool[] memory, ushort start, ushort count)

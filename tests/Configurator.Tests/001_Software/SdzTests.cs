@@ -145,7 +145,6 @@ namespace Configurator.Tests.Software
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.SDZ, Version);
-                var moved = sim.Add(12, DevicesTypes.SDZ, Version);
                 var device = NewDevice();
                 device.GeneralInfo.Id = 55;
                 device.NewAddress = 12;
@@ -154,7 +153,7 @@ namespace Configurator.Tests.Software
 
                 Assert.Equal(12, dev.Holding[Map.Address]);
                 Assert.Equal(12, device.DeviceInfo.Address);
-                Assert.Equal(55, moved.Holding[Map.Id]);
+                Assert.Equal(55, dev.Holding[Map.Id]);
             }
         }
 

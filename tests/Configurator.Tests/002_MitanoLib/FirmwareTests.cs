@@ -97,7 +97,6 @@ namespace Configurator.Tests.Updates
                 using (var sim = new DeviceSimulator())
                 {
                     var device = sim.Add(1, DevicesTypes.MITANO852U, new Version(3, 2));
-                    device.Bootloader.DeviceTypeFull = "MT MITANO852U";
                     var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true);
                     var tasks = MakeTasks();
                     var loader = new FirmwareLoader(1);
@@ -131,7 +130,6 @@ namespace Configurator.Tests.Updates
                 using (var sim = new DeviceSimulator())
                 {
                     var device = sim.Add(1, DevicesTypes.MITANO852U, new Version(3, 2));
-                    device.Bootloader.DeviceTypeFull = "MT MITANO852U";
                     var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true);
                     var loader = new FirmwareLoader(1);
                     var progress = new List<int>();
@@ -161,7 +159,8 @@ namespace Configurator.Tests.Updates
         [Fact]
         public void PageWithAWrongCrcEndsInTheBootloadersErrorAndAFailedTask()
         {
-            // страница длиннее страницы FLASH: CRC считается по всей, а передается 256 байт
+            // страница длиннее страницы FLASH: CRC считается по всей, а передается 256 байт;
+            // в приборе уже та же версия 3.3 - сверяются даты сборки
             var pages = MakePages(2);
             pages[1] = pages[1].Concat(new byte[] { 1, 2, 3 }).ToArray();
             var path = WriteUpdateFile(pages);
@@ -170,8 +169,7 @@ namespace Configurator.Tests.Updates
             {
                 using (var sim = new DeviceSimulator())
                 {
-                    var device = sim.Add(1, DevicesTypes.MITANO852U, new Version(3, 2));
-                    device.Bootloader.DeviceTypeFull = "MT MITANO852U";
+                    var device = sim.Add(1, DevicesTypes.MITANO852U, new Version(3, 3));
                     var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true);
                     var tasks = MakeTasks();
                     var loader = new FirmwareLoader(1);

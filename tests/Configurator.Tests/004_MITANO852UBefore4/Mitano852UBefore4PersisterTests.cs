@@ -185,12 +185,11 @@ namespace Configurator.Tests.Mitano852UBefore4
         }
 
         [Fact]
-        public void NewAddressIsWrittenToOldAddressAndTheRestGoesToTheNewOne()
+        public void AddressChangeMovesTheDeviceAndTheRestOfTheWriteGoesToTheNewAddress()
         {
             using (var sim = new DeviceSimulator())
             {
-                var old = AddDevice(sim);
-                var moved = AddDevice(sim, 9);
+                var dev = AddDevice(sim);
                 using (var channel = Connect(sim))
                 {
                     var persister = new MITANO852UBefore4Rs485Persister(channel);
@@ -200,10 +199,11 @@ namespace Configurator.Tests.Mitano852UBefore4
 
                     persister.WriteGeneralInfo(device);
 
-                    Assert.Equal(9, old.Holding[3]);
-                    Assert.Equal(0, old.Holding[10]);
-                    Assert.Equal(55, moved.Holding[10]);
+                    Assert.Equal(9, dev.Holding[3]);
                     Assert.Equal(9, device.DeviceInfo.Address);
+                    Assert.Equal(55, persister.ReadGeneralInfo(9, out _).Number);
+                    // по старому адресу больше никто не отвечает: исключение шлюза 0x0B
+                    Assert.Contains("exception code 11", Assert.ThrowsAny<Exception>(() => persister.ReadGeneralInfo(Address, out _)).Message);
                 }
             }
         }

@@ -18,41 +18,13 @@ namespace Configurator.Tests.MksovTMMeasure2
         // версия - как её читает поиск: major.minor.0.0
         private static readonly Version Version = new Version(2, 4, 0, 0);
 
-        /// <summary>
-        /// Модуль отвечает на расширенное чтение 0x29 (диапазоны регистров хранения) и запоминает прочие кадры 0x29
-        /// </summary>
-        private static SimulatedDevice AddModule(DeviceSimulator sim, List<byte[]> otherFrames)
-        {
-            var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
-            dev.OtherProtocol = pdu =>
-            {
-                var reply = new List<byte> { 0x29, 0, 0, pdu[3] };
-                if (pdu[3] == 24)
-                {
-                    for (int i = 4; i + 3 < pdu.Length; i += 4)
-                    {
-                        int start = (pdu[i] << 8) | pdu[i + 1], count = (pdu[i + 2] << 8) | pdu[i + 3];
-                        reply.AddRange(pdu.Skip(i).Take(4));
-                        for (int r = start; r < start + count; r++)
-                            reply.AddRange(new[] { (byte)(dev.Holding[r] >> 8), (byte)dev.Holding[r] });
-                    }
-                }
-                else
-                    otherFrames.Add(pdu);
-                reply[1] = (byte)((reply.Count - 1) >> 8);
-                reply[2] = (byte)(reply.Count - 1);
-                return reply.ToArray();
-            };
-            return dev;
-        }
-
         [Fact]
         public void WritesConfigurationAndReadsItBackThroughExtendedRead()
         {
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
-                var dev = AddModule(sim, new List<byte[]>());
+                var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
                 dev.Holding[155] = 30; dev.Holding[156] = 12; dev.Holding[157] = 3; dev.Holding[158] = 24;
                 var info = new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, Version);
                 var persister = new Persister(channel, Version);
@@ -83,7 +55,13 @@ namespace Configurator.Tests.MksovTMMeasure2
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var frames = new List<byte[]>();
-                var dev = AddModule(sim, frames);
+                var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
+                // команда калибровки модуля: кадр 0x29 запоминается и подтверждается
+                dev.OtherProtocol = pdu =>
+                {
+                    frames.Add(pdu);
+                    return new byte[] { 0x29, 0, 3, pdu[3] };
+                };
                 var persister = new Persister(channel, Version);
                 var device = new Device(new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, Version));
 
@@ -139,7 +117,7 @@ namespace Configurator.Tests.MksovTMMeasure2
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
-                var dev = AddModule(sim, new List<byte[]>());
+                var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
                 dev.Input[1] = 1234; dev.Input[2] = 2047; dev.Input[3] = 1; dev.Input[4] = unchecked((ushort)-250);
                 dev.Input[13] = 725; dev.Input[14] = 718;
                 dev.Input[15] = 1; dev.Input[16] = 1236;

@@ -209,13 +209,13 @@ namespace Configurator.Tests.MitanoKalancha
         public void AddressChangeMovesTheRestOfTheWriteToTheNewAddress()
         {
             const byte newAddress = 9;
-            // прибор после записи регистра 3 отвечает по новому адресу: там его играет второй прибор стенда
-            var moved = _sim.Add(newAddress, DevicesTypes.MitanoKalancha, new Version(1, 30));
+            // прибор после записи регистра 3 отвечает по новому адресу
             using (var reference = new DeviceSimulator())
             using (var channel = Direct(reference))
             {
-                var refOld = reference.Add(Address, DevicesTypes.MitanoKalancha, new Version(1, 30));
-                var refMoved = reference.Add(newAddress, DevicesTypes.MitanoKalancha, new Version(1, 30));
+                var refDev = reference.Add(Address, DevicesTypes.MitanoKalancha, new Version(1, 30));
+                Clock.CopyTo(_dev.Holding, 11);
+                Clock.CopyTo(refDev.Holding, 11);
                 var config = new Config { General = new GeneralInfo { Id = 0x01020304, Number = 77 } };
                 var rs485Device = config.Device(newAddress);
                 var remoteDevice = config.Device(newAddress);
@@ -223,11 +223,11 @@ namespace Configurator.Tests.MitanoKalancha
                 new MitanoKalanchaRs485Persister(channel).WriteGeneralInfo(rs485Device);
                 _remote.WriteGeneralInfo(remoteDevice);
 
-                Assert.Equal(newAddress, refOld.Holding[3]);
+                Assert.Equal(newAddress, refDev.Holding[3]);
                 Assert.Equal(newAddress, rs485Device.DeviceInfo.Address);
                 Assert.Equal(newAddress, remoteDevice.DeviceInfo.Address);
-                AssertSameRegisters(refOld.Holding, _dev.Holding);
-                AssertSameRegisters(refMoved.Holding, moved.Holding);
+                Assert.Equal(newAddress, _dev.Address);
+                AssertSameRegisters(refDev.Holding, _dev.Holding);
             }
         }
 

@@ -187,8 +187,7 @@ namespace Configurator.Tests.Mitano850Rs
         {
             using (var sim = new DeviceSimulator())
             {
-                var oldDev = AddDevice(sim);
-                var newDev = AddDevice(sim, 9);
+                var dev = AddDevice(sim);
                 using (var channel = Connect(sim))
                 {
                     var persister = new Mitano850RsRs485Persister(channel);
@@ -198,10 +197,9 @@ namespace Configurator.Tests.Mitano850Rs
 
                     persister.WriteGeneralInfo(device);
 
-                    Assert.Equal(9, oldDev.Holding[3]);
+                    Assert.Equal(9, dev.Holding[3]);
                     Assert.Equal(9, device.DeviceInfo.Address);
-                    Assert.Equal(77, newDev.Holding[22]);
-                    Assert.Equal(0, oldDev.Holding[22]);
+                    Assert.Equal(77, dev.Holding[22]);
                 }
             }
         }

@@ -22,7 +22,6 @@ namespace Configurator.Tests.BolidS2000pp
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.BolidS2000PP, new Version(1, 0));
-                dev.Holding[46144] = 4; dev.Holding[46145] = 8; dev.Holding[46146] = 2; dev.Holding[46147] = 16;
                 dev.Holding[40001] = 0x6D00;
                 dev.Holding[46160] = 5; dev.Holding[46161] = 1;
                 // событие 5: номер, длина 1 + 8, код 0x18, дата 09:30:15 12.03.24

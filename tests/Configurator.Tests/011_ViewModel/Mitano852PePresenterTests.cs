@@ -32,7 +32,6 @@ namespace Configurator.Tests.Mitano852Pe
         private static SimulatedDevice AddDevice(DeviceSimulator sim)
         {
             var dev = sim.Add(Address, DevicesTypes.MITANO852Pe, new Version(2, 1));
-            dev.Holding[11] = 0x0106; dev.Holding[12] = 0x2512; dev.Holding[13] = 0x0000;   // 01.06.25 12:00:00
             dev.Holding[30] = 0x0100;
             dev.Holding[32] = ('g' << 8) | 'p'; dev.Holding[33] = ('r' << 8) | 's';
             return dev;

@@ -157,8 +157,6 @@ namespace Configurator.Tests.Mitano432Pe126
             using (var sim = new DeviceSimulator())
             {
                 var dev = AddDevice(sim);
-                // the device answers at its new address after the change
-                var moved = AddDevice(sim, 9);
                 using (var channel = Connect(sim))
                 {
                     var device = NewDevice();
@@ -168,8 +166,7 @@ namespace Configurator.Tests.Mitano432Pe126
 
                     Assert.Equal(9, dev.Holding[3]);
                     Assert.Equal(9, device.DeviceInfo.Address);
-                    Assert.Equal(55, moved.Holding[10]);
-                    Assert.Equal(0, dev.Holding[10]);
+                    Assert.Equal(55, dev.Holding[10]);
                 }
             }
         }

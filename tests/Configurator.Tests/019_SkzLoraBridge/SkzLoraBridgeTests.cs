@@ -60,7 +60,8 @@ namespace Configurator.Tests.SkzLoraBridge
                 g.TransmitPower = 14; g.SpreadingFactor = 9; g.CodingRate = 1; g.Bandwidth = 7; g.Id = 100200;
                 g.Rs485Config2 = new Rs485MasterConfig(new List<Rs485RequestDevice>
                 {
-                    new Rs485RequestDevice(17, 4000, 60, 5, new List<RegistersRange> { new RegistersRange(100, 10, 4) })
+                    new Rs485RequestDevice(17, 4000, 60, 5, new List<RegistersRange> { new RegistersRange(100, 10, 4) }),
+                    new Rs485RequestDevice(18, 4001, 30, 2, new List<RegistersRange> { new RegistersRange(200, 3, 3) })
                 });
                 g.Rs485Config3 = new Rs485SlaveConfig(33,
                     new List<Rs485LoraDevice> { new Rs485LoraDevice(2, 900001), new Rs485LoraDevice(3, 900002) },
@@ -89,7 +90,9 @@ namespace Configurator.Tests.SkzLoraBridge
                 Assert.Equal(100200u, read.Id);
                 Assert.Equal(23205, dev.Holding[300]);
 
+                // таблица опроса: строка выбирается индексом в регистре 149, у каждой строки свои регистры 150-170
                 var master = Assert.IsType<Rs485MasterConfig>(read.Rs485Config2);
+                Assert.Equal(2, master.RequestDevices.Count);
                 var requested = master.RequestDevices[0];
                 Assert.Equal(17, requested.RsAddress);
                 Assert.Equal(4000u, requested.DeviceId);
@@ -98,6 +101,8 @@ namespace Configurator.Tests.SkzLoraBridge
                 Assert.Equal(100, requested.RequestRegisters[0].StartRegister);
                 Assert.Equal(10, requested.RequestRegisters[0].Count);
                 Assert.Equal(4, requested.RequestRegisters[0].Command);
+                Assert.Equal(new object[] { (ushort)18, 4001u, (ushort)200 },
+                    new object[] { master.RequestDevices[1].RsAddress, master.RequestDevices[1].DeviceId, master.RequestDevices[1].RequestRegisters[0].StartRegister });
 
                 var slave = Assert.IsType<Rs485SlaveConfig>(read.Rs485Config3);
                 Assert.Equal(33, slave.RsAddress);
@@ -145,18 +150,21 @@ namespace Configurator.Tests.SkzLoraBridge
             {
                 var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
                 dev.Holding[42] = 0x0100; dev.Holding[43] = 77;
-                dev.Holding[60] = 1;
-                dev.Holding[62] = 0x0001; dev.Holding[63] = 0x0002; dev.Holding[64] = 12; dev.Holding[65] = unchecked((ushort)-90); dev.Holding[66] = 7;
                 dev.Holding[106] = 3; dev.Holding[107] = 2; dev.Holding[108] = 5; dev.Holding[109] = 4;
+                // два узла LoRa: узел выбирается индексом в регистре 61, у каждого свои регистры 62-68
+                dev.Holding[60] = 2;
+                channel.WriteSingleRegister(Address, 61, 0);
+                channel.WriteMultipleRegisters(Address, 62, new ushort[] { 0x0001, 0x0002, 12, unchecked((ushort)-90), 7 });
+                channel.WriteSingleRegister(Address, 61, 1);
+                channel.WriteMultipleRegisters(Address, 62, new ushort[] { 0x0003, 0x0004, 10, unchecked((ushort)-70), 2 });
 
                 var state = new SkzLoraBridgeRs485Persister(channel, Info()).ReadCurrentState(Address);
 
                 Assert.True(state.IsPowerEnable);
                 Assert.False(state.IsBatteryCharging);
                 Assert.Equal(77, state.BatteryLvl);
-                var node = Assert.Single(state.VisibleNodes);
-                Assert.Equal(0x00010002u, node.Id);
-                Assert.Equal(-90, node.Rssi);
+                Assert.Equal(new uint[] { 0x00010002, 0x00030004 }, state.VisibleNodes.Select(n => n.Id));
+                Assert.Equal(new[] { -90, -70 }, state.VisibleNodes.Select(n => n.Rssi));
                 Assert.Equal(new ushort[] { 3, 2, 5, 4 },
                     new[] { state.CurrentLoraStatus, state.PrevLoraStatus, state.FindedInBroadcastDevices, state.WorkingLoraChannelNum });
             }

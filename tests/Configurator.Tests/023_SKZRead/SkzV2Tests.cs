@@ -104,7 +104,6 @@ namespace Configurator.Tests.SKZRead
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.SKZH120, Version);
-                var moved = sim.Add(12, DevicesTypes.SKZH120, Version);
                 var device = NewDevice();
                 device.GeneralInfo.SimApn = "apn";
                 device.NewAddress = 12;
@@ -113,7 +112,7 @@ namespace Configurator.Tests.SKZRead
 
                 Assert.Equal(12, dev.Holding[3]);
                 Assert.Equal(12, device.DeviceInfo.Address);
-                Assert.Equal(0x6170, moved.Holding[25]);
+                Assert.Equal(0x6170, dev.Holding[25]);
             }
         }
 
