@@ -1,6 +1,11 @@
+extern alias dtr;
+extern alias m850;
+extern alias pe432;
+extern alias tm432;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using DeviceStandIn;
 using Mitano.Enums.Devices;
@@ -9,9 +14,114 @@ using Telmevio.Mitano.Configuration.DataAccess;
 using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
 using Xunit;
+using Dtr = dtr::Telmevio.MitanoDtr.Configuration;
+using Kalancha = Telmevio.MitanoKalancha.Configuration;
+using M850 = m850::Telmevio.Mitano850Rs.Configuration;
+using M852U = Telmevio.Mitano852U.Configuration;
+using M852U4 = Telmevio.Mitano852U4.Configuration;
+using Pe432 = pe432::Telmevio.Mitano432Pe126.Configuration;
+using Tm432 = tm432::Telmevio.Mitano432Tm.Configuration;
 
 namespace Configurator.Tests.Host
 {
+    public class PluginTableTests
+    {
+        /// <summary>
+        /// Каждая строка таблицы плагинов README: стенд с аргументом строки и чтения, которые выполняет Connect плагина
+        /// (шаги чтения его презентера), через его persister по прямому подключению
+        /// </summary>
+        [Theory]
+        [InlineData("001", "1:SDZ:3.1")]
+        [InlineData("003", "1:KipLora:1.0")]
+        [InlineData("004", "1:MITANO852U:3.2")]
+        [InlineData("006", "1:MITANO852U:5.20")]
+        [InlineData("007", "1:MksovTMRs:2.4")]
+        [InlineData("008", "1:MitanoKalancha:1.2")]
+        [InlineData("009", "5:MITANO850Rs:2.3")]
+        [InlineData("010", "1:BolidS2000PP:1.0")]
+        [InlineData("011", "1:MITANO852Pe:1.0")]
+        [InlineData("012", "4:MITANO432TM:1.30")]
+        [InlineData("013", "1:MITANODtr:1.0")]
+        [InlineData("017", "1:MITANO432:1.20")]
+        [InlineData("018", "1:SKZH110:1.1")]
+        [InlineData("019", "1:SkzLoraBridge:1.2")]
+        [InlineData("020", "1:MksovTMRs:1.5:1")]
+        [InlineData("022", "1:SKZ:1.0")]
+        [InlineData("023", "1:SKZH120:2.0")]
+        public void EveryReadmeRowOpensItsPlugin(string part, string argument)
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(argument);
+                var a = dev.Address;
+                // версия - как её читает поиск
+                var info = new Rs485DeviceInfo(a, dev.Type, new Version(dev.Holding[0] >> 8, dev.Holding[0] & 0xFF, 0, 0), (DeviceSubclass)dev.Input[0]);
+                switch (part)
+                {
+                    case "001": new Telmevio.SdzV3.Configuration.DataAccess.SDZRs485Persister(channel).ReadGeneralInfo(a, out _); break;
+                    case "003": new Telmevio.Kip.Configuration.DataAccess.KipRs485Persister(channel, info).ReadGeneralInfo(a, out _); break;
+                    case "004":
+                        var p4 = new M852U4.DataAccess.MITANO852UBefore4Rs485Persister(channel);
+                        p4.SetProgrammingMode(a, true);
+                        p4.ReadGeneralInfo(a, out _); p4.ReadConnectionProperties(a); p4.ReadConnectionConfigurations(a); p4.ReadSensorConfigurations(a);
+                        p4.ReadKeys(a, new M852U4.Domain.DeviceMITANO852UBefore4(info).Keys); p4.ReadPgm(a, true); p4.ReadPgm(a, false);
+                        break;
+                    case "006":
+                        var p6 = new M852U.DataAccess.Mitano852URs485Persister(channel);
+                        p6.SetProgrammingMode(a, true);
+                        p6.ReadSensorConfigurations(a); p6.ReadRs485DeviceConfigurations(a).ToList(); p6.ReadTelemetry(a);
+                        break;
+                    case "007": new Telmevio.MksovTMMeasure2.Configuration.DataAccess.Persister(channel, info.SoftwareVersion).ReadGeneralInfo(a, out _); break;
+                    case "008":
+                        var p8 = new Kalancha.DataAccess.MitanoKalanchaRs485Persister(channel);
+                        p8.SetProgrammingMode(a, true);
+                        var g8 = p8.ReadGeneralInfo(a, out _); p8.ReadConnectionProperties(a); p8.ReadConnectionConfigurations(a); p8.ReadSensorConfigurations(a);
+                        p8.ReadKeys(a, new Kalancha.Domain.DeviceMitanoKalancha(info).Keys); p8.ReadPgm(a, true); p8.ReadPgm(a, false);
+                        p8.ReadRs485DeviceConfigurations(a, info.Type, g8.Number).ToList();
+                        break;
+                    case "009":
+                        var p9 = new M850.DataAccess.Mitano850RsRs485Persister(channel);
+                        p9.SetProgrammingMode(a, true);
+                        p9.ReadGeneralInfo(a, out _); p9.ReadSensorConfigurations(a);
+                        p9.ReadKeys(a, new M850.Domain.DeviceMITANO850Rs(info).Keys); p9.ReadPgm(a, true); p9.ReadPgm(a, false);
+                        break;
+                    case "010":
+                        var p10 = new Telmevio.BolidS2000pp.Configuration.DataAccess.BolidS2000ppRs485Persister(channel);
+                        var g10 = p10.ReadGeneralInfo(a, out _);
+                        p10.ReadZonesConfigurations(a, 0, g10.ZonesMaxCount); p10.ReadSectionsConfigurations(a, 0, g10.SectionsMaxCount);
+                        break;
+                    case "011": new Telmevio.Mitano852Pe.Configuration.View.Mitano852PePresenter(info, new M852U4.DataAccess.MITANO852UBefore4Rs485Persister(channel)).Read(); break;
+                    case "012":
+                        var p12 = new Tm432.DataAccess.MITANO432TMRs485Persister(channel);
+                        p12.SetProgrammingMode(a, true);
+                        var g12 = p12.ReadGeneralInfo(a, out _); p12.ReadConnectionProperties(a); p12.ReadConnectionConfigurations(a); p12.ReadSensorConfigurations(a);
+                        p12.ReadKeys(a, new Tm432.Domain.DeviceMITANO432TM(info).Keys); p12.ReadPgm(a);
+                        p12.ReadRs485DeviceConfigurations(a, info.Type, g12.Number).ToList();
+                        break;
+                    case "013":
+                        var p13 = new Dtr.DataAccess.MitanoDtrRs485Persister(channel);
+                        p13.SetProgrammingMode(a, true);
+                        p13.ReadGeneralInfo(a, out _); p13.ReadConnectionProperties(a); p13.ReadConnectionConfigurations(a);
+                        break;
+                    case "017":
+                        var p17 = new Pe432.DataAccess.MITANO432PEBefore126Rs485Persister(channel);
+                        var d17 = new Pe432.Domain.DeviceMITANO432PEBefore126(info);
+                        p17.SetProgrammingMode(a, true);
+                        p17.ReadGeneralInfo(a, out _); p17.ReadConnectionProperties(a); p17.ReadConnectionConfigurations(a); p17.ReadSensorConfigurations(d17);
+                        p17.ReadKeys(a, d17.Keys); p17.ReadPgm(a);
+                        break;
+                    case "018": new Telmevio.SKZV110.Configuration.DataAccess.SKZRs485Persister(channel).ReadGeneralInfo(a, out _); break;
+                    case "019": new Telmevio.SkzLoraBridge.Configuration.DataAccess.SkzLoraBridgeRs485Persister(channel, info).ReadGeneralInfo(a, out _); break;
+                    case "020": new Telmevio.MksovTMRs.Configuration.DataAccess.Persister(channel, info.SoftwareVersion).ReadGeneralInfo(a, out _); break;
+                    case "022": new Telmevio.SKZ.Configuration.DataAccess.SKZRs485Persister(channel).ReadGeneralInfo(a); break;
+                    case "023": new Telmevio.SKZV2.Configuration.DataAccess.SKZRs485Persister(channel).ReadGeneralInfo(a, out _); break;
+                    default: throw new ArgumentException(part);
+                }
+            }
+        }
+    }
+
     public class ConfigServiceTests
     {
         [Fact]
