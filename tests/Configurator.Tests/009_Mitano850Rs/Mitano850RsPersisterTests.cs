@@ -23,9 +23,9 @@ namespace Configurator.Tests.Mitano850Rs
     {
         private const byte Address = 5;
 
-        private static SimulatedDevice AddDevice(DeviceSimulator sim, byte address = Address)
+        private static SimulatedDevice AddDevice(DeviceSimulator sim)
         {
-            var dev = sim.Add(address, DevicesTypes.MITANO850Rs, new Version(2, 3));
+            var dev = sim.Add(Address, DevicesTypes.MITANO850Rs, new Version(2, 3));
             // часы прибора в BCD: 15.03.24 09:30:45
             dev.Holding[11] = 0x1503;
             dev.Holding[12] = 0x2409;

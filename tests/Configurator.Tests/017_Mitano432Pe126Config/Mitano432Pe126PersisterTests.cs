@@ -18,9 +18,9 @@ namespace Configurator.Tests.Mitano432Pe126
     {
         private const byte Address = 7;
 
-        private static SimulatedDevice AddDevice(DeviceSimulator sim, byte address = Address)
+        private static SimulatedDevice AddDevice(DeviceSimulator sim)
         {
-            var dev = sim.Add(address, DevicesTypes.MITANO432, new Version(1, 24));
+            var dev = sim.Add(Address, DevicesTypes.MITANO432, new Version(1, 24));
             // часы прибора в BCD: 15.03.24 09:30:45
             dev.Holding[11] = 0x1503;
             dev.Holding[12] = 0x2409;
