@@ -107,7 +107,6 @@ namespace Configurator.Tests.SKZRead
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.SKZH120, Version);
-                var moved = sim.Add(12, DevicesTypes.SKZH120, Version);
                 var device = NewDevice();
                 device.GeneralInfo.SimApn = "apn";
                 // the address path of the view model needs no presenter: one made without its constructor (which needs the WPF host)
@@ -119,7 +118,7 @@ namespace Configurator.Tests.SKZRead
 
                 Assert.Equal(12, dev.Holding[3]);
                 Assert.Equal(12, device.DeviceInfo.Address);
-                Assert.Equal(0x6170, moved.Holding[25]);
+                Assert.Equal(0x6170, dev.Holding[25]);
             }
         }
 
