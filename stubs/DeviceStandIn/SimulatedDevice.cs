@@ -1,6 +1,6 @@
 // Stand-in for one device: its Modbus memory and the answers to the Modbus functions the configurator uses.
 // Frames of the device's own protocol (0x28 firmware update, 0x29 extended read/write) go to OtherProtocol;
-// without a handler, 0x28 frames are answered by the bootloader stand-in.
+// without a handler, 0x28 frames are answered by the archive (command 0x20) or the bootloader stand-in.
 using System;
 using Mitano.Enums.Devices;
 
@@ -13,6 +13,7 @@ namespace DeviceStandIn
             Address = address;
             Type = type;
             Bootloader = new Bootloader(this);
+            Archive = new Archive(this);
         }
 
         public byte Address { get; }
@@ -36,6 +37,8 @@ namespace DeviceStandIn
 
         public Bootloader Bootloader { get; }
 
+        public Archive Archive { get; }
+
         internal byte[] Answer(byte[] pdu)
         {
             lock (this)
@@ -46,7 +49,7 @@ namespace DeviceStandIn
                     if (OtherProtocol != null)
                         return OtherProtocol(pdu);
                     if (function == 0x28)
-                        return Bootloader.Answer(pdu);
+                        return Archive.Answer(pdu) ?? Bootloader.Answer(pdu);
                     return Error(function, 1);
                 }
 
@@ -65,6 +68,7 @@ namespace DeviceStandIn
                         return (byte[])pdu.Clone();
                     case 6:
                         Holding[start] = count;
+                        Archive.Written(start, 1);
                         return (byte[])pdu.Clone();
                     case 15:
                         for (var i = 0; i < count; i++)
@@ -73,6 +77,7 @@ namespace DeviceStandIn
                     case 16:
                         for (var i = 0; i < count; i++)
                             Holding[start + i] = Word(pdu, 6 + 2 * i);
+                        Archive.Written(start, count);
                         return Echo(pdu);
                     default:
                         return Error(function, 1);

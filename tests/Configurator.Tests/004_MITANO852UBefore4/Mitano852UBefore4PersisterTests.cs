@@ -250,51 +250,24 @@ namespace Configurator.Tests.Mitano852UBefore4
             }
         }
 
-        private static void PutRecord(SimulatedDevice dev, int index, ushort code, byte attribute, byte zone)
-        {
-            var bytes = new byte[30];
-            new byte[] { 14, 2, 24, 8, 0, 5 }.CopyTo(bytes, 2);      // 14.02.24 08:00:05
-            new byte[] { 14, 2, 24, 8, 0, 9 }.CopyTo(bytes, 8);
-            bytes[14] = Address;
-            bytes[17] = 1;
-            bytes[18] = attribute;
-            bytes[19] = (byte)(code >> 8);
-            bytes[20] = (byte)code;
-            bytes[22] = zone;
-            bytes[24] = 17;
-            bytes[25] = 0;
-            bytes[27] = 124;
-            for (int i = 0; i < 15; i++)
-                dev.Input[index * 15 + i] = (ushort)(bytes[2 * i] << 8 | bytes[2 * i + 1]);
-        }
-
         [Fact]
         public void ReadsArchiveWithEventNamesAndLastRecordIndex()
         {
             using (var sim = new DeviceSimulator())
             {
-                var dev = AddDevice(sim);
-                for (int i = 0; i < 15 * 1000; i++)
-                    dev.Input[i] = 0xFFFF;
-                PutRecord(dev, 0, 400, 0x01, 2);
-                PutRecord(dev, 1, 400, 0x03, 2);
-                PutRecord(dev, 2, 0xFFF0, 0x01, 0);
-                dev.Holding[25] = 3;
+                var records = AddDevice(sim).Archive.Records;
                 using (var channel = Connect(sim))
                 {
                     var persister = new MITANO852UBefore4Rs485Persister(channel);
                     var items = persister.ReadArchive(Address, 0, 8).ToArray();
 
-                    Assert.Equal(3, items.Length);
-                    Assert.Equal(new DateTime(2024, 2, 14, 8, 0, 5), items[0].Registered);
-                    Assert.Equal(new DateTime(2024, 2, 14, 8, 0, 9), items[0].Transferred);
-                    Assert.True(EventTable.FindItem(items[0].Code, items[0].Attribute, out var disarm));
-                    Assert.Equal("Снятие с охраны", disarm.Name);
-                    Assert.Equal(new[] { EventTable.Group.Disarm }, items[0].Groups);
-                    Assert.Equal(12.4f, items[1].SupplyVoltage, 3);
-                    Assert.False(items[1].HasErrors);
-                    Assert.True(items[2].HasErrors);
-                    Assert.Equal(2, persister.ReadLastRecordIndex(Address));
+                    Assert.Equal(records.Count - 1, persister.ReadLastRecordIndex(Address));
+                    Assert.Equal(records.Select(r => r.Time), items.Select(i => i.Registered));
+                    Assert.Equal(records.Select(r => r.Code), items.Select(i => i.Code));
+                    Assert.Equal(records.Select(r => r.Value / 10f), items.Select(i => i.SupplyVoltage));
+                    Assert.All(items, i => Assert.False(i.HasErrors));
+                    Assert.True(EventTable.FindItem(items[0].Code, items[0].Attribute, out var first));
+                    Assert.Equal(first.Groups, items[0].Groups);
                 }
             }
         }

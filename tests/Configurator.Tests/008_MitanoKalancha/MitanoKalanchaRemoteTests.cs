@@ -188,6 +188,7 @@ namespace Configurator.Tests.MitanoKalancha
                 var refDev = reference.Add(Address, DevicesTypes.MitanoKalancha, new Version(1, 30));
                 var config = Config.Read(_remote);
                 Array.Clear(_dev.Holding, 4, 996);
+                Array.Clear(refDev.Holding, 4, 996);
                 Clock.CopyTo(_dev.Holding, 11);
                 Clock.CopyTo(refDev.Holding, 11);
                 var rs485 = new MitanoKalanchaRs485Persister(channel);

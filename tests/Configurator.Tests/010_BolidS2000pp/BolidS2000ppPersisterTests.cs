@@ -24,10 +24,7 @@ namespace Configurator.Tests.BolidS2000pp
                 var dev = sim.Add(Address, DevicesTypes.BolidS2000PP, new Version(1, 0));
                 dev.Holding[46144] = 4; dev.Holding[46145] = 8; dev.Holding[46146] = 2; dev.Holding[46147] = 16;
                 dev.Holding[40001] = 0x6D00;
-                dev.Holding[46160] = 5; dev.Holding[46161] = 1;
-                // событие 5: номер, длина 1 + 8, код 0x18, дата 09:30:15 12.03.24
-                dev.Holding[47035] = 5; dev.Holding[47036] = 0x0918; dev.Holding[47037] = 0x0B06;
-                dev.Holding[47038] = 0x091E; dev.Holding[47039] = 0x0F0C; dev.Holding[47040] = 0x0318;
+                var newest = dev.Archive.Records.Last();
                 var persister = new BolidS2000ppRs485Persister(channel);
 
                 var general = persister.ReadGeneralInfo(Address, out var state);
@@ -41,9 +38,10 @@ namespace Configurator.Tests.BolidS2000pp
                 Assert.Equal(new byte[] { 0x6D, 0 }, zones[1].Status);
                 Assert.Equal(new byte[] { 0, 0x18 }, zones[2].Status);
                 Assert.Equal(8, zones.Length);
-                Assert.Equal(5, item.Number);
-                Assert.Equal(0x18, item.Code);
-                Assert.Equal(new DateTime(2024, 3, 12, 9, 30, 15), item.Attributes.Single(a => a.Key == ArchiveItem.ArchiveAttributes.Date).Value);
+                Assert.Equal(dev.Archive.Records.Count, numbers[0] - numbers[1] + 1);
+                Assert.Equal(numbers[0], item.Number);
+                Assert.Equal(newest.Code, item.Code);
+                Assert.Equal(newest.Time, item.Attributes.Single(a => a.Key == ArchiveItem.ArchiveAttributes.Date).Value);
             }
         }
 
@@ -57,11 +55,15 @@ namespace Configurator.Tests.BolidS2000pp
                 var persister = new BolidS2000ppRs485Persister(channel);
                 var device = new DeviceBolidS2000pp(new Rs485DeviceInfo(Address, DevicesTypes.BolidS2000PP, new Version(1, 0)));
 
+                var held = (uint)dev.Archive.Records.Count;
                 persister.WriteCurrentDateTime(device);
+                var before = persister.ReadArchiveRecordsCount(Address);
                 persister.ClearArchive(Address);
 
                 Assert.True(Math.Abs((persister.ReadCurrentState(Address).CurrentDateTime - DateTime.Now).TotalSeconds) < 5);
-                Assert.Equal(1, dev.Holding[46172]);
+                Assert.Equal(held, before);
+                Assert.Equal(0u, persister.ReadArchiveRecordsCount(Address));
+                Assert.Equal(new ushort[] { 0, 0 }, persister.ReadArchiveNewAndOldEventNum(Address));
             }
         }
 

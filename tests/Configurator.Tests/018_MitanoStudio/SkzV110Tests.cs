@@ -26,36 +26,6 @@ namespace Configurator.Tests.MitanoStudio
                 registers[start + i / 2] = (ushort)((bytes[i] << 8) | (i + 1 < bytes.Length ? bytes[i + 1] : 0));
         }
 
-        /// <summary>Запись архива СКЗ: 28 байт (id, батарея, GSM, статус, потенциал, напряжение, ток, время замера, время отправки, отправлена)</summary>
-        private static byte[] Record(uint id, byte status, ushort potential, DateTime time, bool sent)
-        {
-            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, status };
-            r.AddRange(BitConverter.GetBytes(potential));
-            r.AddRange(BitConverter.GetBytes((ushort)2100));
-            r.AddRange(BitConverter.GetBytes((ushort)2200));
-            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
-            r.AddRange(Enumerable.Repeat((byte)0, 7));
-            r.Add((byte)(sent ? 1 : 0));
-            return r.ToArray();
-        }
-
-        /// <summary>Устройство отдаёт записи архива кадром 0x28: 4 байта заголовка, затем записи по 28 байт</summary>
-        private static void ServeArchive(SimulatedDevice dev, DateTime[] records)
-        {
-            dev.Input[17] = (ushort)records.Length;
-            dev.Input[19] = (ushort)records.Length;
-            dev.OtherProtocol = pdu =>
-            {
-                var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
-                var reply = new List<byte> { 0x28, 0, 0, 32 };
-                for (var i = 0; i < pdu[8]; i++)
-                    reply.AddRange(Record((uint)(start + i), (byte)(i % 2 == 0 ? 1 : 2), (ushort)(2047 + 190 * (start + i)), records[start + i - 1], false));
-                reply[1] = (byte)((reply.Count - 1) >> 8);
-                reply[2] = (byte)(reply.Count - 1);
-                return reply.ToArray();
-            };
-        }
-
         private static DeviceSKZ NewDevice()
         {
             return new DeviceSKZ(new Rs485DeviceInfo(Address, DevicesTypes.SKZH110, Version));
@@ -153,20 +123,21 @@ namespace Configurator.Tests.MitanoStudio
         [Fact]
         public void ReadsArchiveRecords()
         {
-            var t0 = new DateTime(2024, 6, 2, 8, 30, 0);
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
-                var dev = sim.Add(Address, DevicesTypes.SKZH110, Version);
-                ServeArchive(dev, new[] { t0, t0.AddHours(1) });
+                var records = sim.Add(Address, DevicesTypes.SKZH110, Version).Archive.Records;
                 var persister = new SKZRs485Persister(channel);
 
                 var count = persister.ReadArchiveRecordsCount(Address);
-                var items = persister.ReadArchive(Address, 1, count, 0).ToArray();
+                var items = persister.ReadArchive(Address, persister.ReadArchiveLastWrited(Address) - count + 1, count, 0).ToArray();
 
-                Assert.Equal(2u, count);
-                Assert.Equal(new uint[] { 1, 2 }, items.Select(i => i.Id));
-                Assert.Equal(t0.AddHours(1), items[1].MeasureTime);
+                Assert.Equal((uint)records.Count, count);
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.Id));
+                Assert.Equal(records.Select(r => r.Time), items.Select(i => i.MeasureTime));
+                Assert.Equal(records.Select(r => r.Code), items.Select(i => (ushort)i.DeviceStatus));
+                Assert.Equal(records.Select(r => r.Value), items.Select(i => i.Potential));
+                Assert.False(items[0].HasErrors);
             }
         }
 

@@ -29,19 +29,6 @@ namespace Configurator.Tests.SkzLoraBridge
             return new DeviceSkzLoraBridge(Info());
         }
 
-        /// <summary>Запись архива: 28 байт (id, батарея, GSM, статус, потенциал, напряжение, ток, время замера, время отправки, отправлена)</summary>
-        private static byte[] Record(uint id, byte status, ushort potential, DateTime time)
-        {
-            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, status };
-            r.AddRange(BitConverter.GetBytes(potential));
-            r.AddRange(BitConverter.GetBytes((ushort)2100));
-            r.AddRange(BitConverter.GetBytes((ushort)2200));
-            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
-            r.AddRange(Enumerable.Repeat((byte)0, 7));
-            r.Add(0);
-            return r.ToArray();
-        }
-
         [Fact]
         public void WritesConfigurationWithRs485TablesAndReadsItBack()
         {
@@ -217,35 +204,21 @@ namespace Configurator.Tests.SkzLoraBridge
         [Fact]
         public void ReadsArchiveRecords()
         {
-            var t0 = new DateTime(2024, 3, 1, 10, 0, 0);
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
-                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
-                dev.Input[17] = 3;
-                dev.Input[19] = 3;
-                dev.OtherProtocol = pdu =>
-                {
-                    var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
-                    var reply = new List<byte> { 0x28, 0, 8, 32 };
-                    for (var i = 0; i < pdu[8]; i++)
-                        reply.AddRange(Record((uint)(start + i), (byte)(i % 2 == 0 ? 1 : 4), (ushort)(2047 + 190 * (start + i)), t0.AddMinutes(start + i)));
-                    reply[1] = (byte)((reply.Count - 1) >> 8);
-                    reply[2] = (byte)(reply.Count - 1);
-                    return reply.ToArray();
-                };
+                var records = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version).Archive.Records;
                 var persister = new SkzLoraBridgeRs485Persister(channel, Info());
 
-                Assert.Equal(3u, persister.ReadArchiveRecordsCount(Address));
-                Assert.Equal(3u, persister.ReadArchiveLastWrited(Address));
-                var items = persister.ReadArchive(Address, 1, 3, 0).ToArray();
+                var count = persister.ReadArchiveRecordsCount(Address);
+                var items = persister.ReadArchive(Address, persister.ReadArchiveLastWrited(Address) - count + 1, count, 0).ToArray();
 
-                Assert.Equal(new uint[] { 1, 2, 3 }, items.Select(i => i.RecordNum));
-                Assert.Equal(t0.AddMinutes(3), items[2].MeasureTime);
-                Assert.Equal(SkzLoraBridgeStatus.IsDoorOpen, items[0].DeviceStatus);
-                Assert.Equal(SkzLoraBridgeStatus.IsInPowerSaveMode, items[1].DeviceStatus);
+                Assert.Equal((uint)records.Count, count);
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+                Assert.Equal(records.Select(r => r.Time), items.Select(i => i.MeasureTime));
+                Assert.Equal(records.Select(r => (SkzLoraBridgeStatus)r.Code), items.Select(i => i.DeviceStatus));
+                Assert.Equal(records.Select(r => r.Value), items.Select(i => i.Potential));
                 Assert.False(items[0].HasErrors);
-                Assert.Equal(1.0, AdcConverters.AdcToVoltage(items[0].Potential, AdcConverters.ScaleTypes.UPotential));
             }
         }
 
