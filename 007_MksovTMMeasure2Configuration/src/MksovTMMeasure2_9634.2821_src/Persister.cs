@@ -249,14 +249,16 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
             return result;
         }
 
+        // Число записей архива и номер последней: входные регистры 87-90, не занятые текущим состоянием ни модуля (1-20),
+        // ни шлюза МКСОВ ТМ RS того же типа (1-86)
         public uint ReadArchiveRecordsCount(byte address)
         {
-            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 16, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 87, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         public uint ReadArchiveLastWrited(byte address)
         {
-            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 18, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 89, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         #region --- Upload ---

@@ -290,14 +290,15 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             return result;
         }
 
+        // Число записей архива и номер последней: входные регистры 87-90, после текущего состояния (1-86)
         public uint ReadArchiveRecordsCount(byte address)
         {
-            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 16, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 87, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         public uint ReadArchiveLastWrited(byte address)
         {
-            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 18, 2).UShortsToBytes(), 0).NetworkToHostOrder();
+            return BitConverter.ToUInt32(_channel.ReadInputRegisters(address, 89, 2).UShortsToBytes(), 0).NetworkToHostOrder();
         }
 
         // Конфигурация в XML файле

@@ -169,56 +169,26 @@ namespace Configurator.Tests.MksovTMMeasure2
             }
         }
 
-        /// <summary>
-        /// Запись архива, 28 байт: номер, батарея, GSM, статус, потенциал, напряжение, ток, время измерения и отправки, признак отправки
-        /// </summary>
-        private static byte[] Record(uint id, DateTime time)
-        {
-            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, 2 };
-            r.AddRange(BitConverter.GetBytes((ushort)2047));
-            r.AddRange(BitConverter.GetBytes((ushort)2100));
-            r.AddRange(BitConverter.GetBytes((ushort)2200));
-            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
-            r.AddRange(Enumerable.Repeat((byte)0, 7));
-            r.Add(1);
-            return r.ToArray();
-        }
-
         [Fact]
-        public void ReadsArchive()
+        public void ReadsArchiveCountersBesideLiveState()
         {
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.MksovTMRs, Version);
-                var t0 = new DateTime(2025, 11, 9, 10, 0, 0);
-                dev.Input[17] = 3;
-                dev.Input[19] = 3;
-                var requests = new List<byte[]>();
-                dev.OtherProtocol = pdu =>
-                {
-                    requests.Add(pdu);
-                    var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
-                    var reply = new List<byte> { 0x28, 0, 0, 32 };
-                    for (var i = 0; i < pdu[8]; i++)
-                        reply.AddRange(Record((uint)(start + i), t0.AddMinutes(start + i)));
-                    reply[1] = (byte)((reply.Count - 1) >> 8);
-                    reply[2] = (byte)(reply.Count - 1);
-                    return reply.ToArray();
-                };
+                // текущее состояние: внешнее питание 12.36 В, счетчики кВт*ч
+                dev.Input[15] = 1; dev.Input[16] = 1236; dev.Input[17] = dev.Input[19] = 0x4228;
+                var records = dev.Archive.Records;
                 var persister = new Persister(channel, Version);
 
                 var count = persister.ReadArchiveRecordsCount(Address);
-                var last = persister.ReadArchiveLastWrited(Address);
-                var items = persister.ReadArchive(Address, 2, 2, 0).ToArray();
+                Assert.Equal((uint)records.Count, count);
+                var items = persister.ReadArchive(Address, persister.ReadArchiveLastWrited(Address) - count + 1, count, 0).ToArray();
 
-                Assert.Equal(3u, count);
-                Assert.Equal(3u, last);
-                Assert.Equal(new byte[] { 0x28, 0, 8, 0x20, 0, 0, 0, 2, 2 }, requests.Single());
-                Assert.Equal(new uint[] { 2, 3 }, items.Select(i => i.RecordNum));
-                Assert.Equal(new uint[] { 0, 1 }, items.Select(i => i.Index));
-                Assert.Equal(t0.AddMinutes(3), items[1].MeasureTime);
-                Assert.Equal(SKZStatus.V220IsAvailable, items[0].DeviceStatus);
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+                Assert.Equal(records.Select(r => r.Time), items.Select(i => i.MeasureTime));
+                Assert.Equal(records.Select(r => (SKZStatus)r.Code), items.Select(i => i.DeviceStatus));
+                Assert.Equal(records.Select(r => r.Value), items.Select(i => i.Potential));
                 Assert.True(items[0].IsSended);
                 Assert.False(items[0].HasErrors);
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -29,18 +28,6 @@ namespace Configurator.Tests.Source
         private static Device NewDevice(Version version)
         {
             return new Device(new Rs485DeviceInfo(Address, DevicesTypes.MksovTMRs, version, DeviceSubclass.MksovTMRs1321));
-        }
-
-        private static byte[] Record(uint id, byte status, DateTime time)
-        {
-            var r = new List<byte>(BitConverter.GetBytes(id)) { 80, 15, status };
-            r.AddRange(BitConverter.GetBytes((ushort)2047));
-            r.AddRange(BitConverter.GetBytes((ushort)2100));
-            r.AddRange(BitConverter.GetBytes((ushort)2200));
-            r.AddRange(new[] { (byte)time.Second, (byte)time.Minute, (byte)time.Hour, (byte)1, (byte)time.Day, (byte)time.Month, (byte)(time.Year - 2000) });
-            r.AddRange(Enumerable.Repeat((byte)0, 7));
-            r.Add(1);
-            return r.ToArray();
         }
 
         [Theory]
@@ -151,35 +138,23 @@ namespace Configurator.Tests.Source
         }
 
         [Fact]
-        public void ReadsArchiveRecords()
+        public void ReadsArchiveRecordsBesideLiveState()
         {
-            var t0 = new DateTime(2024, 3, 1, 10, 0, 0);
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
             {
                 var dev = sim.Add(Address, DevicesTypes.MksovTMRs, New, (ushort)DeviceSubclass.MksovTMRs1321);
-                dev.Input[17] = 2;
-                dev.Input[19] = 2;
-                dev.OtherProtocol = pdu =>
-                {
-                    var start = (int)(((uint)pdu[4] << 24) | ((uint)pdu[5] << 16) | ((uint)pdu[6] << 8) | pdu[7]);
-                    var reply = new List<byte> { 0x28, 0, 0, 32 };
-                    for (var i = 0; i < pdu[8]; i++)
-                        reply.AddRange(Record((uint)(start + i), (byte)(i == 0 ? 2 : 5), t0.AddMinutes(start + i)));
-                    reply[1] = (byte)((reply.Count - 1) >> 8);
-                    reply[2] = (byte)(reply.Count - 1);
-                    return reply.ToArray();
-                };
+                PutAscii(dev.Input, 16, "Operator1");
+                var records = dev.Archive.Records;
                 var persister = new Persister(channel, New);
 
-                Assert.Equal(2u, persister.ReadArchiveRecordsCount(Address));
-                Assert.Equal(2u, persister.ReadArchiveLastWrited(Address));
-                var items = persister.ReadArchive(Address, 1, 2, 0).ToArray();
+                var count = persister.ReadArchiveRecordsCount(Address);
+                Assert.Equal((uint)records.Count, count);
+                var items = persister.ReadArchive(Address, persister.ReadArchiveLastWrited(Address) - count + 1, count, 0).ToArray();
 
-                Assert.Equal(new uint[] { 1, 2 }, items.Select(i => i.RecordNum));
-                Assert.Equal(t0.AddMinutes(2), items[1].MeasureTime);
-                Assert.Equal(Status.V220IsAvailable, items[0].DeviceStatus);
-                Assert.Equal(Status.IsDoorOpen | Status.IsInPowerSaveMode, items[1].DeviceStatus);
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+                Assert.Equal(records.Select(r => r.Time), items.Select(i => i.MeasureTime));
+                Assert.Equal(records.Select(r => (Status)r.Code), items.Select(i => i.DeviceStatus));
                 Assert.True(items[0].IsSended);
                 Assert.False(items[0].HasErrors);
             }
