@@ -1,6 +1,7 @@
 // Stand-in for one device: its Modbus memory and the answers to the Modbus functions the configurator uses.
 // Frames of the device's own protocol (0x28 firmware update, 0x29 extended read/write) go to OtherProtocol;
-// without a handler, 0x28 frames are answered by the bootloader stand-in and 0x29 extended reads from the registers.
+// without a handler, 0x28 frames are answered by the archive (command 0x20) or the bootloader stand-in, and 0x29 extended
+// reads from the registers.
 // What the device type plays by itself: the ИСТОК family's BCD clock (holding 11-13, the time at start), the own address
 // register (3, КИП 4: writing another address moves the device), the СКЗ LoRa bridge's tables selected by an index register
 // (one bank per index value) and С2000-ПП's counts of relays, zones, sections and alarms.
@@ -19,6 +20,7 @@ namespace DeviceStandIn
             Type = type;
             Bootloader = new Bootloader(this);
             Seed();
+            Archive = new Archive(this);
         }
 
         /// <summary>Адрес на линии; запись другого адреса в регистр адреса переносит устройство</summary>
@@ -43,6 +45,8 @@ namespace DeviceStandIn
 
         public Bootloader Bootloader { get; }
 
+        public Archive Archive { get; }
+
         internal byte[] Answer(byte[] pdu)
         {
             lock (this)
@@ -53,7 +57,7 @@ namespace DeviceStandIn
                     if (OtherProtocol != null)
                         return OtherProtocol(pdu);
                     if (function == 0x28)
-                        return Bootloader.Answer(pdu);
+                        return Archive.Answer(pdu) ?? Bootloader.Answer(pdu);
                     return ExtendedRead(pdu);
                 }
 
@@ -72,6 +76,7 @@ namespace DeviceStandIn
                         return (byte[])pdu.Clone();
                     case 6:
                         WriteHolding(start, count);
+                        Archive.Written(start, 1);
                         return (byte[])pdu.Clone();
                     case 15:
                         for (var i = 0; i < count; i++)
@@ -80,6 +85,7 @@ namespace DeviceStandIn
                     case 16:
                         for (var i = 0; i < count; i++)
                             WriteHolding((ushort)(start + i), Word(pdu, 6 + 2 * i));
+                        Archive.Written(start, count);
                         return Echo(pdu);
                     default:
                         return Error(function, 1);
