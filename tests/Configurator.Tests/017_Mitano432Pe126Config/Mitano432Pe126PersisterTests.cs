@@ -11,6 +11,8 @@ using pe432::Telmevio.Mitano432Pe126.Configuration.DataAccess;
 using pe432::Telmevio.Mitano432Pe126.Configuration.Domain;
 using Xunit;
 using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
+using PgmAction = Telmevio.Mitano852U4.Configuration.Domain.PgmAction;
+using SensorType = Telmevio.Mitano852U4.Configuration.Domain.SensorType;
 
 namespace Configurator.Tests.Mitano432Pe126
 {

@@ -7,6 +7,7 @@ using System.Text;
 using Telmevio.Mitano.Configuration;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.MitanoDtr.Configuration.Domain;
+using Telmevio.Mitano852U4.Configuration.DataAccess;
 
 namespace Telmevio.MitanoDtr.Configuration.DataAccess
 {

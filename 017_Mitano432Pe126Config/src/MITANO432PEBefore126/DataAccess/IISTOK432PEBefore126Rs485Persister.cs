@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 
 using Telmevio.Mitano.Configuration.Service;
+using PgmAction = Telmevio.Mitano852U4.Configuration.Domain.PgmAction;
 
 namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
 {

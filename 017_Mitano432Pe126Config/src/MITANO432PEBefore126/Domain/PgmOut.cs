@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using PgmAction = Telmevio.Mitano852U4.Configuration.Domain.PgmAction;
 
 namespace Telmevio.Mitano432Pe126.Configuration.Domain
 {

@@ -6,6 +6,7 @@ using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano432Pe126.Configuration.View;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Key = Telmevio.Mitano432Pe126.Configuration.Domain.Key;
+using IEventCapabilities = Telmevio.Mitano432Tm.Configuration.ViewModel.IEventCapabilities;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 {

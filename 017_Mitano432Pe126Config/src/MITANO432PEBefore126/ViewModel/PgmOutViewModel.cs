@@ -5,6 +5,8 @@ using System.Linq;
 using System.Windows.Media;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano.Configuration.ViewModel;
+using PgmAction = Telmevio.Mitano852U4.Configuration.Domain.PgmAction;
+using IEventCapabilities = Telmevio.Mitano432Tm.Configuration.ViewModel.IEventCapabilities;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 {

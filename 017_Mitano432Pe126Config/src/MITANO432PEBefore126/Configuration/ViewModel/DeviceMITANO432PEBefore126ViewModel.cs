@@ -14,6 +14,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
     using Telmevio.Mitano432Pe126.Configuration.View;
     using Key = Telmevio.Mitano432Pe126.Configuration.Domain.Key;
     using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
+    using EventCapabilities = Telmevio.Mitano432Tm.Configuration.ViewModel.EventCapabilities;
 
 
     public class DeviceMITANO432PEBefore126ViewModel : ViewModelBase

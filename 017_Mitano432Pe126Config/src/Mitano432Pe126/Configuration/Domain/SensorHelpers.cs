@@ -1,3 +1,5 @@
+using SensorType = Telmevio.Mitano852U4.Configuration.Domain.SensorType;
+
 namespace Telmevio.Mitano432Pe126.Configuration.Domain
 {
     /// <summary>

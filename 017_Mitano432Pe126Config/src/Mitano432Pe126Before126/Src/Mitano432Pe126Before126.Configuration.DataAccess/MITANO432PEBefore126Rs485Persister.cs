@@ -11,6 +11,8 @@ using Telmevio.Mitano432Pe126.Configuration.Domain;
 using Telmevio.Mitano852U4.Configuration.DataAccess;
 using DeviceInfo = Telmevio.Mitano.Configuration.Domain.DeviceInfo;
 using ConnectionType = Telmevio.Mitano852U4.Configuration.Domain.ConnectionType;
+using SensorType = Telmevio.Mitano852U4.Configuration.Domain.SensorType;
+using PgmAction = Telmevio.Mitano852U4.Configuration.Domain.PgmAction;
 
 namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
 {

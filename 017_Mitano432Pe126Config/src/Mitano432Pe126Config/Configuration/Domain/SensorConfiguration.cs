@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using SensorType = Telmevio.Mitano852U4.Configuration.Domain.SensorType;
 
 namespace Telmevio.Mitano432Pe126.Configuration.Domain
 {

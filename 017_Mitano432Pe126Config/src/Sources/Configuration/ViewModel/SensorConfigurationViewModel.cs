@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano432Pe126.Configuration.Domain;
+using SensorType = Telmevio.Mitano852U4.Configuration.Domain.SensorType;
 
 namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 {
