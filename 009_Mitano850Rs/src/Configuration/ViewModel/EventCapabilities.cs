@@ -1,3 +1,5 @@
+using IEventCapabilities = Telmevio.Mitano852U4.Configuration.ViewModel.IEventCapabilities;
+
 namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 {
     public class EventCapabilities : IEventCapabilities

@@ -4,6 +4,7 @@ using System.Linq;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano850Rs.Configuration.Domain;
 using Telmevio.Mitano850Rs.Configuration.View;
+using IEventCapabilities = Telmevio.Mitano852U4.Configuration.ViewModel.IEventCapabilities;
 
 namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 {
@@ -118,15 +119,6 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             OnPropertyChanged(nameof(Razdel6Enabled));
             OnPropertyChanged(nameof(Razdel7Enabled));
             OnPropertyChanged(nameof(Razdel8Enabled));
-
-            OnPropertyChanged(nameof(Razdel1Visible));
-            OnPropertyChanged(nameof(Razdel2Visible));
-            OnPropertyChanged(nameof(Razdel3Visible));
-            OnPropertyChanged(nameof(Razdel4Visible));
-            OnPropertyChanged(nameof(Razdel5Visible));
-            OnPropertyChanged(nameof(Razdel6Visible));
-            OnPropertyChanged(nameof(Razdel7Visible));
-            OnPropertyChanged(nameof(Razdel8Visible));
         }
 
         private byte[] ParseIdText(string value)
@@ -287,22 +279,6 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
         public bool Razdel7Enabled => _eventCaps.Razdel7Enabled && _key.RazdelsEnabled;
 
         public bool Razdel8Enabled => _eventCaps.Razdel8Enabled && _key.RazdelsEnabled;
-
-        public bool Razdel1Visible => _eventCaps.Razdel1Enabled;
-
-        public bool Razdel2Visible => _eventCaps.Razdel2Enabled;
-
-        public bool Razdel3Visible => _eventCaps.Razdel3Enabled;
-
-        public bool Razdel4Visible => _eventCaps.Razdel4Enabled;
-
-        public bool Razdel5Visible => _eventCaps.Razdel5Enabled;
-
-        public bool Razdel6Visible => _eventCaps.Razdel6Enabled;
-
-        public bool Razdel7Visible => _eventCaps.Razdel7Enabled;
-
-        public bool Razdel8Visible => _eventCaps.Razdel8Enabled;
 
         #endregion
 

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Telmevio.Mitano.Configuration.ViewModel;
 using Telmevio.Mitano850Rs.Configuration.Domain;
+using IEventCapabilities = Telmevio.Mitano852U4.Configuration.ViewModel.IEventCapabilities;
 
 namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 {
@@ -15,15 +16,13 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
         private readonly IEventCapabilities _eventCaps;
 
         // ReSharper disable once SuggestBaseTypeForParameter
+        // testCommand не хранится: кнопки проверки выходов привязаны к TestPgm1Command/TestPgm2Command модели прибора
         public PgmOutViewModel(PgmOut pgmOut, IEventCapabilities eventCaps, ICommand testCommand)
         {
             _pgmOut = pgmOut;
             _eventCaps = eventCaps;
-            TestPgmCommand = testCommand;
             UpdateValue();
         }
-
-        public ICommand TestPgmCommand { get; }
 
         public bool Enabled
         {
