@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -139,13 +138,6 @@ namespace Telmevio.Mitano432Tm.Configuration.View
         {
             if (e.OriginalSource == tabs && _presenter != null && tabs.SelectedItem is TabItem tab)
                 _presenter.SetCurrentPage(tab.Name);
-        }
-
-        private void Rs485Selection_Changed(object sender, SelectionChangedEventArgs e)
-        {
-            var model = DataContext as DeviceMITANO432TMViewModel;
-            if (model != null)
-                model.RsIntegrationConfig.SelectedConfig = ((DataGrid)sender).SelectedItems.OfType<Rs485DeviceConfigurationViewModel>().ToArray();
         }
 
         private void SaveToFile_Click(object sender, RoutedEventArgs e)

@@ -20,6 +20,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using Key = Telmevio.Mitano432Tm.Configuration.Domain.Key;
 using ChannelType = Telmevio.Mitano.Configuration.Service.ChannelType;
+using DeviceTypeOption = Telmevio.MitanoKalancha.Configuration.ViewModel.DeviceTypeOption;
 
 namespace Telmevio.Mitano432Tm.Configuration.ViewModel
 {

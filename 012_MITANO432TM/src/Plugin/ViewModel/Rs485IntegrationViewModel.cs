@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using System.Windows;
 using Telmevio.Mitano432Tm.Configuration.Domain;
 using Telmevio.Mitano.Configuration.ViewModel;
 
@@ -11,8 +9,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
 {
     public class Rs485IntegrationViewModel : ViewModelBase, IDataErrorInfo
     {
-        private Rs485DeviceConfigurationViewModel[] _selectedConfig;
-
         public Rs485IntegrationViewModel()
         {
             RsDevicesConfigurations = new ObservableCollection<Rs485DeviceConfigurationViewModel>();
@@ -25,17 +21,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
         }
 
         public ObservableCollection<Rs485DeviceConfigurationViewModel> RsDevicesConfigurations { get; private set; }
-
-        
-        public Rs485DeviceConfigurationViewModel[] SelectedConfig 
-        {
-            get => _selectedConfig;
-            set
-            {
-                _selectedConfig = value;
-                OnPropertyChanged(nameof(SelectedConfig));
-            }
-        }
 
         public override bool IsDirty
         {
@@ -85,33 +70,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
             {
                 RsDevicesConfigurations.Add(new Rs485DeviceConfigurationViewModel(c, this));
             }
-        }
-
-        public void AddNewConfig(Rs485DeviceConfiguration config)
-        {
-            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-            {
-                RsDevicesConfigurations.Add(new Rs485DeviceConfigurationViewModel(config, this));
-                IsDirty = true;
-                OnPropertyChanged(nameof(RsDevicesConfigurations));
-            }));
-        }
-
-        public void DeleteConfig(Rs485DeviceConfigurationViewModel delete)
-        {
-            if (delete == null)
-                return;
-
-            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-            {
-               
-                RsDevicesConfigurations.Remove(delete);
-                IsDirty = true;
-                OnPropertyChanged(nameof(RsDevicesConfigurations));
-
-                var rsAddress = RsAddressValues.FirstOrDefault(x => x.Address == delete.AddressRs485);
-                rsAddress?.DecrementUsage();
-            }));
         }
 
         #region Implementation of IDataErrorInfo
