@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Telmevio.SkzLoraBridge.Configuration.Domain;
+using static Telmevio.MksovTMRs.Configuration.DataAccess.BinaryReaderExtension;
 
 namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 {
