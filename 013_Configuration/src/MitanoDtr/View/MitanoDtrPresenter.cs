@@ -32,7 +32,6 @@ namespace Telmevio.MitanoDtr.Configuration.View
         private bool _readingGeneralInfoCurrentState;
 
         private bool _isConnectionPropertiesCached;
-        private string _exportArchivefileName;
         private AsyncOperation _keepAliveAsyncOperation;
         private readonly Dispatcher _dispatcher;
         private DateTime? _filterFrom;
@@ -53,9 +52,6 @@ namespace Telmevio.MitanoDtr.Configuration.View
             _deviceViewModel = new Telmevio.MitanoDtr.Configuration.ViewModel.DeviceMitanoDtrViewModel(_device, this);
             _deviceViewModel.Clean();
             _dispatcher = Dispatcher.CurrentDispatcher;
-        }
-        ~MitanoDtrPresenter()
-        {
         }
 
         public void Bind(IConfigDtrView view)

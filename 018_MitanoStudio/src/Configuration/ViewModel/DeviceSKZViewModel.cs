@@ -38,7 +38,7 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
 
         #region FWUpdates
         private string _checkUpdateStatus = "";
-        private bool _fwUpdatesChecking, _updateAvailable, _checkUpdateError, _fwLoading, _loadFwBtnEnable;
+        private bool _updateAvailable, _fwLoading, _loadFwBtnEnable;
         private double _currTaskProgress, _taskProgressMax = 100.0;
         private FirmwareUpdate _availableUpdate;
         private List<FwChange> _changes;
@@ -67,7 +67,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
             SynchronizeDateTimeCommand = new RelayCommand(_ => SynchronizeDateTime());
             WriteElcounterStartKwhCommand = new RelayCommand(_ => WriteElcounterStartKwh(), o => GeneralInfo.ElcounterStartKwhIsDirty);
             ReadArchiveCommand = new RelayCommand(_ => _presenter.ReadArchive());
-            SetRelayStateCommand = new RelayCommand(_ => SetRelayState());
 
             CheckFwUpdates = new RelayCommand(_ => CheckFirmwareUpdate());
             ShowViewChanges = new RelayCommand(_ => ShowViewChangesWindow());
@@ -95,8 +94,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
         public ICommand WriteElcounterStartKwhCommand { get; }
 
         public ICommand ReadArchiveCommand { get; }
-
-        public ICommand SetRelayStateCommand { get; }
 
         public string Type => _device.DeviceInfo.Type.GetDescription();
 
@@ -136,15 +133,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
         public void RestartDevice()
         {
             ((GeneralInfo)GeneralInfo).ControlRegister |= 4;
-            _presenter.WriteControlRegister();
-        }
-
-        /// <summary>
-        /// Переключает реле (бит 1 регистра управления). Состояние реле устройство не сообщает: переключается записанное значение
-        /// </summary>
-        public void SetRelayState()
-        {
-            ((GeneralInfo)GeneralInfo).ControlRegister ^= 0x0002;
             _presenter.WriteControlRegister();
         }
 
@@ -243,17 +231,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
         public ICommand UpdateDevice { get; private set; }
         public ICommand SaveDownloadedUpdate { get; private set; }
 
-        public bool FwUpdatesChecking
-        {
-            get => _fwUpdatesChecking;
-            set
-            {
-                if (_fwUpdatesChecking == value) return;
-                _fwUpdatesChecking = value;
-                OnPropertyChanged();
-            }
-        }
-
         public bool UpdateAvailable
         {
             get => _updateAvailable;
@@ -273,19 +250,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
             {
                 if (_checkUpdateStatus == value) return;
                 _checkUpdateStatus = value;
-                OnPropertyChanged();
-                OnPropertyChanged(nameof(CheckUpdateStatusVisible));
-            }
-        }
-
-        public bool CheckUpdateStatusVisible => CheckUpdateStatus.Length > 0;
-
-        public bool CheckUpdateError
-        {
-            get => _checkUpdateError;
-            set
-            {
-                _checkUpdateError = value;
                 OnPropertyChanged();
             }
         }
@@ -320,16 +284,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
             }
         }
 
-        public double TaskProgressMax
-        {
-            get => _taskProgressMax;
-            set
-            {
-                _taskProgressMax = value;
-                OnPropertyChanged();
-            }
-        }
-
         FirmwareLoader CurrentLoader { get; set; }
 
         public FirmwareUpdate AvailableUpdate
@@ -360,12 +314,11 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
 
         void CheckFirmwareUpdate()
         {
-            FwUpdatesChecking = true;
             UpdateAvailable = false;
             AvailableUpdate = null;
             CurrentTaskProgress = 0;
             Tasks.RestartTasks();
-            SetUpdateStatus("", false);
+            CheckUpdateStatus = "";
 
             Task.Factory.StartNew(() =>
             {
@@ -382,9 +335,7 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                 catch (Exception)
                 {
                     LogMessage("Ошибка при проверке обновлений. Проверьте подключение к интернету. ", Colors.Red);
-                    SetUpdateStatus("Ошибка при проверке обновлений. Проверьте подключение к интернету.",
-                        true);
-                    FwUpdatesChecking = false;
+                    CheckUpdateStatus = "Ошибка при проверке обновлений. Проверьте подключение к интернету.";
                     return;
                 }
 
@@ -445,7 +396,7 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                         string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() + " v." +
                                      update.Version;
                         LogMessage(msg);
-                        SetUpdateStatus(msg, false);
+                        CheckUpdateStatus = msg;
                         string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FirmaweUpdates",
                             _device.DeviceInfo.Type.GetDescription());
                         Directory.CreateDirectory(dir);
@@ -459,7 +410,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                         catch (Exception ex)
                         {
                             LogMessage("Ошибка при загрузке обновлений. " + ex.Message, Colors.Red);
-                            FwUpdatesChecking = false;
                             return;
                         }
                         AvailableUpdate = new FirmwareUpdate();
@@ -505,7 +455,7 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                     else
                     {
                         LogMessage("Обновлений не найдено", Colors.Blue);
-                        SetUpdateStatus("Обновлений не найдено", false);
+                        CheckUpdateStatus = "Обновлений не найдено";
                     }
                 }
                 catch (Exception ex)
@@ -515,7 +465,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                 }
                 finally
                 {
-                    FwUpdatesChecking = false;
                     OnPropertyChanged(nameof(AvailableUpdate));
                 }
             });
@@ -523,13 +472,12 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
 
         void OpenFwUpdatesFunc()
         {
-            SetUpdateStatus("", false);
+            CheckUpdateStatus = "";
             var dialog = new OpenFileDialog { Filter = "Файлы обновлений прошивки|*.ifw" };
 
             if (dialog.ShowDialog() == true)
             {
                 UpdateAvailable = false;
-                FwUpdatesChecking = true;
                 AvailableUpdate = null;
                 Tasks.RestartTasks();
                 CurrentTaskProgress = 0;
@@ -573,7 +521,6 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                 }
                 finally
                 {
-                    FwUpdatesChecking = false;
                     OnPropertyChanged(nameof(AvailableUpdate));
                 }
             }
@@ -717,20 +664,14 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
             }));
         }
 
-        void SetUpdateStatus(string status, bool error)
-        {
-            CheckUpdateStatus = status;
-            CheckUpdateError = error;
-        }
-
         void CurrentLoader_SetMaxTaskProgress(int maxValue)
         {
-            TaskProgressMax = maxValue;
+            _taskProgressMax = maxValue;
         }
 
         void CurrentLoader_ShowTaskProgress(int progress)
         {
-            CurrentTaskProgress = 100.0 * progress / TaskProgressMax;
+            CurrentTaskProgress = 100.0 * progress / _taskProgressMax;
         }
 
         void Loader_LoadedToDevice()

@@ -42,7 +42,7 @@ namespace Telmevio.SKZV2.Configuration
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
         {
             var persister = new SKZRs485Persister((IModbusChannel)channel);
-            var presenter = new SKZPresenter((Rs485DeviceInfo)deviceInfo, persister, Host, this);
+            var presenter = new SKZPresenter((Rs485DeviceInfo)deviceInfo, persister, Host);
             var view = new SKZRs485View();
             presenter.Bind(view);
 

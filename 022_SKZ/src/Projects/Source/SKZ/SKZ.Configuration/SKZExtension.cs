@@ -58,7 +58,7 @@ namespace Telmevio.SKZ.Configuration
     public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
     {
       var persister = new SKZRs485Persister((IModbusChannel)channel);
-      var presenter = new SKZPresenter((Rs485DeviceInfo)deviceInfo, persister, Host, this);
+      var presenter = new SKZPresenter((Rs485DeviceInfo)deviceInfo, persister, Host);
       var view = new SKZView();
       presenter.Bind(view);
 

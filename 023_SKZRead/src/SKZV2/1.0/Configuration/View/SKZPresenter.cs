@@ -23,22 +23,18 @@ namespace Telmevio.SKZV2.Configuration.View
         private readonly IMyLog _log;
         private AsyncOperation _readCurrentStateAsyncOperation;
         private bool _readingGeneralInfoCurrentState;
-        public readonly SKZV2Extension DeviceHost;
 
         private DateTime? _filterFrom;
         private DateTime? _filterTo;
 
         public IConfigSKZRs485View View => _view;
 
-        public IModbusChannel Channel => _persister.Channel;
-
         public event Action<Exception> OnConnectionError;
 
-        public SKZPresenter(Rs485DeviceInfo deviceInfo, ISKZRs485Persister persister, IHost host, IConfigExtension devHost)
+        public SKZPresenter(Rs485DeviceInfo deviceInfo, ISKZRs485Persister persister, IHost host)
         {
             if (deviceInfo == null)
                 throw new ArgumentNullException(nameof(deviceInfo));
-            DeviceHost = (SKZV2Extension)devHost;
             _persister = persister ?? throw new ArgumentNullException(nameof(persister));
             _log = host.GetLogger(typeof(SKZPresenter));
             var device = new DeviceSKZ(deviceInfo);

@@ -15,23 +15,16 @@ namespace Telmevio.SKZ.Configuration.View
     private readonly ISKZRs485Persister _persister;
     private readonly DeviceSKZViewModel _deviceViewModel;
     private readonly IMyLog _log;
-    public readonly SKZExtension DeviceHost;
 
-    public SKZPresenter(Rs485DeviceInfo deviceInfo, ISKZRs485Persister persister, IHost host, IConfigExtension devHost)
+    public SKZPresenter(Rs485DeviceInfo deviceInfo, ISKZRs485Persister persister, IHost host)
     {
       if (deviceInfo == null)
         throw new ArgumentNullException("deviceInfo");
       if (persister == null)
         throw new ArgumentNullException("persister");
-      DeviceHost = (SKZExtension)devHost;
       _persister = persister;
       _log = host.GetLogger(typeof(SKZPresenter));
       _deviceViewModel = new DeviceSKZViewModel(new DeviceSKZ(deviceInfo), this);
-    }
-
-    public IModbusChannel Channel
-    {
-      get { return _persister.Channel; }
     }
 
     public void Bind(IConfigSKZView view)
