@@ -311,21 +311,32 @@ namespace Configurator.Tests.Mitano852UBefore4
             device.ConnectionProperties.EthernetGetway = IPAddress.Any;
             device.ConnectionProperties.MacAddr = new byte[6];
             device.Keys[1].Functions = KeyFunctions.Arm;
+            device.PgmOut1.PeriodSeconds = 300;
             var file = Path.GetTempFileName();
             try
             {
                 using (var sim = new DeviceSimulator())
                 using (var channel = Connect(sim))
-                    new MITANO852UBefore4Rs485Persister(channel).SaveToFile(device, file);
+                {
+                    var persister = new MITANO852UBefore4Rs485Persister(channel);
+                    persister.SaveToFile(device, file);
 
-                var root = XDocument.Load(file).Root;
-                Assert.Equal("DeviceMITANO852UBefore4", root.Name.LocalName);
-                Assert.Equal("MITANO852U", root.Element("DeviceInfo").Element("Type").Value);
-                Assert.Contains("812", root.Element("GeneralInfo").ToString());
-                Assert.Contains("1.2.3.4", root.Element("ConnectionProperties").ToString());
-                Assert.Equal(Key.Count, root.Element("Keys").Elements("Key").Count());
-                Assert.Contains("Arm", root.Element("Keys").Elements("Key").ElementAt(1).ToString());
-                Assert.NotNull(root.Element("PgmOut2"));
+                    var root = XDocument.Load(file).Root;
+                    Assert.Equal("DeviceMITANO852UBefore4", root.Name.LocalName);
+                    Assert.Equal("MITANO852U", root.Element("DeviceInfo").Element("Type").Value);
+                    Assert.Contains("812", root.Element("GeneralInfo").ToString());
+                    Assert.Contains("1.2.3.4", root.Element("ConnectionProperties").ToString());
+                    Assert.Equal(Key.Count, root.Element("Keys").Elements("Key").Count());
+                    Assert.Contains("Arm", root.Element("Keys").Elements("Key").ElementAt(1).ToString());
+                    Assert.NotNull(root.Element("PgmOut2"));
+
+                    Assert.Equal(300, ConfigFile.ReadPart<PgmOut>(file, "PgmOut1").PeriodSeconds);
+
+                    // файл другого прибора загрузка отвергает; запись в тот же файл после неё проходит
+                    File.WriteAllText(file, "<DeviceMitanoKalancha />");
+                    Assert.Throws<InvalidOperationException>(() => persister.LoadFromFile(file));
+                    persister.SaveToFile(device, file);
+                }
             }
             finally
             {

@@ -394,7 +394,12 @@ namespace Configurator.Tests.MitanoKalancha
                         Assert.Equal("DeviceMitanoKalancha", xml.Root.Name.LocalName);
                         Assert.Equal("321", xml.Descendants("Number").First().Value);
                         Assert.Equal("Arm", xml.Descendants("Functions").ElementAt(2).Value);
-                        Assert.Equal("500", xml.Root.Element("PgmOut2").Descendants("PeriodSeconds").Single().Value);
+                        Assert.Equal(500, ConfigFile.ReadPart<PgmOut>(file, "PgmOut2").PeriodSeconds);
+
+                        // файл другого прибора загрузка отвергает; запись в тот же файл после неё проходит
+                        File.WriteAllText(file, "<DeviceMITANO432TM />");
+                        Assert.Throws<InvalidOperationException>(() => persister.LoadFromFile(file));
+                        persister.SaveToFile(device, file);
                     }
                     finally
                     {

@@ -438,6 +438,11 @@ namespace Configurator.Tests.Mitano432Tm
                         Assert.Equal("RapidResponseTeamComing", xml.Descendants("Functions").ElementAt(1).Value);
                         Assert.Equal("+100", xml.Root.Element("PgmOut").Element("Phone4").Value);
                         Assert.Equal("MITANODtr", xml.Root.Element("RsDevicesConfigurations").Element("RsDeviceConfiguration").Element("Type").Value);
+
+                        // файл другого прибора загрузка отвергает; запись в тот же файл после неё проходит
+                        File.WriteAllText(file, "<DeviceMitanoKalancha />");
+                        Assert.Throws<InvalidOperationException>(() => persister.LoadFromFile(file));
+                        persister.SaveToFile(device, file);
                     }
                     finally
                     {

@@ -282,13 +282,14 @@ namespace Configurator.Tests.Mitano432Pe126
                         device.ConnectionProperties.EthernetIp = device.ConnectionProperties.EthernetMask = device.ConnectionProperties.EthernetGetway = IPAddress.Any;
                         device.ConnectionProperties.MacAddr = new byte[] { 9, 9, 9, 9, 9, 9 };
                         device.Keys[0].Functions = KeyFunctions.ForcedRemove;
+                        device.PgmOut1.PeriodSeconds = 300;
                         new MITANO432PEBefore126Rs485Persister(channel).SaveToFile(device, file);
 
                         var xml = System.Xml.Linq.XDocument.Load(file).Root;
                         Assert.Equal("DeviceMITANO432PEBefore126", xml.Name.LocalName);
                         Assert.Equal("321", xml.Element("GeneralInfo").Element("Number").Value);
                         Assert.Equal("ForcedRemove", xml.Element("Keys").Elements("Key").First().Element("Functions").Value);
-                        Assert.NotNull(xml.Element("PgmOut1"));
+                        Assert.Equal(300, ConfigFile.ReadPart<PgmOut>(file, "PgmOut1").PeriodSeconds);
                     }
                 }
             }

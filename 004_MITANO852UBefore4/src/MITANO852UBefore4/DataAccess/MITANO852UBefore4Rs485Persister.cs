@@ -782,14 +782,15 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
         public DeviceMITANO852UBefore4 LoadFromFile(string fileName)
         {
             using (var sr = new StreamReader(fileName))
+            using (var xr = System.Xml.XmlReader.Create(fileName))
             {
                 var xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMITANO852UBefore4));
 
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMITANO852UBefore4), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMITANO852U"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMITANO852UBefore4), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceSova200"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMITANO852UBefore4), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMITANO852"), "");
 
                 return (DeviceMITANO852UBefore4)xs.Deserialize(sr);

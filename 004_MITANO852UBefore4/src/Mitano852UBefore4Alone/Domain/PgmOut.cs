@@ -74,7 +74,7 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
 		{
 			Enabled = Boolean.Parse(reader.ReadElementString("Enabled"));
 			Action = (PgmAction) Enum.Parse(typeof(PgmAction), reader.ReadElementString("Action"));
-			PeriodSeconds = Byte.Parse(reader.ReadElementString("PeriodSeconds"));
+			PeriodSeconds = UInt16.Parse(reader.ReadElementString("PeriodSeconds"));
 			var zones = reader.ReadElementString("ZoneAlert").Split(new[] { '-' }).Select(Boolean.Parse).ToList();
 			while (zones.Count < ZoneCount)
 			{

@@ -1109,9 +1109,10 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 		public DeviceMITANO432TM LoadFromFile(string fileName)
 		{
 			using (StreamReader sr = new StreamReader(fileName))
+			using (var xr = System.Xml.XmlReader.Create(fileName))
 			{
 				XmlSerializer s = new XmlSerializer(typeof(DeviceMITANO432TM));
-				if (!s.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+				if (!s.CanDeserialize(xr))
 				{
 					s = new XmlSerializer(typeof(DeviceMITANO432TM), null, new Type[] { }, new XmlRootAttribute("DeviceMITANO432TMBefore126"), "");
 				}

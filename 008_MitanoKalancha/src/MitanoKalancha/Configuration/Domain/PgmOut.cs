@@ -174,7 +174,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             Enabled = bool.Parse(reader.ReadElementString("Enabled"));
             Action = (PgmAction)Enum.Parse(typeof(PgmAction),
                 reader.ReadElementString("Action"));
-            PeriodSeconds = byte.Parse(reader.ReadElementString("PeriodSeconds"));            
+            PeriodSeconds = ushort.Parse(reader.ReadElementString("PeriodSeconds"));            
             var zoneAlertParts =
                 from item
                 in reader.ReadElementString("ZoneAlert").Split('-')

@@ -834,9 +834,10 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
         }
 
         public DeviceMITANO432TM LoadFromFile(string fileName) {
-            using(var reader = new StreamReader(fileName)) {
+            using(var reader = new StreamReader(fileName))
+            using(var xr = System.Xml.XmlReader.Create(fileName)) {
                 var serializer = new XmlSerializer(typeof(DeviceMITANO432TM));
-                if(!serializer.CanDeserialize(System.Xml.XmlReader.Create(fileName))) {
+                if(!serializer.CanDeserialize(xr)) {
                     serializer = new XmlSerializer(typeof(DeviceMITANO432TM), null, new Type[]{ }, new XmlRootAttribute("DeviceMITANO432TMBefore126"), "");
                 }
                 return (DeviceMITANO432TM)serializer.Deserialize(reader);

@@ -837,13 +837,14 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
         public DeviceMitanoKalancha LoadFromFile(string fileName)
         {
             using (var sr = new StreamReader(fileName))
+            using (var xr = XmlReader.Create(fileName))
             {
                 var xsr = new XmlSerializer(typeof(DeviceMitanoKalancha));
-                if (!xsr.CanDeserialize(XmlReader.Create(fileName))) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceSova200"), "");
-                if (!xsr.CanDeserialize(XmlReader.Create(fileName))) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852"), "");
-                if (!xsr.CanDeserialize(XmlReader.Create(fileName))) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore4"), "");
-                if (!xsr.CanDeserialize(XmlReader.Create(fileName))) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore5"), "");
-                if (!xsr.CanDeserialize(XmlReader.Create(fileName))) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMitanoKalancha"), "");
+                if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceSova200"), "");
+                if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852"), "");
+                if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore4"), "");
+                if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore5"), "");
+                if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMitanoKalancha"), "");
                 var ts = (DeviceMitanoKalancha)xsr.Deserialize(sr);
                 return ts;
             }

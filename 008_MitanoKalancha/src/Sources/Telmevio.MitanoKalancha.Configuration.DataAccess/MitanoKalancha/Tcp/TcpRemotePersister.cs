@@ -1013,18 +1013,19 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
         {
             // открываем поток для чтения
             using (var reader = new StreamReader(fileName))
+            using (var xr = System.Xml.XmlReader.Create(fileName))
             {
                 // создаем объект XmlSerializer
                 var xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha));
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceSova200"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMITANO852"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMITANO852UBefore4"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMITANO852UBefore5"), "");
-                if (!xs.CanDeserialize(System.Xml.XmlReader.Create(fileName)))
+                if (!xs.CanDeserialize(xr))
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new System.Xml.Serialization.XmlRootAttribute("DeviceMitanoKalancha"), "");
                 // десериализуем объект
                 return (DeviceMitanoKalancha)xs.Deserialize(reader);
