@@ -452,6 +452,20 @@ namespace Configurator.Tests.Mitano432Tm
             }
         }
 
+        /// <summary>Хранитель удалённой настройки: через стенд сервера к прибору стенда</summary>
+        private static void ThroughRemoteServer(DeviceSimulator sim, Action<MITANO432TMTcpRemotePersister> act)
+        {
+            var device = new StandInDevice(Address, DevicesTypes.MITANO432TM, new Version(1, 30), 432, "Объект");
+            using (var server = new RemoteServerSimulator("operator", "пароль", "127.0.0.1", sim.Port, new StandInTransmitter(12, DevicesTypes.MitanoNet, new Version(1, 2), "Пульт", device)))
+            using (var channel = new RemoteConfigurationChannel(new TcpClient(), false, TimeSpan.FromSeconds(4)))
+            {
+                Assert.True(channel.Auth("127.0.0.1", (ushort)server.Port, "operator", "пароль", new Version(1, 0, 0, 0)).Result);
+                channel.TransmitterId = 12;
+                channel.UnitAddress = Address;
+                act(new MITANO432TMTcpRemotePersister(channel));
+            }
+        }
+
         [Fact]
         public void ReadsAndWritesThroughRemoteServerKeepingNotArmedWithout220V()
         {
@@ -460,14 +474,8 @@ namespace Configurator.Tests.Mitano432Tm
                 var dev = AddDevice(sim);
                 dev.Holding[10] = 91;
                 dev.Holding[19] = 0x100;
-                var device = new StandInDevice(Address, DevicesTypes.MITANO432TM, new Version(1, 30), 432, "Объект");
-                using (var server = new RemoteServerSimulator("operator", "пароль", "127.0.0.1", sim.Port, new StandInTransmitter(12, DevicesTypes.MitanoNet, new Version(1, 2), "Пульт", device)))
-                using (var channel = new RemoteConfigurationChannel(new TcpClient(), false, TimeSpan.FromSeconds(4)))
+                ThroughRemoteServer(sim, persister =>
                 {
-                    Assert.True(channel.Auth("127.0.0.1", (ushort)server.Port, "operator", "пароль", new Version(1, 0, 0, 0)).Result);
-                    channel.TransmitterId = 12;
-                    channel.UnitAddress = Address;
-                    var persister = new MITANO432TMTcpRemotePersister(channel);
                     var config = NewDevice();
                     var general = persister.ReadGeneralInfo(Address, out var state);
                     Assert.Equal(91, general.Number);
@@ -483,7 +491,29 @@ namespace Configurator.Tests.Mitano432Tm
                     Assert.Equal(0x101, dev.Holding[19]);
                     Assert.Equal(0x02, dev.Holding[340 + 18 + 9 + 4 + 1 + 5]);
                     Assert.Equal(2, dev.Holding[2]);
-                }
+                });
+            }
+        }
+
+        [Fact]
+        public void AddressChangeThroughRemoteServerMovesTheRestOfTheWriteToTheNewAddress()
+        {
+            using (var sim = new DeviceSimulator())
+            {
+                var old = AddDevice(sim);
+                // прибор после записи регистра 3 отвечает по новому адресу: там его играет второй прибор стенда
+                var moved = sim.Add(9, DevicesTypes.MITANO432TM, new Version(1, 30));
+                var config = NewDevice();
+                config.NewAddress = 9;
+                config.GeneralInfo.Number = 55;
+
+                ThroughRemoteServer(sim, persister => persister.WriteGeneralInfo(config));
+
+                Assert.Equal(9, old.Holding[3]);
+                Assert.Equal(0, old.Holding[10]);
+                Assert.Equal(55, moved.Holding[10]);
+                Assert.Equal(9, config.DeviceInfo.Address);
+                Assert.NotEqual(0, moved.Holding[748 + (9 - 1) * 4]);   // время записи конфигурации - в ячейке нового адреса
             }
         }
     }

@@ -773,6 +773,8 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
             if(device.NewAddress != device.DeviceInfo.Address) {
                 var address = new ushort[]{ device.NewAddress };
                 _channel.WriteMultipleRegisters(device.DeviceInfo.Address, 3, address);
+                device.DeviceInfo.Address = device.NewAddress;
+                WriteConfigDateTime(device.DeviceInfo.Address);
             }
             var id = new[]{ (ushort)(device.GeneralInfo.Id >> 16), (ushort)(device.GeneralInfo.Id & 0xFFFF) };
             _channel.WriteMultipleRegisters(device.DeviceInfo.Address, 4, id);
