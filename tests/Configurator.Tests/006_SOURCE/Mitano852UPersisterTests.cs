@@ -112,6 +112,8 @@ namespace Configurator.Tests.Mitano852U
                     table[9].DeviceNumber = 77;
                     persister.WriteRs485Config(Address, table.AsEnumerable().Reverse().ToArray());
 
+                    for (int j = 0; j < 32; j++)
+                        Assert.Equal(j + 1, h[620 + 4 * j] >> 8 & 0x7F);         // каждая строка - в ячейке своего адреса
                     var back = persister.ReadRs485DeviceConfigurations(Address).ToList();
                     Assert.Equal(DevicesTypes.BolidS2000PP, back[9].Type);
                     Assert.Equal(77, back[9].DeviceNumber);

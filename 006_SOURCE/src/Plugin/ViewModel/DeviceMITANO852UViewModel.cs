@@ -27,12 +27,6 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
 
             SaveToDeviceCommand = new RelayCommand(o => presenter.SaveToDevice(), o => IsDirty && !HasErrors);
             SavePageToDeviceCommand = new RelayCommand(o => presenter.SavePageToDevice(CurrentPage), o => !HasErrors);
-            AddRs485DeviceCommand = new RelayCommand(o => RsIntegrationConfig.AddNewConfig(new Rs485DeviceConfiguration(0, false, DevicesTypes.Unknown, 0)));
-            DeleteRs485DeviceCommand = new RelayCommand(o =>
-            {
-                foreach (var config in RsIntegrationConfig.SelectedConfig ?? new Rs485DeviceConfigurationViewModel[0])
-                    RsIntegrationConfig.DeleteConfig(config);
-            });
             OrderRs485Command = new RelayCommand(o => RsIntegrationConfig.Order());
         }
 
@@ -49,10 +43,6 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
         public ICommand SaveToDeviceCommand { get; }
 
         public ICommand SavePageToDeviceCommand { get; }
-
-        public ICommand AddRs485DeviceCommand { get; }
-
-        public ICommand DeleteRs485DeviceCommand { get; }
 
         public ICommand OrderRs485Command { get; }
 
