@@ -111,7 +111,7 @@ namespace Configurator.Tests.Software
         }
 
         [Fact]
-        public void RelayRestartAndServiceModeGoToTheirRegisters()
+        public void RelayRestartServiceModeAndClockGoToTheirRegisters()
         {
             using (var sim = new DeviceSimulator())
             using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
@@ -135,6 +135,13 @@ namespace Configurator.Tests.Software
                 var read = persister.ReadGeneralInfo(Address, out _);
                 Assert.Equal(0x0006, read.ControlRegister);
                 Assert.Equal(1, read.ServiceModeEnable);
+
+                var before = DateTime.Now;
+                persister.WriteCurrentDateTime(device);
+                var h = dev.Holding;
+                var written = new DateTime(2000 + h[Map.Clock + 6], h[Map.Clock + 5], h[Map.Clock + 4], h[Map.Clock], h[Map.Clock + 1], h[Map.Clock + 2]);
+                Assert.InRange((written - before).TotalSeconds, -1, 3);
+                Assert.Equal((int)written.DayOfWeek + 1, h[Map.Clock + 3]);
             }
         }
 

@@ -17,6 +17,8 @@ namespace Telmevio.SdzV3.Configuration.DataAccess
 
         void WriteServiceModeRegisters(DeviceSDZ device);
 
+        void WriteCurrentDateTime(DeviceSDZ device);
+
         void SaveToFile(DeviceSDZ device, string fileName);
 
         DeviceSDZ LoadFromFile(string fileName);

@@ -35,6 +35,8 @@ namespace Telmevio.SdzV3.Configuration.DataAccess
             public const int ApnLength = 32;
             public const int LoginLength = 16;
             public const int PasswordLength = 16;
+            /// <summary>Часы (запись), как у СКЗ: часы, минуты, секунды, день недели (1 - воскресенье), число, месяц, год - 2000 (у КИП часы там же)</summary>
+            public const ushort Clock = 84;
 
             // Входные регистры: BatteryLvl, BatteryVoltage, GSMLvl (0xFFFF - нет данных), GsmStatus, LastGsmError, NetworkTypesFlags,
             // CCID (20 байт), оператор (16 байт), ZpVal, счётчики (старший байт - минус, младший - плюс), VoltageRail, счётчики,
@@ -179,6 +181,19 @@ namespace Telmevio.SdzV3.Configuration.DataAccess
         public void WriteServiceModeRegisters(DeviceSDZ device)
         {
             _channel.WriteMultipleRegisters(device.DeviceInfo.Address, RegisterMap.ServiceModeEnable, new[] { device.GeneralInfo.ServiceModeEnable });
+        }
+
+        /// <summary>
+        /// Ставит часы прибора по часам компьютера; секунда вперёд - на время записи, как у СКЗ
+        /// </summary>
+        public void WriteCurrentDateTime(DeviceSDZ device)
+        {
+            var now = DateTime.Now.AddSeconds(1);
+            _channel.Write(device.DeviceInfo.Address, RegisterMap.Clock, new[]
+            {
+                (ushort)now.Hour, (ushort)now.Minute, (ushort)now.Second, (ushort)((int)now.DayOfWeek + 1),
+                (ushort)now.Day, (ushort)now.Month, (ushort)(now.Year - 2000)
+            });
         }
 
         public void SaveToFile(DeviceSDZ device, string fileName)

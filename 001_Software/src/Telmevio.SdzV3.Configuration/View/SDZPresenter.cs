@@ -134,6 +134,11 @@ namespace Telmevio.SdzV3.Configuration.View
             _persister.WriteServiceModeRegisters((DeviceSDZ)_deviceViewModel);
         }
 
+        public void WriteCurrentDateTime()
+        {
+            _persister.WriteCurrentDateTime((DeviceSDZ)_deviceViewModel);
+        }
+
         private void StartReadingCurrentState()
         {
             if (_readCurrentStateAsyncOperation != null)

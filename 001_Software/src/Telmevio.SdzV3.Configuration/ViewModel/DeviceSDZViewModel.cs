@@ -41,6 +41,7 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 
 		    SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, arg => IsDirty);
 		    SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, arg => IsCurrPageDirty);
+		    SynchronizeCommand = new RelayCommand(arg => _presenter.WriteCurrentDateTime());
 		    SetDebugMode = new RelayCommand(obj =>
 		        {
 		            IsDebugMode = !IsDebugMode;
