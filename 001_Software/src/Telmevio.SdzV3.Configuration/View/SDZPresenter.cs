@@ -109,6 +109,12 @@ namespace Telmevio.SdzV3.Configuration.View
         public void LoadFromFile(string fileName)
         {
             var device = _persister.LoadFromFile(fileName);
+            // в файле нет высокого потенциала и управляющих регистров: они остаются прочитанными из прибора
+            var read = ((DeviceSDZ)_deviceViewModel).GeneralInfo;
+            device.GeneralInfo.HighPotentialValue = read.HighPotentialValue;
+            device.GeneralInfo.HighPotentialTimePerDay = read.HighPotentialTimePerDay;
+            device.GeneralInfo.ControlRegister = read.ControlRegister;
+            device.GeneralInfo.ServiceModeEnable = read.ServiceModeEnable;
             _deviceViewModel.SetGeneralInfo(device.GeneralInfo);
             _deviceViewModel.GeneralInfo.IsDirty = true;
         }

@@ -113,7 +113,12 @@ namespace Telmevio.SkzLoraBridge.Configuration.View
         public void LoadFromFile(string fileName)
         {
             var device = _persister.LoadFromFile(fileName);
-            _deviceViewModel.SetGeneralInfo(device.GeneralInfo);
+            // файл несёт только Id, дверь и маску тревог: они ложатся на настройки, прочитанные из прибора
+            var settings = ((DeviceSkzLoraBridge)_deviceViewModel).GeneralInfo;
+            settings.DoorControlEnable = device.GeneralInfo.DoorControlEnable;
+            settings.DoorControllerType = settings.DoorControllerTypeNew = device.GeneralInfo.DoorControllerType;
+            _deviceViewModel.GeneralInfo.Id = device.GeneralInfo.Id.ToString();
+            _deviceViewModel.GeneralInfo.AlarmsMask.Mask = device.GeneralInfo.AlarmsEnableMask;
             _deviceViewModel.GeneralInfo.IsDirty = true;
         }
 
