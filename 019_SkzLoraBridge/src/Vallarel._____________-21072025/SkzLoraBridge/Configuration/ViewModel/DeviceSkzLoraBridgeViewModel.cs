@@ -228,8 +228,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
                     IsDirty = false;
                     GeneralInfo.IsDirty = false;
                     GeneralInfo.AlarmsMask.IsDirty = false;
-                    GeneralInfo.Rs485Config2.IsDirty = false;
-                    GeneralInfo.Rs485Config3.IsDirty = false;
+                    if (GeneralInfo.Rs485Config2 != null) GeneralInfo.Rs485Config2.IsDirty = false;
+                    if (GeneralInfo.Rs485Config3 != null) GeneralInfo.Rs485Config3.IsDirty = false;
                     break;
                 default:
                     throw new InvalidOperationException("Неизвестная страница");
