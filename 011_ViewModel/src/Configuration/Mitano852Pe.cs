@@ -49,9 +49,20 @@ namespace Telmevio.Mitano852Pe.Configuration
 
         public UIElement Connect(Window owner, DeviceInfo deviceInfo, IChannel channel)
         {
-            var presenter = new Mitano852PePresenter((Rs485DeviceInfo)deviceInfo, new MITANO852UBefore4Rs485Persister((IModbusChannel)channel));
+            var persister = new MITANO852UBefore4Rs485Persister((IModbusChannel)channel);
+            var presenter = new Mitano852PePresenter((Rs485DeviceInfo)deviceInfo, persister);
             if (!ProgressDialogWindow.Execute(owner, "Чтение конфигурации", workerInfo => presenter.Read()))
+            {
+                // чтение включило режим программирования: выключить его
+                try
+                {
+                    persister.SetProgrammingMode(deviceInfo.Address, false);
+                }
+                catch (TimeoutException)
+                {
+                }
                 return null;
+            }
 
             var view = new Config852PeView(owner);
             presenter.Bind(view);
