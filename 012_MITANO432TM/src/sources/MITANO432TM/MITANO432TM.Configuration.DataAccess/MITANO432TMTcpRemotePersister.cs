@@ -773,6 +773,8 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
             if(device.NewAddress != device.DeviceInfo.Address) {
                 var address = new ushort[]{ device.NewAddress };
                 _channel.WriteMultipleRegisters(device.DeviceInfo.Address, 3, address);
+                device.DeviceInfo.Address = device.NewAddress;
+                WriteConfigDateTime(device.DeviceInfo.Address);
             }
             var id = new[]{ (ushort)(device.GeneralInfo.Id >> 16), (ushort)(device.GeneralInfo.Id & 0xFFFF) };
             _channel.WriteMultipleRegisters(device.DeviceInfo.Address, 4, id);
@@ -834,9 +836,10 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
         }
 
         public DeviceMITANO432TM LoadFromFile(string fileName) {
-            using(var reader = new StreamReader(fileName)) {
+            using(var reader = new StreamReader(fileName))
+            using(var xr = System.Xml.XmlReader.Create(fileName)) {
                 var serializer = new XmlSerializer(typeof(DeviceMITANO432TM));
-                if(!serializer.CanDeserialize(System.Xml.XmlReader.Create(fileName))) {
+                if(!serializer.CanDeserialize(xr)) {
                     serializer = new XmlSerializer(typeof(DeviceMITANO432TM), null, new Type[]{ }, new XmlRootAttribute("DeviceMITANO432TMBefore126"), "");
                 }
                 return (DeviceMITANO432TM)serializer.Deserialize(reader);
