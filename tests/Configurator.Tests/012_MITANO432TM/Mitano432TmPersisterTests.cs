@@ -500,20 +500,17 @@ namespace Configurator.Tests.Mitano432Tm
         {
             using (var sim = new DeviceSimulator())
             {
-                var old = AddDevice(sim);
-                // прибор после записи регистра 3 отвечает по новому адресу: там его играет второй прибор стенда
-                var moved = sim.Add(9, DevicesTypes.MITANO432TM, new Version(1, 30));
+                var dev = AddDevice(sim);
                 var config = NewDevice();
                 config.NewAddress = 9;
                 config.GeneralInfo.Number = 55;
 
                 ThroughRemoteServer(sim, persister => persister.WriteGeneralInfo(config));
 
-                Assert.Equal(9, old.Holding[3]);
-                Assert.Equal(0, old.Holding[10]);
-                Assert.Equal(55, moved.Holding[10]);
+                Assert.Equal(9, dev.Address);
+                Assert.Equal(55, dev.Holding[10]);
                 Assert.Equal(9, config.DeviceInfo.Address);
-                Assert.NotEqual(0, moved.Holding[748 + (9 - 1) * 4]);   // время записи конфигурации - в ячейке нового адреса
+                Assert.NotEqual(0, dev.Holding[748 + (9 - 1) * 4]);   // время записи конфигурации - в ячейке нового адреса
             }
         }
     }
