@@ -91,6 +91,7 @@ namespace Telmevio.SdzV3.Configuration.Domain
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
