@@ -462,8 +462,8 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 				try
 				{
 					updatesList.Sort();
-					var lastUpdate = updatesList.Last();
-					if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+					var lastUpdate = updatesList.LastOrDefault();
+					if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
 					{
 						UpdateAvailable = false;
 						string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() +
@@ -620,19 +620,21 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 		{
 			if (FwLoading)
 			{
-				CurrentLoader.CancelFillFirmware = true;
+				var loader = CurrentLoader;
+				if (loader != null)
+					loader.CancelFillFirmware = true;
 				return;
 			}
 			IModbusChannel channel = _presenter.Channel;
 			byte address = _device.DeviceInfo.Address;
 			Tasks.RestartTasks();
+			FwLoading = true;
+			CurrentLoader = new FirmwareLoader(address);
+			CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+			CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+			CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 			Task.Factory.StartNew(() =>
 			{
-				FwLoading = true;
-				CurrentLoader = new FirmwareLoader(address);
-				CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-				CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-				CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
 				bool? success = false;
 				try
