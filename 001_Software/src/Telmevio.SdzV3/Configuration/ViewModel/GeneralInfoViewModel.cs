@@ -710,7 +710,7 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
             Tuple<ushort, ushort> value;
             if (ushort.TryParse(coords[0], out var latHi))
             {
-                if (coords.Length > 1 && ushort.TryParse(coords[1], out var latLow))
+                if (coords.Length > 1 && ushort.TryParse(coords[1].PadRight(4, '0'), out var latLow))
                 {
                     value = new Tuple<ushort, ushort>(latHi, latLow);
                 }
