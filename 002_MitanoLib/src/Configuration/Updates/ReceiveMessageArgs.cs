@@ -36,7 +36,7 @@ namespace Telmevio.Mitano.Configuration.Updates
 
         public static bool CheckMessage(byte[] data)
         {
-            if (data.Length == 0)
+            if (data.Length < 4)
             {
                 return false;
             }
