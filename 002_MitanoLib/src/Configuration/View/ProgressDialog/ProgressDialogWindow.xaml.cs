@@ -29,9 +29,15 @@ namespace Telmevio.Mitano.Configuration.View.ProgressDialog
             _worker.RunWorkerCompleted += (s, e) =>
             {
                 Error = e.Error;
-                DialogResult = e.Error == null && !_worker.CancellationPending;
+                if (IsVisible)
+                    DialogResult = e.Error == null && !_worker.CancellationPending;
             };
             Loaded += (s, e) => _worker.RunWorkerAsync();
+            Closed += (s, e) =>
+            {
+                if (_worker.IsBusy)
+                    _worker.CancelAsync();
+            };
         }
 
         /// <summary>Результат, записанный работой в WorkerInfo.Result</summary>
