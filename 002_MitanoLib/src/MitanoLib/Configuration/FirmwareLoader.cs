@@ -743,6 +743,7 @@ namespace Telmevio.Mitano.Configuration.Updates
                     else
                     {
                         pageProgress = pageProgressRecv;
+                        waitCrcErrorCounter = 0;
                     }
 
                     if (waitCrcErrorCounter == 100)
