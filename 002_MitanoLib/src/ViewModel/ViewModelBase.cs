@@ -97,7 +97,7 @@ namespace  Telmevio.Mitano.Configuration.ViewModel
 			{
 				T current = (T)fi.GetValue(target);
 
-				if (value.Equals(current))
+				if (EqualityComparer<T>.Default.Equals(value, current))
 					return false;
 
 				fi.SetValue(target, value);
@@ -110,7 +110,7 @@ namespace  Telmevio.Mitano.Configuration.ViewModel
 
 				T current = (T)pi.GetValue(target, new object[] { });
 
-				if (value.Equals(current))
+				if (EqualityComparer<T>.Default.Equals(value, current))
 					return false;
 
 				pi.SetValue(target, value, new object[] { });
@@ -137,7 +137,7 @@ namespace  Telmevio.Mitano.Configuration.ViewModel
 		/// <returns>if the value has changed</returns>
 		protected bool SetValue<T>(ref T prop, T value, Action propChanged = null, [CallerMemberName] string propertyName = null)
 		{
-			if (prop.Equals(value))
+			if (EqualityComparer<T>.Default.Equals(prop, value))
 				return false;
 
 			prop = value;
