@@ -444,7 +444,7 @@ namespace Telmevio.Kip.Configuration.ViewModel
         /// МСТЭ. Ток в линии [0 - 65535 мА]
         /// </summary>
         public string MsteAmperage
-            => $"{_currentState.MsteAmperage / 1000.0} мА";
+            => $"{_currentState.MsteAmperage} мА";
 
         /// <summary>
         /// МСТЭ. Состояние реле [Разомкнуто, Замкнуто]
