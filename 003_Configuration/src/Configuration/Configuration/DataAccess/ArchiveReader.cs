@@ -113,12 +113,12 @@ namespace Telmevio.Kip.Configuration.DataAccess
                 emptyCount++;
             }
 
-            if (archiveItem.DeviceStatus == (KipStatus)0xFFFF)
+            if (archiveItem.DeviceStatus == (KipStatus)0xFF)
             {
                 emptyCount++;
             }
 
-            if (archiveItem.IsSended)
+            if (!archiveItem.IsSended)
             {
                 emptyCount++;
             }
