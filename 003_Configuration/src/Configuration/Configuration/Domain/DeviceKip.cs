@@ -120,6 +120,8 @@ namespace Telmevio.Kip.Configuration.Domain
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+
+            reader.ReadEndElement();
         }
 
         /// <summary>
