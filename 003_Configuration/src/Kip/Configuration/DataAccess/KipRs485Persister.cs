@@ -302,11 +302,11 @@ namespace Telmevio.Kip.Configuration.DataAccess
 			{
 				if (_deviceInfo.SoftwareVersion >= new Version(1, 23, 0, 0))
 				{
-					list.AddRange(_channel.ReadInputRegisters(address, (ushort)(4 + i), 9));
+					list.AddRange(_channel.ReadInputRegisters(address, (ushort)(4 + i * 9), 9));
 				}
 				else
 				{
-					list.AddRange(_channel.ReadInputRegisters(address, (ushort)(4 + i), 7));
+					list.AddRange(_channel.ReadInputRegisters(address, (ushort)(4 + i * 7), 7));
 				}
 			}
 			list.AddRange(_channel.ReadInputRegisters(address, 25, (ushort)((_deviceInfo.SoftwareVersion >= new Version(1, 19, 0, 0)) ? 4 : 2)));
@@ -319,7 +319,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 					list.Add(pointsCount);
 					for (int j = 0; j < pointsCount; j++)
 					{
-						list.AddRange(_channel.ReadInputRegisters(address, (ushort)(102 + j), 3));
+						list.AddRange(_channel.ReadInputRegisters(address, (ushort)(102 + j * 3), 3));
 					}
 				}
 				if (_deviceInfo.SoftwareVersion >= new Version(1, 18, 0, 0))
