@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Wisp.Comtrade;
 using Telmevio.Mitano.Configuration;
@@ -394,7 +395,12 @@ namespace Telmevio.Kip.Configuration.View
 			{
 				using (var exportDoneEvent = new BackgroundWorker())
 				{
-					exportDoneEvent.DoWork += ExportArchiveBgWorkerMethod;
+					Exception exportError = null;
+					exportDoneEvent.DoWork += (s, a) =>
+					{
+						try { ExportArchiveBgWorkerMethod(s, a); }
+						catch (Exception ex) { exportError = ex; }
+					};
 					exportDoneEvent.RunWorkerAsync();
 
 					var timer = new Stopwatch();
@@ -410,6 +416,8 @@ namespace Telmevio.Kip.Configuration.View
 
 						workerInfo.Progress($"Выполнено {(int)progress}%", (int)progress);
 					}
+					if (exportError != null)
+						ExceptionDispatchInfo.Capture(exportError).Throw();
 				}
 			}
 			catch (Exception e)
