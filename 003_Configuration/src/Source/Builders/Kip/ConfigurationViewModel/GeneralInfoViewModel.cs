@@ -419,7 +419,7 @@ namespace Telmevio.Kip.Configuration.ViewModel
             }
 
             Tuple<byte, uint> result;
-            if (chunks.Length > 1 && byte.TryParse(chunks[0], out var hi) && uint.TryParse(chunks[1], out var low))
+            if (chunks.Length > 1 && byte.TryParse(chunks[0], out var hi) && uint.TryParse(chunks[1].PadRight(6, '0'), out var low))
             {
                 result = new Tuple<byte, uint>(hi, low);
             }
