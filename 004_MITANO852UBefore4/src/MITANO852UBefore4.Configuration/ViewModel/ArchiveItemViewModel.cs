@@ -88,7 +88,7 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
         /// <summary>
         /// Возвращает название события в нижнем регистре.
         /// </summary>
-        public string EventNameLower => EventName.ToLower();
+        public string EventNameLower => EventName?.ToLower();
 
         /// <summary>
         /// Возвращает название события.
