@@ -30,6 +30,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
 
         private bool _isConnectionPropertiesCached;
         private string _exportArchivefileName;
+        private volatile Exception _exportArchiveError;
         private readonly RecurrentTask _sensorValuesReader;
         private readonly Dispatcher _dispatcher;
         private DateTime? _filterFrom;
@@ -742,6 +743,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
         {
             try
             {
+                _exportArchiveError = null;
                 using (BackgroundWorker bgWorker = new BackgroundWorker())
                 {
                     bgWorker.DoWork += ExportArchiveBgWorkerMethod;
@@ -761,6 +763,8 @@ namespace Telmevio.Mitano852U4.Configuration.View
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)value), (int)value);
                     }
                 }
+                if (_exportArchiveError != null)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_exportArchiveError).Throw();
 
             }
             catch (Exception ex)
@@ -790,6 +794,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
             }
             catch (Exception ex)
             {
+                _exportArchiveError = ex;
                 _log.ErrorFormat("Export error: {0}.", ex);
                 throw;
             }
