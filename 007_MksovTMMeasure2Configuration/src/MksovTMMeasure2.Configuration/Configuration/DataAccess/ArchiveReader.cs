@@ -102,11 +102,11 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
             {
                 i++;
             }
-            if (archiveItem.DeviceStatus == (SKZStatus)UInt16.MaxValue)
+            if (archiveItem.DeviceStatus == (SKZStatus)Byte.MaxValue)
             {
                 i++;
             }
-            if (archiveItem.IsSended)
+            if (!archiveItem.IsSended)
             {
                 i++;
             }
