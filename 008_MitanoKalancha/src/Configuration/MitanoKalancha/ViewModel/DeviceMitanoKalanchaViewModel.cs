@@ -128,14 +128,14 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             Archive = new ArchiveItemViewModel[0];
             RsIntegrationConfig = new Rs485IntegrationViewModel(_device.RsDevicesConfigurations);
 
-            SetPgmOut(_device.PgmOut1, true);
-            SetPgmOut(_device.PgmOut2, false);
-
             SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, _ => IsDirty);
             SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, _ => IsCurrPageDirty);
             SynchronizeCommand = new RelayCommand(_ => _presenter.SynchronizeTime());
             TestPgm1Command = new RelayCommand(_ => _presenter.TestPgm(true));
             TestPgm2Command = new RelayCommand(_ => _presenter.TestPgm(false));
+
+            SetPgmOut(_device.PgmOut1, true);
+            SetPgmOut(_device.PgmOut2, false);
             CheckFwUpdates = new RelayCommand(_ => CheckFirmwareUpdate());
             ShowViewChanges = new RelayCommand(_ => ShowViewChangesWindow());
             OpenFwUpdate = new RelayCommand(_ => OpenFwUpdatesFunc());
@@ -1062,8 +1062,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                 case Rs485ConfigPage:
                     if ((RsIntegrationConfig != null) && _presenter.SaveRs485ToDevice())
                     {
+                        queryReconnect = RsIntegrationConfig.IsDirty;
                         RsIntegrationConfig.IsDirty = false;
-                        if (RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com)
+                        if (queryReconnect && _presenter.Channel.ChannelType == ChannelType.Com)
                         {
                             _presenter.Disconnect(new CloseViewException());
                         }
