@@ -451,8 +451,9 @@ namespace Telmevio.MitanoKalancha.Configuration.View
         
         public bool SaveToDevice(bool save)
         {
+            var saved = false;
             return SaveToDeviceTemplate(
-                () => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+                () => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice(bool save)
@@ -976,7 +977,10 @@ namespace Telmevio.MitanoKalancha.Configuration.View
                 return;
             }
 
-            _view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            {
+                return;
+            }
             _log.Debug("Opening archive...");
             try
             {
@@ -994,7 +998,18 @@ namespace Telmevio.MitanoKalancha.Configuration.View
             {
                 using (var reportGenerator = new BackgroundWorker())
                 {
-                    reportGenerator.DoWork += ExportArchiveBgWorkerMethod;
+                    Exception exportError = null;
+                    reportGenerator.DoWork += (s, e) =>
+                    {
+                        try
+                        {
+                            ExportArchiveBgWorkerMethod(s, e);
+                        }
+                        catch (Exception ex)
+                        {
+                            exportError = ex;
+                        }
+                    };
                     reportGenerator.RunWorkerAsync();
                     var sw = new Stopwatch();
                     sw.Start();
@@ -1006,6 +1021,10 @@ namespace Telmevio.MitanoKalancha.Configuration.View
                         if (progress > 100)
                             progress = 100;
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)progress), (int)progress);
+                    }
+                    if (exportError != null)
+                    {
+                        throw exportError;
                     }
                 }
             }
