@@ -457,8 +457,9 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 
 		public bool SaveToDevice(bool save = false)
 		{
+			var dialogResult = false;
 			return SaveToDeviceTemplate(() =>
-				_view.ShowProgressDialog(wi => SaveAllToDeviceMethod(wi, save), "Запись"));
+				dialogResult = _view.ShowProgressDialog(wi => SaveAllToDeviceMethod(wi, save), "Запись")) && dialogResult;
 		}
 
 		public bool SaveGeneralInfoToDevice(bool save = false)
@@ -771,6 +772,11 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 				return;
 			}
 
+			if (ShowPageIfHasErrors("Sensors"))
+			{
+				return;
+			}
+
 			if (ShowPageIfHasErrors("Keys"))
 			{
 				return;
@@ -1021,7 +1027,10 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 				return;
 			}
 
-			_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+			if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+			{
+				return;
+			}
 
 			_log.Debug("Opening archive...");
 			try
@@ -1041,7 +1050,18 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 			{
 				using (var bg = new BackgroundWorker())
 				{
-					bg.DoWork += ExportArchiveBgWorkerMethod;
+					Exception bgError = null;
+					bg.DoWork += (s, e) =>
+					{
+						try
+						{
+							ExportArchiveBgWorkerMethod(s, e);
+						}
+						catch (Exception bgEx)
+						{
+							bgError = bgEx;
+						}
+					};
 					bg.RunWorkerAsync();
 
 					var sw = new Stopwatch();
@@ -1055,6 +1075,11 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 						if (p > 100)
 							p = 100;
 						workerInfo.Progress($"Выполнено {(int)p}%", (int)p);
+					}
+
+					if (bgError != null)
+					{
+						throw bgError;
 					}
 				}
 			}
