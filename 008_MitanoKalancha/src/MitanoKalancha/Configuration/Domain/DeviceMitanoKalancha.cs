@@ -306,6 +306,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
                 RsDevicesConfigurations[i].WriteXml(writer);
                 writer.WriteEndElement();
             }
+            writer.WriteEndElement();
         }
         #endregion
         #region Methods
