@@ -12,6 +12,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
     public class Rs485IntegrationViewModel : ViewModelBase, IDataErrorInfo
     {
         private Rs485DeviceConfigurationViewModel[] _selectedConfig;
+        private bool _isDirty;
 
         public Rs485IntegrationViewModel()
         {
@@ -39,9 +40,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 
         public override bool IsDirty
         {
-            get { return RsDevicesConfigurations.Any(c => c.IsDirty); }
+            get { return _isDirty || RsDevicesConfigurations.Any(c => c.IsDirty); }
             set
             {
+                _isDirty = value;
                 for (int i = 0; i < RsDevicesConfigurations.Count; i++)
                 {
                     RsDevicesConfigurations[i].IsDirty = value;
