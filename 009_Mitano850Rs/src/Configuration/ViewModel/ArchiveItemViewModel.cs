@@ -88,7 +88,7 @@ using PluginSettings = Telmevio.Mitano850Rs.Configuration.DataAccess.PluginSetti
         {
             get
             {
-                return EventName.ToLower();
+                return EventName == null ? null : EventName.ToLower();
             }
         }
 
