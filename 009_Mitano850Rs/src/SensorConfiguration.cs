@@ -164,7 +164,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             // пункт 5
             this.DelayRecoveryControl = 0;
             byte temp;
-            if (byte.TryParse(reader.ReadElementString("DelayRecoveryControl"), out temp))
+            if (reader.IsStartElement("DelayRecoveryControl") && byte.TryParse(reader.ReadElementString("DelayRecoveryControl"), out temp))
             {
                 this.DelayRecoveryControl = temp;
             }
