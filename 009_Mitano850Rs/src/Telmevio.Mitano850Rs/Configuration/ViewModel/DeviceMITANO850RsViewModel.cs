@@ -99,14 +99,14 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             SetSensorConfigurations(_device.SensorsInfo);
             SetKeysOut();
             Archive = new ArchiveItemViewModel[0];
-            SetPgmOut(_device.PgmOut1, true);
-            SetPgmOut(_device.PgmOut2, false);
 
             SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, arg => IsDirty);
             SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, arg => IsCurrPageDirty);
             SynchronizeCommand = new RelayCommand(arg => _presenter.SynchronizeTime());
             TestPgm1Command = new RelayCommand(arg => _presenter.TestPgm(true));
             TestPgm2Command = new RelayCommand(arg => _presenter.TestPgm(false));
+            SetPgmOut(_device.PgmOut1, true);
+            SetPgmOut(_device.PgmOut2, false);
 
             //Обновление ПО
             CheckFwUpdates = 
@@ -952,7 +952,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 }
 
                 //Чтение обновлений
-                var xr = XmlReader.Create(new MemoryStream(data));
+                var xr = XmlReader.Create(new MemoryStream(data), new XmlReaderSettings { IgnoreWhitespace = true });
 
                 
                 var updates = new List<FirmwareUpdate>();
@@ -1247,6 +1247,10 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                     {
                         _presenter.DeviceHost.Disconnect(_device.DeviceInfo, channel, new CloseViewException());
                     }));
+                }
+                else
+                {
+                    _presenter.StartSendKeepAlive();
                 }
             });
         }
