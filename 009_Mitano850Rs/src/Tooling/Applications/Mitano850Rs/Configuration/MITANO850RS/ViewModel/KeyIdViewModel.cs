@@ -134,6 +134,10 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
       {
         SetError(propertyName, exc.Message);
       }
+      catch (OverflowException exc)
+      {
+        SetError(propertyName, exc.Message);
+      }
       return null;
     }
   }
