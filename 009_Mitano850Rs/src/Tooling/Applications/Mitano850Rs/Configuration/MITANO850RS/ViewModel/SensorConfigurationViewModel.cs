@@ -43,6 +43,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 "DelaySiren",
                 "DelayArming",
                 "DelayDisarming",
+                "DelayRecoveryControl",
             };
 
         private readonly SensorConfiguration _sensorConfiguration;
@@ -496,6 +497,9 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                     break;
                 case "DelayDisarming":
                     error = ValidateByteValue(_delayDisarmingText);
+                    break;
+                case "DelayRecoveryControl":
+                    error = ValidateByteValue(_delayRecoveryControlText);
                     break;
                 default:
                     throw new ArgumentException("Неизвестное значение.", "propertyName");
