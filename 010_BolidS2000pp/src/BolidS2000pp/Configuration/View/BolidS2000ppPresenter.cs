@@ -252,6 +252,8 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         public void ClearArchive()
         {
             StopReadingEvents();
+            while (_readingEventsCurrentState)
+                Thread.Sleep(50);
 
             _lastReadedEvent = 0;
             _deviceViewModel.Archive.Clear();
@@ -658,6 +660,8 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         private void ReadEventsProc(AsyncOperation asyncoperation)
         {
             _readingEventsCurrentState = true;
+            try
+            {
 
             var device = (DeviceBolidS2000pp)_deviceViewModel;
             var eventsCount = _persister.ReadArchiveNewAndOldEventNum(device.DeviceInfo.Address);
@@ -680,10 +684,10 @@ namespace Telmevio.BolidS2000pp.Configuration.View
 
             var sw = new Stopwatch();
             var pollingInterval = TimeSpan.FromMilliseconds(100);
-            try
-            {
                 while (true)
                 {
+                    if (_readEventsAsyncOperation != asyncoperation)
+                        return;
                     if (_lastReadedEvent == allCount)
                     {
                         // если события есть, но программа ничего не читает, то считаем что
@@ -701,7 +705,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                         while (sw.Elapsed < pollingInterval)
                         {
                             Thread.Sleep(10);
-                            if (_readEventsAsyncOperation == null)
+                            if (_readEventsAsyncOperation != asyncoperation)
                                 return;
                         }
                         sw.Reset();
@@ -718,6 +722,12 @@ namespace Telmevio.BolidS2000pp.Configuration.View
 
                     NotifyEventsCurrentState(archiveItems);
                 }
+            }
+            catch (Exception e)
+            {
+                if (_readEventsAsyncOperation == asyncoperation)
+                    NotifyConnectionError(asyncoperation, e);
+                _log.Error("Events read error. " + e.Message);
             }
             finally
             {
