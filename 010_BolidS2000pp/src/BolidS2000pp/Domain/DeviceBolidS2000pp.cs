@@ -66,6 +66,7 @@ namespace Telmevio.BolidS2000pp.Configuration.Domain
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+            reader.ReadEndElement();
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)
