@@ -150,8 +150,8 @@ namespace Telmevio.BolidS2000pp.Configuration.ViewModel
                     }
                     else
                     {
-                        var z = ZonesConfigurations.FirstOrDefault(z1 => z1.Number == zoneConfigurations[i].Number);
-                        z?.SetStatus(zoneConfigurations[i].Status);
+                        var idx = Array.FindIndex(_device.ZonesConfigurations, z1 => z1.Number == zoneConfigurations[i].Number);
+                        if (idx >= 0) ZonesConfigurations[idx].SetStatus(zoneConfigurations[i].Status);
                     }
                 }
 
