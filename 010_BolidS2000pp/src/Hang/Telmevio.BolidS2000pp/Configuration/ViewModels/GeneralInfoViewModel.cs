@@ -126,6 +126,10 @@ namespace Telmevio.BolidS2000pp.Configuration.ViewModel
                 {
                     SetError(propertyName, "Необходимо указать APN.");
                 }
+                else
+                {
+                    SetError(propertyName, null);
+                }
             }
             else
             {
