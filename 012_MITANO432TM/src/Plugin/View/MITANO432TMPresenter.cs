@@ -444,8 +444,20 @@ namespace Telmevio.Mitano432Tm.Configuration.View
         
         public bool SaveToDevice(bool save)
         {
-            return SaveToDeviceTemplate(
-                () => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            try
+            {
+                return SaveToDeviceTemplate(() =>
+                {
+                    if (!_view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"))
+                    {
+                        throw new OperationCanceledException();
+                    }
+                });
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
         }
 
         public bool SaveGeneralInfoToDevice(bool save)
@@ -746,6 +758,11 @@ namespace Telmevio.Mitano432Tm.Configuration.View
             }
 
             if (ShowPageIfHasErrors("ConnectionConfigurations"))
+            {
+                return;
+            }
+
+            if (ShowPageIfHasErrors("Sensors"))
             {
                 return;
             }
