@@ -922,8 +922,9 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                 case Rs485ConfigPage:
                     if ((RsIntegrationConfig != null) && _presenter.SaveRs485ToDevice())
                     {
+                        queryReconnect = RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com;
                         RsIntegrationConfig.IsDirty = false;
-                        if (RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com)
+                        if (queryReconnect)
                         {
                             _presenter.Disconnect(new CloseViewException());
                         }
@@ -1234,9 +1235,9 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                     try
                     {
                         availUpdates.Sort();
-                        FirmwareUpdate lastUpdate = availUpdates.Last();
+                        FirmwareUpdate lastUpdate = availUpdates.LastOrDefault();
 
-                        if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                        if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                         {
                             UpdateAvailable = false;
                             string mess = "Найдено обновление " + global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(_device.DeviceInfo.Type) + " v." + lastUpdate.Version?.ToString();
