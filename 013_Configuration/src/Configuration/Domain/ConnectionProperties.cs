@@ -131,11 +131,11 @@ namespace Telmevio.MitanoDtr.Configuration.Domain
             writer.WriteElementString("Sim2Password", Sim2Password);
 
             writer.WriteElementString("UsePrimaryServer", UsePrimaryServer.ToString());
-            writer.WriteElementString("PrimaryServerIp", PrimaryServerIp.ToString());
+            writer.WriteElementString("PrimaryServerIp", (PrimaryServerIp ?? IPAddress.None).ToString());
             writer.WriteElementString("PrimaryServerPort", PrimaryServerPort.ToString());
 
             writer.WriteElementString("UseBackupServer", UseBackupServer.ToString());
-            writer.WriteElementString("BackupServerIp", BackupServerIp.ToString());
+            writer.WriteElementString("BackupServerIp", (BackupServerIp ?? IPAddress.None).ToString());
             writer.WriteElementString("BackupServerPort", BackupServerPort.ToString());
         }
 
