@@ -89,7 +89,7 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
         /// <summary>
         /// Возвращает название события в нижнем регистре.
         /// </summary>
-        public string EventNameLower => EventName.ToLower();
+        public string EventNameLower => (EventName ?? string.Empty).ToLower();
 
         /// <summary>
         /// Возвращает название события.
