@@ -544,7 +544,7 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
             }
             set
             {
-                if (((int)value) == (int)(_generalInfo.DischargeVoltage * 10))
+                if (Math.Round(value) == Math.Round(_generalInfo.DischargeVoltage * 10))
                 {
                     return;
                 }
