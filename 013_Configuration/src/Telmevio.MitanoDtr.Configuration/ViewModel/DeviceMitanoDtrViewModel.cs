@@ -997,6 +997,8 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
                             LogMessage(str, Colors.Red);
                             MessageBox.Show(str, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                         });
+                    if (success == false)
+                        _presenter.StartSendKeepAlive();
                 }
                 catch (Exception ex)
                 {
