@@ -706,7 +706,7 @@ namespace Telmevio.Mitano.Configuration
             {
                 deviceViewModel.DeviceStatus = DeviceStatus.Offline;
             }
-            ChannelTreeViewModel.RaiseUpdateChannels();
+            ChannelTreeViewModel?.RaiseUpdateChannels();
             _mainPresenter?.TryDisconnectDevice();
 
             if (SplashScreenHelper.SplashScreen != null)
