@@ -119,7 +119,12 @@ namespace Telmevio.Mitano.Configuration.Domain
                     Equals(ServerPassword, other.ServerPassword) &&
                     Equals(WifiEnable, other.WifiEnable) &&
                     Equals(WifiIpAddress, other.WifiIpAddress) &&
-                    Equals(WifiPort, other.WifiPort);
+                    Equals(WifiPort, other.WifiPort) &&
+                    WifiReadTimeoutMilliseconds == other.WifiReadTimeoutMilliseconds &&
+                    UseDirectConnection == other.UseDirectConnection &&
+                    Equals(DirectConnectHost, other.DirectConnectHost) &&
+                    DirectConnectPort == other.DirectConnectPort &&
+                    DirectConnectMsgTimeout == other.DirectConnectMsgTimeout;
         }
     }
 }
