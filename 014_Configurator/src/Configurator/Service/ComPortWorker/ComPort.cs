@@ -49,12 +49,14 @@ namespace Telmevio.Mitano.Configuration.Service.ComPortWorker
             dcb.BaudRate = _baudRate;
             dcb.ByteSize = (byte)_dataBits;
             dcb.Parity = (byte)_parity;
-            dcb.StopBits = (byte)_stopBits;
+            dcb.StopBits = (byte)(_stopBits == StopBits.One ? 0 : _stopBits == StopBits.OnePointFive ? 1 : (int)_stopBits);
             dcb.FlagBinary = true;
             dcb.FlagParity = _parity != Parity.None;
             dcb.FlagDtrControl = DtrControl.Disable;
             dcb.FlagRtsControl = RtsControl.Disable;
             Check(SetCommState(_handle, ref dcb));
+            DtrEnable = _dtrEnable;
+            RtsEnable = _rtsEnable;
             var timeouts = new CommTimeouts { ReadIntervalTimeout = uint.MaxValue };
             Check(SetCommTimeouts(_handle, ref timeouts));
         }
