@@ -413,6 +413,10 @@ namespace Telmevio.Mitano.Configuration.Service
         {
             var result = new List<string>(_actions.Count);
             var ownReq = new List<ModbusMasterChannelExtendedAction>();
+            if (_actions.Count == 0)
+                return string.Empty;
+            var savedActions = new List<ModbusMasterChannelExtendedAction>(_actions);
+            var savedReqCount = _reqCount;
             do
             {
                 var item = _actions[0];
@@ -462,6 +466,9 @@ namespace Telmevio.Mitano.Configuration.Service
                 }
             }
             while (_actions.Count > 0);
+            _actions.Clear();
+            _actions.AddRange(savedActions);
+            _reqCount = savedReqCount;
             return string.Join("\r\n", result);
         }
     }
