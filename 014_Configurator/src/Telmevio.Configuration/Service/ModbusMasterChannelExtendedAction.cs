@@ -60,7 +60,7 @@ namespace Telmevio.Mitano.Configuration.Service
                         var tmp = new ModbusMasterChannelExtendedAction(startRegister, registerCount,
                             resType == ModBusMasterChannel.ActionType.Read ? br.ReadBytes(registerCount * 2) : null);
                         result.Add(tmp);
-                        readBytes += 4 + tmp.Data.Length;
+                        readBytes += 4 + (tmp.Data?.Length ?? 0);
                     }
                 }
             }
