@@ -35,6 +35,7 @@ namespace Telmevio.Mitano.Configuration.Service
         private void FindDevicesMethod(IEnumerable<IChannel> channels, AsyncOperation asyncOperation)
         {
             var log = log4net.LogManager.GetLogger(typeof(ConfigService));
+            var failed = false;
             try
             {
                 foreach (var channel in channels)
@@ -94,12 +95,17 @@ namespace Telmevio.Mitano.Configuration.Service
             catch (Exception ex)
             {
                 NotifySearchComplete(SearchResult.Error, "Не удалось обнаружить ни одного устройства на линии RS-485", asyncOperation);
+                failed = true;
                 log.Fatal("Необработанная ошибка.", ex);
                 throw;
             }
             finally
             {
-                if (_currentAsyncOperation == null)
+                if (failed)
+                {
+                    _currentAsyncOperation = null;
+                }
+                else if (_currentAsyncOperation == null)
                 {
                     NotifySearchComplete(SearchResult.Canceled, asyncOperation);
                 }
@@ -306,23 +312,30 @@ namespace Telmevio.Mitano.Configuration.Service
 
                     if (deviceInfo.Type == DevicesTypes.Rk)
                     {
-                        var reg = channel.Read(slAdr, 17, 2);
+                        try
+                        {
+                            var reg = channel.Read(slAdr, 17, 2);
 
-                        if (reg[0] <= 0x55)
-                        {
-                            deviceInfo.DeviceStatus = DeviceStatus.RkYellowPit;
+                            if (reg[0] <= 0x55)
+                            {
+                                deviceInfo.DeviceStatus = DeviceStatus.RkYellowPit;
+                            }
+                            else if (reg[0] >= 0xf5)
+                            {
+                                deviceInfo.DeviceStatus = DeviceStatus.RkRedPit;
+                            }
+                            else if ((reg[1] & 0x0004) > 0)
+                            {
+                                deviceInfo.DeviceStatus = DeviceStatus.RkGreenPit;
+                            }
+                            else
+                            {
+                                deviceInfo.DeviceStatus = DeviceStatus.RkOtherPit;
+                            }
                         }
-                        else if (reg[0] >= 0xf5)
+                        catch (Exception ex)
                         {
-                            deviceInfo.DeviceStatus = DeviceStatus.RkRedPit;
-                        }
-                        else if ((reg[1] & 0x0004) > 0)
-                        {
-                            deviceInfo.DeviceStatus = DeviceStatus.RkGreenPit;
-                        }
-                        else
-                        {
-                            deviceInfo.DeviceStatus = DeviceStatus.RkOtherPit;
+                            _log.Error("Ошибка при чтении статуса устройства", ex);
                         }
                     }
                     else if (deviceInfo.Type.ContainsSubclass())
