@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
 using Telmevio.Mitano.Configuration;
@@ -727,9 +728,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
         {
             try
             {
+                Exception bgError = null;
                 using (BackgroundWorker bgWorker = new BackgroundWorker())
                 {
-                    bgWorker.DoWork += ExportArchiveBgWorkerMethod;
+                    bgWorker.DoWork += (s, e) =>
+                    {
+                        try { ExportArchiveBgWorkerMethod(s, e); }
+                        catch (Exception bgEx) { bgError = bgEx; }
+                    };
                     bgWorker.RunWorkerAsync();
 
                     var sw = new Stopwatch();
@@ -745,6 +751,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                             value = 100;
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)value), (int)value);
                     }
+                    if (bgError != null)
+                        ExceptionDispatchInfo.Capture(bgError).Throw();
                 }
 
             }
