@@ -89,7 +89,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         /// <summary>
         /// Возвращает название события в нижнем регистре.
         /// </summary>
-        public string EventNameLower => EventName.ToLower();
+        public string EventNameLower => EventName?.ToLower();
 
         /// <summary>
         /// Возвращает название события.
