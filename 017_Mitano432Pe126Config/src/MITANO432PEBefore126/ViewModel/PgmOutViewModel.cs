@@ -579,8 +579,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 		{
 			new KeyValuePair<PgmAction, string>(PgmAction.CloseForPeriod, "Замкнуть на время по событию"),
 			new KeyValuePair<PgmAction, string>(PgmAction.OpenForPeriod, "Разомкнуть на время по событию"),
-			new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
-			new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
+			new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
+			new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
 		};
 
 		#endregion //Статические поля
