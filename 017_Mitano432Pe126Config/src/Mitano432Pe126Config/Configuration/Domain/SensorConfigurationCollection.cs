@@ -21,6 +21,10 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
         public Sensors()
         {
             SensorConfigurations = new SensorConfiguration[4];
+            for (int i = 0; i < SensorConfigurations.Length; i++)
+            {
+                SensorConfigurations[i] = new SensorConfiguration();
+            }
         }
 
         public UInt16 SensorConfigurationAlarmCount { get; set; }
