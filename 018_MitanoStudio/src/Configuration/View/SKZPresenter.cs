@@ -317,7 +317,7 @@ namespace Telmevio.SKZV110.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncoperation)
                             return;
                     }
 
