@@ -16,7 +16,7 @@ namespace Telmevio.SKZV110.Configuration.DataAccess
 
         public static ushort VoltageToAdc(double value)
         {
-            return (ushort)(value / 5.0 * 1023.0);
+            return (ushort)(value / 100.0 * 1023.0);
         }
 
         public static double AdcToAmpers(ushort adc, ushort shunt)
