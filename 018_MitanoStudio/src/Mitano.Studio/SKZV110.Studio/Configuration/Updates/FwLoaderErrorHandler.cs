@@ -80,7 +80,7 @@ namespace Telmevio.SKZV110.Configuration.Updates
         public readonly byte[] Data;
         public readonly byte[] AllMessage;
 
-        private readonly int MinSizeMessage = 3;
+        private readonly int MinSizeMessage = 4;
 
         public ReceiveMessageArgs()
         {
@@ -107,7 +107,7 @@ namespace Telmevio.SKZV110.Configuration.Updates
 
         public static bool CheckMessage(byte[] data)
         {
-            if (data.Length == 0)
+            if (data.Length < 4)
                 return false;
             if (Functions.ToUInt16(data[0], data[1]) != data.Length - 2)
                 return false;
