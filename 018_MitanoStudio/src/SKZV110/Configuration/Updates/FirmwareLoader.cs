@@ -399,16 +399,15 @@ namespace Telmevio.SKZV110.Configuration.Updates
                         if (receivedPageNum != page)
                         {
                             showErrorFunction("Неверный номер записанной страницы. Ожидалось " + (page + 1) + " Получено " + (receivedPageNum + 1));
-                            continue;
                         }
-
-                        if (receivedCrc != crc)
+                        else if (receivedCrc != crc)
                         {
                             showErrorFunction("Неверная CRC записанной страницы. Ожидалось 0x" + crc.ToString("X") + " Получено 0x" + receivedCrc.ToString("X"));
-                            continue;
                         }
-
-                        page++;
+                        else
+                        {
+                            page++;
+                        }
                     }
                     else
                     {
@@ -517,6 +516,7 @@ namespace Telmevio.SKZV110.Configuration.Updates
                         else
                         {
                             remmem = page;
+                            mistCount = 0;
                         }
 
                         if (mistCount == 50)
@@ -690,6 +690,7 @@ namespace Telmevio.SKZV110.Configuration.Updates
                         else
                         {
                             remmem = page;
+                            mistCount = 0;
                         }
 
                         if (mistCount == 100)
@@ -707,6 +708,13 @@ namespace Telmevio.SKZV110.Configuration.Updates
                         tasks.TaskError();
                         return false;
                     }
+                }
+
+                if (stat == 2 && remmem != this.FwOptions.TotalPages)
+                {
+                    showErrorFunction("Ошибка при копировании страниц во Flash память контроллера");
+                    tasks.TaskError();
+                    return false;
                 }
 
                 showMessageFunction("Копирование страниц во Flash память контроллера завершено");
