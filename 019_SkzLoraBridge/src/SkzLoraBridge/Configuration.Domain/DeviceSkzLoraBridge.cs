@@ -65,6 +65,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.Domain
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
