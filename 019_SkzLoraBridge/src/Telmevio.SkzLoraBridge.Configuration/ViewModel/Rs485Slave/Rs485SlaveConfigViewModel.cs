@@ -213,6 +213,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
                 UnsubscribeToIsDirty(selectedDevices[i]);
             }
 
+            IsDirty = true;
             SelectedDevice = null;
         }
 
@@ -269,6 +270,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
         {
             _config.MessagesParams.Clear();
             LoraMsgParams.Clear();
+            IsDirty = true;
             SelectedLoraMsgParam = null;
         }
 
