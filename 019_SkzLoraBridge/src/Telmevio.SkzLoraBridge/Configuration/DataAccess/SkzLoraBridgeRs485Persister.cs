@@ -400,6 +400,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 
                     _channel.WriteMultipleRegisters(address, 150, regs);
                 }
+                else
+                {
+                    _channel.WriteMultipleRegisters(address, 150, new ushort[21]);
+                }
             }
         }
 
@@ -602,7 +606,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 
         private static uint[] DaysInYear(uint year)
         {
-            if (((year & 3) > 0) || (year == 0))
+            if ((((year + _biasYear) & 3) > 0) || (year == 0))
             {
                 return _mos;
             }
@@ -614,7 +618,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             uint days;
 
             /* leap year? */
-            if (((year & 3) > 0) || (year == 0))
+            if ((((year + _biasYear) & 3) > 0) || (year == 0))
             {
                 days = _mos[mon];
             }
@@ -624,7 +628,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             }
 
             /* How many leap days before year? */
-            return ((year - 1) / 4 + days);
+            return ((year + _biasYear - 1) / 4 - (_biasYear - 1) / 4 + days);
         }
 
         private uint DateTimeGetSecs(DateTime t)
