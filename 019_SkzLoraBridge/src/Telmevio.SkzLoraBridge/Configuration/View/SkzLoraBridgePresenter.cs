@@ -332,7 +332,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncoperation)
                             return;
                     }
 
