@@ -532,7 +532,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
             Tuple<SByte, UInt32> res;
             SByte hi;
             UInt32 low;
-            if ( split.Length > 1 && SByte.TryParse(split[0], out hi) && UInt32.TryParse( split[1], out low) )
+            if ( split.Length > 1 && SByte.TryParse(split[0], out hi) && !(hi == 0 && split[0].Trim().StartsWith("-")) && UInt32.TryParse( split[1].PadRight(6, '0'), out low) )
             {
                 res = new Tuple<sbyte, uint>(hi, low);
             }
