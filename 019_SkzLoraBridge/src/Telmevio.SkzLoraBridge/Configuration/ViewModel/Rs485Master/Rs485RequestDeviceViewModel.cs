@@ -158,6 +158,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
             var range = new RegistersRange(1, 1, 3);
             _device.RequestRegisters.Add(range);
             Registers.Add(new RegistersRangeViewModel(range));
+            IsDirty = true;
                 
             AddRegistersRangeCommand.RaiseCanExecuteChanged();
         }
@@ -172,6 +173,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
             var range = _selectedRegistersRange.Range;
             Registers.Remove(_selectedRegistersRange);
             _device.RequestRegisters.Remove(range);
+            IsDirty = true;
             SelectedRegistersRange = null;
                 
             AddRegistersRangeCommand.RaiseCanExecuteChanged();
