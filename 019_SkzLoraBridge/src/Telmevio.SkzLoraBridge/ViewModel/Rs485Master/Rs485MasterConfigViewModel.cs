@@ -13,6 +13,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
 
         private Rs485RequestDeviceViewModel _selectedRequestDevice;
 
+        private bool _requestDevicesChanged;
+
         public Rs485MasterConfigViewModel(Rs485MasterConfig config)
         {
             _config = config;
@@ -41,6 +43,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
             var modelDevice = _selectedRequestDevice.Device;
             RequestDevices.Remove(_selectedRequestDevice);
             _config.RequestDevices.Remove(modelDevice);
+            _requestDevicesChanged = true;
+            OnPropertyChanged(nameof(IsDirty));
             
             for (var i = 0; i < RequestDevices.Count; i++)
             {
@@ -61,7 +65,17 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
 
             var device = new Rs485RequestDevice(1, 1, 60, 5, null);
             _config.RequestDevices.Add(device);
-            RequestDevices.Add(new Rs485RequestDeviceViewModel(_config.RequestDevices.Count, device));
+            var deviceViewModel = new Rs485RequestDeviceViewModel(_config.RequestDevices.Count, device);
+            deviceViewModel.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(IsDirty))
+                {
+                    OnPropertyChanged(nameof(IsDirty));
+                }
+            };
+            RequestDevices.Add(deviceViewModel);
+            _requestDevicesChanged = true;
+            OnPropertyChanged(nameof(IsDirty));
                 
             AddRequestDeviceCommand.RaiseCanExecuteChanged();
         }
@@ -73,9 +87,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
 
         public override bool IsDirty
         {
-            get => RequestDevices.Any(x => x.IsDirty);
+            get => _requestDevicesChanged || RequestDevices.Any(x => x.IsDirty);
             set
             {
+                _requestDevicesChanged = value;
                 for (var i = 0; i < RequestDevices.Count; i++)
                 {
                     RequestDevices[i].IsDirty = false;
