@@ -454,8 +454,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
                     FwUpdatesChecking = false;
                     return;
                 }
-                XmlReader reader = XmlReader.Create(new MemoryStream(buffer));
                 List<FirmwareUpdate> updates = new List<FirmwareUpdate>();
+                try
+                {
+                XmlReader reader = XmlReader.Create(new MemoryStream(buffer));
                 while (!reader.EOF)
                 {
                     if (reader.Name == "device")
@@ -495,6 +497,14 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
                     {
                         reader.Read();
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
                 try
                 {
