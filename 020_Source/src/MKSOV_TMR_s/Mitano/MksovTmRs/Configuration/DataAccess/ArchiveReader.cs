@@ -99,10 +99,10 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             if (archiveItem.Id == 0xFFFFFFFF)
                 emptyCount++;
 
-            if (archiveItem.DeviceStatus == (Status)0xFFFF)
+            if (archiveItem.DeviceStatus == (Status)0xFF)
                 emptyCount++;
 
-            if (archiveItem.IsSended)
+            if (!archiveItem.IsSended)
                 emptyCount++;
             return emptyCount >= ArchiveItem.ValuesCount - 19;
         }
