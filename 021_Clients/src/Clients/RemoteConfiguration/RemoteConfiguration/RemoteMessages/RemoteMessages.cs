@@ -367,9 +367,11 @@ namespace RemoteConfiguration.RemoteMessages
 
             public bool IsCiphered { get; set; } = false;
 
-            public bool Success { get; }
+            [JsonProperty]
+            public bool Success { get; private set; }
 
-            public string FailMessage { get; }
+            [JsonProperty]
+            public string FailMessage { get; private set; }
 
             public RemoteMessageTypes RemoteMessageTypes { get; } = RemoteMessageTypes.DoCommandOnDeviceAnswer;
         }
