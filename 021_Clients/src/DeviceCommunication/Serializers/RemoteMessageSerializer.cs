@@ -12,14 +12,38 @@ internal static class RemoteMessageSerializer
     {
         public Type BindToType(string assemblyName, string typeName)
         {
+            Type type;
             if (assemblyName.Equals("RemoteConfiguration"))
             {
-                return Assembly.GetExecutingAssembly().GetType(typeName);
+                type = Assembly.GetExecutingAssembly().GetType(typeName);
             }
             else
             {
-                return Assembly.Load(assemblyName).GetType(typeName);
+                type = Assembly.Load(assemblyName).GetType(typeName);
             }
+            if (!IsAllowed(type))
+            {
+                throw new JsonSerializationException("Type '" + typeName + "' is not permitted.");
+            }
+            return type;
+        }
+
+        private static bool IsAllowed(Type type)
+        {
+            if (type == null) return false;
+            if (type.IsArray) return IsAllowed(type.GetElementType());
+            if (type.IsGenericType)
+            {
+                foreach (Type arg in type.GetGenericArguments())
+                {
+                    if (!IsAllowed(arg)) return false;
+                }
+                type = type.GetGenericTypeDefinition();
+                if (type == typeof(Nullable<>) || type.Namespace == "System.Collections.Generic") return true;
+            }
+            return type.Assembly == Assembly.GetExecutingAssembly() || type.IsPrimitive || type.IsEnum
+                || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(Version);
         }
 
         public void BindToName(Type serializedType, out string assemblyName, out string typeName)
