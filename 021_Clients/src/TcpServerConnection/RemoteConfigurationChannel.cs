@@ -404,6 +404,7 @@ namespace TcpServerConnection
                     _operations.Insert(0, lst[1]);
 
                     req.AddRange(lst[0].ToBytes());
+                    WriteAndRead<ResponseFromDevice>(new RequestToDevice(TransmitterId, UnitAddress, req.ToArray(), _defaultTimeoutOnServer, _forced)).Wait();
                     ParseExtendRequest(req);
                     req.Clear();
                     req.AddRange(GetHead());
@@ -413,6 +414,7 @@ namespace TcpServerConnection
                 {
                     _operations.RemoveAt(0);
                     req.AddRange(op.ToBytes());
+                    WriteAndRead<ResponseFromDevice>(new RequestToDevice(TransmitterId, UnitAddress, req.ToArray(), _defaultTimeoutOnServer, _forced)).Wait();
                     ParseExtendRequest(req);
                     req.Clear();
                     req.AddRange(GetHead());
@@ -710,12 +712,13 @@ namespace TcpServerConnection
             RestartKeepAliveTimer();
 
             var data = RemoteMessageSerializer.SerializeToBytes(command);
-            var buffer = new byte[data.Length + 4];
 
             if (_cipher != null)
             {
                 data = _cipher.Encrypt(data);
             }
+
+            var buffer = new byte[data.Length + 4];
 
 
             var lengthBytes = BitConverter.GetBytes(data.Length);
@@ -973,7 +976,7 @@ namespace TcpServerConnection
                     buffer = _cipher.Decrypt(buffer);
                 }
 
-                var jsonString = RemoteMessageSerializer.Encoding.GetString(buffer, 0, result);
+                var jsonString = RemoteMessageSerializer.Encoding.GetString(buffer, 0, buffer.Length);
 
                 RestartKeepAliveTimer();
 
