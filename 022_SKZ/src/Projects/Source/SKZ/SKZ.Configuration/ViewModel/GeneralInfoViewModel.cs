@@ -563,7 +563,7 @@ namespace Telmevio.SKZ.Configuration.ViewModel
       UInt16 Hi = 0;
       UInt16 Low = 0;
 
-      if (coord.Length > 1 && UInt16.TryParse(coord[0], out Hi) && UInt16.TryParse(coord[1], out Low))
+      if (coord.Length > 1 && UInt16.TryParse(coord[0], out Hi) && UInt16.TryParse(coord[1].PadRight(4, '0'), out Low))
       {
         ret = new Tuple<UInt16, UInt16>(Hi, Low);
       }
