@@ -96,11 +96,11 @@ namespace Telmevio.SKZV2.Configuration.DataAccess
             {
                 nullCount++;
             }
-            if (archiveItem.DeviceStatus == (SKZStatus)0xFFFF)
+            if (archiveItem.DeviceStatus == (SKZStatus)0xFF)
             {
                 nullCount++;
             }
-            if (archiveItem.IsSended)
+            if (!archiveItem.IsSended)
             {
                 nullCount++;
             }
