@@ -83,6 +83,7 @@ namespace Telmevio.SKZV2.Configuration.Domain
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
