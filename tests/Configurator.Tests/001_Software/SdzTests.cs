@@ -8,6 +8,7 @@ using Telmevio.Mitano.Configuration.Domain;
 using Telmevio.Mitano.Configuration.Service;
 using Telmevio.SdzV3.Configuration.DataAccess;
 using Telmevio.SdzV3.Configuration.Domain;
+using Telmevio.SdzV3.Configuration.ViewModel;
 using Xunit;
 using Map = Telmevio.SdzV3.Configuration.DataAccess.SDZRs485Persister.RegisterMap;
 
@@ -197,6 +198,18 @@ namespace Configurator.Tests.Software
             {
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void CoordinateWithAShortFractionKeepsItsValue()
+        {
+            var general = new GeneralInfo();
+            var model = new GeneralInfoViewModel(general, null) { GPSLat = "55.5", GPSLong = "37.25" };
+
+            Assert.Equal(55, general.GPSLatHi);
+            Assert.Equal(5000, general.GPSLatLow);
+            Assert.Equal(2500, general.GPSLongLow);
+            Assert.Equal("55.5000", model.GPSLat);
         }
     }
 }
