@@ -32,6 +32,16 @@ namespace Configurator.Tests.Clients
             Assert.Equal(TimeSpan.FromSeconds(4), back.RequestWaitTime);
             Assert.True(back.ForceTranslateToDevice);
         }
+
+        [Fact]
+        public void FailedCommandReplyStaysAFailureWithItsMessage()
+        {
+            var json = new DoCommandOnDeviceAnswer(false, "Устройство не найдено").Serialize();
+
+            var back = Assert.IsType<DoCommandOnDeviceAnswer>(RemoteMessageSerializer.Deserialize(json));
+            Assert.False(back.Success);
+            Assert.Equal("Устройство не найдено", back.FailMessage);
+        }
     }
 
     public class RemoteConfigurationChannelTests : IDisposable
