@@ -77,6 +77,21 @@ namespace Configurator.Tests.Kip
             }
         }
 
+        [Fact]
+        public void ErasedArchiveRecordsPastTheLastAreSkipped()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var records = AddKip(sim).Archive.Records;
+                var persister = new KipRs485Persister(channel, new Rs485DeviceInfo(Address, DevicesTypes.KipLora, Version));
+
+                var items = persister.ReadArchive(Address, 1, (uint)records.Count + 2, 0).ToArray();
+
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+            }
+        }
+
         private static void Put(ushort[] regs, int at, params byte[] bytes)
         {
             BitUtils.BytesToUShorts(bytes).CopyTo(regs, at);
@@ -152,6 +167,35 @@ namespace Configurator.Tests.Kip
                 Assert.Equal(1.5, point.Current);
                 Assert.Equal(-0.85, point.PolPotential);
                 Assert.Equal(-1.2, point.SumPotential);
+            }
+        }
+
+        [Fact]
+        public void ReadsEveryLoraNodeAndPolarisationPointAtItsOwnOffset()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = AddKipWithState(sim);
+                dev.Input[3] = 2;
+                var node = new List<byte>(BitConverter.GetBytes(0x01020304u)) { 0, 0, 0, 0, (byte)LoraNode.NodeTypes.Repeater, 1 };
+                node.AddRange(BitConverter.GetBytes((short)-60));
+                node.AddRange(new byte[] { 50, 0 });
+                node.AddRange(BitConverter.GetBytes(2.5f));
+                Put(dev.Input, 13, node.ToArray());
+                dev.Input[101] = 2;
+                Put(dev.Input, 105, BitConverter.GetBytes((short)2000).Concat(BitConverter.GetBytes((short)700)).Concat(BitConverter.GetBytes((short)900)).ToArray());
+                var persister = new KipRs485Persister(channel, new Rs485DeviceInfo(Address, DevicesTypes.KipLora, Version));
+
+                var state = persister.ReadCurrentState(Address);
+
+                Assert.Equal(new[] { 0xA1B2C3D4u, 0x01020304u }, state.VisibleNodes.Select(n => n.Id));
+                Assert.Equal(new[] { -85, -60 }, state.VisibleNodes.Select(n => (int)n.Rssi));
+                Assert.Equal(new[] { 1.5f, 2.5f }, state.VisibleNodes.Select(n => n.Weight));
+                Assert.Equal(new[] { 1.5, 2.0 }, state.PolLineMeasurements.Select(p => p.Current));
+                Assert.Equal(new[] { -1.2, -0.9 }, state.PolLineMeasurements.Select(p => p.SumPotential));
+                Assert.Equal(321, state.MiskChannel1);
+                Assert.Equal(45, state.MsteAmperage);
             }
         }
 
