@@ -113,6 +113,7 @@ namespace Telmevio.MksovTMRs.Configuration.View
         public void LoadFromFile(string fileName)
         {
             var device = _persister.LoadFromFile(fileName);
+            device.GeneralInfo.GsmMode = ((Device)_deviceViewModel).GeneralInfo.GsmMode;
             _deviceViewModel.SetGeneralInfo(device.GeneralInfo);
             _deviceViewModel.GeneralInfo.IsDirty = true;
         }
