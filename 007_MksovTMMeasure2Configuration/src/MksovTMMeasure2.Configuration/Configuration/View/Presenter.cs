@@ -109,7 +109,8 @@ namespace Telmevio.MksovTMMeasure2.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public void WriteCurrentDateTime()
