@@ -171,5 +171,21 @@ namespace Configurator.Tests.MksovTMMeasure2
                 Assert.False(items[0].HasErrors);
             }
         }
+
+        [Fact]
+        public void SkipsErasedArchiveRecords()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var records = sim.Add(Address, DevicesTypes.MksovTMRs, Version).Archive.Records;
+                var persister = new Persister(channel, Version);
+
+                // за последней записью - стертые ячейки (все байты 0xFF)
+                var items = persister.ReadArchive(Address, 1, (uint)records.Count + 2, 0).ToArray();
+
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+            }
+        }
     }
 }

@@ -161,6 +161,22 @@ namespace Configurator.Tests.Source
         }
 
         [Fact]
+        public void SkipsErasedArchiveRecords()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var records = sim.Add(Address, DevicesTypes.MksovTMRs, New, (ushort)DeviceSubclass.MksovTMRs1321).Archive.Records;
+                var persister = new Persister(channel, New);
+
+                // за последней записью - стертые ячейки (все байты 0xFF)
+                var items = persister.ReadArchive(Address, 1, (uint)records.Count + 2, 0).ToArray();
+
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+            }
+        }
+
+        [Fact]
         public void SavesConfigurationToFileAndLoadsIt()
         {
             var file = Path.GetTempFileName();
