@@ -184,8 +184,8 @@ namespace Telmevio.BolidS2000pp.Configuration.ViewModel
                     }
                     else
                     {
-                        var z = SectionConfigurations.FirstOrDefault(z1 => z1.Number == sectionConfigurations[i].Number);
-                        z?.SetStatus(sectionConfigurations[i].Status);
+                        var idx = Array.FindIndex(_device.SectionsConfigurations, z1 => z1.Number == sectionConfigurations[i].Number);
+                        if (idx >= 0) SectionConfigurations[idx].SetStatus(sectionConfigurations[i].Status);
                     }
                 }
                 
