@@ -365,6 +365,47 @@ namespace Configurator.Tests.Mitano850Rs
         }
 
         [Fact]
+        public void ReadsSensorOfAConfigurationSavedBeforeTheRecoveryControlDelay()
+        {
+            using (var sim = new DeviceSimulator())
+            {
+                AddDevice(sim);
+                using (var channel = Connect(sim))
+                {
+                    var device = NewDevice();
+                    device.SensorsInfo.SensorConfigurations[0].DelayArming = 7;
+                    device.SensorsInfo.SensorConfigurations[0].ZoneNumContactId = 5;
+                    var file = Path.GetTempFileName();
+                    try
+                    {
+                        new Mitano850RsRs485Persister(channel).SaveToFile(device, file);
+                        // older files have no DelayRecoveryControl element
+                        var xml = XDocument.Load(file);
+                        xml.Descendants("DelayRecoveryControl").Remove();
+
+                        // read the way SensorsGeneralInfo.ReadXml reads each sensor (that method shows a MessageBox, not callable under Mono)
+                        var sensor = new SensorConfiguration { DelayRecoveryControl = 9 };
+                        using (var reader = xml.Descendants("SensorConfiguration").First().CreateReader())
+                        {
+                            reader.MoveToContent();
+                            reader.ReadStartElement("SensorConfiguration");
+                            sensor.ReadXml(reader);
+                            reader.ReadEndElement();
+                        }
+
+                        Assert.Equal(7, sensor.DelayArming);
+                        Assert.Equal(5, sensor.ZoneNumContactId);
+                        Assert.Equal(0, sensor.DelayRecoveryControl);
+                    }
+                    finally
+                    {
+                        File.Delete(file);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void ReadsAndWritesThroughRemoteServer()
         {
             using (var sim = new DeviceSimulator())
