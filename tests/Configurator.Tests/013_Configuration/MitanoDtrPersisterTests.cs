@@ -204,5 +204,31 @@ namespace Configurator.Tests.MitanoDtr
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void SavesAFreshDeviceWhoseServerAddressesWereNeverSet()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                var device = new DeviceMitanoDtr(new Rs485DeviceInfo(Address, DevicesTypes.MITANODtr, new Version(1, 0)));
+                using (var sim = new DeviceSimulator())
+                {
+                    AddDevice(sim);
+                    using (var channel = Connect(sim))
+                    {
+                        new MitanoDtrRs485Persister(channel).SaveToFile(device, file);
+
+                        var props = System.Xml.Linq.XDocument.Load(file).Root.Element("ConnectionProperties");
+                        Assert.Equal(IPAddress.None, IPAddress.Parse(props.Element("PrimaryServerIp").Value));
+                        Assert.Equal(IPAddress.None, IPAddress.Parse(props.Element("BackupServerIp").Value));
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
