@@ -354,7 +354,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 
             set
             {
-                if ((int)value != (int)(_generalInfo.DischargeVoltage * 10.0F))
+                if (Math.Round(value) != Math.Round(_generalInfo.DischargeVoltage * 10.0F))
                 {
                     var voltage = (((float)value) / 10.0F);
                     _generalInfo.DischargeVoltage = voltage;
