@@ -355,7 +355,8 @@ namespace Telmevio.Mitano.Configuration.Service
             var parsed = ModbusMasterChannelExtendedAction.Parse(result);
             for (var i = 0; i < parsed.Length; i++)
             {
-                resultSequence.AddRange(parsed[i].Data);
+                if (parsed[i].Data != null)
+                    resultSequence.AddRange(parsed[i].Data);
             }
             return resultSequence.ToArray();
         }
