@@ -513,5 +513,34 @@ namespace Configurator.Tests.Mitano432Tm
                 Assert.NotEqual(0, dev.Holding[748 + (9 - 1) * 4]);   // время записи конфигурации - в ячейке нового адреса
             }
         }
+
+        private static Rs485DeviceConfiguration[] Rs485Table(params byte[] addresses)
+        {
+            return addresses.Select(a => new Rs485DeviceConfiguration(a, a != 3, a == Address ? DevicesTypes.MITANO432TM : DevicesTypes.MITANODtr, a, a == Address)).ToArray();
+        }
+
+        [Fact]
+        public void Rs485AddressOfALoadedDeviceIsRefusedForAnother()
+        {
+            var integration = new Rs485IntegrationViewModel();
+            integration.SetConfig(Rs485Table(Address, 2, 3));
+
+            integration.RsDevicesConfigurations.Single(c => c.AddressRs485 == 3).AddressRs485 = 2;
+
+            Assert.True(integration.HasErrors);
+        }
+
+        [Fact]
+        public void Rs485AddressFreedAfterTheTableIsReadAgainCanBeTaken()
+        {
+            var integration = new Rs485IntegrationViewModel();
+            integration.SetConfig(Rs485Table(Address, 2, 3));
+            integration.SetConfig(Rs485Table(Address, 2, 3));
+
+            integration.RsDevicesConfigurations.Single(c => c.AddressRs485 == 3).AddressRs485 = 0;
+            integration.RsDevicesConfigurations.Single(c => c.AddressRs485 == 2).AddressRs485 = 3;
+
+            Assert.False(integration.HasErrors);
+        }
     }
 }

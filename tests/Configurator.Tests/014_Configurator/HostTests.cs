@@ -246,6 +246,18 @@ namespace Configurator.Tests.Host
             Assert.Equal(7001, saved.ServerPort);
             Assert.False(viewModel.IsDirty);
         }
+
+        [Fact]
+        public void OptionsDialogIsDirtyAfterWifiTimeoutOrDirectConnectionChange()
+        {
+            var viewModel = new OptionsViewModel(new Options { WifiReadTimeoutMilliseconds = 500, DirectConnectPort = 502 }, null);
+
+            viewModel.WifiReadTimeoutMilliseconds = 700;
+            Assert.True(viewModel.IsDirty);
+            viewModel.WifiReadTimeoutMilliseconds = 500;
+            viewModel.DirectConnectPort = 503;
+            Assert.True(viewModel.IsDirty);
+        }
     }
 
     public class Rs485ChannelTests
@@ -257,6 +269,23 @@ namespace Configurator.Tests.Host
             var port = new ComPort("COM0", 9600, Parity.None, 8, StopBits.One);
             using (var channel = new ModBusMasterChannel(new Rs485Port(port), 500, false, ChannelType.Master))
                 Assert.False(channel.IsAvailable);
+        }
+
+        [Fact]
+        public void QueuedExtendedReadSurvivesToString()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 500, true))
+            {
+                var device = sim.Add(7, DevicesTypes.MITANO852U, new Version(3, 2));
+                device.Holding[100] = 0x1234;
+                device.Holding[200] = 0x5678;
+                var query = channel.ReadExtend(7, 100, 1).ReadExtend(200, 1);
+
+                Assert.NotEmpty(query.ToString());
+
+                Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, query.ToArray());
+            }
         }
     }
 }
