@@ -224,6 +224,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
             var vmDevice = new Rs485LoraDeviceViewModel(device);
             SubscribeToIsDirty(vmDevice);
             LoraDevices.Add(vmDevice);
+            IsDirty = true;
             AddLoraDeviceCommand.RaiseCanExecuteChanged();
         }
 
@@ -242,6 +243,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
             var vmParam = new Rs485LoraMessageParamViewModel(param);
             SubscribeToIsDirty(vmParam);
             LoraMsgParams.Add(vmParam);
+            IsDirty = true;
             AddLoraMsgParamsCommand.RaiseCanExecuteChanged();
             DeleteAllLoraMsgParamsCommand.RaiseCanExecuteChanged();
         }
@@ -263,6 +265,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
                 UnsubscribeToIsDirty(selectedMsgParams[i]);
             }
 
+            IsDirty = true;
             SelectedLoraMsgParam = null;
         }
 
