@@ -175,6 +175,49 @@ namespace Configurator.Tests.SkzLoraBridge
         }
 
         [Fact]
+        public void ClockIsReadInSecondsSince1999InLeapAndFollowingYears()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var dev = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+
+                foreach (var time in new[] { new DateTime(2024, 3, 1, 12, 0, 0), new DateTime(2025, 6, 15, 8, 30, 0) })
+                {
+                    var seconds = (uint)(time - new DateTime(1999, 1, 1)).TotalSeconds;
+                    dev.Holding[45] = (ushort)(seconds >> 16);
+                    dev.Holding[46] = (ushort)seconds;
+
+                    Assert.Equal(time, persister.ReadCurrentState(Address).CurrentDateTime);
+                }
+            }
+        }
+
+        [Fact]
+        public void DeletedRequestDeviceDoesNotComeBackFromTheDevice()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                sim.Add(Address, DevicesTypes.SkzLoraBridge, Version);
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+                var device = NewDevice();
+                device.GeneralInfo.GeneralIpAddress = IPAddress.Loopback;
+                device.GeneralInfo.ReserveIpAddress = IPAddress.Loopback;
+                var devices = new List<Rs485RequestDevice> { new Rs485RequestDevice(17, 4000, 60, 5), new Rs485RequestDevice(18, 4001, 30, 2) };
+                device.GeneralInfo.Rs485Config2 = new Rs485MasterConfig(devices);
+                persister.WriteGeneralInfo(device);
+
+                devices.RemoveAt(1);
+                persister.WriteGeneralInfo(device);
+                var master = Assert.IsType<Rs485MasterConfig>(persister.ReadGeneralInfo(Address, out _).Rs485Config2);
+
+                Assert.Equal(17, Assert.Single(master.RequestDevices).RsAddress);
+            }
+        }
+
+        [Fact]
         public void SerialNumberUpdateWritesStampAndReadsNumber()
         {
             using (var sim = new DeviceSimulator())
