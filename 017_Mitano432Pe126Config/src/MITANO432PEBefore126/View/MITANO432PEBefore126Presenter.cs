@@ -425,7 +425,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                     while (sw.Elapsed < timeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
 
