@@ -1108,8 +1108,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                 try
                 {
                     list.Sort();
-                    var firmwareUpdate = list.Last();
-                    if (firmwareUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                    var firmwareUpdate = list.LastOrDefault();
+                    if (firmwareUpdate != null && firmwareUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                     {
                         UpdateAvailable = false;
 
