@@ -67,6 +67,7 @@ namespace Telmevio.SKZV110.Configuration.Domain
             reader.ReadStartElement(nameof(GeneralInfo));
             GeneralInfo.ReadXml(reader);
             reader.ReadEndElement();
+            reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)
