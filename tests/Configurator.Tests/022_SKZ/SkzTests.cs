@@ -81,6 +81,23 @@ namespace Configurator.Tests.SKZ
         }
 
         [Fact]
+        public void CoordinateWithFewerThanFourDecimalsKeepsItsValue()
+        {
+            var info = new GeneralInfo();
+            var model = new GeneralInfoViewModel(info, null);
+
+            model.GPSLat = "55.75";
+            model.GPSLong = "37,05";
+
+            Assert.Equal(55, info.GPSLatHi);
+            Assert.Equal(7500, info.GPSLatLow);
+            Assert.Equal("55.7500", model.GPSLat);
+            Assert.Equal(37, info.GPSLongHi);
+            Assert.Equal(500, info.GPSLongLow);
+            Assert.Equal("37.0500", model.GPSLong);
+        }
+
+        [Fact]
         public void AlarmBitsChangeTheMaskAndMarkItDirty()
         {
             var info = new GeneralInfo();

@@ -148,6 +148,22 @@ namespace Configurator.Tests.SKZRead
         }
 
         [Fact]
+        public void ArchiveSlotsNotYetWrittenAreSkipped()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var records = sim.Add(Address, DevicesTypes.SKZH120, Version).Archive.Records;
+                var persister = new SKZRs485Persister(channel);
+
+                // два слота после последней записи прибор отдает стертыми (все байты 0xFF)
+                var items = persister.ReadArchive(Address, 1, (uint)records.Count + 2, 0).ToArray();
+
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.Id));
+            }
+        }
+
+        [Fact]
         public void SavesConfigurationToFileAndLoadsIt()
         {
             var file = Path.GetTempFileName();
