@@ -419,8 +419,10 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 					FwUpdatesChecking = false;
 					return;
 				}
-				var doc = XmlReader.Create(new MemoryStream(docBytes));
 				var updatesList = new List<FirmwareUpdate>();
+				try
+				{
+				var doc = XmlReader.Create(new MemoryStream(docBytes));
 				while (!doc.EOF)
 				{
 					if (doc.Name == "device")
@@ -458,6 +460,14 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 					}
 					else
 						doc.Read();
+				}
+				}
+				catch (Exception ex)
+				{
+					LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+					SetUpdateStatus("Ошибка при проверке обновлений.", true);
+					FwUpdatesChecking = false;
+					return;
 				}
 				try
 				{

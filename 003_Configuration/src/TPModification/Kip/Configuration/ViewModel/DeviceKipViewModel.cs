@@ -560,8 +560,10 @@ namespace Telmevio.Kip.Configuration.ViewModel
                     return;
                 }
 
-                XmlReader stream = XmlReader.Create(new MemoryStream(data));
                 List<FirmwareUpdate> updates = new List<FirmwareUpdate>();
+                try
+                {
+                XmlReader stream = XmlReader.Create(new MemoryStream(data));
 
                 while (!stream.EOF)
                 {
@@ -604,6 +606,14 @@ namespace Telmevio.Kip.Configuration.ViewModel
                     {
                         stream.Read();
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
 
                 try

@@ -1228,9 +1228,11 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                     FwUpdatesChecking = false;
                     return;
                 }
+                var updates = new List<FirmwareUpdate>();
+                try
+                {
                 System.Xml.XmlReader r = System.Xml.XmlReader.Create(new System.IO.MemoryStream(buf));
 
-                var updates = new List<FirmwareUpdate>();
                 while (!r.EOF)
                 {
                     if (r.Name == "device")
@@ -1269,6 +1271,14 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                     {
                         r.Read();
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
 
                 try
