@@ -619,9 +619,9 @@ namespace Telmevio.Kip.Configuration.ViewModel
                 try
                 {
                     updates.Sort();
-                    var update = updates.Last();
+                    var update = updates.LastOrDefault();
 
-                    if (update.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                    if (update != null && update.FwVersion > _device.DeviceInfo.SoftwareVersion)
                     {
                         UpdateAvailable = false;
                         string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() + " v." +

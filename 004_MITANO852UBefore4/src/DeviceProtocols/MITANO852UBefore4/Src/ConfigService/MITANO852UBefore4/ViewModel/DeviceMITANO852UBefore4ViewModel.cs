@@ -1285,9 +1285,9 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                 {
                     updates.Sort();
 
-                    FirmwareUpdate lastUpdate = updates.Last();
+                    FirmwareUpdate lastUpdate = updates.LastOrDefault();
 
-                    if (lastUpdate.FwVersion > ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).SoftwareVersion)
+                    if (lastUpdate != null && lastUpdate.FwVersion > ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).SoftwareVersion)
                     {
                         UpdateAvailable = false;
                         var message = "Найдено обновление " + ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).Type.GetDescription()  + " v." + lastUpdate.Version;
