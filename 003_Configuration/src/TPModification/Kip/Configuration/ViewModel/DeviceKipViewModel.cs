@@ -791,21 +791,23 @@ namespace Telmevio.Kip.Configuration.ViewModel
         {
             if (FwLoading)
             {
-                CurrentLoader.CancelFillFirmware = true;
+                var loader = CurrentLoader;
+                if (loader != null)
+                    loader.CancelFillFirmware = true;
                 return;
             }
 
             IModbusChannel channel = _presenter.Channel;
             byte address = _device.DeviceInfo.Address;
             Tasks.RestartTasks();
+            FwLoading = true;
+            CurrentLoader = new FirmwareLoader(address);
+            CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+            CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+            CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
             Task.Factory.StartNew(() =>
             {
-                FwLoading = true;
-                CurrentLoader = new FirmwareLoader(address);
-                CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-                CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-                CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
                 bool? ret = false;
                 try
                 {

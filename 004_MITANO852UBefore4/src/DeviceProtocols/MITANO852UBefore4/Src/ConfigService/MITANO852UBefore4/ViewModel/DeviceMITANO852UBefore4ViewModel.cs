@@ -1453,22 +1453,23 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
         {
             if (FwLoading)
             {
-                CurrentLoader.CancelFillFirmware = true;
+                var loader = CurrentLoader;
+                if (loader != null)
+                    loader.CancelFillFirmware = true;
                 return;
             }
 
             var updateChannel = _presenter.Channel;
             byte updateAddrs = _device.DeviceInfo.Address;
             Tasks.RestartTasks();
+            FwLoading = true;
+            CurrentLoader = new FirmwareLoader(updateAddrs);
+            CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+            CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+            CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
             Task.Factory.StartNew(() =>
             {
-                FwLoading = true;
-                CurrentLoader = new FirmwareLoader(updateAddrs);
-                CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-                CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-                CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
-
                 bool? result = false;
 
                 try
