@@ -173,7 +173,7 @@ namespace Telmevio.SdzV3.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncoperation)
                             return;
                     }
 

@@ -503,7 +503,7 @@ namespace Telmevio.Kip.Configuration.View
 				    while (sw.Elapsed < interval)
 				    {
 				        Thread.Sleep(10);
-				        if (_readCurrentStateAsyncOperation == null)
+				        if (_readCurrentStateAsyncOperation != asyncoperation)
 				            return;
 				    }
 

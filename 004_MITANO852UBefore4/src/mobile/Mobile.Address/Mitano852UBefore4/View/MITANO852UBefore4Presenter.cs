@@ -437,7 +437,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
                     while (sw.Elapsed < timeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
 
