@@ -355,7 +355,8 @@ namespace Telmevio.Mitano852U4.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
