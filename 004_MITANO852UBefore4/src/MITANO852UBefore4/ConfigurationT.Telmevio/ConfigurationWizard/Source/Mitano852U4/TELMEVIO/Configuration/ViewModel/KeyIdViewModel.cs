@@ -166,6 +166,10 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
 			{
 				SetError(propertyName, ex.Message);
 			}
+			catch (OverflowException ex)
+			{
+				SetError(propertyName, ex.Message);
+			}
 			return null;
 		}
 
