@@ -433,7 +433,7 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
             }
             set
             {
-                if (((int)value) == (int)(_generalInfo.DischargeVoltage * 10))
+                if (Math.Round(value) == Math.Round(_generalInfo.DischargeVoltage * 10))
                 {
                     return;
                 }
