@@ -625,8 +625,8 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
 		{
 			new KeyValuePair<PgmAction, string>(PgmAction.CloseForPeriod, "Замкнуть на время по событию"),
 			new KeyValuePair<PgmAction, string>(PgmAction.OpenForPeriod, "Разомкнуть на время по событию"),
-			new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
-			new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
+			new KeyValuePair<PgmAction, string>(PgmAction.DisarmClosedArmOpened, "\"СНЯТ\" - замкнут, \"ВЗЯТ\" - разомкнут"),
+			new KeyValuePair<PgmAction, string>(PgmAction.DisarmOpenedArmClosed, "\"СНЯТ\" - разомкнут, \"ВЗЯТ\" - замкнут"),
 		};
 
 		#endregion //Статические поля
