@@ -724,7 +724,10 @@ namespace Telmevio.Mitano852U4.Configuration.View
             if (string.IsNullOrEmpty(_exportArchivefileName))
                 return;
 
-            _view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            {
+                return;
+            }
 
             _log.Debug("Opening archive...");
             
