@@ -222,9 +222,9 @@ namespace Telmevio.SdzV3.Configuration.Domain {
 		}
 		public void WriteXml(XmlWriter writer) {
 			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => Id), Id.ToString());
-			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => PrimaryServerIP), PrimaryServerIP.ToString());
+			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => PrimaryServerIP), (PrimaryServerIP ?? IPAddress.None).ToString());
 			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => PrimaryServerPort), PrimaryServerPort.ToString());
-			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => SecondaryServerIP), SecondaryServerIP.ToString());
+			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => SecondaryServerIP), (SecondaryServerIP ?? IPAddress.None).ToString());
 			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => SecondaryServerPort), SecondaryServerPort.ToString());
 			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => SimApn), SimApn);
 			writer.WriteElementString(ViewModelExtensions.GetPropertyName(() => SimLogin), SimLogin);
