@@ -68,7 +68,7 @@ namespace Telmevio.Mitano852Pe.Configuration.ViewModel
         {
             get
             {
-                if (_currentState.SignalStrength == null)
+                if (_currentState.SignalStrength == null || _currentState.SignalStrength.Value == 255)
                 {
                     return 0x00;
                 }

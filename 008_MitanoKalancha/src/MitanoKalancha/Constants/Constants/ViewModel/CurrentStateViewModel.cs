@@ -28,7 +28,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
         {
             get
             {
-                if (!_currentState.SignalStrength.HasValue)
+                if (!_currentState.SignalStrength.HasValue || _currentState.SignalStrength.Value == 255)
                 {
                     return 0;
                 }
