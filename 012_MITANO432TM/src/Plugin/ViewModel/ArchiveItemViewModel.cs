@@ -86,7 +86,7 @@ using PluginSettings = Telmevio.Mitano432Tm.Configuration.DataAccess.PluginSetti
         {
             get
             {
-                return EventName.ToLower();
+                return EventName?.ToLower();
             }
         }
 
