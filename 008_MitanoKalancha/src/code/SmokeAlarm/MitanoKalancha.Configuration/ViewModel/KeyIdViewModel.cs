@@ -106,6 +106,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             {
                 this.SetError(propertyName, ex.Message);
             }
+            catch (OverflowException ex)
+            {
+                this.SetError(propertyName, ex.Message);
+            }
             return null;
         }
 
