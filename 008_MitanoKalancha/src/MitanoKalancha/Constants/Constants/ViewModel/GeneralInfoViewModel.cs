@@ -250,7 +250,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 
             set
             {
-                if ((int)value == (int)(_generalInfo.DischargeVoltage1 * 10)) return;
+                if (Math.Round(value) == Math.Round(_generalInfo.DischargeVoltage1 * 10)) return;
                 var newValue = value / 10;
                 _generalInfo.DischargeVoltage1 = newValue;
                 IsDirty = true;
@@ -371,7 +371,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 
             set
             {
-                if ((int)value == (int)(_generalInfo.DischargeVoltage2 * 10)) return;
+                if (Math.Round(value) == Math.Round(_generalInfo.DischargeVoltage2 * 10)) return;
                 var newValue = value / 10;
                 _generalInfo.DischargeVoltage2 = newValue;
                 IsDirty = true;
