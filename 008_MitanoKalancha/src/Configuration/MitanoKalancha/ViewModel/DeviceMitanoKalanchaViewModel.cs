@@ -1414,9 +1414,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                     try
                     {
                         availUpdates.Sort();
-                        FirmwareUpdate lastUpdate = availUpdates.Last();
+                        FirmwareUpdate lastUpdate = availUpdates.LastOrDefault();
 
-                        if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                        if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                         {
                             UpdateAvailable = false;
                             string mess = "Найдено обновление " + global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(_device.DeviceInfo.Type) + " v." + lastUpdate.Version?.ToString();
