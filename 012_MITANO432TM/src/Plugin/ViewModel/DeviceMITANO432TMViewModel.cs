@@ -1191,8 +1191,10 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                         return;
                     }
 
-                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     List<FirmwareUpdate> availUpdates = new List<FirmwareUpdate>();
+                    try
+                    {
+                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     while (!reader.EOF)
                     {
                         if (reader.Name == "device")
@@ -1230,6 +1232,14 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                         }
 
                         reader.Read();
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                        SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                        FwUpdatesChecking = false;
+                        return;
                     }
 
                     try

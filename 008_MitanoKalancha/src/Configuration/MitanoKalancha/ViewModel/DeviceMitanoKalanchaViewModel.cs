@@ -1370,8 +1370,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                         return;
                     }
 
-                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     List<FirmwareUpdate> availUpdates = new List<FirmwareUpdate>();
+                    try
+                    {
+                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     while (!reader.EOF)
                     {
                         if (reader.Name == "device")
@@ -1409,6 +1411,14 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                         }
 
                         reader.Read();
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                        SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                        FwUpdatesChecking = false;
+                        return;
                     }
 
                     try
