@@ -545,7 +545,7 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 					while (stopwatch.Elapsed < timeout)
 					{
 						System.Threading.Thread.Sleep(100);
-						if (_readGeneralInfoAsyncOperation == null)
+						if (_readGeneralInfoAsyncOperation != asyncoperation)
 						{
 							return;
 						}

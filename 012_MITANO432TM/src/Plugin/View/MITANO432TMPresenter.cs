@@ -539,7 +539,7 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                     while (readingTimer.Elapsed < readingTimeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                         {
                             return;
                         }
