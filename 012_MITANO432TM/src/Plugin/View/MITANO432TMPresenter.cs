@@ -980,7 +980,10 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                 return;
             }
 
-            _view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            {
+                return;
+            }
             _log.Debug("Opening archive...");
             try
             {
@@ -998,7 +1001,18 @@ namespace Telmevio.Mitano432Tm.Configuration.View
             {
                 using (var reportGenerator = new BackgroundWorker())
                 {
-                    reportGenerator.DoWork += ExportArchiveBgWorkerMethod;
+                    Exception exportError = null;
+                    reportGenerator.DoWork += (s, e) =>
+                    {
+                        try
+                        {
+                            ExportArchiveBgWorkerMethod(s, e);
+                        }
+                        catch (Exception ex)
+                        {
+                            exportError = ex;
+                        }
+                    };
                     reportGenerator.RunWorkerAsync();
                     var sw = new Stopwatch();
                     sw.Start();
@@ -1010,6 +1024,10 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                         if (progress > 100)
                             progress = 100;
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)progress), (int)progress);
+                    }
+                    if (exportError != null)
+                    {
+                        throw exportError;
                     }
                 }
             }
