@@ -1472,6 +1472,10 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                                 (Action)(() => _presenter.DeviceHost.Disconnect(
                                     _device.DeviceInfo, channel, new RestartDeviceException())));
                         }
+                        else
+                        {
+                            ((MITANO432TMPresenter)_presenter).StartSendKeepAlive();
+                        }
                     }
                     else
                     {

@@ -1651,6 +1651,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                                 (Action)(() => _presenter.DeviceHost.Disconnect(
                                     _device.DeviceInfo, channel, new RestartDeviceException())));
                         }
+                        else
+                        {
+                            _presenter.StartSendKeepAlive();
+                        }
                     }
                     else
                     {
