@@ -93,7 +93,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             IsBlockEnable = bool.Parse(reader.ReadElementString("IsBlockEnable"));
 
             DelayRecoveryControl = 0;
-            if (byte.TryParse(reader.ReadElementString("DelayRecoveryControl"), out var result))
+            if (reader.IsStartElement("DelayRecoveryControl") && byte.TryParse(reader.ReadElementString("DelayRecoveryControl"), out var result))
             {
                 DelayRecoveryControl = result;
             }
