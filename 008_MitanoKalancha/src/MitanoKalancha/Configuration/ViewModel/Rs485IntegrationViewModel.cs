@@ -17,6 +17,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
         {
             _configuration = configuration;
             _parent = parent;
+            Rs485IntegrationViewModel.RsAddressValues.FirstOrDefault(x => x.Address == _configuration.AddressRs485)?.IncrementUsage();
         }
 
         public byte AddressRs485

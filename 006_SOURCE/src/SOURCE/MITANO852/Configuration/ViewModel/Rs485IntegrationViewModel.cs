@@ -18,6 +18,9 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
 
         public Rs485IntegrationViewModel(IEnumerable<Rs485DeviceConfiguration> rsDevicesConfigurations)
         {
+            foreach (var value in RsAddressValues)
+                while (value.UsingCount > 0)
+                    value.DecrementUsage();
             RsDevicesConfigurations =
                 new ObservableCollection<Rs485DeviceConfigurationViewModel>(
                     rsDevicesConfigurations.Select((c, i) => new Rs485DeviceConfigurationViewModel(c, this)));

@@ -81,6 +81,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 
         public void SetConfig(IEnumerable<Rs485DeviceConfiguration> devConfig)
         {
+            foreach (var value in RsAddressValues)
+                while (value.UsingCount > 0)
+                    value.DecrementUsage();
             RsDevicesConfigurations.Clear();
 
             foreach (var c in devConfig)
