@@ -220,6 +220,14 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
                     MessageBox.Show("В файле конфигурации количество ключей TM не соотвествует данной версией прошивки. Данные ключа TM №" + i + " будут потеряны!", "Ошибка при чтении параметров конфигурации");
                 }
             }
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.Name == "Key")
+            {
+                MessageBox.Show("В файле конфигурации количество ключей TM не соотвествует данной версией прошивки. Лишние ключи TM будут пропущены!", "Ошибка при чтении параметров конфигурации");
+            }
+            while (reader.MoveToContent() == XmlNodeType.Element && reader.Name == "Key")
+            {
+                reader.Skip();
+            }
             reader.ReadEndElement();
             if (reader.NodeType == XmlNodeType.Element && reader.Name == "PgmOut1")
             {
