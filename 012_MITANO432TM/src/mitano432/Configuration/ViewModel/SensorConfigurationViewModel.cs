@@ -813,6 +813,10 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                     error = ValidateByteValue(_delayDisarmingText);
                     break;
 
+                case "DelayRecoveryControl":
+                    error = ValidateByteValue(_delayRecoveryControlText);
+                    break;
+
                 default:
                     throw new ArgumentException("Неизвестное значение.", "propertyName");
             }
@@ -863,6 +867,6 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
         /// <summary>
         /// Имена свойств, которые должны быть проверены.
         /// </summary>
-        private static readonly string[] ValidatedProperties = new string[] { "DelaySiren", "DelayArming", "DelayDisarming" };
+        private static readonly string[] ValidatedProperties = new string[] { "DelaySiren", "DelayArming", "DelayDisarming", "DelayRecoveryControl" };
     }
 }

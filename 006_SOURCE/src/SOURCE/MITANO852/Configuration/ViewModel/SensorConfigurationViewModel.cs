@@ -26,7 +26,8 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
         {
             nameof(DelaySiren),
             nameof(DelayArming),
-            nameof(DelayDisarming)
+            nameof(DelayDisarming),
+            nameof(DelayRecoveryControl)
         };
 
         private readonly List<KeyValuePair<SensorType, string>> _typeValues =
@@ -504,6 +505,9 @@ namespace Telmevio.Mitano852U.Configuration.ViewModel
                     break;
                 case nameof(DelayDisarming):
                     error = ValidateByteValue(_delayDisarmingText);
+                    break;
+                case nameof(DelayRecoveryControl):
+                    error = ValidateByteValue(_delayRecoveryControlText);
                     break;
                 default:
                     throw new ArgumentException("Неизвестное значение.", nameof(propertyName));

@@ -38,7 +38,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
         };
 
         private string _delayRecoveryControlText;
-        private static readonly string[] _validatedProperties = new[] {"DelaySiren", "DelayArming", "DelayDisarming"};
+        private static readonly string[] _validatedProperties = new[] {"DelaySiren", "DelayArming", "DelayDisarming", "DelayRecoveryControl"};
 
         public SensorConfigurationViewModel(SensorConfiguration sensorConfiguration, DeviceMitanoKalancha device)
         {
@@ -544,6 +544,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                     break;
                 case "DelayDisarming":
                     error = ValidateByteValue(_delayDisarmingText);
+                    break;
+                case "DelayRecoveryControl":
+                    error = ValidateByteValue(_delayRecoveryControlText);
                     break;
                 default:
                     throw new ArgumentException("Неизвестное значение.", nameof(propertyName));
