@@ -406,8 +406,10 @@ namespace Telmevio.MksovTMMeasure2.Configuration.ViewModel
                     FwUpdatesChecking = false;
                     return;
                 }
-                System.Xml.XmlReader reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
                 var updates = new List<FirmwareUpdate>();
+                try
+                {
+                System.Xml.XmlReader reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
                 while (!reader.EOF)
                 {
                     if (reader.Name != "device")
@@ -439,6 +441,14 @@ namespace Telmevio.MksovTMMeasure2.Configuration.ViewModel
                             finally { reader.Read(); }
                         }
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
                 try
                 {

@@ -765,9 +765,11 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
                     FwUpdatesChecking = false;
                     return;
                 }
+                var updates = new List<FirmwareUpdate>();
+                try
+                {
                 var reader = XmlReader.Create(new MemoryStream(data));
 
-                var updates = new List<FirmwareUpdate>();
                 while (!reader.EOF)
                 {
                     if (reader.Name == "device")
@@ -801,6 +803,14 @@ namespace Telmevio.MitanoDtr.Configuration.ViewModel
                     }
                     else
                         reader.Read();
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
                 try
                 {

@@ -952,10 +952,12 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 }
 
                 //Чтение обновлений
+                var updates = new List<FirmwareUpdate>();
+                try
+                {
                 var xr = XmlReader.Create(new MemoryStream(data), new XmlReaderSettings { IgnoreWhitespace = true });
 
                 
-                var updates = new List<FirmwareUpdate>();
                 while (!xr.EOF)
                 {
                     if (xr.Name == "device")
@@ -996,7 +998,14 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                     else
                         xr.Read();
                 }
-
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
+                }
                 try
                 {
                     //Сортировка по возрастанию номера прошивки

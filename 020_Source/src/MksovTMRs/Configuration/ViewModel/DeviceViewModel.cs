@@ -517,8 +517,10 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
                     }
 
                     //разбираем полученный файл
-                    var xmlReader = XmlReader.Create(new MemoryStream(xmlFileStream));
                     var availableUpdates = new List<FirmwareUpdate>();
+                    try
+                    {
+                    var xmlReader = XmlReader.Create(new MemoryStream(xmlFileStream));
 
                     while (!xmlReader.EOF)
                     {
@@ -561,7 +563,14 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
                             xmlReader.Read();
                         }
                     }
-
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                        SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                        FwUpdatesChecking = false;
+                        return;
+                    }
                     try
                     {
                         availableUpdates.Sort();
