@@ -574,9 +574,9 @@ namespace Telmevio.MksovTMRs.Configuration.ViewModel
                     try
                     {
                         availableUpdates.Sort();
-                        var upd = availableUpdates.Last();
+                        var upd = availableUpdates.LastOrDefault();
 
-                        if (upd.FwVersion > _device.DeviceInfo.SoftwareVersion &&
+                        if (upd != null && upd.FwVersion > _device.DeviceInfo.SoftwareVersion &&
                             upd.FwVersion >= _presenter.DeviceHost.SupportedVersionBegin && upd.FwVersion <= _presenter.DeviceHost.SupportedVersionEnd)
                         {
                             UpdateAvailable = false;
