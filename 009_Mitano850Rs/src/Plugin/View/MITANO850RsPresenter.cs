@@ -388,7 +388,7 @@ namespace Telmevio.Mitano850Rs.Configuration.View
                     while (readingTimer.ElapsedMilliseconds < 1000)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                         {
                             return;
                         }

@@ -365,7 +365,7 @@ namespace Telmevio.MitanoDtr.Configuration.View
                     while (sw.Elapsed < timeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
 

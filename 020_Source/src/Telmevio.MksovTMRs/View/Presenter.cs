@@ -318,7 +318,7 @@ namespace Telmevio.MksovTMRs.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncoperation)
                             return;
                     }
 

@@ -256,7 +256,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncOperation)
                             return;
                     }
                     try

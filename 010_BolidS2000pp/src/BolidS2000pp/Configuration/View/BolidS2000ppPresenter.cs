@@ -433,7 +433,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     while (sw.Elapsed < pollingInterval)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
                     sw.Reset();
@@ -490,7 +490,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     while (sw.Elapsed < pollingInterval)
                     {
                         Thread.Sleep(10);
-                        if (_readZoneConfigurationsAsyncOperation == null)
+                        if (_readZoneConfigurationsAsyncOperation != asyncoperation)
                             return;
                     }
                     sw.Reset();
@@ -580,7 +580,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     while (sw.Elapsed < pollingInterval)
                     {
                         Thread.Sleep(10);
-                        if (_readSectionConfigurationsAsyncOperation == null)
+                        if (_readSectionConfigurationsAsyncOperation != asyncoperation)
                             return;
                     }
                     sw.Reset();
