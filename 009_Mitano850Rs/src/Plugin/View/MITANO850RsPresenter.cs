@@ -323,7 +323,8 @@ namespace Telmevio.Mitano850Rs.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
