@@ -722,26 +722,36 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 
         public byte RazdelsEnabledToUse
         {
-            get => _device.RazdelsEnabledToUse;
+            get
+            {
+                byte mask = _device.RazdelsEnabledToUse;
+                byte count = 0;
+                while (mask != 0)
+                {
+                    count += (byte)(mask & 1);
+                    mask >>= 1;
+                }
+                return count;
+            }
             set
             {
                 switch (value)
                 {
-                    case 8: _device.RazdelsEnabledToUse |= 128;
+                    case 8: _device.RazdelsEnabledToUse = 255;
                         break;
-                    case 7: _device.RazdelsEnabledToUse |= 64;
+                    case 7: _device.RazdelsEnabledToUse = 127;
                         break;
-                    case 6: _device.RazdelsEnabledToUse |= 32;
+                    case 6: _device.RazdelsEnabledToUse = 63;
                         break;
-                    case 5: _device.RazdelsEnabledToUse |= 16;
+                    case 5: _device.RazdelsEnabledToUse = 31;
                         break;
-                    case 4: _device.RazdelsEnabledToUse |= 8;
+                    case 4: _device.RazdelsEnabledToUse = 15;
                         break;
-                    case 3: _device.RazdelsEnabledToUse |= 4;
+                    case 3: _device.RazdelsEnabledToUse = 7;
                         break;
-                    case 2: _device.RazdelsEnabledToUse |= 2;
+                    case 2: _device.RazdelsEnabledToUse = 3;
                         break;
-                    case 1: _device.RazdelsEnabledToUse |= 1;
+                    case 1: _device.RazdelsEnabledToUse = 1;
                         break;
                     default : return;
                 }
