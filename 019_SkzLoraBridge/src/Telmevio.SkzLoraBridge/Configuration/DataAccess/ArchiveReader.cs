@@ -100,10 +100,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             if (archiveItem.Id == 0xFFFFFFFF)
                 emptyCount++;
 
-            if (archiveItem.DeviceStatus == (SkzLoraBridgeStatus)0xFFFF)
+            if (archiveItem.DeviceStatus == (SkzLoraBridgeStatus)0xFF)
                 emptyCount++;
 
-            if (archiveItem.IsSended)
+            if (!archiveItem.IsSended)
                 emptyCount++;
             return emptyCount >= ArchiveItem.ValuesCount - 19;
         }
