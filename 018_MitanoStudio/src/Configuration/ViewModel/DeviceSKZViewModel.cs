@@ -339,8 +339,10 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                     return;
                 }
 
-                XmlReader stream = XmlReader.Create(new MemoryStream(data));
                 List<FirmwareUpdate> updates = new List<FirmwareUpdate>();
+                try
+                {
+                XmlReader stream = XmlReader.Create(new MemoryStream(data));
 
                 while (!stream.EOF)
                 {
@@ -383,6 +385,13 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                     {
                         stream.Read();
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    CheckUpdateStatus = "Ошибка при проверке обновлений.";
+                    return;
                 }
 
                 try

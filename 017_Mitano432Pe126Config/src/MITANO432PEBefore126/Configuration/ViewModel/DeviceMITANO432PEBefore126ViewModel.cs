@@ -1059,8 +1059,10 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                     return;
                 }
 
-                var reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
                 var list = new List<FirmwareUpdate>();
+                try
+                {
+                var reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
 
                 while (!reader.EOF)
                 {
@@ -1103,6 +1105,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                     {
                         reader.Read();
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, System.Windows.Media.Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
                 }
 
                 try
