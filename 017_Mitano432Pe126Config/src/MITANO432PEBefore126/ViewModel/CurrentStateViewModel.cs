@@ -45,7 +45,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         {
             get
             {
-                if (!_currentState.SignalStrength.HasValue)
+                if (!_currentState.SignalStrength.HasValue || _currentState.SignalStrength.Value == 255)
                     return 0;
                 return (byte)((_currentState.SignalStrength.Value * 100) / 31);
             }
