@@ -149,6 +149,10 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 			{
 				SetError(propertyName, exception.Message);
 			}
+			catch (OverflowException exception)
+			{
+				SetError(propertyName, exception.Message);
+			}
 			return null;
 		}
 	}
