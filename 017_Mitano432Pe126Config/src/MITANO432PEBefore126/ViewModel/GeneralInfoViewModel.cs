@@ -376,7 +376,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
             }
             set
             {
-                if (((int)value) == (int)(_generalInfo.DischargeVoltage * 10))
+                if (Math.Round(value) == Math.Round(_generalInfo.DischargeVoltage * 10))
                 {
                     return;
                 }
