@@ -124,8 +124,9 @@ namespace Telmevio.SkzLoraBridge.Configuration.View
 
         public bool SaveToDevice()
         {
-            Action saveProc = delegate { _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
-            return SaveToDeviceTemplate(saveProc);
+            var saved = false;
+            Action saveProc = delegate { saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
+            return SaveToDeviceTemplate(saveProc) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
