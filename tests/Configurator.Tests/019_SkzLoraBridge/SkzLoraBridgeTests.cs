@@ -274,6 +274,22 @@ namespace Configurator.Tests.SkzLoraBridge
         }
 
         [Fact]
+        public void ArchiveSlotsNotYetWrittenAreSkipped()
+        {
+            using (var sim = new DeviceSimulator())
+            using (var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true))
+            {
+                var records = sim.Add(Address, DevicesTypes.SkzLoraBridge, Version).Archive.Records;
+                var persister = new SkzLoraBridgeRs485Persister(channel, Info());
+
+                // два слота после последней записи прибор отдает стертыми (все байты 0xFF)
+                var items = persister.ReadArchive(Address, 1, (uint)records.Count + 2, 0).ToArray();
+
+                Assert.Equal(Enumerable.Range(1, records.Count).Select(i => (uint)i), items.Select(i => i.RecordNum));
+            }
+        }
+
+        [Fact]
         public void SavesConfigurationToFileAndLoadsIt()
         {
             var file = Path.GetTempFileName();
