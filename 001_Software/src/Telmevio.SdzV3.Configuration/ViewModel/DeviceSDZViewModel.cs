@@ -419,8 +419,10 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 					FwUpdatesChecking = false;
 					return;
 				}
-				var doc = XmlReader.Create(new MemoryStream(docBytes));
 				var updatesList = new List<FirmwareUpdate>();
+				try
+				{
+				var doc = XmlReader.Create(new MemoryStream(docBytes));
 				while (!doc.EOF)
 				{
 					if (doc.Name == "device")
@@ -459,11 +461,19 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 					else
 						doc.Read();
 				}
+				}
+				catch (Exception ex)
+				{
+					LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+					SetUpdateStatus("Ошибка при проверке обновлений.", true);
+					FwUpdatesChecking = false;
+					return;
+				}
 				try
 				{
 					updatesList.Sort();
-					var lastUpdate = updatesList.Last();
-					if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+					var lastUpdate = updatesList.LastOrDefault();
+					if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
 					{
 						UpdateAvailable = false;
 						string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() +
@@ -620,19 +630,21 @@ namespace Telmevio.SdzV3.Configuration.ViewModel
 		{
 			if (FwLoading)
 			{
-				CurrentLoader.CancelFillFirmware = true;
+				var loader = CurrentLoader;
+				if (loader != null)
+					loader.CancelFillFirmware = true;
 				return;
 			}
 			IModbusChannel channel = _presenter.Channel;
 			byte address = _device.DeviceInfo.Address;
 			Tasks.RestartTasks();
+			FwLoading = true;
+			CurrentLoader = new FirmwareLoader(address);
+			CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+			CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+			CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 			Task.Factory.StartNew(() =>
 			{
-				FwLoading = true;
-				CurrentLoader = new FirmwareLoader(address);
-				CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-				CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-				CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
 				bool? success = false;
 				try

@@ -323,7 +323,8 @@ namespace Telmevio.Mitano850Rs.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
@@ -388,7 +389,7 @@ namespace Telmevio.Mitano850Rs.Configuration.View
                     while (readingTimer.ElapsedMilliseconds < 1000)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                         {
                             return;
                         }

@@ -444,8 +444,20 @@ namespace Telmevio.Mitano432Tm.Configuration.View
         
         public bool SaveToDevice(bool save)
         {
-            return SaveToDeviceTemplate(
-                () => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            try
+            {
+                return SaveToDeviceTemplate(() =>
+                {
+                    if (!_view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"))
+                    {
+                        throw new OperationCanceledException();
+                    }
+                });
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
         }
 
         public bool SaveGeneralInfoToDevice(bool save)
@@ -527,7 +539,7 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                     while (readingTimer.Elapsed < readingTimeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                         {
                             return;
                         }
@@ -749,6 +761,11 @@ namespace Telmevio.Mitano432Tm.Configuration.View
             {
                 return;
             }
+
+            if (ShowPageIfHasErrors("Sensors"))
+            {
+                return;
+            }
             
             if (ShowPageIfHasErrors("Keys"))
             {
@@ -963,7 +980,10 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                 return;
             }
 
-            _view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            {
+                return;
+            }
             _log.Debug("Opening archive...");
             try
             {
@@ -981,7 +1001,18 @@ namespace Telmevio.Mitano432Tm.Configuration.View
             {
                 using (var reportGenerator = new BackgroundWorker())
                 {
-                    reportGenerator.DoWork += ExportArchiveBgWorkerMethod;
+                    Exception exportError = null;
+                    reportGenerator.DoWork += (s, e) =>
+                    {
+                        try
+                        {
+                            ExportArchiveBgWorkerMethod(s, e);
+                        }
+                        catch (Exception ex)
+                        {
+                            exportError = ex;
+                        }
+                    };
                     reportGenerator.RunWorkerAsync();
                     var sw = new Stopwatch();
                     sw.Start();
@@ -993,6 +1024,10 @@ namespace Telmevio.Mitano432Tm.Configuration.View
                         if (progress > 100)
                             progress = 100;
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)progress), (int)progress);
+                    }
+                    if (exportError != null)
+                    {
+                        throw exportError;
                     }
                 }
             }

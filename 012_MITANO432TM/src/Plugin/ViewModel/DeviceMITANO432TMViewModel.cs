@@ -922,8 +922,9 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                 case Rs485ConfigPage:
                     if ((RsIntegrationConfig != null) && _presenter.SaveRs485ToDevice())
                     {
+                        queryReconnect = RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com;
                         RsIntegrationConfig.IsDirty = false;
-                        if (RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com)
+                        if (queryReconnect)
                         {
                             _presenter.Disconnect(new CloseViewException());
                         }
@@ -1190,8 +1191,10 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                         return;
                     }
 
-                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     List<FirmwareUpdate> availUpdates = new List<FirmwareUpdate>();
+                    try
+                    {
+                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     while (!reader.EOF)
                     {
                         if (reader.Name == "device")
@@ -1230,13 +1233,21 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
 
                         reader.Read();
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                        SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                        FwUpdatesChecking = false;
+                        return;
+                    }
 
                     try
                     {
                         availUpdates.Sort();
-                        FirmwareUpdate lastUpdate = availUpdates.Last();
+                        FirmwareUpdate lastUpdate = availUpdates.LastOrDefault();
 
-                        if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                        if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                         {
                             UpdateAvailable = false;
                             string mess = "Найдено обновление " + global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(_device.DeviceInfo.Type) + " v." + lastUpdate.Version?.ToString();
@@ -1460,6 +1471,10 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
                             _dispatcher.BeginInvoke(DispatcherPriority.Normal,
                                 (Action)(() => _presenter.DeviceHost.Disconnect(
                                     _device.DeviceInfo, channel, new RestartDeviceException())));
+                        }
+                        else
+                        {
+                            ((MITANO432TMPresenter)_presenter).StartSendKeepAlive();
                         }
                     }
                     else

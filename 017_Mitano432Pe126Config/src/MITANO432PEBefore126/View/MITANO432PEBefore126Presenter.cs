@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
 using Telmevio.Mitano.Configuration;
@@ -346,7 +347,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
@@ -424,7 +426,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                     while (sw.Elapsed < timeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
 
@@ -727,9 +729,14 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
         {
             try
             {
+                Exception bgError = null;
                 using (BackgroundWorker bgWorker = new BackgroundWorker())
                 {
-                    bgWorker.DoWork += ExportArchiveBgWorkerMethod;
+                    bgWorker.DoWork += (s, e) =>
+                    {
+                        try { ExportArchiveBgWorkerMethod(s, e); }
+                        catch (Exception bgEx) { bgError = bgEx; }
+                    };
                     bgWorker.RunWorkerAsync();
 
                     var sw = new Stopwatch();
@@ -745,6 +752,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.View
                             value = 100;
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)value), (int)value);
                     }
+                    if (bgError != null)
+                        ExceptionDispatchInfo.Capture(bgError).Throw();
                 }
 
             }

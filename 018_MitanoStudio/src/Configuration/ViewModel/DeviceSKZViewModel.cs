@@ -339,8 +339,10 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                     return;
                 }
 
-                XmlReader stream = XmlReader.Create(new MemoryStream(data));
                 List<FirmwareUpdate> updates = new List<FirmwareUpdate>();
+                try
+                {
+                XmlReader stream = XmlReader.Create(new MemoryStream(data));
 
                 while (!stream.EOF)
                 {
@@ -384,13 +386,20 @@ namespace Telmevio.SKZV110.Configuration.ViewModel
                         stream.Read();
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    CheckUpdateStatus = "Ошибка при проверке обновлений.";
+                    return;
+                }
 
                 try
                 {
                     updates.Sort();
-                    var update = updates.Last();
+                    var update = updates.LastOrDefault();
 
-                    if (update.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                    if (update != null && update.FwVersion > _device.DeviceInfo.SoftwareVersion)
                     {
                         UpdateAvailable = false;
                         string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() + " v." +

@@ -113,14 +113,16 @@ namespace Telmevio.MksovTMRs.Configuration.View
         public void LoadFromFile(string fileName)
         {
             var device = _persister.LoadFromFile(fileName);
+            device.GeneralInfo.GsmMode = ((Device)_deviceViewModel).GeneralInfo.GsmMode;
             _deviceViewModel.SetGeneralInfo(device.GeneralInfo);
             _deviceViewModel.GeneralInfo.IsDirty = true;
         }
 
         public bool SaveToDevice()
         {
-            Action saveProc = delegate { _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
-            return SaveToDeviceTemplate(saveProc);
+            var saved = false;
+            Action saveProc = delegate { saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
+            return SaveToDeviceTemplate(saveProc) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
@@ -316,7 +318,7 @@ namespace Telmevio.MksovTMRs.Configuration.View
                     while (sw.Elapsed < interval)
                     {
                         Thread.Sleep(10);
-                        if (_readCurrentStateAsyncOperation == null)
+                        if (_readCurrentStateAsyncOperation != asyncoperation)
                             return;
                     }
 

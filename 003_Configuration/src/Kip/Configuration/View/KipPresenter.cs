@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Wisp.Comtrade;
 using Telmevio.Mitano.Configuration;
@@ -129,8 +130,9 @@ namespace Telmevio.Kip.Configuration.View
 
         public bool SaveToDevice()
 		{
-			Action saveProc = delegate { _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
-			return SaveToDeviceTemplate(saveProc);
+			var saved = false;
+			Action saveProc = delegate { saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"); };
+			return SaveToDeviceTemplate(saveProc) && saved;
 		}
 
 		public bool SaveGeneralInfoToDevice()
@@ -394,7 +396,12 @@ namespace Telmevio.Kip.Configuration.View
 			{
 				using (var exportDoneEvent = new BackgroundWorker())
 				{
-					exportDoneEvent.DoWork += ExportArchiveBgWorkerMethod;
+					Exception exportError = null;
+					exportDoneEvent.DoWork += (s, a) =>
+					{
+						try { ExportArchiveBgWorkerMethod(s, a); }
+						catch (Exception ex) { exportError = ex; }
+					};
 					exportDoneEvent.RunWorkerAsync();
 
 					var timer = new Stopwatch();
@@ -410,6 +417,8 @@ namespace Telmevio.Kip.Configuration.View
 
 						workerInfo.Progress($"Выполнено {(int)progress}%", (int)progress);
 					}
+					if (exportError != null)
+						ExceptionDispatchInfo.Capture(exportError).Throw();
 				}
 			}
 			catch (Exception e)
@@ -495,7 +504,7 @@ namespace Telmevio.Kip.Configuration.View
 				    while (sw.Elapsed < interval)
 				    {
 				        Thread.Sleep(10);
-				        if (_readCurrentStateAsyncOperation == null)
+				        if (_readCurrentStateAsyncOperation != asyncoperation)
 				            return;
 				    }
 

@@ -128,14 +128,14 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             Archive = new ArchiveItemViewModel[0];
             RsIntegrationConfig = new Rs485IntegrationViewModel(_device.RsDevicesConfigurations);
 
-            SetPgmOut(_device.PgmOut1, true);
-            SetPgmOut(_device.PgmOut2, false);
-
             SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, _ => IsDirty);
             SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, _ => IsCurrPageDirty);
             SynchronizeCommand = new RelayCommand(_ => _presenter.SynchronizeTime());
             TestPgm1Command = new RelayCommand(_ => _presenter.TestPgm(true));
             TestPgm2Command = new RelayCommand(_ => _presenter.TestPgm(false));
+
+            SetPgmOut(_device.PgmOut1, true);
+            SetPgmOut(_device.PgmOut2, false);
             CheckFwUpdates = new RelayCommand(_ => CheckFirmwareUpdate());
             ShowViewChanges = new RelayCommand(_ => ShowViewChangesWindow());
             OpenFwUpdate = new RelayCommand(_ => OpenFwUpdatesFunc());
@@ -1062,8 +1062,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                 case Rs485ConfigPage:
                     if ((RsIntegrationConfig != null) && _presenter.SaveRs485ToDevice())
                     {
+                        queryReconnect = RsIntegrationConfig.IsDirty;
                         RsIntegrationConfig.IsDirty = false;
-                        if (RsIntegrationConfig.IsDirty && _presenter.Channel.ChannelType == ChannelType.Com)
+                        if (queryReconnect && _presenter.Channel.ChannelType == ChannelType.Com)
                         {
                             _presenter.Disconnect(new CloseViewException());
                         }
@@ -1369,8 +1370,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                         return;
                     }
 
-                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     List<FirmwareUpdate> availUpdates = new List<FirmwareUpdate>();
+                    try
+                    {
+                    XmlReader reader = XmlReader.Create(new MemoryStream(wcControlFile));
                     while (!reader.EOF)
                     {
                         if (reader.Name == "device")
@@ -1409,13 +1412,21 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
 
                         reader.Read();
                     }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                        SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                        FwUpdatesChecking = false;
+                        return;
+                    }
 
                     try
                     {
                         availUpdates.Sort();
-                        FirmwareUpdate lastUpdate = availUpdates.Last();
+                        FirmwareUpdate lastUpdate = availUpdates.LastOrDefault();
 
-                        if (lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                        if (lastUpdate != null && lastUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                         {
                             UpdateAvailable = false;
                             string mess = "Найдено обновление " + global::Mitano.Enums.Devices.DeviceTypesHelper.GetDescription(_device.DeviceInfo.Type) + " v." + lastUpdate.Version?.ToString();
@@ -1639,6 +1650,10 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                             _dispatcher.BeginInvoke(DispatcherPriority.Normal,
                                 (Action)(() => _presenter.DeviceHost.Disconnect(
                                     _device.DeviceInfo, channel, new RestartDeviceException())));
+                        }
+                        else
+                        {
+                            _presenter.StartSendKeepAlive();
                         }
                     }
                     else

@@ -99,14 +99,14 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             SetSensorConfigurations(_device.SensorsInfo);
             SetKeysOut();
             Archive = new ArchiveItemViewModel[0];
-            SetPgmOut(_device.PgmOut1, true);
-            SetPgmOut(_device.PgmOut2, false);
 
             SaveToDeviceCommand = new RelayCommand(SaveToDeviceProc, arg => IsDirty);
             SavePageToDeviceCommand = new RelayCommand(SavePageToDeviceProc, arg => IsCurrPageDirty);
             SynchronizeCommand = new RelayCommand(arg => _presenter.SynchronizeTime());
             TestPgm1Command = new RelayCommand(arg => _presenter.TestPgm(true));
             TestPgm2Command = new RelayCommand(arg => _presenter.TestPgm(false));
+            SetPgmOut(_device.PgmOut1, true);
+            SetPgmOut(_device.PgmOut2, false);
 
             //Обновление ПО
             CheckFwUpdates = 
@@ -722,26 +722,36 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
 
         public byte RazdelsEnabledToUse
         {
-            get => _device.RazdelsEnabledToUse;
+            get
+            {
+                byte mask = _device.RazdelsEnabledToUse;
+                byte count = 0;
+                while (mask != 0)
+                {
+                    count += (byte)(mask & 1);
+                    mask >>= 1;
+                }
+                return count;
+            }
             set
             {
                 switch (value)
                 {
-                    case 8: _device.RazdelsEnabledToUse |= 128;
+                    case 8: _device.RazdelsEnabledToUse = 255;
                         break;
-                    case 7: _device.RazdelsEnabledToUse |= 64;
+                    case 7: _device.RazdelsEnabledToUse = 127;
                         break;
-                    case 6: _device.RazdelsEnabledToUse |= 32;
+                    case 6: _device.RazdelsEnabledToUse = 63;
                         break;
-                    case 5: _device.RazdelsEnabledToUse |= 16;
+                    case 5: _device.RazdelsEnabledToUse = 31;
                         break;
-                    case 4: _device.RazdelsEnabledToUse |= 8;
+                    case 4: _device.RazdelsEnabledToUse = 15;
                         break;
-                    case 3: _device.RazdelsEnabledToUse |= 4;
+                    case 3: _device.RazdelsEnabledToUse = 7;
                         break;
-                    case 2: _device.RazdelsEnabledToUse |= 2;
+                    case 2: _device.RazdelsEnabledToUse = 3;
                         break;
-                    case 1: _device.RazdelsEnabledToUse |= 1;
+                    case 1: _device.RazdelsEnabledToUse = 1;
                         break;
                     default : return;
                 }
@@ -952,10 +962,12 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 }
 
                 //Чтение обновлений
-                var xr = XmlReader.Create(new MemoryStream(data));
+                var updates = new List<FirmwareUpdate>();
+                try
+                {
+                var xr = XmlReader.Create(new MemoryStream(data), new XmlReaderSettings { IgnoreWhitespace = true });
 
                 
-                var updates = new List<FirmwareUpdate>();
                 while (!xr.EOF)
                 {
                     if (xr.Name == "device")
@@ -996,7 +1008,14 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                     else
                         xr.Read();
                 }
-
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
+                }
                 try
                 {
                     //Сортировка по возрастанию номера прошивки
@@ -1247,6 +1266,10 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                     {
                         _presenter.DeviceHost.Disconnect(_device.DeviceInfo, channel, new CloseViewException());
                     }));
+                }
+                else
+                {
+                    _presenter.StartSendKeepAlive();
                 }
             });
         }

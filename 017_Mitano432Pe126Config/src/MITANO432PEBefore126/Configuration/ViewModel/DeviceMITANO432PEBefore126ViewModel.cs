@@ -856,34 +856,44 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
         }
         public byte RazdelsEnabledToUse
         {
-            get { return _device.RazdelsEnabledToUse; }
+            get
+            {
+                byte mask = _device.RazdelsEnabledToUse;
+                byte index = 0;
+                while (mask != 0)
+                {
+                    index++;
+                    mask >>= 1;
+                }
+                return index;
+            }
             set
             {
                 switch (value)
                 {
                     case 1:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 1);
+                        _device.RazdelsEnabledToUse = (byte)1;
                         break;
                     case 2:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 2);
+                        _device.RazdelsEnabledToUse = (byte)2;
                         break;
                     case 3:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 4);
+                        _device.RazdelsEnabledToUse = (byte)4;
                         break;
                     case 4:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 8);
+                        _device.RazdelsEnabledToUse = (byte)8;
                         break;
                     case 5:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 16);
+                        _device.RazdelsEnabledToUse = (byte)16;
                         break;
                     case 6:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 32);
+                        _device.RazdelsEnabledToUse = (byte)32;
                         break;
                     case 7:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 64);
+                        _device.RazdelsEnabledToUse = (byte)64;
                         break;
                     case 8:
-                        _device.RazdelsEnabledToUse = (byte)(_device.RazdelsEnabledToUse | 128);
+                        _device.RazdelsEnabledToUse = (byte)128;
                         break;
                     default:
                         return;
@@ -1049,8 +1059,10 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                     return;
                 }
 
-                var reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
                 var list = new List<FirmwareUpdate>();
+                try
+                {
+                var reader = System.Xml.XmlReader.Create(new System.IO.MemoryStream(data));
 
                 while (!reader.EOF)
                 {
@@ -1094,12 +1106,20 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                         reader.Read();
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, System.Windows.Media.Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
+                }
 
                 try
                 {
                     list.Sort();
-                    var firmwareUpdate = list.Last();
-                    if (firmwareUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                    var firmwareUpdate = list.LastOrDefault();
+                    if (firmwareUpdate != null && firmwareUpdate.FwVersion > _device.DeviceInfo.SoftwareVersion)
                     {
                         UpdateAvailable = false;
 

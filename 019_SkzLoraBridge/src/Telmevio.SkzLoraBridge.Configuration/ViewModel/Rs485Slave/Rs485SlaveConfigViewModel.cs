@@ -213,6 +213,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
                 UnsubscribeToIsDirty(selectedDevices[i]);
             }
 
+            IsDirty = true;
             SelectedDevice = null;
         }
 
@@ -223,6 +224,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
             var vmDevice = new Rs485LoraDeviceViewModel(device);
             SubscribeToIsDirty(vmDevice);
             LoraDevices.Add(vmDevice);
+            IsDirty = true;
             AddLoraDeviceCommand.RaiseCanExecuteChanged();
         }
 
@@ -241,6 +243,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
             var vmParam = new Rs485LoraMessageParamViewModel(param);
             SubscribeToIsDirty(vmParam);
             LoraMsgParams.Add(vmParam);
+            IsDirty = true;
             AddLoraMsgParamsCommand.RaiseCanExecuteChanged();
             DeleteAllLoraMsgParamsCommand.RaiseCanExecuteChanged();
         }
@@ -262,6 +265,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
                 UnsubscribeToIsDirty(selectedMsgParams[i]);
             }
 
+            IsDirty = true;
             SelectedLoraMsgParam = null;
         }
 
@@ -269,6 +273,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
         {
             _config.MessagesParams.Clear();
             LoraMsgParams.Clear();
+            IsDirty = true;
             SelectedLoraMsgParam = null;
         }
 

@@ -560,8 +560,10 @@ namespace Telmevio.Kip.Configuration.ViewModel
                     return;
                 }
 
-                XmlReader stream = XmlReader.Create(new MemoryStream(data));
                 List<FirmwareUpdate> updates = new List<FirmwareUpdate>();
+                try
+                {
+                XmlReader stream = XmlReader.Create(new MemoryStream(data));
 
                 while (!stream.EOF)
                 {
@@ -605,13 +607,21 @@ namespace Telmevio.Kip.Configuration.ViewModel
                         stream.Read();
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
+                }
 
                 try
                 {
                     updates.Sort();
-                    var update = updates.Last();
+                    var update = updates.LastOrDefault();
 
-                    if (update.FwVersion > _device.DeviceInfo.SoftwareVersion)
+                    if (update != null && update.FwVersion > _device.DeviceInfo.SoftwareVersion)
                     {
                         UpdateAvailable = false;
                         string msg = "Найдено обновление " + _device.DeviceInfo.Type.GetDescription() + " v." +
@@ -781,21 +791,23 @@ namespace Telmevio.Kip.Configuration.ViewModel
         {
             if (FwLoading)
             {
-                CurrentLoader.CancelFillFirmware = true;
+                var loader = CurrentLoader;
+                if (loader != null)
+                    loader.CancelFillFirmware = true;
                 return;
             }
 
             IModbusChannel channel = _presenter.Channel;
             byte address = _device.DeviceInfo.Address;
             Tasks.RestartTasks();
+            FwLoading = true;
+            CurrentLoader = new FirmwareLoader(address);
+            CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+            CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+            CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
             Task.Factory.StartNew(() =>
             {
-                FwLoading = true;
-                CurrentLoader = new FirmwareLoader(address);
-                CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-                CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-                CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
                 bool? ret = false;
                 try
                 {

@@ -30,6 +30,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
 
         private bool _isConnectionPropertiesCached;
         private string _exportArchivefileName;
+        private volatile Exception _exportArchiveError;
         private readonly RecurrentTask _sensorValuesReader;
         private readonly Dispatcher _dispatcher;
         private DateTime? _filterFrom;
@@ -354,7 +355,8 @@ namespace Telmevio.Mitano852U4.Configuration.View
 
         public bool SaveToDevice()
         {
-            return SaveToDeviceTemplate(() => _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись"));
+            var saved = false;
+            return SaveToDeviceTemplate(() => saved = _view.ShowProgressDialog(SaveAllToDeviceMethod, "Запись")) && saved;
         }
 
         public bool SaveGeneralInfoToDevice()
@@ -436,7 +438,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
                     while (sw.Elapsed < timeout)
                     {
                         Thread.Sleep(10);
-                        if (_readGeneralInfoAsyncOperation == null)
+                        if (_readGeneralInfoAsyncOperation != asyncoperation)
                             return;
                     }
 
@@ -722,7 +724,10 @@ namespace Telmevio.Mitano852U4.Configuration.View
             if (string.IsNullOrEmpty(_exportArchivefileName))
                 return;
 
-            _view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт...");
+            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            {
+                return;
+            }
 
             _log.Debug("Opening archive...");
             
@@ -742,6 +747,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
         {
             try
             {
+                _exportArchiveError = null;
                 using (BackgroundWorker bgWorker = new BackgroundWorker())
                 {
                     bgWorker.DoWork += ExportArchiveBgWorkerMethod;
@@ -761,6 +767,8 @@ namespace Telmevio.Mitano852U4.Configuration.View
                         workerInfo.Progress(string.Format("Выполнено {0}%", (int)value), (int)value);
                     }
                 }
+                if (_exportArchiveError != null)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_exportArchiveError).Throw();
 
             }
             catch (Exception ex)
@@ -790,6 +798,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
             }
             catch (Exception ex)
             {
+                _exportArchiveError = ex;
                 _log.ErrorFormat("Export error: {0}.", ex);
                 throw;
             }

@@ -1024,34 +1024,44 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
 
 	    public byte RazdelsEnabledToUse
 	    {
-		    get { return _device.RazdelsEnabledToUse; }
+		    get
+		    {
+			    byte mask = _device.RazdelsEnabledToUse;
+			    byte count = 0;
+			    while (mask != 0)
+			    {
+				    count += (byte)(mask & 1);
+				    mask >>= 1;
+			    }
+			    return count;
+		    }
 		    set
 		    {
 			    switch (value)
 			    {
 					case 1:
-				        _device.RazdelsEnabledToUse|= 1;
+				        _device.RazdelsEnabledToUse = 1;
 				        break;
 					case 2:
-						_device.RazdelsEnabledToUse |= 2;
+						_device.RazdelsEnabledToUse = 3;
 						break;
 					case 3:
-						_device.RazdelsEnabledToUse |= 4;
+						_device.RazdelsEnabledToUse = 7;
 						break;
 					case 4:
-						_device.RazdelsEnabledToUse |= 8;
+						_device.RazdelsEnabledToUse = 15;
 						break;
 					case 5:
-						_device.RazdelsEnabledToUse |= 16;
+						_device.RazdelsEnabledToUse = 31;
 						break;
 					case 6:
-						_device.RazdelsEnabledToUse |= 32;
+						_device.RazdelsEnabledToUse = 63;
 						break;
 					case 7:
-						_device.RazdelsEnabledToUse |= 64;
+						_device.RazdelsEnabledToUse = 127;
 						break;
 					case 8:
-						_device.RazdelsEnabledToUse |= 128;
+						_device.RazdelsEnabledToUse = 255;
 						break;
 					default:
 						return;
@@ -1218,9 +1228,11 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                     FwUpdatesChecking = false;
                     return;
                 }
+                var updates = new List<FirmwareUpdate>();
+                try
+                {
                 System.Xml.XmlReader r = System.Xml.XmlReader.Create(new System.IO.MemoryStream(buf));
 
-                var updates = new List<FirmwareUpdate>();
                 while (!r.EOF)
                 {
                     if (r.Name == "device")
@@ -1260,14 +1272,22 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
                         r.Read();
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    LogMessage("Ошибка при проверке обновлений. " + ex.Message, Colors.Red);
+                    SetUpdateStatus("Ошибка при проверке обновлений.", true);
+                    FwUpdatesChecking = false;
+                    return;
+                }
 
                 try
                 {
                     updates.Sort();
 
-                    FirmwareUpdate lastUpdate = updates.Last();
+                    FirmwareUpdate lastUpdate = updates.LastOrDefault();
 
-                    if (lastUpdate.FwVersion > ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).SoftwareVersion)
+                    if (lastUpdate != null && lastUpdate.FwVersion > ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).SoftwareVersion)
                     {
                         UpdateAvailable = false;
                         var message = "Найдено обновление " + ((Mitano.Configuration.Domain.DeviceInfo)_device.DeviceInfo).Type.GetDescription()  + " v." + lastUpdate.Version;
@@ -1433,22 +1453,23 @@ namespace Telmevio.Mitano852U4.Configuration.ViewModel
         {
             if (FwLoading)
             {
-                CurrentLoader.CancelFillFirmware = true;
+                var loader = CurrentLoader;
+                if (loader != null)
+                    loader.CancelFillFirmware = true;
                 return;
             }
 
             var updateChannel = _presenter.Channel;
             byte updateAddrs = _device.DeviceInfo.Address;
             Tasks.RestartTasks();
+            FwLoading = true;
+            CurrentLoader = new FirmwareLoader(updateAddrs);
+            CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
+            CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
+            CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
 
             Task.Factory.StartNew(() =>
             {
-                FwLoading = true;
-                CurrentLoader = new FirmwareLoader(updateAddrs);
-                CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
-                CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
-                CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
-
                 bool? result = false;
 
                 try
