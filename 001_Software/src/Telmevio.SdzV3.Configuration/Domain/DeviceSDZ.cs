@@ -41,7 +41,7 @@ namespace Telmevio.SdzV3.Configuration.Domain
             set
             {
                 _deviceInfo = value;
-                NewAddress = (object)_deviceInfo == null ? (byte)127 : _deviceInfo.Address;
+                NewAddress = _deviceInfo == null ? (byte)127 : _deviceInfo.Address;
             }
         }
         /// <summary>
@@ -86,7 +86,7 @@ namespace Telmevio.SdzV3.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
@@ -97,7 +97,7 @@ namespace Telmevio.SdzV3.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement("GeneralInfo");
             GeneralInfo.WriteXml(writer);
