@@ -143,19 +143,8 @@ namespace TcpServerConnection
                     transmitter.UserFirstName,
                     transmitter.UserLastName,
                     transmitter.UserPatronymic,
-                    transmitter.Devices.Select(x =>
-                    {
-                        var t1 = x.TransmitterId;
-                        var t2 = x.RsAddress;
-                        var t3 = x.Number;
-                        var t4 = x.Description;
-                        var t5 = x.DeviceType;
-                        var t6 = x.Version;
-                        var t7 = status;
-                        var t8 = x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum,  z.SectionName)).ToList();
-
-                        return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
-                    })
+                    transmitter.Devices.Select(x => new TcpDeviceInfo(x.TransmitterId, x.RsAddress, x.Number, x.Description, x.DeviceType, x.Version, status,
+                        x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList() ?? new List<SectionInfo>(), default(DeviceSubclass)))
                 );
             }
 
@@ -577,19 +566,8 @@ namespace TcpServerConnection
                         transmitter.UserFirstName,
                         transmitter.UserLastName,
                         transmitter.UserPatronymic,
-                        transmitter.Devices.Select(x =>
-                        {
-                            var t1 = x.TransmitterId;
-                            var t2 = x.RsAddress;
-                            var t3 = x.Number;
-                            var t4 = x.Description;
-                            var t5 = x.DeviceType;
-                            var t6 = x.Version;
-                            var t7 = status;
-                            var t8 = x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList();
-
-                            return new TcpDeviceInfo(t1, t2, t3, t4, t5, t6, t7, t8 ?? new List<SectionInfo>(), default(DeviceSubclass));
-                        })
+                        transmitter.Devices.Select(x => new TcpDeviceInfo(x.TransmitterId, x.RsAddress, x.Number, x.Description, x.DeviceType, x.Version, status,
+                            x.Sections?.Select(z => new SectionInfo(ToArmingState(z.ArmingState), (SectionInfo.SectionAlarmState)z.AlarmState, z.SectionNum, z.SectionName)).ToList() ?? new List<SectionInfo>(), default(DeviceSubclass)))
                     );
                 }
 
