@@ -8,7 +8,7 @@ using System.Text;
 
 internal static class RemoteMessageSerializer
 {
-    class MySerializationBinder : ISerializationBinder
+    class RemoteMessageSerializationBinder : ISerializationBinder
     {
         public Type BindToType(string assemblyName, string typeName)
         {
@@ -60,7 +60,7 @@ internal static class RemoteMessageSerializer
             }
         }
     }
-    private static readonly JsonSerializerSettings _settings = new JsonSerializerSettings { Converters = new List<JsonConverter>() { new Newtonsoft.Json.Converters.StringEnumConverter() }, TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple, SerializationBinder = new MySerializationBinder() };
+    private static readonly JsonSerializerSettings _settings = new JsonSerializerSettings { Converters = new List<JsonConverter>() { new Newtonsoft.Json.Converters.StringEnumConverter() }, TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple, SerializationBinder = new RemoteMessageSerializationBinder() };
     public static Encoding Encoding
     {
         get
