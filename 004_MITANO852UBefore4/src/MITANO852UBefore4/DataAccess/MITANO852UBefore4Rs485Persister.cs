@@ -351,15 +351,15 @@ namespace Telmevio.Mitano852U4.Configuration.DataAccess
         {
             var data = BitUtils.UShortsToBytes(
                 _channel.ReadInputRegisters(address, (ushort)(recordIndex * 15), (ushort)(recordsCount * 15)).ToArray());
-            var ms = new List<ArchiveItem>();
+            var items = new List<ArchiveItem>();
             for (int i = 0; i < recordsCount; i++)
             {
-                var array = new byte[30];
-                Array.Copy(data, 30 * i, array, 0, 30);
-                var archiveItem = ArchiveReader.Read(array, recordIndex + i);
-                if (archiveItem != null) ms.Add(archiveItem);
+                var record = new byte[30];
+                Array.Copy(data, 30 * i, record, 0, 30);
+                var archiveItem = ArchiveReader.Read(record, recordIndex + i);
+                if (archiveItem != null) items.Add(archiveItem);
             }
-            return ms;
+            return items;
         }
 
         public int ReadLastRecordIndex(byte address)

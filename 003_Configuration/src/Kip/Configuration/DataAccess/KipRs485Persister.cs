@@ -131,20 +131,20 @@ namespace Telmevio.Kip.Configuration.DataAccess
 
 		public IEnumerable<ArchiveItem> ReadArchive(byte address, uint startRecord, uint recordsCount, uint recordIndex)
 		{
-			List<ArchiveItem> list = new List<ArchiveItem>();
-			List<byte> list2 = new List<byte>(new byte[4] { 40, 0, 8, 32 });
-			list2.AddRange(BitConverter.GetBytes(BitUtils.NetworkToHostOrder(startRecord)));
-			list2.Add((byte)recordsCount);
-			byte[] array = _channel.WriteReadOtherProtocol(address, list2.ToArray(), 1000).Skip(4).ToArray();
+			List<ArchiveItem> items = new List<ArchiveItem>();
+			List<byte> request = new List<byte>(new byte[4] { 40, 0, 8, 32 });
+			request.AddRange(BitConverter.GetBytes(BitUtils.NetworkToHostOrder(startRecord)));
+			request.Add((byte)recordsCount);
+			byte[] reply = _channel.WriteReadOtherProtocol(address, request.ToArray(), 1000).Skip(4).ToArray();
 			for (int i = 0; i < recordsCount; i++)
 			{
-				ArchiveItem archiveItem = ArchiveReader.Read(array.ToArray(), i * 28, 28, recordIndex++, startRecord++);
+				ArchiveItem archiveItem = ArchiveReader.Read(reply.ToArray(), i * 28, 28, recordIndex++, startRecord++);
 				if (archiveItem != null)
 				{
-					list.Add(archiveItem);
+					items.Add(archiveItem);
 				}
 			}
-			return list;
+			return items;
 		}
 
 		public uint ReadArchiveRecordsCount(byte address)
@@ -222,10 +222,10 @@ namespace Telmevio.Kip.Configuration.DataAccess
 				ushort pointsCount = BitUtils.NetworkToHostOrder(r.ReadUInt16());
 				for (int k = 0; k < pointsCount; k++)
 				{
-					short value1 = r.ReadInt16();
-					short value2 = r.ReadInt16();
-					short value3 = r.ReadInt16();
-					currentState.PolLineMeasurements.Add(new PolLineMeasurePoint((double)value1 / 1000.0, (double)value2 / -1000.0, (double)value3 / -1000.0));
+					short current = r.ReadInt16();
+					short polPotential = r.ReadInt16();
+					short sumPotential = r.ReadInt16();
+					currentState.PolLineMeasurements.Add(new PolLineMeasurePoint((double)current / 1000.0, (double)polPotential / -1000.0, (double)sumPotential / -1000.0));
 				}
 			}
 			currentState.MippHwVersion = BitUtils.NetworkToHostOrder(r.ReadUInt16());

@@ -394,19 +394,19 @@ namespace Telmevio.Kip.Configuration.View
 		{
 			try
 			{
-				using (var exportDoneEvent = new BackgroundWorker())
+				using (var exportWorker = new BackgroundWorker())
 				{
 					Exception exportError = null;
-					exportDoneEvent.DoWork += (s, a) =>
+					exportWorker.DoWork += (s, a) =>
 					{
 						try { ExportArchiveBgWorkerMethod(s, a); }
 						catch (Exception ex) { exportError = ex; }
 					};
-					exportDoneEvent.RunWorkerAsync();
+					exportWorker.RunWorkerAsync();
 
 					var timer = new Stopwatch();
 					timer.Start();
-					while (exportDoneEvent.IsBusy)
+					while (exportWorker.IsBusy)
 					{
 						Thread.Sleep(200);
 
@@ -464,9 +464,9 @@ namespace Telmevio.Kip.Configuration.View
 
 				writer.SaveToFile(_exportArchivefileName, Wisp.Comtrade.DataFileType.ASCII);
 
-				var rr = new Wisp.Comtrade.RecordReader(_exportArchivefileName);
-				var _ = rr.Configuration;
-				var analogDictionary = rr.GetAnalogPrimaryChannel(0);
+				var reader = new Wisp.Comtrade.RecordReader(_exportArchivefileName);
+				var _ = reader.Configuration;
+				var analogDictionary = reader.GetAnalogPrimaryChannel(0);
 				_log.DebugFormat("Exported {0} records.", 0);
 		    }
 		    catch (Exception ex)
