@@ -724,7 +724,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
             if (string.IsNullOrEmpty(_exportArchivefileName))
                 return;
 
-            if (!_view.ShowProgressDialog(ExportAchiveToPdfMethod, "Экспорт..."))
+            if (!_view.ShowProgressDialog(ExportArchiveToPdfMethod, "Экспорт..."))
             {
                 return;
             }
@@ -743,7 +743,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
 
         }
 
-        private void ExportAchiveToPdfMethod(WorkerInfo workerInfo)
+        private void ExportArchiveToPdfMethod(WorkerInfo workerInfo)
         {
             try
             {

@@ -385,12 +385,12 @@ namespace Telmevio.Kip.Configuration.View
 			if (string.IsNullOrEmpty(_exportArchivefileName))
 				return;
 
-			Action<WorkerInfo> exportProc = ExportAchiveToPdfMethod;
+			Action<WorkerInfo> exportProc = ExportArchiveToComtradeMethod;
 			_view.ShowProgressDialog(exportProc, "Экспорт...");
 			_log.Debug("Archive export done.");
 		}
 
-        private void ExportAchiveToPdfMethod(WorkerInfo workerInfo)
+        private void ExportArchiveToComtradeMethod(WorkerInfo workerInfo)
 		{
 			try
 			{
