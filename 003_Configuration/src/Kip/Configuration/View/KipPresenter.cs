@@ -385,8 +385,7 @@ namespace Telmevio.Kip.Configuration.View
 			if (string.IsNullOrEmpty(_exportArchivefileName))
 				return;
 
-			Action<WorkerInfo> exportProc = ExportArchiveToComtradeMethod;
-			_view.ShowProgressDialog(exportProc, "Экспорт...");
+			_view.ShowProgressDialog(ExportArchiveToComtradeMethod, "Экспорт...");
 			_log.Debug("Archive export done.");
 		}
 
