@@ -26,7 +26,7 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
                 throw new ArgumentNullException("deviceInfo");
             
             DeviceInfo = deviceInfo;
-            SwVersion = ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).SoftwareVersion;
+            SwVersion = DeviceInfo.SoftwareVersion;
             Initialize();
         }
 
@@ -86,7 +86,7 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
 
             reader.ReadStartElement("GeneralInfo");
@@ -159,7 +159,7 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
 
             writer.WriteStartElement("GeneralInfo");

@@ -225,7 +225,7 @@ namespace Telmevio.Kip.Configuration.DataAccess
 					short current = r.ReadInt16();
 					short polPotential = r.ReadInt16();
 					short sumPotential = r.ReadInt16();
-					currentState.PolLineMeasurements.Add(new PolLineMeasurePoint((double)current / 1000.0, (double)polPotential / -1000.0, (double)sumPotential / -1000.0));
+					currentState.PolLineMeasurements.Add(new PolLineMeasurePoint(current / 1000.0, polPotential / -1000.0, sumPotential / -1000.0));
 				}
 			}
 			currentState.MippHwVersion = BitUtils.NetworkToHostOrder(r.ReadUInt16());

@@ -114,7 +114,7 @@ namespace Telmevio.Kip.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
 
             reader.ReadStartElement("GeneralInfo");
@@ -131,7 +131,7 @@ namespace Telmevio.Kip.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
 
             writer.WriteStartElement("GeneralInfo");
