@@ -404,60 +404,60 @@ namespace Telmevio.Kip.Configuration.DataAccess
 
 		public void WriteMsteSendCalibrateGndCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 6, 12, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 6, 12, 1 });
 		}
 
 		public void WriteMsteSendCalibrateCurrentCommand(DeviceKip device, ushort calibrate)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 44, calibrate, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 44, calibrate, 1 });
 			Thread.Sleep(50);
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 6, 16, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 6, 16, 1 });
 		}
 
 		public void WriteMsteChangeRelayOnCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 6, 10, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 6, 10, 1 });
 		}
 
 		public void WriteMsteChangeRelayOffCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 6, 11, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 6, 11, 1 });
 		}
 
 		public void WriteMsteSaveConfigCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 61, 170, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 61, 170, 1 });
 		}
 
 		public void WriteMsteSetCurrentValueCommand(DeviceKip device, ushort value)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 40, value, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 40, value, 1 });
 			Thread.Sleep(50);
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 202, 6, 13, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mste, 6, 13, 1 });
 		}
 
 		public void WriteMippReadVirtualGndCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 6, 6, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 6, 6, 1 });
 		}
 
 		public void WriteMippCalibrateChannelCommand(DeviceKip device, ushort channelNum, short calibrateVal)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 9, channelNum, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 9, channelNum, 1 });
 			Thread.Sleep(50);
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 44, (ushort)calibrateVal, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 44, (ushort)calibrateVal, 1 });
 			Thread.Sleep(50);
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 6, 2, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 6, 2, 1 });
 		}
 
 		public void WriteMippKeyPotentialDelay(DeviceKip device, ushort value)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 10, value, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 10, value, 1 });
 		}
 
 		public void WriteMippSaveConfigCommand(DeviceKip device)
 		{
-			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { 201, 61, 170, 1 });
+			_channel.WriteMultipleRegisters(device.DeviceInfo.Address, _commandOnModuleTypeModule, new ushort[4] { (ushort)ModuleType.Mipp, 61, 170, 1 });
 		}
 
 		public void WriteGeneralInfo(DeviceKip device)
