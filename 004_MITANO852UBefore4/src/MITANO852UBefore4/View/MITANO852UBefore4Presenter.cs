@@ -47,8 +47,7 @@ namespace Telmevio.Mitano852U4.Configuration.View
             DeviceHost = (MITANO852UBefore4)devHost;
             _persister = persister;
             _log = host.GetLogger(typeof(MITANO852UBefore4Presenter));
-            var mitaNoKomandir = new DeviceMITANO852UBefore4(deviceInfo);
-            _deviceViewModel = new Telmevio.Mitano852U4.Configuration.ViewModel.DeviceMITANO852UBefore4ViewModel(mitaNoKomandir,this);
+            _deviceViewModel = new Telmevio.Mitano852U4.Configuration.ViewModel.DeviceMITANO852UBefore4ViewModel(new DeviceMITANO852UBefore4(deviceInfo),this);
             _deviceViewModel.Clean();
             _dispatcher = Dispatcher.CurrentDispatcher;
             _sensorValuesReader = new RecurrentTask(TimeSpan.FromMilliseconds(200), () =>
