@@ -283,7 +283,7 @@ namespace Telmevio.MksovTMRs.Configuration.DataAccess
             var bytes = _channel.WriteReadOtherProtocol(address, request.ToArray(), 1000).Skip(4).ToArray();
             for (int i = 0; i < recordsCount; i++)
             {
-                var item = ArchiveReader.Read(bytes, i * 28, 28, recordIndex++, startRecord++);
+                var item = ArchiveReader.Read(bytes, i * ArchiveItem.ValuesCount, ArchiveItem.ValuesCount, recordIndex++, startRecord++);
                 if (item != null)
                     result.Add(item);
             }

@@ -219,8 +219,8 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
         public ConnectionConfiguration[] ReadConnectionConfigurations(byte address)
         {
             var b = _channel.Read(address, 120, 24).ToArray().UShortsToBytes();
-            var result = new ConnectionConfiguration[12];
-            for (int i = 0; i < 12; i++) result[i] = new ConnectionConfiguration();
+            var result = new ConnectionConfiguration[ConnectionConfiguration.Count];
+            for (int i = 0; i < ConnectionConfiguration.Count; i++) result[i] = new ConnectionConfiguration();
             using (var ms = new MemoryStream(b))
             using (var reader = new BinaryReader(ms, System.Text.Encoding.ASCII))
             {
@@ -228,7 +228,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 result[0].TriesCount = reader.ReadByte();
                 reader.ReadUInt16();
                 result[0].MinutesToSwitchToPrimaryChannel = 0;
-                for (int i = 1; i < 12; i++)
+                for (int i = 1; i < ConnectionConfiguration.Count; i++)
                 {
                     result[i].ConnectionType = (ConnectionType)reader.ReadByte();
                     result[i].TriesCount = reader.ReadByte();
@@ -345,7 +345,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             using (var ms = new MemoryStream(b))
             using (var reader = new BinaryReader(ms, System.Text.Encoding.ASCII))
             {
-                for (var j = 0; j < 32; j++)
+                for (var j = 0; j < Rs485DeviceConfiguration.MaxCount; j++)
                 {
                     var v = reader.ReadByte();
                     var curAddress = (byte)(j + 1);
@@ -380,7 +380,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 
         public IEnumerable<ArchiveItem> ReadArchive(byte address, int recordIndex, int recordsCount)
         {
-            var b = _channel.ReadInputRegisters(address, (ushort)(recordIndex * 15), (ushort)(recordsCount * 15)).ToArray().UShortsToBytes();
+            var b = _channel.ReadInputRegisters(address, (ushort)(recordIndex * ArchiveItem.ValuesCount), (ushort)(recordsCount * ArchiveItem.ValuesCount)).ToArray().UShortsToBytes();
             var result = new List<ArchiveItem>();
             for (var i = 0; i < recordsCount; i++)
             {
@@ -544,7 +544,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                     writer.Write((byte)connectionConfigurations[0].ConnectionType);
                     writer.Write(connectionConfigurations[0].TriesCount);
                     writer.Write((ushort)0);
-                    for (int i = 1; i < 12; i++)
+                    for (int i = 1; i < ConnectionConfiguration.Count; i++)
                     {
                         writer.Write((byte)connectionConfigurations[i].ConnectionType);
                         writer.Write(connectionConfigurations[i].TriesCount);
@@ -743,7 +743,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             {
                 using (var dW = new BinaryWriter(ms, System.Text.Encoding.ASCII))
                 {
-                    for (int i = curCount / 8; i < sortedConfig.Length && i < 32; i++)
+                    for (int i = curCount / 8; i < sortedConfig.Length && i < Rs485DeviceConfiguration.MaxCount; i++)
                     {
                         dW.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
                         dW.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));

@@ -254,8 +254,8 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             var responseData = _channel.Read(address, startAddress: 0x0078, amount: 0x0018);
             var b = responseData.ToArray().UShortsToBytes();
 
-            var connections = new ConnectionConfiguration[12];
-            for (var i = 0; i < 12; i++)
+            var connections = new ConnectionConfiguration[ConnectionConfiguration.Count];
+            for (var i = 0; i < ConnectionConfiguration.Count; i++)
                 connections[i] = new ConnectionConfiguration();
 
             using (var stream = new MemoryStream(b))
@@ -265,7 +265,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 connections[0].TriesCount = reader.ReadByte();
                 reader.ReadUInt16();
                 connections[0].MinutesToSwitchToPrimaryChannel = 0;
-                for (var i = 1; i < 12; i++)
+                for (var i = 1; i < ConnectionConfiguration.Count; i++)
                 {
                     connections[i].ConnectionType = (ConnectionType)reader.ReadByte();
                     connections[i].TriesCount = reader.ReadByte();
@@ -473,7 +473,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
 
         public IEnumerable<ArchiveItem> ReadArchive(byte address, int recordIndex, int recordsCount)
         {
-            var b = _channel.ReadInputRegisters(address, (ushort)(recordIndex * 15), (ushort)(recordsCount *15))
+            var b = _channel.ReadInputRegisters(address, (ushort)(recordIndex * ArchiveItem.ValuesCount), (ushort)(recordsCount * ArchiveItem.ValuesCount))
                 .ToArray()
                 .UShortsToBytes();
 
@@ -680,7 +680,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 writer.Write((byte)connectionConfigurations[0].ConnectionType);
                 writer.Write(connectionConfigurations[0].TriesCount);
                 writer.Write((ushort)0);
-                for (var i = 1; i < 12; i++)
+                for (var i = 1; i < ConnectionConfiguration.Count; i++)
                 {
                     writer.Write((byte)connectionConfigurations[i].ConnectionType);
                     writer.Write(connectionConfigurations[i].TriesCount);
@@ -876,7 +876,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             using (var stream = new MemoryStream())
             using (var writer = new BinaryWriter(stream, System.Text.Encoding.ASCII))
             {
-                for (var i = offset / 8; i < cfg.Length && i < 32; i++)
+                for (var i = offset / 8; i < cfg.Length && i < Rs485DeviceConfiguration.MaxCount; i++)
                 {
                     writer.Write((byte)(((!cfg[i].IsUsing) ? 1 : 0) << 7 | cfg[i].AddressRs485));
                     writer.Write((byte)(cfg[i].Type != 0 ? (int)cfg[i].Type : 0xFF));

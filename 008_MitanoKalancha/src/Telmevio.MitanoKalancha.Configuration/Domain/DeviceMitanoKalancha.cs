@@ -184,7 +184,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             ConnectionProperties.MacAddr = mac_addr;
             reader.ReadEndElement();
             reader.ReadStartElement("ConnectionConfigurations");
-            for (int i = 0; i < 12; ++i)
+            for (int i = 0; i < ConnectionConfiguration.Count; ++i)
             {
                 reader.ReadStartElement("ConnectionConfiguration");
                 ConnectionConfigurations[i].ReadXml(reader);
@@ -192,7 +192,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             }
             reader.ReadEndElement();
             reader.ReadStartElement("SensorConfigurations");
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < SensorConfiguration.Count; ++i)
             {
                 reader.ReadStartElement("SensorConfiguration");
                 try
@@ -273,7 +273,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             ConnectionProperties.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement("ConnectionConfigurations");
-            for (int i = 0; i < 12; ++i)
+            for (int i = 0; i < ConnectionConfiguration.Count; ++i)
             {
                 writer.WriteStartElement("ConnectionConfiguration");
                 writer.WriteAttributeString("id", i.ToString());
@@ -282,7 +282,7 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             }
             writer.WriteEndElement();
             writer.WriteStartElement("SensorConfigurations");
-            for (int i = 0; i < 8; ++i)
+            for (int i = 0; i < SensorConfiguration.Count; ++i)
             {
                 writer.WriteStartElement("SensorConfiguration");
                 writer.WriteAttributeString("id", i.ToString());
@@ -326,13 +326,13 @@ namespace Telmevio.MitanoKalancha.Configuration.Domain
             GeneralInfo = new GeneralInfo();
             CurrentState = new CurrentState();
             ConnectionProperties = new ConnectionProperties();
-            ConnectionConfigurations = new ConnectionConfiguration[12];
-            for (int i = 0; i < 12; ++i)
+            ConnectionConfigurations = new ConnectionConfiguration[ConnectionConfiguration.Count];
+            for (int i = 0; i < ConnectionConfiguration.Count; ++i)
             {
                 ConnectionConfigurations[i] = new ConnectionConfiguration();
             }
-            SensorConfigurations = new SensorConfiguration[8];
-            for (int i = 0; i < 8; ++i)
+            SensorConfigurations = new SensorConfiguration[SensorConfiguration.Count];
+            for (int i = 0; i < SensorConfiguration.Count; ++i)
             {
                 SensorConfigurations[i] = new SensorConfiguration();
             }

@@ -120,9 +120,9 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             SetCurrentState(_device.CurrentState);
             SetGeneralInfo(_device.GeneralInfo);
             SetConnectionProperties(_device.ConnectionProperties);
-            ConnectionConfigurations = new ConnectionConfigurationViewModel[12];
+            ConnectionConfigurations = new ConnectionConfigurationViewModel[ConnectionConfiguration.Count];
             SetConnectionConfiguration(_device.ConnectionConfigurations);
-            SensorConfigurations = new SensorConfigurationViewModel[8];
+            SensorConfigurations = new SensorConfigurationViewModel[SensorConfiguration.Count];
             SetSensorConfigurations(_device.SensorConfigurations);
             SetKeysOut();
             Archive = new ArchiveItemViewModel[0];
@@ -391,7 +391,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             }
             
             _device.ConnectionConfigurations = connectionConfiguration;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 ConnectionConfigurations[i] =
                     new ConnectionConfigurationViewModel(_device.ConnectionConfigurations[i], i, this);
@@ -408,7 +408,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             }
 
             _device.SensorConfigurations = sensorConfigurations;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SensorConfiguration.Count; i++)
             {
                 SensorConfigurations[i] = new SensorConfigurationViewModel(_device.SensorConfigurations[i],_device);
             }
@@ -422,7 +422,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
                 throw new ArgumentNullException("values");
             }
 
-            if (values.Length != 8)
+            if (values.Length != SensorConfiguration.Count)
             {
                 throw new ArgumentOutOfRangeException("values");
             }
@@ -621,7 +621,7 @@ namespace Telmevio.MitanoKalancha.Configuration.ViewModel
             _eventCapabilities.Razdel7Enabled = false;
             _eventCapabilities.Razdel8Enabled = false;
 
-            for (byte s = 0; s < 8; s++)
+            for (byte s = 0; s < SensorConfiguration.Count; s++)
             {
                 try
                 {
