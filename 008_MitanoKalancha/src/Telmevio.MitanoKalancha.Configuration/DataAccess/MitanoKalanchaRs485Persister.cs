@@ -297,15 +297,15 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             {
                 for (int i = 0; i < Key.Count; i++)
                 {
-                    var v = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
-                    keys[i].Razdel1 = (v & 1) != 0;
-                    keys[i].Razdel2 = (v & 2) != 0;
-                    keys[i].Razdel3 = (v & 4) != 0;
-                    keys[i].Razdel4 = (v & 8) != 0;
-                    keys[i].Razdel5 = (v & 16) != 0;
-                    keys[i].Razdel6 = (v & 32) != 0;
-                    keys[i].Razdel7 = (v & 64) != 0;
-                    keys[i].Razdel8 = (v & 128) != 0;
+                    var razdelBits = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
+                    keys[i].Razdel1 = (razdelBits & 1) != 0;
+                    keys[i].Razdel2 = (razdelBits & 2) != 0;
+                    keys[i].Razdel3 = (razdelBits & 4) != 0;
+                    keys[i].Razdel4 = (razdelBits & 8) != 0;
+                    keys[i].Razdel5 = (razdelBits & 16) != 0;
+                    keys[i].Razdel6 = (razdelBits & 32) != 0;
+                    keys[i].Razdel7 = (razdelBits & 64) != 0;
+                    keys[i].Razdel8 = (razdelBits & 128) != 0;
                 }
             }
         }
@@ -347,13 +347,13 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             {
                 for (var j = 0; j < Rs485DeviceConfiguration.MaxCount; j++)
                 {
-                    var v = reader.ReadByte();
+                    var flagsAndAddress = reader.ReadByte();
                     var curAddress = (byte)(j + 1);
                     if (curAddress == address)
                     {
                         reader.ReadBytes(4 + 2 + 1);
                     }
-                    else if (v == 0xff)
+                    else if (flagsAndAddress == 0xff)
                     {
                         reader.ReadBytes(4 + 2 + 1);
                         result.Add(new Rs485DeviceConfiguration(curAddress, false, 0, 0, false));
@@ -364,7 +364,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                         var devNum = BitUtils.NetworkToHostOrder(reader.ReadUInt16());
                         if (devNum == 0xffff) devNum = 0;
                         reader.ReadUInt32();
-                        var ignoreError = (v & 128) == 0;
+                        var ignoreError = (flagsAndAddress & 128) == 0;
                         if (t != DevicesTypes.MITANO850Rs && t != DevicesTypes.MITANODtr && t != DevicesTypes.BolidS2000PP) t = 0;
                         if (t == 0)
                         {
@@ -628,23 +628,23 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
             _channel.Write(address, (ushort)180, buffer);
-            ushort d;
+            ushort razdelBits;
             using (var ms = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
                 {
                     for (int i = 0; i < Key.Count; i++)
                     {
-                        d = 0;
-                        if (keys[i].Razdel1) d |= 1;
-                        if (keys[i].Razdel2) d |= 2;
-                        if (keys[i].Razdel3) d |= 4;
-                        if (keys[i].Razdel4) d |= 8;
-                        if (keys[i].Razdel5) d |= 16;
-                        if (keys[i].Razdel6) d |= 32;
-                        if (keys[i].Razdel7) d |= 64;
-                        if (keys[i].Razdel8) d |= 128;
-                        writer.Write(BitUtils.HostToNetworkOrder(d));
+                        razdelBits = 0;
+                        if (keys[i].Razdel1) razdelBits |= 1;
+                        if (keys[i].Razdel2) razdelBits |= 2;
+                        if (keys[i].Razdel3) razdelBits |= 4;
+                        if (keys[i].Razdel4) razdelBits |= 8;
+                        if (keys[i].Razdel5) razdelBits |= 16;
+                        if (keys[i].Razdel6) razdelBits |= 32;
+                        if (keys[i].Razdel7) razdelBits |= 64;
+                        if (keys[i].Razdel8) razdelBits |= 128;
+                        writer.Write(BitUtils.HostToNetworkOrder(razdelBits));
                     }
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());

@@ -438,24 +438,24 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
             {
                 for (var i = 0; i < 0x20; i++)
                 {
-                    var b1 = reader.ReadByte();
-                    var b2 = (byte)(i + 1);
-                    if (b2 == address)
+                    var flagsAndAddress = reader.ReadByte();
+                    var rowAddress = (byte)(i + 1);
+                    if (rowAddress == address)
                     {
                         reader.ReadBytes(7);
                         continue;
                     }
-                    if (b1 == 0xFF)
+                    if (flagsAndAddress == 0xFF)
                     {
                         reader.ReadBytes(7);
-                        result.Add(new Rs485DeviceConfiguration(b2, false, 0, 0, false));
+                        result.Add(new Rs485DeviceConfiguration(rowAddress, false, 0, 0, false));
                         continue;
                     }
                     var type = (DevicesTypes)reader.ReadByte();
                     var devNumber = reader.ReadUInt16().NetworkToHostOrder();
                     if (devNumber == 0xFFFF) devNumber = 0;
                     reader.ReadUInt32();
-                    var isUsing = (b1 & 0x80) == 0;
+                    var isUsing = (flagsAndAddress & 0x80) == 0;
                     if (type != DevicesTypes.MITANO850Rs && type != DevicesTypes.MITANODtr && type != DevicesTypes.BolidS2000PP)
                         type = 0;
                     if (type == 0)
@@ -464,7 +464,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                         if (devNumber < 0x8000)
                             devNumber = 0;
                     }
-                    result.Add(new Rs485DeviceConfiguration(b2, isUsing, type, devNumber));
+                    result.Add(new Rs485DeviceConfiguration(rowAddress, isUsing, type, devNumber));
                 }
             }
 
