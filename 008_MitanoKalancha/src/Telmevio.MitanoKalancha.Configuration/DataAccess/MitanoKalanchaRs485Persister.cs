@@ -845,8 +845,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore4"), "");
                 if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMITANO852UBefore5"), "");
                 if (!xsr.CanDeserialize(xr)) xsr = new XmlSerializer(typeof(DeviceMitanoKalancha), null, new Type[0], new XmlRootAttribute("DeviceMitanoKalancha"), "");
-                var ts = (DeviceMitanoKalancha)xsr.Deserialize(sr);
-                return ts;
+                return (DeviceMitanoKalancha)xsr.Deserialize(sr);
             }
         }
     }
