@@ -593,7 +593,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)158, buffer);
+            _channel.Write(address, 158, buffer);
 
             using (var ms = new MemoryStream())
             {
@@ -603,7 +603,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)310, buffer);
+            _channel.Write(address, 310, buffer);
 
             using (var ms = new MemoryStream())
             {
@@ -613,7 +613,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)610, buffer);
+            _channel.Write(address, 610, buffer);
         }
 
         public void WriteKeys(byte address, Key[] keys)
@@ -627,7 +627,7 @@ namespace Telmevio.MitanoKalancha.Configuration.DataAccess
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)180, buffer);
+            _channel.Write(address, 180, buffer);
             ushort razdelBits;
             using (var ms = new MemoryStream())
             {

@@ -117,7 +117,7 @@ namespace Telmevio.MksovTMRs.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
@@ -131,7 +131,7 @@ namespace Telmevio.MksovTMRs.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement("GeneralInfo");
             GeneralInfo.WriteXml(writer);

@@ -63,7 +63,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.Domain
         {
             reader.Read(); // skip first Element
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
@@ -73,7 +73,7 @@ namespace Telmevio.MksovTMMeasure2.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement("GeneralInfo");
             GeneralInfo.WriteXml(writer);
