@@ -438,9 +438,9 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 				con.IsDirty = true;
 			}
 			_deviceViewModel.SetSensorConfigurations(deviceModel.SensorConfigurations);
-			foreach (var sod in _deviceViewModel.SensorConfigurations)
+			foreach (var sensor in _deviceViewModel.SensorConfigurations)
 			{
-				sod.IsDirty = true;
+				sensor.IsDirty = true;
 			}
 			_deviceViewModel.SetKeys(deviceModel.Keys);
 			foreach (var k in _deviceViewModel.Keys)
@@ -663,10 +663,10 @@ namespace Telmevio.MitanoKalancha.Configuration.View
 			{
 				return false;
 			}
-			var al = _deviceViewModel.Keys.FirstOrDefault(x => x.Id.SequenceEqual(id));
-			if (al != null)
+			var key = _deviceViewModel.Keys.FirstOrDefault(x => x.Id.SequenceEqual(id));
+			if (key != null)
 			{
-				throw new InvalidOperationException("Этот ключ уже записан в ячейку " + al.IndexText);
+				throw new InvalidOperationException("Этот ключ уже записан в ячейку " + key.IndexText);
 			}
 			return true;
 		}

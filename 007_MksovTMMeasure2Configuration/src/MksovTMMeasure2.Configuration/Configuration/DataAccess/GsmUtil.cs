@@ -50,18 +50,18 @@ namespace Telmevio.MksovTMMeasure2.Configuration.DataAccess
             {
                 throw new ArgumentException(string.Format("Недопустимое значение {0}.", value), "value");
             }
-            var temper = (value*2 - 113).ToString();
+            var strength = (value*2 - 113).ToString();
             switch (value)
             {
                 case 0:
-                    temper = string.Format("<={0}",
-                                           temper);
+                    strength = string.Format("<={0}",
+                                           strength);
                     break;
                 case 31:
-                    temper = string.Format(">={0}", temper);
+                    strength = string.Format(">={0}", strength);
                     break;
             }
-            return temper;
+            return strength;
         }
 
         /// <summary>
