@@ -161,7 +161,6 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
                 this.ZoneNumContactId = 0;
             }
 
-            // пункт 5
             this.DelayRecoveryControl = 0;
             byte temp;
             if (reader.IsStartElement("DelayRecoveryControl") && byte.TryParse(reader.ReadElementString("DelayRecoveryControl"), out temp))
@@ -196,7 +195,6 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
 
             writer.WriteElementString("ZoneNumContactId", ZoneNumContactId.ToString());
 
-            // пункт 5
             writer.WriteElementString("DelayRecoveryControl", DelayRecoveryControl.ToString());
         }
 

@@ -70,14 +70,12 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
         public bool IsSoundAlertWhenNoConnection { get; set; }
 
 
-        // пункт 2
         /// <summary>
         /// Gets or sets the supply control time.
         /// </summary>
         public byte SupplyControlTimeSeconds { get; set; }
 
 
-        // пункт 3
         /// <summary>
         /// Gets or sets the discharge voltage.
         /// </summary>
@@ -107,7 +105,6 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
         /// <param name="reader">type 역직렬화 메서드에 의해 구축되는 개체의 데이터를 읽는 <see cref="T:System.Xml.XmlReader"/> 스트림입니다.</param>
         public void ReadXml(XmlReader reader)
         {
-            // пункт 1
             this.IsSupplyVoltageControled = bool.Parse(reader.ReadElementString(IsSupplyVoltageControledPropertyName));
             this.IsSupplyVoltageZoneNum = UInt16.Parse(reader.ReadElementString(IsSupplyVoltageZoneNumPropertyName));
             this.IsSupplyVoltageSectionNum = UInt16.Parse(reader.ReadElementString(IsSupplyVoltageSectionNumPropertyName));
@@ -118,9 +115,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             this.IsCaseOpeningZoneNum = UInt16.Parse(reader.ReadElementString(IsCaseOpeningZoneNumPropertyName));
             this.IsCaseOpeningSectionNum = UInt16.Parse(reader.ReadElementString(IsCaseOpeningSectionNumPropertyName));
             this.IsSoundAlertWhenArmDisarm = bool.Parse(reader.ReadElementString(IsSoundAlertWhenArmDisarmPropertyName));
-            // пункт 2
             this.SupplyControlTimeSeconds = byte.Parse(reader.ReadElementString(SupplyControlTimeSecondsPropertyName));
-            // пункт 3
             this.DischargeVoltage = float.Parse(reader.ReadElementString(DischargeVoltagePropertyName), System.Globalization.CultureInfo.InvariantCulture);
             this.DischargeTimeSeconds = byte.Parse(reader.ReadElementString(DischargeTimeSecondsPropertyName));
         }
@@ -131,7 +126,6 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
         /// <param name="writer">type을 직렬화하는 메서드에 의해 생성된 개체의 상태를 쓰는 <see cref="T:System.Xml.XmlWriter"/> 스트림입니다.</param>
         public void WriteXml(XmlWriter writer)
         {
-            // пункт 1
             writer.WriteElementString(IsSupplyVoltageControledPropertyName, this.IsSupplyVoltageControled.ToString());
             writer.WriteElementString(IsSupplyVoltageZoneNumPropertyName, this.IsSupplyVoltageZoneNum.ToString());
             writer.WriteElementString(IsSupplyVoltageSectionNumPropertyName, this.IsSupplyVoltageSectionNum.ToString());
@@ -142,9 +136,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             writer.WriteElementString(IsCaseOpeningZoneNumPropertyName, this.IsCaseOpeningZoneNum.ToString());
             writer.WriteElementString(IsCaseOpeningSectionNumPropertyName, this.IsCaseOpeningSectionNum.ToString());
             writer.WriteElementString(IsSoundAlertWhenArmDisarmPropertyName, this.IsSoundAlertWhenArmDisarm.ToString());
-            // пункт 2
             writer.WriteElementString(SupplyControlTimeSecondsPropertyName, this.SupplyControlTimeSeconds.ToString());
-            // пункт 3
             writer.WriteElementString(DischargeVoltagePropertyName, this.DischargeVoltage.ToString(System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteElementString(DischargeTimeSecondsPropertyName, this.DischargeTimeSeconds.ToString());
         }
