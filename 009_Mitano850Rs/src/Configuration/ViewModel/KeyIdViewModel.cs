@@ -111,13 +111,13 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
     private void SetValue(string value, int index)
     {
       var propertyName = "V" + index;
-      var unused = ParseValue(value, propertyName);
-      if (!unused.HasValue)
+      var parsed = ParseValue(value, propertyName);
+      if (!parsed.HasValue)
         return;
       if (value == GetValue(index))
         return;
 
-      _id[index] = unused.Value;
+      _id[index] = parsed.Value;
       IsDirty = true;
       OnPropertyChanged(propertyName);
     }
@@ -126,9 +126,9 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
     {
       try
       {
-        var unused = byte.Parse(value.Trim(), NumberStyles.HexNumber);
+        var result = byte.Parse(value.Trim(), NumberStyles.HexNumber);
         SetError(propertyName, null);
-        return unused;
+        return result;
       }
       catch (FormatException exc)
       {
