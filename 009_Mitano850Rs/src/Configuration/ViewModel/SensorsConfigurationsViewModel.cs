@@ -36,8 +36,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
         {
             get
             {
-                var unused = base.IsDirty;
-                return unused || SensorConfigurations.Any(sc => sc.IsDirty);
+                return base.IsDirty || SensorConfigurations.Any(sc => sc.IsDirty);
             }
             set { base.IsDirty = value; }
         }
