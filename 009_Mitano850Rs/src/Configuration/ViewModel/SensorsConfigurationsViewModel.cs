@@ -18,11 +18,11 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
                 new KeyValuePair<ushort, string>(20, "20 мин"),
                 new KeyValuePair<ushort, string>(30, "30 мин"),
                 new KeyValuePair<ushort, string>(60, "1 час"),
-                new KeyValuePair<ushort, string>(60 + 60, "2 часа "),
-                new KeyValuePair<ushort, string>(60 + 60 + 60 + 60, "4 часа"),
-                new KeyValuePair<ushort, string>(60 + 60 + 60 + 60 + 60 + 60 + 60 + 60, "8 часов "),
-                new KeyValuePair<ushort, string>(60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60, "12 часов"),
-                new KeyValuePair<ushort, string>(60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60 + 60, "24 часа (сутки)"),
+                new KeyValuePair<ushort, string>(120, "2 часа "),
+                new KeyValuePair<ushort, string>(240, "4 часа"),
+                new KeyValuePair<ushort, string>(480, "8 часов "),
+                new KeyValuePair<ushort, string>(720, "12 часов"),
+                new KeyValuePair<ushort, string>(1440, "24 часа (сутки)"),
             };
 
         public string this[string columnName]
