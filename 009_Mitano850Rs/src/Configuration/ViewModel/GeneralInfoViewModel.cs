@@ -356,7 +356,7 @@ namespace Telmevio.Mitano850Rs.Configuration.ViewModel
             {
                 if (Math.Round(value) != Math.Round(_generalInfo.DischargeVoltage * 10.0F))
                 {
-                    var voltage = (((float)value) / 10.0F);
+                    var voltage = (value / 10.0F);
                     _generalInfo.DischargeVoltage = voltage;
                     IsDirty = true;
 

@@ -161,7 +161,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         public void ReadGeneralInfo()
         {
             var device = (DeviceBolidS2000pp)_deviceViewModel;
-            byte deviceAddress = (byte)device.DeviceInfo.Address;
+            byte deviceAddress = device.DeviceInfo.Address;
             CurrentState state;
             _deviceViewModel.SetGeneralInfo(_persister.ReadGeneralInfo(deviceAddress, out state));
             _deviceViewModel.SetCurrentState(state);
@@ -170,7 +170,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         private void ReadZonesInfo(WorkerInfo workerInfo)
         {
             var device = (DeviceBolidS2000pp)_deviceViewModel;
-            var deviceAddress = (byte)device.DeviceInfo.Address;
+            var deviceAddress = device.DeviceInfo.Address;
             var zonesConfigurations = new List<ZoneConfiguration>();
             const ushort zonesRequestCount = 5;
             for (ushort i = 0; i < device.GeneralInfo.ZonesMaxCount; )
@@ -195,7 +195,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         private void ReadSectiosInfo(WorkerInfo workerInfo)
         {
             var device = (DeviceBolidS2000pp)_deviceViewModel;
-            var deviceAddress = (byte)device.DeviceInfo.Address;
+            var deviceAddress = device.DeviceInfo.Address;
             var sectionsConfigurations = new List<SectionConfiguration>();
             const ushort sectionsRequestCount = 5;
             for (ushort i = 0; i < device.GeneralInfo.SectionsMaxCount; )
@@ -365,21 +365,21 @@ namespace Telmevio.BolidS2000pp.Configuration.View
         public ArchiveItem ReadArchive(ushort recordNum)
         {
             var device = (DeviceBolidS2000pp)_deviceViewModel;
-            var deviceAddress = (byte)device.DeviceInfo.Address;
+            var deviceAddress = device.DeviceInfo.Address;
             return _persister.ReadArchiveEvent(deviceAddress, recordNum);
         }
 
         public uint ReadArchiveRecordsCount()
         {
             var d = (DeviceBolidS2000pp)_deviceViewModel;
-            var deviceAddress = (byte)d.DeviceInfo.Address;
+            var deviceAddress = d.DeviceInfo.Address;
             return _persister.ReadArchiveRecordsCount(deviceAddress);
         }
 
         public ushort[] ReadArchiveNewAndOldEventNum()
         {
             var d = (DeviceBolidS2000pp)_deviceViewModel;
-            var deviceAddress = (byte)d.DeviceInfo.Address;
+            var deviceAddress = d.DeviceInfo.Address;
             return _persister.ReadArchiveNewAndOldEventNum(deviceAddress);
         }
 
@@ -439,7 +439,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     sw.Reset();
 
                     var device = (DeviceBolidS2000pp)_deviceViewModel;
-                    var deviceAddress = (byte)device.DeviceInfo.Address;
+                    var deviceAddress = device.DeviceInfo.Address;
                     try
                     {
                         var state = _persister.ReadCurrentState(deviceAddress);
@@ -496,7 +496,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     sw.Reset();
 
                     var device = (DeviceBolidS2000pp)_deviceViewModel;
-                    var deviceAddress = (byte)device.DeviceInfo.Address;
+                    var deviceAddress = device.DeviceInfo.Address;
                     try
                     {
                         var zonesConfigurations = new List<ZoneConfiguration>();
@@ -586,7 +586,7 @@ namespace Telmevio.BolidS2000pp.Configuration.View
                     sw.Reset();
 
                     var device = (DeviceBolidS2000pp)_deviceViewModel;
-                    var deviceAddress = (byte)device.DeviceInfo.Address;
+                    var deviceAddress = device.DeviceInfo.Address;
                     try
                     {
                         var sectionConfigurations = new List<SectionConfiguration>();
