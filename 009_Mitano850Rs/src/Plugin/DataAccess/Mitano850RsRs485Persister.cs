@@ -90,7 +90,7 @@ namespace Telmevio.Mitano850Rs.Configuration.DataAccess
 
         public GeneralInfo ReadGeneralInfo(byte address, out CurrentState currentState)
         {
-            var data = _channel.Read(address, 11, 16).Concat(_channel.Read(address, 602, 6)).ToArray().UShortsToBytes();
+            var data = _channel.Read(address, DATETIME_OFFSET, 16).Concat(_channel.Read(address, GENERAL_INFO_OFFSET_2, 6)).ToArray().UShortsToBytes();
             var result = new GeneralInfo();
             using (var ms = new MemoryStream(data))
             {
@@ -147,7 +147,7 @@ namespace Telmevio.Mitano850Rs.Configuration.DataAccess
 
         public CurrentState ReadCurrentState(byte address)
         {
-            using (var ms = new MemoryStream(_channel.Read(address, 11, 8).ToArray().UShortsToBytes()))
+            using (var ms = new MemoryStream(_channel.Read(address, DATETIME_OFFSET, 8).ToArray().UShortsToBytes()))
             {
                 using (var reader = new BinaryReader(ms, Encoding.ASCII))
                 {
@@ -160,7 +160,7 @@ namespace Telmevio.Mitano850Rs.Configuration.DataAccess
         {
             var data = _channel.Read(address, 150, 29)
                 .Concat(_channel.Read(address, 27, 3))
-                .Concat(_channel.Read(address, 570, 8))
+                .Concat(_channel.Read(address, DECODER_CONFIGURATION_OFFSET, 8))
                 .Concat(_channel.Read(address, 610, 4))
                 .Concat(_channel.Read(address, 310, 4))
                 .ToArray().UShortsToBytes();

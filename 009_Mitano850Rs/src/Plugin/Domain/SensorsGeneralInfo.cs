@@ -62,7 +62,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             }
 
             reader.ReadStartElement("SensorConfigurationsViewModel");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SensorConfiguration.Count; i++)
             {
                 reader.ReadStartElement("SensorConfiguration");
                 try
@@ -89,7 +89,7 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             writer.WriteElementString("SensorConfigurationBlockTime", SensorConfigurationBlockTime.ToString());
             writer.WriteElementString("SensorConfigurationUnblockTime", SensorConfigurationUnblockTime.ToString());
             writer.WriteStartElement("SensorConfigurationsViewModel");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SensorConfiguration.Count; i++)
             {
                 writer.WriteStartElement("SensorConfiguration");
                 writer.WriteAttributeString("id",i.ToString());
