@@ -96,12 +96,12 @@ namespace Telmevio.MitanoDtr.Configuration.DataAccess
                 //Напряжение внешнего источника питания
                 var supplyVoltage = reader.ReadByte()/10.0f;
 
-                var item1 = new ArchiveItem(index, registeredDateTime, transferred, controllerAddress, objectIndex,
+                var archiveItem = new ArchiveItem(index, registeredDateTime, transferred, controllerAddress, objectIndex,
                                            protocol, attribute, code, razdel, zoneOrUser, channel, gsmSignalStrength,
                                            gsmErrorRate, supplyStatus, supplyVoltage,
                                            archiveItemErrors);
 
-                return IsEmpty(item1) ? null : item1;
+                return IsEmpty(archiveItem) ? null : archiveItem;
             }
         }
 
