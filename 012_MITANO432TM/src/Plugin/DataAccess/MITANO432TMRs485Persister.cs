@@ -268,8 +268,8 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 		public ConnectionConfiguration[] ReadConnectionConfigurations(byte address)
 		{
 			byte[] bytes = BitUtils.UShortsToBytes(_channel.Read(address, 120, 24).ToArray());
-			ConnectionConfiguration[] res = new ConnectionConfiguration[12];
-			for (int i = 0; i < 12; i++)
+			ConnectionConfiguration[] res = new ConnectionConfiguration[ConnectionConfiguration.Count];
+			for (int i = 0; i < ConnectionConfiguration.Count; i++)
 				res[i] = new ConnectionConfiguration();
 			using (MemoryStream stream = new MemoryStream(bytes))
 			{
@@ -280,7 +280,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 					res[0].TriesCount = reader.ReadByte();
 					reader.ReadUInt16();
 					res[0].MinutesToSwitchToPrimaryChannel = 0;
-					for (int i = 1; i < 12; i++)
+					for (int i = 1; i < ConnectionConfiguration.Count; i++)
 					{
 						res[i].ConnectionType = (ConnectionType)reader.ReadByte();
 						res[i].TriesCount = reader.ReadByte();
@@ -502,7 +502,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 			{
 				Encoding ep = Encoding.ASCII;
 				using (BinaryReader reader = new BinaryReader(stream, ep))
-					for (int i = 0; i < 32; i++)
+					for (int i = 0; i < Rs485DeviceConfiguration.MaxCount; i++)
 					{
 						byte ab = reader.ReadByte();
 						byte ra = (byte)(i + 1);
@@ -741,7 +741,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 					writer.Write((byte)connectionConfigurations[0].ConnectionType);
 					writer.Write(connectionConfigurations[0].TriesCount);
 					writer.Write((ushort)0);
-					for (int i = 1; i < 12; i++)
+					for (int i = 1; i < ConnectionConfiguration.Count; i++)
 					{
 						writer.Write((byte)connectionConfigurations[i].ConnectionType);
 						writer.Write(connectionConfigurations[i].TriesCount);
@@ -782,7 +782,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess
 				Encoding ep = Encoding.ASCII;
 				using (BinaryWriter writer = new BinaryWriter(stream, ep))
 				{
-					for (int i = w / 8; i < sortconfig.Length && i < 32; i++)
+					for (int i = w / 8; i < sortconfig.Length && i < Rs485DeviceConfiguration.MaxCount; i++)
 					{
 						writer.Write((byte)(((!sortconfig[i].IsUsing) ? 1 : 0) << 7 | sortconfig[i].AddressRs485));
 						writer.Write((byte)(sortconfig[i].Type != 0 ? (int)sortconfig[i].Type : 0xff));

@@ -197,8 +197,8 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
             var reg = _channel.Read(address, 120, 1).ToList();
             reg.AddRange(_channel.Read(address, 122, 22));
             var buffer = BitUtils.UShortsToBytes(reg.ToArray());
-            var result = new ConnectionConfiguration[12];
-            for(var i = 0; i < 12; i++) {
+            var result = new ConnectionConfiguration[ConnectionConfiguration.Count];
+            for(var i = 0; i < ConnectionConfiguration.Count; i++) {
                 result[i] = new ConnectionConfiguration();
             }
             using(var ms = new MemoryStream(buffer))
@@ -206,7 +206,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 result[0].ConnectionType = (ConnectionType)r.ReadByte();
                 result[0].TriesCount = r.ReadByte();
                 result[0].MinutesToSwitchToPrimaryChannel = 0;
-                for(var i = 1; i < 12; i++) {
+                for(var i = 1; i < ConnectionConfiguration.Count; i++) {
                     result[i].ConnectionType = (ConnectionType)r.ReadByte();
                     result[i].TriesCount = r.ReadByte();
                     result[i].MinutesToSwitchToPrimaryChannel = BitUtils.NetworkToHostOrder(r.ReadUInt16());
@@ -369,7 +369,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
 
             using(var ms = new MemoryStream(buffer))
             using(var r = new BinaryReader(ms, Encoding.ASCII)) {
-                for(var i = 0; i < 32; ++i) {
+                for(var i = 0; i < Rs485DeviceConfiguration.MaxCount; ++i) {
                     var valByte = r.ReadByte();
                     var addrByte = (byte)(i + 1);
                     if(addrByte == address) {
@@ -549,7 +549,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
                 w.Write((byte)connectionConfigurations[0].ConnectionType);
                 w.Write(connectionConfigurations[0].TriesCount);
                 w.Write((ushort)0);
-                for(var i = 1; i < 12; i++) {
+                for(var i = 1; i < ConnectionConfiguration.Count; i++) {
                     w.Write((byte)connectionConfigurations[i].ConnectionType);
                     w.Write(connectionConfigurations[i].TriesCount);
                     w.Write(BitUtils.HostToNetworkOrder(connectionConfigurations[i].MinutesToSwitchToPrimaryChannel));
@@ -579,7 +579,7 @@ namespace Telmevio.Mitano432Tm.Configuration.DataAccess {
             }
             using(var ms = new MemoryStream())
             using(var w = new BinaryWriter(ms, Encoding.ASCII)) {
-                for(var i = (len / 8); i < config.Length && i < 32; ++i) {
+                for(var i = (len / 8); i < config.Length && i < Rs485DeviceConfiguration.MaxCount; ++i) {
                     w.Write((byte)(((!config[i].IsUsing) ? 1 : 0) << 7 |
                                    config[i].AddressRs485));
                     w.Write((byte)(config[i].Type != DevicesTypes.Unknown ? (byte)(config[i].Type) : 0xff));

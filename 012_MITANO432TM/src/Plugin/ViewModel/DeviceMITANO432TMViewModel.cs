@@ -120,7 +120,7 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
             SetCurrentState(_device.CurrentState);
             SetGeneralInfo(_device.GeneralInfo);
             SetConnectionProperties(_device.ConnectionProperties);
-            ConnectionConfigurations = new ConnectionConfigurationViewModel[12];
+            ConnectionConfigurations = new ConnectionConfigurationViewModel[ConnectionConfiguration.Count];
             SetConnectionConfiguration(_device.ConnectionConfigurations);
             SetSensorConfigurations(_device.Sensors);
             SetKeysOut();
@@ -333,7 +333,7 @@ namespace Telmevio.Mitano432Tm.Configuration.ViewModel
             }
             
             _device.ConnectionConfigurations = connectionConfiguration;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 ConnectionConfigurations[i] =
                     new ConnectionConfigurationViewModel(_device.ConnectionConfigurations[i], i, this);
