@@ -567,7 +567,7 @@ namespace Telmevio.Mitano.Configuration.Service
 
             try
             {
-                var adrIter = new[] { 254, to }.Concat(Enumerable.Range(from, to - from)).ToArray();
+                var adrIter = new[] { MitanoNetAddress, to }.Concat(Enumerable.Range(from, to - from)).ToArray();
 
                 foreach (var i in adrIter)
                 {
