@@ -103,9 +103,7 @@ namespace Telmevio.Mitano.Configuration.Domain
         /// </summary>
         public bool Equals(Options other)
         {
-            bool result = true;
-            return result &&
-                    SerialPortName == other.SerialPortName &&
+            return SerialPortName == other.SerialPortName &&
                     SerialEnable == other.SerialEnable &&
                     SerialPortBaudRate == other.SerialPortBaudRate &&
                     SerialPortDataBits == other.SerialPortDataBits &&
