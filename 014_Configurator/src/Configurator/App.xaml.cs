@@ -155,10 +155,10 @@ namespace Telmevio.Mitano.Configuration
             {
                 iphm.AssertApplicationRequirements(true);
             }
-            catch (Exception qwe)
+            catch (Exception ex)
             {
                 _waiter.Set();
-                LogMessage("An error occurred while verifying the application. Error: " + qwe.Message);
+                LogMessage("An error occurred while verifying the application. Error: " + ex.Message);
                 return;
             }
 
