@@ -246,9 +246,9 @@ namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
             var words = _channel.Read(address, 120, 24);
             var bytes = BitUtils.UShortsToBytes(words.ToArray());
 
-            var connectionConfigurations = new ConnectionConfiguration[12];
+            var connectionConfigurations = new ConnectionConfiguration[ConnectionConfiguration.Count];
 
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 connectionConfigurations[i] = new ConnectionConfiguration();
             }
@@ -261,7 +261,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
                 connectionConfigurations[0].TriesCount = (byte)r.ReadByte();
                 r.ReadUInt16();
                 connectionConfigurations[0].MinutesToSwitchToPrimaryChannel = 0;
-                for (int i = 1; i < 12; i++)
+                for (int i = 1; i < ConnectionConfiguration.Count; i++)
                 {
                     connectionConfigurations[i].ConnectionType = (ConnectionType)r.ReadByte();
                     connectionConfigurations[i].TriesCount = (byte)r.ReadByte();
@@ -277,7 +277,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
         {
             byte address = device.DeviceInfo.Address;
             Sensors result = new Sensors();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SensorConfiguration.Count; i++)
             {
                 result.SensorConfigurations[i] = new SensorConfiguration();
             }

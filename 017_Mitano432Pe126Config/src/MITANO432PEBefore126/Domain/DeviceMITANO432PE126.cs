@@ -198,7 +198,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
             /////////////////////
             reader.ReadStartElement("ConnectionConfigurations");
 
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 reader.ReadStartElement("ConnectionConfiguration");
                 this.ConnectionConfigurations[i].ReadXml(reader);
@@ -276,7 +276,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
             /////////////////////
             writer.WriteStartElement("ConnectionConfigurations");
 
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 writer.WriteStartElement("ConnectionConfiguration");
                 writer.WriteAttributeString("id", i.ToString());
@@ -327,8 +327,8 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
 
             this.ConnectionProperties = new ConnectionProperties();
 
-            this.ConnectionConfigurations = new ConnectionConfiguration[12];
-            for (int i = 0; i < 12; i++)
+            this.ConnectionConfigurations = new ConnectionConfiguration[ConnectionConfiguration.Count];
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 this.ConnectionConfigurations[i] = new ConnectionConfiguration();
             }

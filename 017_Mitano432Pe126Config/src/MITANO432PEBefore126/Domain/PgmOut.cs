@@ -82,7 +82,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
 				zones.Add(false);
 			}
 
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < ZoneCount; i++)
 			{
 				ZoneAlert[i] = zones[i];
 			}

@@ -20,7 +20,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
 
         public Sensors()
         {
-            SensorConfigurations = new SensorConfiguration[4];
+            SensorConfigurations = new SensorConfiguration[SensorConfiguration.Count];
             for (int i = 0; i < SensorConfigurations.Length; i++)
             {
                 SensorConfigurations[i] = new SensorConfiguration();

@@ -114,7 +114,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
             SetCurrentState(_device.CurrentState);
             SetGeneralInfo(_device.GeneralInfo);
             SetConnectionProperties(_device.ConnectionProperties);
-            ConnectionConfigurations = new ConnectionConfigurationViewModel[12];
+            ConnectionConfigurations = new ConnectionConfigurationViewModel[ConnectionConfiguration.Count];
             SetConnectionConfiguration(_device.ConnectionConfigurations);
             Sensors = new SensorsViewModel(device.Sensors);
             SetSensorConfigurations(_device.Sensors);
@@ -316,7 +316,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 
             this._device.ConnectionConfigurations = connectionConfiguration;
 
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < ConnectionConfiguration.Count; i++)
             {
                 ConnectionConfigurations[i] = new ConnectionConfigurationViewModel(
                     _device.ConnectionConfigurations[i], i, this);

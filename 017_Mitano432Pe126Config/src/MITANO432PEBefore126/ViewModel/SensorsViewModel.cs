@@ -47,7 +47,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
 		public SensorsViewModel(Sensors sensors)
 		{
 			_sensors = sensors;
-			SensorConfigurations = new SensorConfigurationViewModel[4];
+			SensorConfigurations = new SensorConfigurationViewModel[SensorConfiguration.Count];
 			for (int i = 0; i < SensorConfigurations.Length; i++)
 			{
 				SensorConfigurations[i] = new SensorConfigurationViewModel(_sensors.SensorConfigurations[i]);
