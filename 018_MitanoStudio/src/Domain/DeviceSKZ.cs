@@ -62,7 +62,7 @@ namespace Telmevio.SKZV110.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement(nameof(DeviceInfo));
-            ((DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
             reader.ReadStartElement(nameof(GeneralInfo));
             GeneralInfo.ReadXml(reader);
@@ -73,7 +73,7 @@ namespace Telmevio.SKZV110.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement(nameof(DeviceInfo));
-            ((DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement(nameof(GeneralInfo));
             GeneralInfo.WriteXml(writer);

@@ -78,7 +78,7 @@ namespace Telmevio.SKZV2.Configuration.Domain
         {
             reader.Read();
             reader.ReadStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).ReadXml(reader);
+            DeviceInfo.ReadXml(reader);
             reader.ReadEndElement();
             reader.ReadStartElement("GeneralInfo");
             GeneralInfo.ReadXml(reader);
@@ -89,7 +89,7 @@ namespace Telmevio.SKZV2.Configuration.Domain
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)DeviceInfo).WriteXml(writer);
+            DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
             writer.WriteStartElement("GeneralInfo");
             GeneralInfo.WriteXml(writer);

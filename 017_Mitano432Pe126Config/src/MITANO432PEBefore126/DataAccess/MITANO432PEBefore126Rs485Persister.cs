@@ -258,13 +258,13 @@ namespace Telmevio.Mitano432Pe126.Configuration.DataAccess
             using (BinaryReader r = new BinaryReader(memoryStream, encoding))
             {
                 connectionConfigurations[0].ConnectionType = (ConnectionType)r.ReadByte();
-                connectionConfigurations[0].TriesCount = (byte)r.ReadByte();
+                connectionConfigurations[0].TriesCount = r.ReadByte();
                 r.ReadUInt16();
                 connectionConfigurations[0].MinutesToSwitchToPrimaryChannel = 0;
                 for (int i = 1; i < ConnectionConfiguration.Count; i++)
                 {
                     connectionConfigurations[i].ConnectionType = (ConnectionType)r.ReadByte();
-                    connectionConfigurations[i].TriesCount = (byte)r.ReadByte();
+                    connectionConfigurations[i].TriesCount = r.ReadByte();
                     connectionConfigurations[i].MinutesToSwitchToPrimaryChannel = BitUtils.NetworkToHostOrder(r.ReadUInt16());
                 }
             }

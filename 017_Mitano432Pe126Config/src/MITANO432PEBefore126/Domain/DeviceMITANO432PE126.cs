@@ -163,7 +163,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
             /////////////////////
             reader.ReadStartElement("DeviceInfo");
 
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)this.DeviceInfo).ReadXml(reader);
+            this.DeviceInfo.ReadXml(reader);
 
             reader.ReadEndElement();
 
@@ -254,7 +254,7 @@ namespace Telmevio.Mitano432Pe126.Configuration.Domain
             // <DeviceInfo>
             /////////////////////
             writer.WriteStartElement("DeviceInfo");
-            ((Telmevio.Mitano.Configuration.Domain.DeviceInfo)this.DeviceInfo).WriteXml(writer);
+            this.DeviceInfo.WriteXml(writer);
             writer.WriteEndElement();
 
             /////////////////////

@@ -872,28 +872,28 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
                 switch (value)
                 {
                     case 1:
-                        _device.RazdelsEnabledToUse = (byte)1;
+                        _device.RazdelsEnabledToUse = 1;
                         break;
                     case 2:
-                        _device.RazdelsEnabledToUse = (byte)2;
+                        _device.RazdelsEnabledToUse = 2;
                         break;
                     case 3:
-                        _device.RazdelsEnabledToUse = (byte)4;
+                        _device.RazdelsEnabledToUse = 4;
                         break;
                     case 4:
-                        _device.RazdelsEnabledToUse = (byte)8;
+                        _device.RazdelsEnabledToUse = 8;
                         break;
                     case 5:
-                        _device.RazdelsEnabledToUse = (byte)16;
+                        _device.RazdelsEnabledToUse = 16;
                         break;
                     case 6:
-                        _device.RazdelsEnabledToUse = (byte)32;
+                        _device.RazdelsEnabledToUse = 32;
                         break;
                     case 7:
-                        _device.RazdelsEnabledToUse = (byte)64;
+                        _device.RazdelsEnabledToUse = 64;
                         break;
                     case 8:
-                        _device.RazdelsEnabledToUse = (byte)128;
+                        _device.RazdelsEnabledToUse = 128;
                         break;
                     default:
                         return;
