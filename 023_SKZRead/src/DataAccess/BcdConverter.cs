@@ -22,15 +22,15 @@ namespace Telmevio.SKZV2.Configuration.DataAccess
             foreach (var b in bytes)
             {
                 
-                var lowNibble = ((b & 0xF0) >> 4);
-                var highNibble = (b & 0x0F);
+                var highNibble = ((b & 0xF0) >> 4);
+                var lowNibble = (b & 0x0F);
 
-                if (lowNibble > 9 || highNibble > 9)
+                if (highNibble > 9 || lowNibble > 9)
                 {
                     throw new FormatException("wrong BCD value.");
                 }
 
-                list[i++] = (byte)(lowNibble * 10 + highNibble);
+                list[i++] = (byte)(highNibble * 10 + lowNibble);
             }
 
             return list;
@@ -44,10 +44,10 @@ namespace Telmevio.SKZV2.Configuration.DataAccess
             var i = 0;
             foreach (var b in bytes)
             {
-                var lowNimble = b / 10;
-                var highNibble = b % 10;
+                var highNibble = b / 10;
+                var lowNibble = b % 10;
 
-                list[i++] = (byte)((lowNimble << 4) + highNibble);
+                list[i++] = (byte)((highNibble << 4) + lowNibble);
             }
             return list;
         }

@@ -207,12 +207,12 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
             }
         }
 
-        public static explicit operator Telmevio.Mitano432Pe126.Configuration.Domain.DeviceMITANO432PEBefore126(DeviceMITANO432PEBefore126ViewModel DeviceSova202ViewModel)
+        public static explicit operator Telmevio.Mitano432Pe126.Configuration.Domain.DeviceMITANO432PEBefore126(DeviceMITANO432PEBefore126ViewModel viewModel)
         {
-            if (DeviceSova202ViewModel == null)
+            if (viewModel == null)
                 return null;
             else
-                return DeviceSova202ViewModel._device;
+                return viewModel._device;
         }
 
         public void Clean()
@@ -1296,13 +1296,13 @@ namespace Telmevio.Mitano432Pe126.Configuration.ViewModel
             }
 
             var mb = _presenter.Channel;
-            byte deveceAddress = _device.DeviceInfo.Address;
+            byte deviceAddress = _device.DeviceInfo.Address;
             Tasks.RestartTasks();
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 FwLoading = true;
 
-                CurrentLoader = new FirmwareLoader(deveceAddress);
+                CurrentLoader = new FirmwareLoader(deviceAddress);
                 CurrentLoader.LoadedToDevice += Loader_LoadedToDevice;
                 CurrentLoader.ShowTaskProgress += CurrentLoader_ShowTaskProgress;
                 CurrentLoader.SetMaxTaskProgress += CurrentLoader_SetMaxTaskProgress;
