@@ -274,8 +274,7 @@ namespace Telmevio.SKZV110.Configuration.DataAccess
             using (var file = new System.IO.StreamReader(fileName))
             {
                 var xserializer = new XmlSerializer(typeof(DeviceSKZ));
-                var device = (DeviceSKZ)xserializer.Deserialize(file);
-                return device;
+                return (DeviceSKZ)xserializer.Deserialize(file);
             }
         }
     }
