@@ -209,14 +209,14 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             var sortedConfig = config.OrderBy(x => x.AddressRs485).ToArray();
             using (var ms = new MemoryStream())
             {
-                using (var dW = new BinaryWriter(ms, System.Text.Encoding.ASCII))
+                using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
                 {
                     for (int i = 0; i < sortedConfig.Length && i < 16; i++)
                     {
-                        dW.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
-                        dW.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));
-                        dW.Write(BitUtils.HostToNetworkOrder(sortedConfig[i].DeviceNumber));
-                        dW.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
+                        writer.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
+                        writer.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));
+                        writer.Write(BitUtils.HostToNetworkOrder(sortedConfig[i].DeviceNumber));
+                        writer.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
                     }
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
@@ -226,14 +226,14 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
 
             using (var ms = new MemoryStream())
             {
-                using (var dW = new BinaryWriter(ms, System.Text.Encoding.ASCII))
+                using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
                 {
                     for (int i = curCount / 8; i < sortedConfig.Length && i < 32; i++)
                     {
-                        dW.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
-                        dW.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));
-                        dW.Write(BitUtils.HostToNetworkOrder(sortedConfig[i].DeviceNumber));
-                        dW.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
+                        writer.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
+                        writer.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));
+                        writer.Write(BitUtils.HostToNetworkOrder(sortedConfig[i].DeviceNumber));
+                        writer.Write(new byte[] { 0xff, 0xff, 0xff, 0xff });
                     }
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());

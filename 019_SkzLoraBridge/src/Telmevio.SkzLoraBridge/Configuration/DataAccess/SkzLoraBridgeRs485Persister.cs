@@ -41,11 +41,11 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 
         private static void ForEachBit(byte bits, Action<int, bool> action)
         {
-            int lbit = 0x01;
+            int bit = 0x01;
             for (int i = 0; i < 8; i++)
             {
-                action(i, (bits & lbit) > 0);
-                lbit <<= 1;
+                action(i, (bits & bit) > 0);
+                bit <<= 1;
             }
         }
 
@@ -473,22 +473,22 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
         {
             ushort[] regs;
 
-            var о = device.GeneralInfo;
+            var generalInfo = device.GeneralInfo;
 
             using (var stream = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
 
-                    writer.Write(о.GeneralIpAddress.GetAddressBytes());
-                    writer.Write(о.GeneralTcpPort.HostToNetworkOrder());
+                    writer.Write(generalInfo.GeneralIpAddress.GetAddressBytes());
+                    writer.Write(generalInfo.GeneralTcpPort.HostToNetworkOrder());
 
-                    writer.Write(о.ReserveIpAddress.GetAddressBytes());
-                    writer.Write(о.ReserveTcpPort.HostToNetworkOrder());
+                    writer.Write(generalInfo.ReserveIpAddress.GetAddressBytes());
+                    writer.Write(generalInfo.ReserveTcpPort.HostToNetworkOrder());
 
-                    writer.WriteAsciizString(о.GsmApn, 30, Encoding.ASCII);
-                    writer.WriteAsciizString(о.GsmLogin, 10, Encoding.ASCII);
-                    writer.WriteAsciizString(о.GsmPassword, 10, Encoding.ASCII);
+                    writer.WriteAsciizString(generalInfo.GsmApn, 30, Encoding.ASCII);
+                    writer.WriteAsciizString(generalInfo.GsmLogin, 10, Encoding.ASCII);
+                    writer.WriteAsciizString(generalInfo.GsmPassword, 10, Encoding.ASCII);
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
@@ -500,10 +500,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
-                    writer.Write(о.GpsLatHi);
-                    writer.Write(BitConverter.GetBytes(о.GpsLatLow).Reverse().Skip(1).ToArray());
-                    writer.Write(о.GpsLongHi);
-                    writer.Write(BitConverter.GetBytes(о.GpsLongLow).Reverse().Skip(1).ToArray());
+                    writer.Write(generalInfo.GpsLatHi);
+                    writer.Write(BitConverter.GetBytes(generalInfo.GpsLatLow).Reverse().Skip(1).ToArray());
+                    writer.Write(generalInfo.GpsLongHi);
+                    writer.Write(BitConverter.GetBytes(generalInfo.GpsLongLow).Reverse().Skip(1).ToArray());
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
@@ -515,8 +515,8 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
-                    writer.Write(о.BroadcastScanTimeSeconds.HostToNetworkOrder());
-                    writer.Write(о.SendBroadcastIntervalSeconds.HostToNetworkOrder());
+                    writer.Write(generalInfo.BroadcastScanTimeSeconds.HostToNetworkOrder());
+                    writer.Write(generalInfo.SendBroadcastIntervalSeconds.HostToNetworkOrder());
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
@@ -528,10 +528,10 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
-                    writer.Write(о.TransmitPower.HostToNetworkOrder());
-                    writer.Write(о.SpreadingFactor.HostToNetworkOrder());
-                    writer.Write(о.CodingRate.HostToNetworkOrder());
-                    writer.Write(о.Bandwidth.HostToNetworkOrder());
+                    writer.Write(generalInfo.TransmitPower.HostToNetworkOrder());
+                    writer.Write(generalInfo.SpreadingFactor.HostToNetworkOrder());
+                    writer.Write(generalInfo.CodingRate.HostToNetworkOrder());
+                    writer.Write(generalInfo.Bandwidth.HostToNetworkOrder());
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
@@ -543,7 +543,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(stream, Encoding.ASCII))
                 {
-                    writer.Write(BitConverter.GetBytes(о.Id).Reverse().ToArray());
+                    writer.Write(BitConverter.GetBytes(generalInfo.Id).Reverse().ToArray());
                 }
 
                 regs = stream.ToArray().BytesToUShorts();
