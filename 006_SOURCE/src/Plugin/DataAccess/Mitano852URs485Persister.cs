@@ -141,7 +141,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
                 }
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)158, buffer);
+            _channel.Write(address, 158, buffer);
 
             using (var ms = new MemoryStream())
             {
@@ -149,7 +149,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
                     WriteBytes(writer, 8, i => (byte)sensorConfigurations[i].Razdel);
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)310, buffer);
+            _channel.Write(address, 310, buffer);
 
             using (var ms = new MemoryStream())
             {
@@ -157,7 +157,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
                     WriteBytes(writer, 8, i => sensorConfigurations[i].DelayRecoveryControl);
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
-            _channel.Write(address, (ushort)610, buffer);
+            _channel.Write(address, 610, buffer);
         }
 
         public IEnumerable<Rs485DeviceConfiguration> ReadRs485DeviceConfigurations(byte address)

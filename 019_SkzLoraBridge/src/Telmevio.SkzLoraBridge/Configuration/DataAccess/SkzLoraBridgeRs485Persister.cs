@@ -663,16 +663,16 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             secs %= (24 * 3600);        /* partial day */
 
             /* divide by 3600 secs ph */
-            var hour = (uint)(secs / 3600);
+            var hour = secs / 3600;
             secs %= 3600;
 
             /* divide by 60 */
-            var min = (uint)(secs / 60);
+            var min = secs / 60;
             /* remainder is secs */
-            var sec = (uint)(secs % 60);
+            var sec = secs % 60;
 
             /* year is daynum / 365 (will be off by num of leap years from bias) */
-            var year = (uint)(daynum / 365);
+            var year = daynum / 365;
 
             /* number of days we are off from our bias biased estimate */
             while (daynum < (i = (Daysto32(year, 0) + 365 * year)))
@@ -682,7 +682,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             daynum -= i;
 
             /* adjust back */
-            var centyear = (uint)(year + _biasYear);
+            var centyear = year + _biasYear;
 
             var daysinyear = DaysInYear(year);
 
@@ -693,7 +693,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
             var month = (uint)12;
             while (daynum < daysinyear[--month]) ;
 
-            var monthday = (uint)(daynum - daysinyear[month] + 1);
+            var monthday = daynum - daysinyear[month] + 1;
 
             return new DateTime((int)centyear, (int)month + 1, (int)monthday,
                                 (int)hour, (int)min, (int)sec);

@@ -19,54 +19,54 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
 
         private static readonly KeyValuePair<ushort, string>[] _sendRetryIntervalValues = new KeyValuePair<ushort, string>[]
         {
-            new KeyValuePair<ushort, string>( (ushort)5, "5 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)10, "10 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)20, "20 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)30, "30 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)40, "40 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)60, "1 час" ),
-            new KeyValuePair<ushort, string>( (ushort)120, "2 часа" )
+            new KeyValuePair<ushort, string>( 5, "5 минут" ),
+            new KeyValuePair<ushort, string>( 10, "10 минут" ),
+            new KeyValuePair<ushort, string>( 20, "20 минут" ),
+            new KeyValuePair<ushort, string>( 30, "30 минут" ),
+            new KeyValuePair<ushort, string>( 40, "40 минут" ),
+            new KeyValuePair<ushort, string>( 60, "1 час" ),
+            new KeyValuePair<ushort, string>( 120, "2 часа" )
         };
         private static readonly KeyValuePair<ushort, string>[] _dataCollectingIntervalValues = new KeyValuePair<ushort, string>[]
         {
-            new KeyValuePair<ushort, string>( (ushort)1, "1 секунда" ),
-            new KeyValuePair<ushort, string>( (ushort)5, "5 секунд" ),
-            new KeyValuePair<ushort, string>( (ushort)10, "10 секунд" ),
-            new KeyValuePair<ushort, string>( (ushort)30, "30 секунд" ),
-            new KeyValuePair<ushort, string>( (ushort)60, "1 минута" ),
-            new KeyValuePair<ushort, string>( (ushort)300, "5 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)600, "10 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)1200, "20 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)1800, "30 минут" ),
-            new KeyValuePair<ushort, string>( (ushort)3600, "1 час" ),
-            new KeyValuePair<ushort, string>( (ushort)7200, "2 час" ),
-            new KeyValuePair<ushort, string>( (ushort)10800, "3 часа" )
+            new KeyValuePair<ushort, string>( 1, "1 секунда" ),
+            new KeyValuePair<ushort, string>( 5, "5 секунд" ),
+            new KeyValuePair<ushort, string>( 10, "10 секунд" ),
+            new KeyValuePair<ushort, string>( 30, "30 секунд" ),
+            new KeyValuePair<ushort, string>( 60, "1 минута" ),
+            new KeyValuePair<ushort, string>( 300, "5 минут" ),
+            new KeyValuePair<ushort, string>( 600, "10 минут" ),
+            new KeyValuePair<ushort, string>( 1200, "20 минут" ),
+            new KeyValuePair<ushort, string>( 1800, "30 минут" ),
+            new KeyValuePair<ushort, string>( 3600, "1 час" ),
+            new KeyValuePair<ushort, string>( 7200, "2 час" ),
+            new KeyValuePair<ushort, string>( 10800, "3 часа" )
         };
         private static readonly KeyValuePair<ushort, string>[] _doorControllerTypesValues = new KeyValuePair<ushort, string>[]
         {
-            new KeyValuePair<ushort, string>( (ushort)0, "Нормально разомкнутый" ),
-            new KeyValuePair<ushort, string>( (ushort)1, "Нормально замкнутый" )
+            new KeyValuePair<ushort, string>( 0, "Нормально разомкнутый" ),
+            new KeyValuePair<ushort, string>( 1, "Нормально замкнутый" )
         };
         private static readonly KeyValuePair<ushort, string>[] _batteryLevelsValues = new KeyValuePair<ushort, string>[]
         {
-            new KeyValuePair<ushort, string>( (ushort)5, "5%" ),
-            new KeyValuePair<ushort, string>( (ushort)10, "10%" ),
-            new KeyValuePair<ushort, string>( (ushort)15, "15%" ),
-            new KeyValuePair<ushort, string>( (ushort)20, "20%" ),
-            new KeyValuePair<ushort, string>( (ushort)25, "25%" ),
-            new KeyValuePair<ushort, string>( (ushort)30, "30%" ),
-            new KeyValuePair<ushort, string>( (ushort)35, "35%" ),
-            new KeyValuePair<ushort, string>( (ushort)40, "40%" ),
-            new KeyValuePair<ushort, string>( (ushort)45, "45%" ),
-            new KeyValuePair<ushort, string>( (ushort)50, "50%" ),
-            new KeyValuePair<ushort, string>( (ushort)55, "55%" ),
-            new KeyValuePair<ushort, string>( (ushort)60, "60%" ),
-            new KeyValuePair<ushort, string>( (ushort)65, "65%" ),
-            new KeyValuePair<ushort, string>( (ushort)70, "70%" ),
-            new KeyValuePair<ushort, string>( (ushort)75, "75%" ),
-            new KeyValuePair<ushort, string>( (ushort)80, "80%" ),
-            new KeyValuePair<ushort, string>( (ushort)85, "85%" ),
-            new KeyValuePair<ushort, string>( (ushort)90, "90%" )
+            new KeyValuePair<ushort, string>( 5, "5%" ),
+            new KeyValuePair<ushort, string>( 10, "10%" ),
+            new KeyValuePair<ushort, string>( 15, "15%" ),
+            new KeyValuePair<ushort, string>( 20, "20%" ),
+            new KeyValuePair<ushort, string>( 25, "25%" ),
+            new KeyValuePair<ushort, string>( 30, "30%" ),
+            new KeyValuePair<ushort, string>( 35, "35%" ),
+            new KeyValuePair<ushort, string>( 40, "40%" ),
+            new KeyValuePair<ushort, string>( 45, "45%" ),
+            new KeyValuePair<ushort, string>( 50, "50%" ),
+            new KeyValuePair<ushort, string>( 55, "55%" ),
+            new KeyValuePair<ushort, string>( 60, "60%" ),
+            new KeyValuePair<ushort, string>( 65, "65%" ),
+            new KeyValuePair<ushort, string>( 70, "70%" ),
+            new KeyValuePair<ushort, string>( 75, "75%" ),
+            new KeyValuePair<ushort, string>( 80, "80%" ),
+            new KeyValuePair<ushort, string>( 85, "85%" ),
+            new KeyValuePair<ushort, string>( 90, "90%" )
         };
 
         public KeyValuePair<UInt16, string>[] BatteryLevelsOptions
@@ -86,49 +86,49 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel
 
         public KeyValuePair<UInt16, string>[] BroadcastScanTimeSecondsOptions { get; } = new KeyValuePair<UInt16, string>[]
         {
-            new KeyValuePair<UInt16, string>((UInt16)60, "1 минута"),
-            new KeyValuePair<UInt16, string>((UInt16)120, "2 минуты"),
-            new KeyValuePair<UInt16, string>((UInt16)180, "3 минуты"),
-            new KeyValuePair<UInt16, string>((UInt16)240, "4 минуты"),
-            new KeyValuePair<UInt16, string>((UInt16)300, "5 минут"),
-            new KeyValuePair<UInt16, string>((UInt16)360, "6 минут"),
-            new KeyValuePair<UInt16, string>((UInt16)420, "7 минут"),
-            new KeyValuePair<UInt16, string>((UInt16)480, "8 минут"),
-            new KeyValuePair<UInt16, string>((UInt16)540, "9 минут"),
-            new KeyValuePair<UInt16, string>((UInt16)600, "10 минут"),
+            new KeyValuePair<UInt16, string>(60, "1 минута"),
+            new KeyValuePair<UInt16, string>(120, "2 минуты"),
+            new KeyValuePair<UInt16, string>(180, "3 минуты"),
+            new KeyValuePair<UInt16, string>(240, "4 минуты"),
+            new KeyValuePair<UInt16, string>(300, "5 минут"),
+            new KeyValuePair<UInt16, string>(360, "6 минут"),
+            new KeyValuePair<UInt16, string>(420, "7 минут"),
+            new KeyValuePair<UInt16, string>(480, "8 минут"),
+            new KeyValuePair<UInt16, string>(540, "9 минут"),
+            new KeyValuePair<UInt16, string>(600, "10 минут"),
         };
 
         public KeyValuePair<UInt16, string>[] TxPowerOptions { get; } = new KeyValuePair<UInt16, string>[]
         {
-            new KeyValuePair<UInt16, string>((UInt16)14, "25 мВт (по умолчанию)"),
-            new KeyValuePair<UInt16, string>((UInt16)17, "50 мВт"),
-            new KeyValuePair<UInt16, string>((UInt16)20, "100 мВт"),
+            new KeyValuePair<UInt16, string>(14, "25 мВт (по умолчанию)"),
+            new KeyValuePair<UInt16, string>(17, "50 мВт"),
+            new KeyValuePair<UInt16, string>(20, "100 мВт"),
         };
 
         public KeyValuePair<UInt16, string>[] SpreadingFactorOptions { get; } = new KeyValuePair<UInt16, string>[]
         {
-            new KeyValuePair<UInt16, string>((UInt16)6, "6"),
-            new KeyValuePair<UInt16, string>((UInt16)7, "7"),
-            new KeyValuePair<UInt16, string>((UInt16)8, "8"),
-            new KeyValuePair<UInt16, string>((UInt16)9, "9"),
-            new KeyValuePair<UInt16, string>((UInt16)10, "10"),
-            new KeyValuePair<UInt16, string>((UInt16)11, "11 (по умолчанию)"),
-            new KeyValuePair<UInt16, string>((UInt16)12, "12"),
+            new KeyValuePair<UInt16, string>(6, "6"),
+            new KeyValuePair<UInt16, string>(7, "7"),
+            new KeyValuePair<UInt16, string>(8, "8"),
+            new KeyValuePair<UInt16, string>(9, "9"),
+            new KeyValuePair<UInt16, string>(10, "10"),
+            new KeyValuePair<UInt16, string>(11, "11 (по умолчанию)"),
+            new KeyValuePair<UInt16, string>(12, "12"),
         };
 
         public KeyValuePair<UInt16, string>[] CodingRateOptions { get; } = new KeyValuePair<UInt16, string>[]
         {
-            new KeyValuePair<UInt16, string>( (UInt16)5, "5" ),
-            new KeyValuePair<UInt16, string>( (UInt16)6, "6" ),
-            new KeyValuePair<UInt16, string>( (UInt16)7, "7" ),
-            new KeyValuePair<UInt16, string>( (UInt16)8, "8 (по умолчанию)" ),
+            new KeyValuePair<UInt16, string>( 5, "5" ),
+            new KeyValuePair<UInt16, string>( 6, "6" ),
+            new KeyValuePair<UInt16, string>( 7, "7" ),
+            new KeyValuePair<UInt16, string>( 8, "8 (по умолчанию)" ),
         };
 
         public KeyValuePair<UInt16, string>[] BandwidthOptions { get; } = new KeyValuePair<UInt16, string>[]
         {
-            new KeyValuePair<UInt16, string>( (UInt16)125, "125кГц  (по умолчанию)" ),
-            new KeyValuePair<UInt16, string>( (UInt16)250, "250кГц" ),
-            new KeyValuePair<UInt16, string>( (UInt16)500, "500кГц" ),
+            new KeyValuePair<UInt16, string>( 125, "125кГц  (по умолчанию)" ),
+            new KeyValuePair<UInt16, string>( 250, "250кГц" ),
+            new KeyValuePair<UInt16, string>( 500, "500кГц" ),
         };
 
         public KeyValuePair<Rs485Modes, string>[] Rs485ConfigModeOptions { get; } = new KeyValuePair<Rs485Modes, string>[]
