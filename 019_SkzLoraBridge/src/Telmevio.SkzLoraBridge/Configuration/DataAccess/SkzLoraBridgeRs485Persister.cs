@@ -430,7 +430,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
                         }
                     }
                 }
-                regs = stream.ToArray().ToList().ToArray().BytesToUShorts();
+                regs = stream.ToArray().BytesToUShorts();
             }
 
             _channel.WriteMultipleRegisters(address, 1000, regs);
@@ -463,7 +463,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
                         }
                     }
                 }
-                regs = stream.ToArray().ToList().ToArray().BytesToUShorts();
+                regs = stream.ToArray().BytesToUShorts();
             }
 
             _channel.WriteMultipleRegisters(address, 1500, regs);
