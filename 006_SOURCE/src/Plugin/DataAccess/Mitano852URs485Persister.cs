@@ -32,8 +32,8 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
 
         private static ushort[] ReadSensorValuesFromReader(BinaryReader r)
         {
-            var sensorValues = new ushort[8];
-            for (int i = 0; i < 8; i++)
+            var sensorValues = new ushort[SensorConfiguration.Count];
+            for (int i = 0; i < SensorConfiguration.Count; i++)
                 sensorValues[i] = BitUtils.NetworkToHostOrder(r.ReadUInt16());
             return sensorValues;
         }
@@ -78,35 +78,35 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             var list = _channel.Read(address, 150, 8 * 2 + 13).ToList();
             list.AddRange(_channel.Read(address, 610, 4));
             var b = BitUtils.UShortsToBytes(list.ToArray());
-            var result = new SensorConfiguration[8];
-            for (int i = 0; i < 8; i++) result[i] = new SensorConfiguration();
+            var result = new SensorConfiguration[SensorConfiguration.Count];
+            for (int i = 0; i < SensorConfiguration.Count; i++) result[i] = new SensorConfiguration();
             using (var ms = new MemoryStream(b))
             using (var reader = new BinaryReader(ms, System.Text.Encoding.ASCII))
             {
                 var sensorValues = ReadSensorValuesFromReader(reader);
-                for (int i = 0; i < 8; i++) result[i].Value = sensorValues[i];
+                for (int i = 0; i < SensorConfiguration.Count; i++) result[i].Value = sensorValues[i];
 
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].IsMonitored = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].Monitor24Hours = v);
-                ReadBytes(reader, 8, (i, v) => result[i].Type = (SensorType)(byte)(1 <= v && v <= 7 ? v : 1));
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].Type = (SensorType)(byte)(1 <= v && v <= 7 ? v : 1));
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputLamp1 = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputLamp2 = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].ControlOutputSiren = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].FastArming = v);
-                ReadBytes(reader, 8, (i, v) => result[i].DelaySiren = v);
-                ReadBytes(reader, 8, (i, v) => result[i].DelayArming = v);
-                ReadBytes(reader, 8, (i, v) => result[i].DelayDisarming = v);
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].DelaySiren = v);
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].DelayArming = v);
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].DelayDisarming = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].BuzzerDisabled = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].MonitorLoopRecovery = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].IsBlockEnable = v);
                 ForEachBit(reader.ReadByte(), (i, v) => result[i].IsIndicationEnable = v);
-                ReadBytes(reader, 8, (i, v) => result[i].DelayRecoveryControl = v);
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].DelayRecoveryControl = v);
             }
 
             b = BitUtils.UShortsToBytes(_channel.Read(address, 310, 4).ToArray());
             using (var ms = new MemoryStream(b))
             using (var reader = new BinaryReader(ms, System.Text.Encoding.ASCII))
-                ReadBytes(reader, 8, (i, v) => result[i].Razdel = (RazdelType)(byte)(1 <= v && v <= 8 ? v : 17));
+                ReadBytes(reader, SensorConfiguration.Count, (i, v) => result[i].Razdel = (RazdelType)(byte)(1 <= v && v <= 8 ? v : 17));
             return result;
         }
 
@@ -126,14 +126,14 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
                 {
                     writer.Write(GetBits(i => sensorConfigurations[i].IsMonitored));
                     writer.Write(GetBits(i => sensorConfigurations[i].Monitor24Hours));
-                    WriteBytes(writer, 8, i => (byte)sensorConfigurations[i].Type);
+                    WriteBytes(writer, SensorConfiguration.Count, i => (byte)sensorConfigurations[i].Type);
                     writer.Write(GetBits(i => sensorConfigurations[i].ControlOutputLamp1));
                     writer.Write(GetBits(i => sensorConfigurations[i].ControlOutputLamp2));
                     writer.Write(GetBits(i => sensorConfigurations[i].ControlOutputSiren));
                     writer.Write(GetBits(i => sensorConfigurations[i].FastArming));
-                    WriteBytes(writer, 8, i => sensorConfigurations[i].DelaySiren);
-                    WriteBytes(writer, 8, i => sensorConfigurations[i].DelayArming);
-                    WriteBytes(writer, 8, i => sensorConfigurations[i].DelayDisarming);
+                    WriteBytes(writer, SensorConfiguration.Count, i => sensorConfigurations[i].DelaySiren);
+                    WriteBytes(writer, SensorConfiguration.Count, i => sensorConfigurations[i].DelayArming);
+                    WriteBytes(writer, SensorConfiguration.Count, i => sensorConfigurations[i].DelayDisarming);
                     writer.Write(GetBits(i => sensorConfigurations[i].BuzzerDisabled));
                     writer.Write(GetBits(i => sensorConfigurations[i].MonitorLoopRecovery));
                     writer.Write(GetBits(i => sensorConfigurations[i].IsBlockEnable));
@@ -146,7 +146,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             using (var ms = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
-                    WriteBytes(writer, 8, i => (byte)sensorConfigurations[i].Razdel);
+                    WriteBytes(writer, SensorConfiguration.Count, i => (byte)sensorConfigurations[i].Razdel);
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
             _channel.Write(address, 310, buffer);
@@ -154,7 +154,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             using (var ms = new MemoryStream())
             {
                 using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
-                    WriteBytes(writer, 8, i => sensorConfigurations[i].DelayRecoveryControl);
+                    WriteBytes(writer, SensorConfiguration.Count, i => sensorConfigurations[i].DelayRecoveryControl);
                 buffer = BitUtils.BytesToUShorts(ms.ToArray());
             }
             _channel.Write(address, 610, buffer);
@@ -168,7 +168,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             using (var ms = new MemoryStream(b))
             using (var reader = new BinaryReader(ms, System.Text.Encoding.ASCII))
             {
-                for (var j = 0; j < 32; j++)
+                for (var j = 0; j < Rs485DeviceConfiguration.MaxCount; j++)
                 {
                     var v = reader.ReadByte();
                     var curAddress = (byte)(j + 1);
@@ -228,7 +228,7 @@ namespace Telmevio.Mitano852U.Configuration.DataAccess
             {
                 using (var writer = new BinaryWriter(ms, System.Text.Encoding.ASCII))
                 {
-                    for (int i = curCount / 8; i < sortedConfig.Length && i < 32; i++)
+                    for (int i = curCount / 8; i < sortedConfig.Length && i < Rs485DeviceConfiguration.MaxCount; i++)
                     {
                         writer.Write((byte)((!sortedConfig[i].IsUsing ? 1 : 0) << 7 | sortedConfig[i].AddressRs485));
                         writer.Write((byte)(sortedConfig[i].Type != 0 ? (int)sortedConfig[i].Type : 0xff));

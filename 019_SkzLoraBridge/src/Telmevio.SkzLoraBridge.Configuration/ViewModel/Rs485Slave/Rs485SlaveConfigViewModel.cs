@@ -27,7 +27,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
 
             AddLoraDeviceCommand = new RelayCommand(
                 AddLoraDeviceExec,
-                _ => LoraDevices.Count <= 100
+                _ => LoraDevices.Count <= Rs485SlaveConfig.MaxLoraDevices
             );
 
             DeleteSelectedLoraDeviceCommand = new RelayCommand(
@@ -45,7 +45,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Slave
 
             AddLoraMsgParamsCommand = new RelayCommand(
                 AddLoraMsgParamsExec,
-                _ => LoraMsgParams.Count <= 1024
+                _ => LoraMsgParams.Count <= Rs485SlaveConfig.MaxMsgParameters
             );
 
             DeleteSelectedLoraMsgParamsCommand = new RelayCommand(

@@ -138,7 +138,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
         {
             var requestDevices = new List<Rs485RequestDevice>();
 
-            for (ushort i = 0; i < 20; i++)
+            for (ushort i = 0; i < Rs485MasterConfig.MaxRequestDevicesCount; i++)
             {
                 _channel.WriteSingleRegister(address, 149, i);
 
@@ -222,7 +222,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 
             for (int i = 0; i < recordsCount; i++)
             {
-                var dev = ArchiveReader.Read(bytes.ToArray(), i * 28, 28, recordIndex++, startRecord++);
+                var dev = ArchiveReader.Read(bytes.ToArray(), i * ArchiveItem.ValuesCount, ArchiveItem.ValuesCount, recordIndex++, startRecord++);
 
                 if (dev != null)
                     result.Add(dev);
@@ -360,7 +360,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.DataAccess
 
         private void WriteMasterConfig(byte address, Rs485MasterConfig config)
         {
-            for (ushort i = 0; i < 20; i++)
+            for (ushort i = 0; i < Rs485MasterConfig.MaxRequestDevicesCount; i++)
             {
                 _channel.WriteSingleRegister(address, 149, i);
 

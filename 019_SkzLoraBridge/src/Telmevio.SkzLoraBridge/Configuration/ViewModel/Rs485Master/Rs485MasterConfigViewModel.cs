@@ -29,7 +29,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
                     }
                 };
             }
-            AddRequestDeviceCommand = new RelayCommand(AddRequestDeviceExec, x => _config.RequestDevices.Count < 20);
+            AddRequestDeviceCommand = new RelayCommand(AddRequestDeviceExec, x => _config.RequestDevices.Count < Rs485MasterConfig.MaxRequestDevicesCount);
             DeleteSelectedRequestDeviceCommand = new RelayCommand(DeleteSelectedRequestDeviceExec, x => _selectedRequestDevice != null);
         }
         
@@ -58,7 +58,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
 
         private void AddRequestDeviceExec(object obj)
         {
-            if (_config.RequestDevices.Count >= 20)
+            if (_config.RequestDevices.Count >= Rs485MasterConfig.MaxRequestDevicesCount)
             {
                 return;
             }

@@ -30,7 +30,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
                     }
                 };
             }
-            AddRegistersRangeCommand = new RelayCommand(AddRegistersRangeExec, x => _device.RequestRegisters.Count < 5);
+            AddRegistersRangeCommand = new RelayCommand(AddRegistersRangeExec, x => _device.RequestRegisters.Count < Rs485RequestDevice.MaxRegistersRangesCount);
             DeleteSelectedRegistersRangeCommand = new RelayCommand(DeleteSelectedRegistersRangeExec, x => _selectedRegistersRange != null);
         }
 
@@ -150,7 +150,7 @@ namespace Telmevio.SkzLoraBridge.Configuration.ViewModel.Rs485Master
 
         private void AddRegistersRangeExec(object obj)
         {
-            if (_device.RequestRegisters.Count >= 5)
+            if (_device.RequestRegisters.Count >= Rs485RequestDevice.MaxRegistersRangesCount)
             {
                 return;
             }
