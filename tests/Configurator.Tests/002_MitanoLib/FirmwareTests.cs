@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using DeviceStandIn;
 using Mitano.Enums.Devices;
 using Telmevio.Mitano.Configuration.Service;
@@ -182,6 +183,69 @@ namespace Configurator.Tests.Updates
                     Assert.Contains(errors, e => e.Contains("Неверная CRC страницы FLASH"));
                     Assert.False(tasks[0].Status);
                     Assert.Equal(new[] { 1 }, device.Bootloader.Pages.Keys);
+                    channel.Disconnect();
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>Прибор, который подтверждает каждую страницу чужим номером</summary>
+        private sealed class WrongPageNumberChannel : IModbusChannel
+        {
+            private readonly ModBusMasterIpChannel _channel;
+
+            public WrongPageNumberChannel(ModBusMasterIpChannel channel) { _channel = channel; }
+
+            public byte[] WriteReadOtherProtocol(byte unitAddress, byte[] reqData, int timeout)
+            {
+                var reply = _channel.WriteReadOtherProtocol(unitAddress, reqData, timeout);
+                if (reply[3] == 81) // PAGE_WRITE_SUCCESFULLY: [номер 2][CRC 2]
+                    reply[5]++;
+                return reply;
+            }
+
+            public ChannelType ChannelType => _channel.ChannelType;
+            public bool IsAvailable => _channel.IsAvailable;
+            public int Retries { get => _channel.Retries; set => _channel.Retries = value; }
+            public int ReadTimeout { get => _channel.ReadTimeout; set => _channel.ReadTimeout = value; }
+            public ushort[] Read(byte unitAddress, ushort startAddress, ushort amount) => _channel.Read(unitAddress, startAddress, amount);
+            public ushort[] ReadInputRegisters(byte unitAddress, ushort startAddress, ushort amount) => _channel.ReadInputRegisters(unitAddress, startAddress, amount);
+            public bool[] ReadCoils(byte unitAddress, ushort startAddress, ushort amount) => _channel.ReadCoils(unitAddress, startAddress, amount);
+            public bool[] ReadInputs(byte unitAddress, ushort startAddress, ushort amount) => _channel.ReadInputs(unitAddress, startAddress, amount);
+            public void Write(byte unitAddress, ushort startAddress, params ushort[] data) => _channel.Write(unitAddress, startAddress, data);
+            public void WriteMultipleRegisters(byte unitAddress, ushort startAddress, ushort[] data) => _channel.WriteMultipleRegisters(unitAddress, startAddress, data);
+            public void WriteSingleRegister(byte unitAddress, ushort startAddress, ushort data) => _channel.WriteSingleRegister(unitAddress, startAddress, data);
+            public void WriteSingleCoil(byte unitAddress, ushort startAddress, bool value) => _channel.WriteSingleCoil(unitAddress, startAddress, value);
+            public void WriteMultipleCoils(byte unitAddress, ushort startAddress, bool[] data) => _channel.WriteMultipleCoils(unitAddress, startAddress, data);
+            public void Dispose() => _channel.Dispose();
+        }
+
+        [Fact]
+        public void PageConfirmedWithAWrongNumberIsSentAgainUntilTheUserCancels()
+        {
+            var path = WriteUpdateFile(MakePages(2));
+            var errors = new List<string>();
+            try
+            {
+                using (var sim = new DeviceSimulator())
+                {
+                    sim.Add(1, DevicesTypes.MITANO852U, new Version(3, 2));
+                    var channel = new ModBusMasterIpChannel("127.0.0.1", sim.Port, 1000, true);
+                    var loader = new FirmwareLoader(1);
+                    loader.ShowTaskProgress += p => { };
+                    var fill = Task.Run(() => loader.FillFirmware(OpenUpdateFile(path), new WrongPageNumberChannel(channel), MakeTasks(), m => { }, e =>
+                    {
+                        lock (errors) errors.Add(e);
+                        if (errors.Count == 3)
+                            loader.CancelFillFirmware = true;
+                    }));
+
+                    Assert.True(fill.Wait(TimeSpan.FromSeconds(20)), "the update can't be cancelled");
+                    Assert.False(fill.Result);
+                    Assert.All(errors, e => Assert.StartsWith("Неверный номер записанной страницы", e));
                     channel.Disconnect();
                 }
             }

@@ -394,16 +394,13 @@ namespace Telmevio.Mitano.Configuration.Updates
                         showErrorFunction("Неверный номер записанной страницы. Ожидалось " +
                                           pageNumber.ToString() + " Получено " +
                                           numberPageRecv.ToString());
-                        continue;
                     }
-
-                    if (crcPageRecv != crcBytes)
+                    else if (crcPageRecv != crcBytes)
                     {
                         showErrorFunction("Неверная CRC записанной страницы. Ожидалось 0x" + crcBytes.ToString("X") + " Получено 0x" + crcPageRecv.ToString("X"));
-                        continue;
                     }
-
-                    pageIndex++;
+                    else
+                        pageIndex++;
                 }
                 else
                 {
