@@ -285,6 +285,8 @@ namespace Configurator.Tests.Mitano852UBefore4
             device.ConnectionProperties.MacAddr = new byte[6];
             device.Keys[1].Functions = KeyFunctions.Arm;
             device.PgmOut1.PeriodSeconds = 300;
+            device.GeneralInfo.IsSoundAlertTamper = true;
+            device.GeneralInfo.IsSoundAlertWhenNoConnection = true;
             var file = Path.GetTempFileName();
             try
             {
@@ -304,6 +306,9 @@ namespace Configurator.Tests.Mitano852UBefore4
                     Assert.NotNull(root.Element("PgmOut2"));
 
                     Assert.Equal(300, ConfigFile.ReadPart<PgmOut>(file, "PgmOut1").PeriodSeconds);
+                    // GeneralInfo.ReadXml shows a MessageBox, not callable under Mono: its elements are checked as written
+                    Assert.Equal("True", root.Element("GeneralInfo").Element("IsSoundAlertTamper")?.Value);
+                    Assert.Equal("True", root.Element("GeneralInfo").Element("IsSoundAlertWhenNoConnection")?.Value);
 
                     // файл другого прибора загрузка отвергает; запись в тот же файл после неё проходит
                     File.WriteAllText(file, "<DeviceMitanoKalancha />");

@@ -149,6 +149,18 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
                 MessageBox.Show("Отсуствуют параметры в закладке 'Шлейфы: Параметры блокировки ШС'", "Ошибка при чтении параметров конфигурации");
 		    }
             #endregion
+
+            // звуковое оповещение о вскрытии и потере связи: в файлах, сохранённых раньше, его нет
+            try
+            {
+                IsSoundAlertTamper = Boolean.Parse(reader.ReadElementString("IsSoundAlertTamper"));
+                IsSoundAlertWhenNoConnection = Boolean.Parse(reader.ReadElementString("IsSoundAlertWhenNoConnection"));
+            }
+            catch (XmlException)
+            {
+                IsSoundAlertTamper = false;
+                IsSoundAlertWhenNoConnection = false;
+            }
         }
 
 		public void WriteXml (XmlWriter writer)
@@ -184,6 +196,9 @@ namespace Telmevio.Mitano852U4.Configuration.Domain
 		    writer.WriteElementString("SensorConfigurationUnblockTime", SensorConfigurationUnblockTime.ToString());
 
 		    #endregion
+
+		    writer.WriteElementString("IsSoundAlertTamper", IsSoundAlertTamper.ToString());
+		    writer.WriteElementString("IsSoundAlertWhenNoConnection", IsSoundAlertWhenNoConnection.ToString());
 		}
 
         #endregion
