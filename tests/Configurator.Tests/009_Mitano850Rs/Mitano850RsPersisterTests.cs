@@ -343,6 +343,10 @@ namespace Configurator.Tests.Mitano850Rs
                     device.SensorsInfo.SensorConfigurations[1].Type = SensorType.FirePcn;
                     device.Keys[3].Functions = KeyFunctions.ForcedDisarm;
                     device.PgmOut2.PeriodSeconds = 500;
+                    device.GeneralInfo.IsSoundAlertWhenLowBattery = true;
+                    device.GeneralInfo.IsSoundAlertAlarm220V = true;
+                    device.GeneralInfo.IsSoundAlertTamper = true;
+                    device.GeneralInfo.IsSoundAlertWhenNoConnection = true;
                     var file = Path.GetTempFileName();
                     try
                     {
@@ -355,6 +359,11 @@ namespace Configurator.Tests.Mitano850Rs
                         Assert.Equal("FirePcn", xml.Descendants("SensorConfiguration").ElementAt(1).Element("Type").Value);
                         Assert.Equal("ForcedDisarm", xml.Descendants("Functions").ElementAt(3).Value);
                         Assert.Equal("500", xml.Root.Element("PgmOut2").Element("PeriodSeconds").Value);
+                        var generalInfo = ConfigFile.ReadPart<GeneralInfo>(file, "GeneralInfo");
+                        Assert.True(generalInfo.IsSoundAlertWhenLowBattery);
+                        Assert.True(generalInfo.IsSoundAlertAlarm220V);
+                        Assert.True(generalInfo.IsSoundAlertTamper);
+                        Assert.True(generalInfo.IsSoundAlertWhenNoConnection);
                     }
                     finally
                     {

@@ -118,6 +118,15 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             this.SupplyControlTimeSeconds = byte.Parse(reader.ReadElementString(SupplyControlTimeSecondsPropertyName));
             this.DischargeVoltage = float.Parse(reader.ReadElementString(DischargeVoltagePropertyName), System.Globalization.CultureInfo.InvariantCulture);
             this.DischargeTimeSeconds = byte.Parse(reader.ReadElementString(DischargeTimeSecondsPropertyName));
+
+            // звуковые оповещения: в файлах, сохранённых раньше, их нет
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.Name == "IsSoundAlertWhenLowBattery")
+            {
+                this.IsSoundAlertWhenLowBattery = bool.Parse(reader.ReadElementString("IsSoundAlertWhenLowBattery"));
+                this.IsSoundAlertAlarm220V = bool.Parse(reader.ReadElementString("IsSoundAlertAlarm220V"));
+                this.IsSoundAlertTamper = bool.Parse(reader.ReadElementString("IsSoundAlertTamper"));
+                this.IsSoundAlertWhenNoConnection = bool.Parse(reader.ReadElementString("IsSoundAlertWhenNoConnection"));
+            }
         }
 
         /// <summary>
@@ -139,6 +148,10 @@ namespace Telmevio.Mitano850Rs.Configuration.Domain
             writer.WriteElementString(SupplyControlTimeSecondsPropertyName, this.SupplyControlTimeSeconds.ToString());
             writer.WriteElementString(DischargeVoltagePropertyName, this.DischargeVoltage.ToString(System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteElementString(DischargeTimeSecondsPropertyName, this.DischargeTimeSeconds.ToString());
+            writer.WriteElementString("IsSoundAlertWhenLowBattery", this.IsSoundAlertWhenLowBattery.ToString());
+            writer.WriteElementString("IsSoundAlertAlarm220V", this.IsSoundAlertAlarm220V.ToString());
+            writer.WriteElementString("IsSoundAlertTamper", this.IsSoundAlertTamper.ToString());
+            writer.WriteElementString("IsSoundAlertWhenNoConnection", this.IsSoundAlertWhenNoConnection.ToString());
         }
 
         #endregion
