@@ -178,6 +178,35 @@ namespace Configurator.Tests.Host
         }
 
         [Fact]
+        public void SearchStartedRightAfterACancelGetsOnlyItsOwnDevicesAndEndsDone()
+        {
+            SynchronizationContext.SetSynchronizationContext(null); // ConfigService's events go to the thread pool, not the test's context
+            using (var oldSim = new DeviceSimulator())
+            using (var newSim = new DeviceSimulator())
+            using (var oldChannel = new ModBusMasterIpChannel("127.0.0.1", oldSim.Port, 300, true))
+            using (var newChannel = new ModBusMasterIpChannel("127.0.0.1", newSim.Port, 300, true))
+            {
+                oldSim.Add(3, DevicesTypes.MITANO852U, new Version(3, 2));
+                newSim.Add(254, DevicesTypes.MitanoNet, new Version(1, 0)).Silent = true; // the new search outlasts the old one
+                newSim.Add(5, DevicesTypes.MITANO852U, new Version(3, 2));
+                var service = new ConfigService(null);
+                var found = new List<DeviceFoundArgs>();
+                var results = new List<SearchResult>();
+                var done = new CountdownEvent(2);
+                service.OnDeviceFound += (s, e) => { lock (found) found.Add(e); };
+                service.OnSearchComplete += (s, e) => { lock (results) results.Add(e.SearchResult); done.Signal(); };
+
+                service.FindDevices(new IChannel[] { oldChannel });
+                service.CancelSearch();
+                service.FindDevices(new IChannel[] { newChannel });
+
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { SearchResult.Canceled, SearchResult.Done }, results.ToArray());
+                Assert.Equal(new byte[] { 5 }, found.Select(f => f.DeviceInfo.Address));
+            }
+        }
+
+        [Fact]
         public void WaitForRestartFindsTheDeviceWhenItAnswersAgain()
         {
             SynchronizationContext.SetSynchronizationContext(null);

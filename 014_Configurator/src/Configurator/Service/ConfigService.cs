@@ -41,7 +41,7 @@ namespace Telmevio.Mitano.Configuration.Service
                 foreach (var channel in channels)
                 {
                     _log.Info("Ищем устройства на канале " + channel.ChannelType.GetName() + "...");
-                    NotifyProgress(0, channel);
+                    NotifyProgress(0, channel, asyncOperation);
 
                     switch (channel.ChannelType)
                     {
@@ -52,12 +52,12 @@ namespace Telmevio.Mitano.Configuration.Service
                                     continue;
                                 }
 
-                                FindDevicesOnRs485(channel as IModbusChannel);
+                                FindDevicesOnRs485(channel as IModbusChannel, asyncOperation);
                                 break;
                             }
                         case ChannelType.TCP:
                             {
-                                FindDevicesRemote(channel as IRemoteChannel);
+                                FindDevicesRemote(channel as IRemoteChannel, asyncOperation);
                                 break;
                             }
                         case ChannelType.WiFi:
@@ -67,7 +67,7 @@ namespace Telmevio.Mitano.Configuration.Service
                                     continue;
                                 }
 
-                                FindDevicesOnWifi(channel as IModbusChannel);
+                                FindDevicesOnWifi(channel as IModbusChannel, asyncOperation);
                                 break;
                             }
                         case ChannelType.TcpDirect:
@@ -77,7 +77,7 @@ namespace Telmevio.Mitano.Configuration.Service
                                     continue;
                                 }
 
-                                FindDevicesOnTcpDirect(channel as IModbusChannel);
+                                FindDevicesOnTcpDirect(channel as IModbusChannel, asyncOperation);
                                 break;
                             }
                         default:
@@ -86,7 +86,7 @@ namespace Telmevio.Mitano.Configuration.Service
                             }
                     }
 
-                    if (_currentAsyncOperation == null)
+                    if (_currentAsyncOperation != asyncOperation)
                     {
                         break;
                     }
@@ -103,15 +103,15 @@ namespace Telmevio.Mitano.Configuration.Service
             {
                 if (failed)
                 {
-                    _currentAsyncOperation = null;
+                    Interlocked.CompareExchange(ref _currentAsyncOperation, null, asyncOperation);
                 }
-                else if (_currentAsyncOperation == null)
+                else if (_currentAsyncOperation != asyncOperation)
                 {
                     NotifySearchComplete(SearchResult.Canceled, asyncOperation);
                 }
                 else
                 {
-                    _currentAsyncOperation = null;
+                    Interlocked.CompareExchange(ref _currentAsyncOperation, null, asyncOperation);
                     NotifySearchComplete(SearchResult.Done, asyncOperation);
                 }
             }
@@ -134,12 +134,12 @@ namespace Telmevio.Mitano.Configuration.Service
                         case ChannelType.WiFi:
                         case ChannelType.TcpDirect:
                             {
-                                FindDeviceOnRs485(channel as IModbusChannel, device, onDeviceFound);
+                                FindDeviceOnRs485(channel as IModbusChannel, device, onDeviceFound, asyncOperation);
                                 break;
                             }
                         case ChannelType.TCP:
                             {
-                                FindDeviceRemote(channel as IRemoteChannel, device, onDeviceFound);
+                                FindDeviceRemote(channel as IRemoteChannel, device, onDeviceFound, asyncOperation);
                                 break;
                             }
                         default:
@@ -148,7 +148,7 @@ namespace Telmevio.Mitano.Configuration.Service
                             }
                     }
 
-                    if (_currentAsyncOperation == null)
+                    if (_currentAsyncOperation != asyncOperation)
                     {
                         break;
                     }
@@ -161,12 +161,12 @@ namespace Telmevio.Mitano.Configuration.Service
             }
             finally
             {
-                _currentAsyncOperation = null;
+                Interlocked.CompareExchange(ref _currentAsyncOperation, null, asyncOperation);
             }
         }
         #endregion
 
-        private void FindDeviceOnRs485(IModbusChannel channel, DeviceInfo device, Action<DeviceFoundArgs> onDeviceFound)
+        private void FindDeviceOnRs485(IModbusChannel channel, DeviceInfo device, Action<DeviceFoundArgs> onDeviceFound, AsyncOperation asyncOperation)
         {
             if (channel == null)
             {
@@ -179,7 +179,7 @@ namespace Telmevio.Mitano.Configuration.Service
 
             try
             {
-                if (_currentAsyncOperation == null)
+                if (_currentAsyncOperation != asyncOperation)
                 {
                     return;
                 }
@@ -220,7 +220,7 @@ namespace Telmevio.Mitano.Configuration.Service
             }
         }
 
-        private void FindDevicesOnRs485(IModbusChannel channel)
+        private void FindDevicesOnRs485(IModbusChannel channel, AsyncOperation asyncOperation)
         {
             if (channel == null)
             {
@@ -258,7 +258,7 @@ namespace Telmevio.Mitano.Configuration.Service
                 {
                     var slAdr = (Byte)i;
 
-                    if (_currentAsyncOperation == null)
+                    if (_currentAsyncOperation != asyncOperation)
                     {
                         return;
                     }
@@ -266,7 +266,7 @@ namespace Telmevio.Mitano.Configuration.Service
                     var answer = new UInt16[] { };
                     var type = DevicesTypes.Unknown;
 
-                    NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, channel);
+                    NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, channel, asyncOperation);
 
                     Thread.Sleep(1);
 
@@ -351,7 +351,7 @@ namespace Telmevio.Mitano.Configuration.Service
                         }
                     }
 
-                    NotifyFoundDevice(channel, deviceInfo);
+                    NotifyFoundDevice(channel, deviceInfo, asyncOperation);
                 }
             }
             finally
@@ -361,7 +361,7 @@ namespace Telmevio.Mitano.Configuration.Service
             }
         }
 
-        private void FindDevicesOnWifi(IModbusChannel channel)
+        private void FindDevicesOnWifi(IModbusChannel channel, AsyncOperation asyncOperation)
         {
             if (channel == null)
             {
@@ -396,7 +396,7 @@ namespace Telmevio.Mitano.Configuration.Service
                 {
                     var slAdr = (Byte)i;
 
-                    if (_currentAsyncOperation == null)
+                    if (_currentAsyncOperation != asyncOperation)
                     {
                         return;
                     }
@@ -454,11 +454,11 @@ namespace Telmevio.Mitano.Configuration.Service
                         }
                         finally
                         {
-                            NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Count(), channel);
+                            NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Count(), channel, asyncOperation);
                         }
                     }
 
-                    NotifyFoundDevice(channel, deviceInfo);
+                    NotifyFoundDevice(channel, deviceInfo, asyncOperation);
                 }
             }
             finally
@@ -468,7 +468,7 @@ namespace Telmevio.Mitano.Configuration.Service
             }
         }
 
-        private void FindDeviceRemote(IRemoteChannel channel, DeviceInfo device, Action<DeviceFoundArgs> onDeviceFound)
+        private void FindDeviceRemote(IRemoteChannel channel, DeviceInfo device, Action<DeviceFoundArgs> onDeviceFound, AsyncOperation asyncOperation)
         {
             if (channel == null)
             {
@@ -481,7 +481,7 @@ namespace Telmevio.Mitano.Configuration.Service
 
             try
             {
-                if (_currentAsyncOperation == null)
+                if (_currentAsyncOperation != asyncOperation)
                 {
                     return;
                 }
@@ -520,17 +520,17 @@ namespace Telmevio.Mitano.Configuration.Service
             }
         }
 
-        private void FindDevicesRemote(IRemoteChannel channel)
+        private void FindDevicesRemote(IRemoteChannel channel, AsyncOperation asyncOperation)
         {
             var devices = channel.LoadDevicesList().Result;
 
             foreach (var t in devices)
             {
-                NotifyFoundDevice(channel, t);
+                NotifyFoundDevice(channel, t, asyncOperation);
             }
         }
 
-        private void FindDevicesOnTcpDirect(IModbusChannel channel)
+        private void FindDevicesOnTcpDirect(IModbusChannel channel, AsyncOperation asyncOperation)
         {
             if (!(channel is IModbusTcpConnectionChannel tcpChannel))
             {
@@ -573,7 +573,7 @@ namespace Telmevio.Mitano.Configuration.Service
                 {
                     var slAdr = (Byte)i;
 
-                    if (_currentAsyncOperation == null)
+                    if (_currentAsyncOperation != asyncOperation)
                     {
                         return;
                     }
@@ -581,7 +581,7 @@ namespace Telmevio.Mitano.Configuration.Service
                     var answer = new UInt16[] { };
                     var type = DevicesTypes.Unknown;
 
-                    NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, tcpChannel);
+                    NotifyProgress((slAdr == to ? 1 : slAdr + 1) * 100 / adrIter.Length, tcpChannel, asyncOperation);
 
                     Thread.Sleep(1);
 
@@ -617,7 +617,7 @@ namespace Telmevio.Mitano.Configuration.Service
                         }
                     }
 
-                    NotifyFoundDevice(tcpChannel, deviceInfo);
+                    NotifyFoundDevice(tcpChannel, deviceInfo, asyncOperation);
                 }
             }
             finally
@@ -626,14 +626,16 @@ namespace Telmevio.Mitano.Configuration.Service
             }
         }
 
-        private void NotifyProgress(Int32 progressPercentage, IChannel channel)
+        private void NotifyProgress(Int32 progressPercentage, IChannel channel, AsyncOperation asyncOperation)
         {
-            _currentAsyncOperation?.Post(ReportProgress, new ProgressChangedEventArgs(progressPercentage, channel));
+            if (_currentAsyncOperation == asyncOperation)
+                asyncOperation.Post(ReportProgress, new ProgressChangedEventArgs(progressPercentage, channel));
         }
 
-        private void NotifyFoundDevice(IChannel channel, DeviceInfo deviceInfo)
+        private void NotifyFoundDevice(IChannel channel, DeviceInfo deviceInfo, AsyncOperation asyncOperation)
         {
-            _currentAsyncOperation?.Post(ReportFoundDevice, new DeviceFoundArgs(channel, deviceInfo));
+            if (_currentAsyncOperation == asyncOperation)
+                asyncOperation.Post(ReportFoundDevice, new DeviceFoundArgs(channel, deviceInfo));
         }
 
         private void NotifySearchComplete(SearchResult searchResult, AsyncOperation asyncOperation)
