@@ -51,16 +51,15 @@ namespace Telmevio.Mitano.Configuration.ViewModel
             if (_transmitter.DeviceStatus == DeviceStatus.UserSelected)
             {
                 _childUsername.Value = $"{_transmitter.UserLastName} {_transmitter.UserFirstName} {_transmitter.UserPatronymic}".Trim();
-                if (Children.All(x=> x != _childUsername))
+                _dispatcher.BeginInvoke((Action)(() =>
                 {
-                    _dispatcher.BeginInvoke((Action)(() =>
-                    {
-                        if (Children.Count >= 2)
-                            Children.Insert(1 , _childUsername);
-                        else 
-                            Children.Add(_childUsername);
-                    }), DispatcherPriority.DataBind);
-                }
+                    if (Children.Any(x => x == _childUsername))
+                        return;
+                    if (Children.Count >= 2)
+                        Children.Insert(1 , _childUsername);
+                    else 
+                        Children.Add(_childUsername);
+                }), DispatcherPriority.DataBind);
             }
             else
             {
